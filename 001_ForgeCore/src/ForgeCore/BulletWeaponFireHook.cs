@@ -1,0 +1,19 @@
+using GameConstructQueue = GameData.GameResourceBlockConstructQueue;
+using GameVector2 = Vector2;
+using GameVector3 = Vector3;
+using GameQuaternion = Quaternion;
+using GameAsset = UnityEngine.Object;
+
+namespace ForgeCore;
+
+/// <summary>
+/// This covers only BulletWeapon.Fire. Shotgun and the synced weapons are reported through their
+/// own events under GameHooks.Fire.
+/// </summary>
+[HarmonyPatch(typeof(BulletWeapon), nameof(BulletWeapon.Fire))]
+internal static class BulletWeaponFireHook
+{
+    [HarmonyPrefix, HarmonyPriority(Priority.First)] private static void Before(BulletWeapon __instance) => GameHooks.Fire.BulletWeapon.RunBefore(__instance);
+    [HarmonyPostfix, HarmonyPriority(Priority.Last)] private static void After(BulletWeapon __instance, bool __runOriginal) => GameHooks.Fire.BulletWeapon.RunAfter(__instance, __runOriginal);
+    [HarmonyFinalizer, HarmonyPriority(Priority.Last)] private static Exception Faulted(Exception __exception, BulletWeapon __instance) { if (__exception != null) GameHooks.Fire.BulletWeapon.RunFaulted(__instance, __exception); return __exception; }
+}

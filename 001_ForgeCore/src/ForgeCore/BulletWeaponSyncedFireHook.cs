@@ -1,0 +1,19 @@
+using GameConstructQueue = GameData.GameResourceBlockConstructQueue;
+using GameVector2 = Vector2;
+using GameVector3 = Vector3;
+using GameQuaternion = Quaternion;
+using GameAsset = UnityEngine.Object;
+
+namespace ForgeCore;
+
+/// <summary>
+/// BulletWeaponSynced gets its own event, so listeners can tell its fire apart from BulletWeapon
+/// fire.
+/// </summary>
+[HarmonyPatch(typeof(BulletWeaponSynced), nameof(BulletWeaponSynced.Fire))]
+internal static class BulletWeaponSyncedFireHook
+{
+    [HarmonyPrefix, HarmonyPriority(Priority.First)] private static void Before(BulletWeaponSynced __instance) => GameHooks.Fire.BulletWeaponSynced.RunBefore(__instance);
+    [HarmonyPostfix, HarmonyPriority(Priority.Last)] private static void After(BulletWeaponSynced __instance, bool __runOriginal) => GameHooks.Fire.BulletWeaponSynced.RunAfter(__instance, __runOriginal);
+    [HarmonyFinalizer, HarmonyPriority(Priority.Last)] private static Exception Faulted(Exception __exception, BulletWeaponSynced __instance) { if (__exception != null) GameHooks.Fire.BulletWeaponSynced.RunFaulted(__instance, __exception); return __exception; }
+}

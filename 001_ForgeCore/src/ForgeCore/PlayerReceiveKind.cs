@@ -1,0 +1,10 @@
+namespace ForgeCore;
+
+public enum PlayerReceiveKind {
+	Bullet,
+	Melee,
+	Explosion,
+	TentacleAttack,
+	ShooterProjectile,
+	Fall
+}

@@ -1,0 +1,14 @@
+namespace ForgeCore;
+
+/// <summary>
+/// Member order follows the lifecycle of a sentry, from spawn through cleanup.
+/// </summary>
+public enum SentryStep {
+	GearSpawnComplete,
+	PickUp,
+	SyncedPickup,
+	Despawn,
+	Destroy,
+	BackpackCleanup,
+	CleanUp
+}

@@ -1,0 +1,3 @@
+namespace ForgeCore;
+
+public enum ShownModelKind : byte { Spawned, Hidden, Shown }

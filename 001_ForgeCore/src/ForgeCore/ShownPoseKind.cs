@@ -1,0 +1,3 @@
+namespace ForgeCore;
+
+public enum ShownPoseKind : byte { Start, Stop }
