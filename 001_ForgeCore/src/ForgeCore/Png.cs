@@ -59,6 +59,23 @@ public static partial class Png
         return false;
     }
 
+    /// <summary>PNG dimensions from the IHDR chunk, which must follow the 8-byte signature.</summary>
+    public static bool TrySize(IReadOnlyList<byte> bytes, out int width, out int height)
+    {
+        width = height = 0;
+        // Signature 89 'P' 'N' 'G' 0D 0A 1A 0A, then the IHDR length (4) and type (4), then width and height.
+        if (bytes.Count < 24 || bytes[0] != 0x89 || bytes[1] != 'P' || bytes[2] != 'N' || bytes[3] != 'G'
+            || bytes[12] != 'I' || bytes[13] != 'H' || bytes[14] != 'D' || bytes[15] != 'R')
+            return false;
+        var w = BigEndian(bytes, 16);
+        var h = BigEndian(bytes, 20);
+        if (w == 0 || h == 0 || w > int.MaxValue || h > int.MaxValue)
+            return false;
+        width = (int)w;
+        height = (int)h;
+        return true;
+    }
+
     public static bool TryDecode(byte[] bytes, int maxSide, out int width, out int height, out byte[] rgba)
     {
         rgba = Array.Empty<byte>();

@@ -142,7 +142,7 @@ public static class StrictJson
     /// <summary>
     /// Only JSON true and false are accepted. "true", 0 and 1 are refused.
     /// </summary>
-    public static bool Bool(JsonElement value, string prefix, string field, bool? fallback)
+    public static bool Bool(JsonElement value, string prefix, string field, bool? fallback = false)
     {
         if (!value.TryGetProperty(field, out JsonElement present))
             return fallback ?? throw new StrictJsonException(prefix + field, "is required.");
