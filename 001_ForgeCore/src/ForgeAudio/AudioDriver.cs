@@ -1,5 +1,6 @@
 using BepInEx.Unity.IL2CPP.Utils;
 using ForgeCore;
+using UnityEngine;
 
 namespace ForgeAudio;
 

@@ -2,6 +2,7 @@ using BepInEx.Unity.IL2CPP.Hook;
 using BepInEx.Unity.IL2CPP.Utils;
 using ForgeCore;
 using HarmonyLib;
+using UnityEngine;
 
 namespace ForgeAudio;
 

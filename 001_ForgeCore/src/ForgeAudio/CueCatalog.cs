@@ -176,11 +176,11 @@ internal static class CueCatalog
             BusDefinition bus = new()
             {
                 Name = name,
-                Category = CategoryOf(value, CueSchema.Bus.Category.Name, "category"),
+                Category = CategoryOf(value, CueSchema.Bus.Category.Key, "category"),
                 Gain = GainOf(value, CueSchema.Bus.Gain, CueSchema.Bus.GainDb, 1f),
                 Seats = Integer(value, CueSchema.Bus.Seats, 0),
             };
-            if (value.TryGetProperty(CueSchema.Bus.Duck.Name, out JsonElement duck))
+            if (value.TryGetProperty(CueSchema.Bus.Duck.Key, out JsonElement duck))
             {
                 CheckFields(duck, new[] { "categories", "db" }, "duck");
                 Field list = CueSchema.Bus.DuckCategories;

@@ -4,7 +4,6 @@ using System.Numerics;
 using System.Text;
 using Agents;
 using ForgeCore;
-using ForgeCore.Apply;
 using UnityEngine;
 
 namespace ForgeAudio;

@@ -13,12 +13,12 @@ public enum AudioError
     None, InvalidSettings, InvalidSource, PathOutsideRoot, UnsupportedCodec, DecodeFailed, AssetLimit,
     InvalidIdentity, DuplicateLibrary, NotReady, LibraryDisposed, CueNotFound, WrongThread, InvalidOptions,
     ListenerUnavailable, TargetDestroyed, VoiceLimit, EnvironmentUnavailable, CallbackFailed,
-    DeviceChanged, Cancelled, VoiceFailed
+    DeviceChanged, Cancelled, VoiceFailed, EventHostDisabled, LoadFailed, PlaybackFailed
 }
 /// <summary>
 /// Failed is 0, so an unassigned PlayStatus reads as Failed.
 /// </summary>
-public enum PlayStatus { Failed, Played, Virtualized, DistanceCulled, BudgetRejected, Throttled }
+public enum PlayStatus { Failed, Played, Virtualized, DistanceCulled, BudgetRejected, Throttled, Rejected }
 public enum PlaybackState { Playing, Virtualized, Fading, Ended }
 public enum EndReason { Completed, Stopped, Stolen, TargetDestroyed, LevelExit, CheckpointReload, LibraryDisposed, DeviceChanged, Failed, PluginUnloaded, Replaced, PushedOut }
 internal enum CategoryAdmission { Room, PushOut, Refuse }
@@ -37,6 +37,6 @@ public enum BodySound { Footstep = 1, Movement = 2 } // ditto
 
 internal enum HookGroup { Body, Weapon, Reserved }
 internal enum OneShotState { Playing, Completed, Stalled }
-internal enum PrewarmStep { Started, Waiting, Refused }
+internal enum PrewarmStep { Started, Waiting, Refused, Prepared, Wait, GaveUp }
 internal enum FieldKind { Integer, Number, Range, Flag, Choice, Name, List, Group }
 internal enum ListenerDecision { Unavailable, ReuseExternal, KeepOwned, CreateOwned }

@@ -1,6 +1,8 @@
 using System.Linq;
 using BepInEx.Unity.IL2CPP.Utils;
 using ForgeCore;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using UnityEngine;
 
 namespace ForgeAudio;
 

@@ -1,4 +1,5 @@
 using ForgeCore;
+using UnityEngine;
 
 namespace ForgeAudio;
 

@@ -35,9 +35,9 @@ static class Plugin
             ? ((LazyHookAttribute)lazy[0]).Group : null,
         (group, type, e) =>
         {
-            // A Posting failure disables body sounds and a Reserved failure makes Reserve return
+            // A Body failure disables body sounds and a Reserved failure makes Reserve return
             // 0; any other failure is only logged.
-            if (group == HookGroup.Posting) BodySounds.Disable("the game's feedback player could not be hooked: " + e);
+            if (group == HookGroup.Body) BodySounds.Disable("the game's feedback player could not be hooked: " + e);
             else if (group == HookGroup.Reserved) ReservedEvents.Disable("the hook " + type.Name + " could not be put on the game: " + e);
             else Logger.Error("The " + group + " hook " + type.Name + " could not be put on the game: " + e);
         });

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using BepInEx.Unity.IL2CPP.Utils;
 using ForgeCore;
+using UnityEngine;
 
 namespace ForgeAudio;
 

@@ -1,4 +1,3 @@
-using ForgeCore.Internal;
 using UnityEngine;
 
 namespace ForgeCore;
@@ -362,6 +361,17 @@ public sealed partial class CameraLease : System.IDisposable
         }
 
         return null;
+    }
+
+    // Stands the camera's culling agent at the position, in the node when one is known; without one
+    // the agent keeps the node it has.
+    private static void Put(CullingSystem.C_MovingCuller cull, CullingSystem.C_Node? node, Vector3 position)
+    {
+        cull.transform.position = position;
+        if (node != null)
+        {
+            cull.CurrentNode = node;
+        }
     }
 
     // Puts culling back on the local player's own position once a view has moved it.

@@ -197,9 +197,9 @@ public static class Combat
             // With a room given, only enemies in that course node are hurt.
             if (room is not null && !NativeObjects.Same(candidate.CourseNode, room)) continue;
             var point = Enemies.AimPoint(candidate);
-            // FlyThrough needs level sight from the centre. Otherwise any world geometry on the
+            // FromFloor needs level sight from the centre. Otherwise any world geometry on the
             // line shields the enemy.
-            if (line == BlastLine.FlyThrough ? !Level.HasSight(centre, point) : Physics.Linecast(centre, point, LayerManager.MASK_WORLD, QueryTriggerInteraction.Ignore)) continue;
+            if (line == BlastLine.FromFloor ? !Level.HasSight(centre, point) : Physics.Linecast(centre, point, LayerManager.MASK_WORLD, QueryTriggerInteraction.Ignore)) continue;
             // Damage falls linearly from full at the centre to damage × edgeShare at the radius,
             // measured to each enemy's aim point. For example, 100 damage with an edge share of
             // 0.25 gives 62.5 to an enemy 3 m out in a 6 m radius, and 25 at 6 m or beyond.
@@ -263,6 +263,17 @@ public static class Combat
         _killing = receiver.Pointer;
         try { receiver.ProcessReceivedDamage(receiver.DamageMax, null, point, Vector3.up, ES_HitreactType.ToDeath, true, -1, 1, DamageNoiseLevel.Normal, 0); }
         finally { _killing = IntPtr.Zero; }
+    }
+
+    /// <summary>
+    /// True once, for the receiver whose kill Kill is processing now; taking it clears the mark, so
+    /// only the first damage call of that kill is the framework's own.
+    /// </summary>
+    internal static bool TakeKill(Dam_EnemyDamageBase receiver)
+    {
+        if (_killing == IntPtr.Zero || receiver == null || receiver.Pointer != _killing) return false;
+        _killing = IntPtr.Zero;
+        return true;
     }
 
     public static DamageSettlement ExplosionDamage(Dam_EnemyDamageBase receiver, float damage, Vector3 position, Vector3 force, int limbIndex)
@@ -455,12 +466,7 @@ public static class Combat
         var closure = Book.Settle(key, hits, hit.Damage, hit.Killed, hit.Health, stamp, Frame.UnscaledTime, count);
         if (closure.Changed)
             RaiseCorrection(new OwnHitCorrection(closure.AmountDelta, closure.KillDelta, closure.ShowKill, hit.EnemyType, closure.Unmatched > 0 && closure.AmountDelta > 0f));
-        var settled = hit;
-        settled.Key = key;
-        settled.DamageDelta = closure.AmountDelta;
-        settled.KillDelta = closure.KillDelta;
-        settled.ShowKill = closure.ShowKill;
-        settled.Unmatched = closure.Unmatched;
+        var settled = hit with { Key = key, DamageDelta = closure.AmountDelta, KillDelta = closure.KillDelta, ShowKill = closure.ShowKill, Unmatched = closure.Unmatched };
         RaiseOwnHit(settled);
     }
 
@@ -468,8 +474,7 @@ public static class Combat
     {
         if (hit.Enemy != null)
             RaisePrediction(new OwnPrediction(hit.Enemy, key, at, hit.Damage, hit.Health + hit.Damage, hit.Killed, hit.EnemyType, true));
-        var settled = hit;
-        settled.Key = key;
+        var settled = hit with { Key = key };
         RaiseOwnHit(settled);
     }
 

@@ -11,9 +11,8 @@ public enum AnchorKind : byte { World, Player, Enemy }
 public enum BlastLine { FromFloor, FromBurst }
 internal enum ByRefKind { Output, Direct, ValueRead }
 public enum ContentMatch : byte { Unknown, Shared, Mismatched, OnlyHere, OnlyThere }
-public enum DataBlockResult { Free, Added, AlreadyAdded, Conflict, ReadbackFailed, AuditFailed }
+public enum DataBlockResult { Free, Added, AlreadyAdded, Conflict, ReadbackFailed, AuditFailed, AlreadyLoaded }
 public enum EnemyAlert : byte { Off, Sleeping, Awake, Hunting }
-public enum GearAssetStatus { Ready, Loading, Failed }
 
 /// <summary>
 /// Values run from 0 in declaration order. Add new sections at the end so the existing numbers stay
@@ -33,10 +32,23 @@ public enum HookSection
     MapClockFrame
 }
 
+/// <summary>
+/// Delivered is zero, so a default value reads as delivered.
+/// </summary>
+public enum HookDispatch { Delivered, NoSubscribers, WorldEpochStale }
+
 internal interface INetTransport
 {
     void Register(string name, Action<ulong, byte[]> receive);
     void Send(string name, byte[] data, ulong to, NetDelivery delivery);
+    /// <summary>
+    /// Typed messages are limited to unmanaged structs so they have a fixed binary layout; other
+    /// payloads go through the byte-array overloads. A target of 0 sends to everyone.
+    /// </summary>
+    void Register<T>(string name, Action<ulong, T> receive) where T : unmanaged;
+    void RegisterBytes(string name, Action<ulong, byte[]> receive);
+    void Send<T>(string name, T message, ulong to, NetDelivery delivery) where T : unmanaged;
+    void SendBytes(string name, byte[] data, ulong to, NetDelivery delivery);
     ulong Local { get; }
     ulong Host { get; }
     int Others(ulong[] into);
@@ -75,13 +87,7 @@ public enum ItemSpawnRefusal { None, NotReady, ModeMissing, ResultUnavailable }
 public enum NetAnswerStatus : byte { Answered, AlreadyRan, TimedOut, Left, WorldChanged }
 public enum NetDelivery : byte { Reliable, Lossy }
 internal enum NetScope : byte { Session, World, Checkpoint }
-public enum NetWorldReason : byte { None, Session, Build, Cleanup, Host, Checkpoint }
-/// <summary>
-/// Kinds combine by OR. For example, Prefix | Postfix = 3, and None means no patch of any kind.
-/// </summary>
-[Flags]
-internal enum PatchKinds { None = 0, Prefix = 1, Postfix = 2, Finalizer = 4 }
-public enum PeerState : byte { Unknown, Compatible, Refused }
+public enum NetWorldReason : byte { None, Session, Build, Cleanup, Host, Checkpoint, Request }
 
 /// <summary>
 /// The 18 members take values 0 to 17 and fit within the byte backing.
@@ -94,7 +100,7 @@ public enum PlayerMotion : byte
 
 public enum PlayerReceiveKind { Bullet, Melee, Explosion, TentacleAttack, ShooterProjectile, Fall }
 public enum SentryStep { GearSpawnComplete, PickUp, SyncedPickup, Despawn, Destroy, BackpackCleanup, CleanUp }
-public enum ShownKind : byte { Play, Line, Hold, HeldLine, Release, Beam, Trail, Decal }
+public enum ShownKind : byte { Play, Line, Hold, HeldLine, Release, Beam, Trail, Decal, BeamHide, TrailStop }
 public enum ShownModelKind : byte { Spawned, Hidden, Shown, Follows }
 public enum ShownPlace : byte { TwoD, World, Attached }
 public enum ShownPoseKind : byte { Start, Stop }

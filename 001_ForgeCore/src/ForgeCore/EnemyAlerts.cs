@@ -18,7 +18,7 @@ public static class EnemyAlerts
     public static EnemyAlert Settle(EnemyAlert mode, int locomotion)
     {
         // No alert, or a locomotion state of 0 (unknown), leaves the alert as it is.
-        if (mode == EnemyAlert.None || locomotion == 0)
+        if (mode == EnemyAlert.Off || locomotion == 0)
         {
             return mode;
         }

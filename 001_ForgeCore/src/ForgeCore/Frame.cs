@@ -168,6 +168,37 @@ public static class Frame
             return entry;
         }
 
+        /// <summary>
+        /// Runs the registered work on one HUD composite: a stand-in registered for <paramref name="hud"/> composites
+        /// in its place over its own frame, and returns false so the game's composite is skipped; otherwise every
+        /// step gets the HUD and the frame it is about to composite.
+        /// </summary>
+        internal static bool Composite(UI_Apply hud, RenderTexture source, RenderTexture destination)
+        {
+            // Indexed, so an entry registered by a step runs from the next composite on.
+            for (int i = 0, n = StandIns.Count; i < n; i++) {
+                var entry = StandIns[i];
+                if (entry.Ended || !NativeObjects.Same(entry.Original, hud)) continue;
+                try {
+                    entry.StandIn.OnRenderImage(entry.Frame(), destination);
+                    return false;
+                } catch (Exception error) {
+                    // A failing stand-in leaves the game's own composite to run.
+                    Report(entry, error);
+                }
+            }
+            for (int i = 0, n = Steps.Count; i < n; i++) {
+                var entry = Steps[i];
+                if (entry.Ended) continue;
+                try {
+                    entry.Step(hud, source);
+                } catch (Exception error) {
+                    Report(entry, error);
+                }
+            }
+            return true;
+        }
+
         private static void Report(Entry entry, Exception error)
         {
             // Each entry logs at most one failure. Later failures of the same entry pass silently.
@@ -204,6 +235,21 @@ public static class Frame
         private static readonly int MaterialField = NativeObjects.FieldOffset<UI_Apply>(nameof(UI_Apply.m_UIBlitterMaterial_Instance));
         private static readonly int NativeField = NativeObjects.FieldOffset<UnityEngine.Object>(nameof(UnityEngine.Object.m_CachedPtr));
         private static bool _reported;
+
+        [HarmonyLib.HarmonyPrefix]
+        private static bool Prefix(UI_Apply __instance, RenderTexture source, RenderTexture destination)
+        {
+            try {
+                return HudComposite.Composite(__instance, source, destination);
+            } catch (Exception error) {
+                // The game's composite runs whatever failed here; the failure is logged once.
+                if (!_reported) {
+                    _reported = true;
+                    Plugin.Logger.ErrorOnce("core-hud-composite-failed", "The HUD composite hooks failed: " + error);
+                }
+                return true;
+            }
+        }
     }
 
     /// <summary>The engine's pre-cull callback, bound while any entry is registered and

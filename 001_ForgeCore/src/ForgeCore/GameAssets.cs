@@ -49,6 +49,9 @@ public readonly partial struct GameShardState
     /// <summary>How far the shard is depended on, nothing while nothing is depending on it.</summary>
     public int Count { get; }
 
+    /// <summary>Whether the shard is listed with a live manifest.</summary>
+    public bool Registered => HasManifest && ManifestPointer != IntPtr.Zero;
+
     /// <summary>Whether two readings were taken of the same two tables.</summary>
     public bool SameTables(GameShardState other) => Manifests == other.Manifests && Counts == other.Counts;
 

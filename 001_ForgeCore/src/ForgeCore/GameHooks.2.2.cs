@@ -88,7 +88,7 @@ public readonly record struct GameEventPost(
     PlayerAgent Player,
     float Value,
     string Text,
-    Dictionary<string, string> Metadata);
+    Il2CppSystem.Collections.Generic.Dictionary<string, string> Metadata);
 
 /// <summary>
 /// Each stage builds a new GameEventPost from the arguments, so Player and Metadata are the game's
@@ -96,19 +96,19 @@ public readonly record struct GameEventPost(
 /// </summary>
 [HarmonyPatch(typeof(GameEvent.GameEventManager), nameof(GameEvent.GameEventManager.PostEvent),
               new[] { typeof(GameEvent.eGameEvent), typeof(PlayerAgent), typeof(float),
-                      typeof(string), typeof(Dictionary<string, string>) })]
+                      typeof(string), typeof(Il2CppSystem.Collections.Generic.Dictionary<string, string>) })]
 internal static class GameEventPostedHook
 {
     [HarmonyPrefix, HarmonyPriority(Priority.VeryHigh)]
     private static void Before(GameEvent.eGameEvent __0, PlayerAgent __1, float __2,
-        string __3, Dictionary<string, string> __4)
+        string __3, Il2CppSystem.Collections.Generic.Dictionary<string, string> __4)
     {
         GameHooks.GameEventPosted.RunBefore(new GameEventPost(__0, __1, __2, __3, __4));
     }
 
     [HarmonyPostfix, HarmonyPriority(Priority.Last)]
     private static void After(GameEvent.eGameEvent __0, PlayerAgent __1, float __2,
-        string __3, Dictionary<string, string> __4, bool __runOriginal)
+        string __3, Il2CppSystem.Collections.Generic.Dictionary<string, string> __4, bool __runOriginal)
     {
         GameHooks.GameEventPosted.RunAfter(
             new GameEventPost(__0, __1, __2, __3, __4), __runOriginal);
@@ -116,7 +116,7 @@ internal static class GameEventPostedHook
 
     [HarmonyFinalizer, HarmonyPriority(Priority.Last)]
     private static Exception? Faulted(Exception? __exception, GameEvent.eGameEvent __0,
-        PlayerAgent __1, float __2, string __3, Dictionary<string, string> __4)
+        PlayerAgent __1, float __2, string __3, Il2CppSystem.Collections.Generic.Dictionary<string, string> __4)
     {
         if (__exception != null)
             GameHooks.GameEventPosted.RunFaulted(

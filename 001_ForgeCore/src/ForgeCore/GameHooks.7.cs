@@ -35,6 +35,7 @@ public static class GameHooks
     // ── Damage attribution ─────────────────────────────────────────────────
     public static readonly Bracket<(global::Dam_EnemyDamageBase target, global::pBulletDamageData data)> EnemyBulletReceived = new("GameHooks.EnemyBulletReceived", typeof(EnemyBulletReceivedHook));
     public static readonly Bracket<(global::Dam_EnemyDamageBase target, global::pFullDamageData data)> EnemyMeleeReceived = new("GameHooks.EnemyMeleeReceived", typeof(EnemyMeleeReceivedHook));
+    public static readonly Bracket<(global::Dam_EnemyDamageBase damBase, Agents.Agent sourceTarget, Vector3 position, float damageAmount)> EnemyHitSent = new("GameHooks.EnemyHitSent", typeof(EnemyHitSentHook));
 
     // ── Level state machines ───────────────────────────────────────────────
     public static readonly Bracket<(LevelGeneration.LG_WeakDoor door, LevelGeneration.pDoorState state)> WeakDoorState = new("GameHooks.WeakDoorState", typeof(WeakDoorStateHook));
@@ -50,7 +51,7 @@ public static class GameHooks
     public static readonly Bracket<(LevelGeneration.LG_PickupItem_Sync pickup, LevelGeneration.pPickupItemState previousState, LevelGeneration.pPickupItemState state, bool isRecall)> PickupItemState = new("GameHooks.PickupItemState", typeof(PickupItemStateHook));
 
     // ── Terminal & noise ───────────────────────────────────────────────────
-    public static readonly Bracket<(LevelGeneration.LG_ComputerTerminalCommandInterpreter interpreter, LevelGeneration.TERM_Command cmd, string param1)> TerminalCommand = new("GameHooks.TerminalCommand", typeof(TerminalCommandHook));
+    public static readonly Bracket<(LevelGeneration.LG_ComputerTerminalCommandInterpreter interpreter, LevelGeneration.TERM_Command cmd, string inputLine)> TerminalCommand = new("GameHooks.TerminalCommand", typeof(TerminalCommandHook));
     public static readonly Bracket<global::NM_NoiseData> NoiseMade = new("GameHooks.NoiseMade", typeof(NoiseMadeHook));
 
     // ── Combat events ──────────────────────────────────────────────────────
@@ -58,22 +59,28 @@ public static class GameHooks
     public static readonly Bracket<global::ES_ScoutDetection> ScoutDetectionEntered = new("GameHooks.ScoutDetectionEntered", typeof(ScoutDetectionEnteredHook));
     public static readonly Bracket<(global::Dam_EnemyDamageBase target, global::pExplosionDamageData data)> EnemyExplosionReceived = new("GameHooks.EnemyExplosionReceived", typeof(EnemyExplosionReceivedHook));
     public static readonly Bracket<global::SurvivalWave> WaveStopped = new("GameHooks.WaveStopped", typeof(WaveStoppedHook));
-    public static readonly Bracket<(global::Enemies.ES_EnemyAttackBase attack, Vector3 targetPos, int attackSeed)> EnemyAttackStarted = new("GameHooks.EnemyAttackStarted", typeof(EnemyAttackStartedHook));
+    public static readonly Bracket<(global::Enemies.ES_EnemyAttackBase attack, Vector3 targetPos, int animIndex)> EnemyAttackStarted = new("GameHooks.EnemyAttackStarted", typeof(EnemyAttackStartedHook));
     public static readonly Bracket<global::ES_Hitreact> EnemyHitreacted = new("GameHooks.EnemyHitreacted", typeof(EnemyHitreactedHook));
-    public static readonly Bracket<(Animator animator, int layer)> AnimatorCrossFaded = new("GameHooks.AnimatorCrossFaded", typeof(AnimatorCrossFadedHook));
-    public static readonly Bracket<(global::Enemies.ES_HibernateWakeUp state, float delayMin, float delayMax, bool fromIdle)> HibernateWakeActivated = new("GameHooks.HibernateWakeActivated", typeof(HibernateWakeActivatedHook));
+    public static readonly Bracket<(Animator animator, int stateHashName)> AnimatorCrossFaded = new("GameHooks.AnimatorCrossFaded", typeof(AnimatorCrossFadedHook));
+    public static readonly Bracket<(global::Enemies.ES_HibernateWakeUp state, float distance, float delay, bool isPropagatedWakeup)> HibernateWakeActivated = new("GameHooks.HibernateWakeActivated", typeof(HibernateWakeActivatedHook));
     public static readonly Bracket<global::Enemies.ES_Scream> EnemyScreamStarted = new("GameHooks.EnemyScreamStarted", typeof(EnemyScreamStartedHook));
     public static readonly Bracket<global::Enemies.ES_Scream> EnemyScreamed = new("GameHooks.EnemyScreamed", typeof(EnemyScreamedHook));
+    public static readonly Bracket<(global::Enemies.ES_HibernateWakeUp instance, bool damaged, int sourcePlayer, float damage, bool hitLight)> HibernateWakeupStarted = new("GameHooks.HibernateWakeupStarted", typeof(HibernateWakeupStartedHook));
+    public static readonly Bracket<global::Enemies.ES_Hibernate> HibernateDetectionStarted = new("GameHooks.HibernateDetectionStarted", typeof(HibernateDetectionStartedHook));
+    public static readonly Bracket<global::Enemies.ES_Hibernate> HibernateDetectionEnded = new("GameHooks.HibernateDetectionEnded", typeof(HibernateDetectionEndedHook));
+    public static readonly Bracket<(global::Enemies.EB_Hibernating instance, global::NM_NoiseData noiseData, float distance01)> HibernatingNoiseHeard = new("GameHooks.HibernatingNoiseHeard", typeof(HibernatingNoiseHeardHook));
+    public static readonly Bracket<global::Enemies.EnemyAI> EnemyTargetInjected = new("GameHooks.EnemyTargetInjected", typeof(EnemyTargetInjectedHook));
 
     // ── Player lifecycle ───────────────────────────────────────────────────
     public static readonly Bracket<PlayerReceive> PlayerReceived = new("GameHooks.PlayerReceived", typeof(PlayerReceiveHooks));
     public static readonly Bracket<global::PLOC_Downed> PlayerRevived = new("GameHooks.PlayerRevived", typeof(PlayerRevivedHook));
     public static readonly Bracket<global::Dam_SyncedDamageBase> HealthSetReceived = new("GameHooks.HealthSetReceived", typeof(HealthSetReceivedHook));
+    public static readonly Bracket<SupplyGift> SupplyGiven = new("GameHooks.SupplyGiven", typeof(SupplyGivenHook));
 
     // ── Gear & weapons ─────────────────────────────────────────────────────
     public static readonly RayBracket MuzzleRay = new("GameHooks.MuzzleRay", typeof(MuzzleRayHook));
     public static readonly RayBracket AlignedRay = new("GameHooks.AlignedRay", typeof(AlignedRayHook));
-    public static readonly Bracket<(global::Gear.MeleeWeaponFirstPerson weapon, global::Gear.MeleeWeaponDamageData data, bool isPowerAttack)> MeleeAttackDamage = new("GameHooks.MeleeAttackDamage", typeof(MeleeAttackDamageHook));
+    public static readonly Bracket<(global::Gear.MeleeWeaponFirstPerson weapon, global::Gear.MeleeWeaponDamageData data, bool isPush)> MeleeAttackDamage = new("GameHooks.MeleeAttackDamage", typeof(MeleeAttackDamageHook));
     public static readonly Bracket<global::Gear.MWS_Push> PushEntered = new("GameHooks.PushEntered", typeof(PushEnteredHook));
     public static readonly Bracket<global::SentryGunInstance> SentryGearSpawned = new("GameHooks.SentryGearSpawned", typeof(SentryGearSpawnedHook));
     public static readonly Bracket<global::SentryGunInstance> SentryDespawned = new("GameHooks.SentryDespawned", typeof(SentryDespawnedHook));
@@ -83,6 +90,7 @@ public static class GameHooks
     public static readonly Bracket<(global::MineDeployerInstance mine, Player.PlayerAgent picker)> MinePickedUp = new("GameHooks.MinePickedUp", typeof(MinePickedUpHook));
     public static readonly Bracket<ItemSpawn> ItemSpawned = new("GameHooks.ItemSpawned", typeof(ItemSpawnedHook));
     public static readonly Bracket<global::FirstPersonItemHolder> FirstPersonHolderLateUpdate = new("GameHooks.FirstPersonHolderLateUpdate", typeof(FirstPersonHolderLateUpdateHook));
+    public static readonly Bracket<global::FPS_Render> FirstPersonRender = new("GameHooks.FirstPersonRender", typeof(FirstPersonRenderHook));
     public static readonly Bracket<Player.PlayerSyncIK> SyncIkSolved = new("GameHooks.SyncIkSolved", typeof(SyncIkSolvedHook));
     public static readonly Bracket<global::ItemEquippable> ReloadAnimationStarted = new("GameHooks.ReloadAnimationStarted", typeof(ReloadAnimationStartedHook));
     public static readonly Bracket<(string message, global::eGameEventChatLogType logType)> GameLogAdded = new("GameHooks.GameLogAdded", typeof(GameLogAddedHook));
@@ -99,6 +107,11 @@ public static class GameHooks
     public static readonly Bracket<BackpackDeploy> BackpackDeployed = new("GameHooks.BackpackDeployed", typeof(BackpackDeployedHook));
     public static readonly Bracket<global::Gear.ResourcePackFirstPerson> ResourcePackApplied = new("GameHooks.ResourcePackApplied", typeof(ResourcePackAppliedHook));
     public static readonly Bracket<(global::SentryGunInstance sentry, global::pGearSpawnData spawnData)> SentrySpawned = new("GameHooks.SentrySpawned", typeof(SentrySpawnedHook));
+    public static readonly Bracket<global::ItemEquippable> ItemUnwielded = new("GameHooks.ItemUnwielded", typeof(ItemUnwieldedHook));
+    public static readonly Bracket<global::Gear.BulletWeaponSynced> SyncedGearSpawnCompleted = new("GameHooks.SyncedGearSpawnCompleted", typeof(SyncedGearSpawnCompletedHook));
+    public static readonly Bracket<(global::ItemEquippable item, bool on)> FlashlightSet = new("GameHooks.FlashlightSet", typeof(FlashlightSetHook));
+    public static readonly Bracket<global::GlueGun> GlueBurstFired = new("GameHooks.GlueBurstFired", typeof(GlueBurstFiredHook));
+    public static readonly Bracket<global::ThrowingWeapon> ThrowableThrown = new("GameHooks.ThrowableThrown", typeof(ThrowableThrownHook));
 
     // ── Game lifecycle ─────────────────────────────────────────────────────
     public static readonly Bracket<NoCall> LevelCleanup = new("GameHooks.LevelCleanup", typeof(LevelCleanupHook));
@@ -121,12 +134,12 @@ public static class GameHooks
     public static readonly Bracket<Player.pPlayerSpawnData> PlayerReplicationSpawned = new("GameHooks.PlayerReplicationSpawned", typeof(PlayerReplicationSpawnedHook));
     public static readonly Bracket<Player.PlayerReplicationManager> PlayerReplicationDespawned = new("GameHooks.PlayerReplicationDespawned", typeof(PlayerReplicationDespawnedHook));
     public static readonly Bracket<Player.pPlayerSpawnData> PlayerManagerSpawned = new("GameHooks.PlayerManagerSpawned", typeof(PlayerManagerSpawnedHook));
-    public static readonly Bracket<(global::PUI_GameObjectives objectives, int level, Il2CppSystem.Func<string>? headlineFunc, Il2CppSystem.Func<string>? subObjectiveGetter)> ProgressionObjectiveSet = new("GameHooks.ProgressionObjectiveSet", typeof(ProgressionObjectiveSetHook));
-    public static readonly Bracket<(global::PUI_GameObjectives objectives, int level)> ProgressionObjectiveRemoved = new("GameHooks.ProgressionObjectiveRemoved", typeof(ProgressionObjectiveRemovedHook));
+    public static readonly Bracket<(global::PUI_GameObjectives objectives, int id, Il2CppSystem.Func<string>? headlineFunc, Il2CppSystem.Func<string>? subObjectiveGetter)> ProgressionObjectiveSet = new("GameHooks.ProgressionObjectiveSet", typeof(ProgressionObjectiveSetHook));
+    public static readonly Bracket<(global::PUI_GameObjectives objectives, int id)> ProgressionObjectiveRemoved = new("GameHooks.ProgressionObjectiveRemoved", typeof(ProgressionObjectiveRemovedHook));
     public static readonly Bracket<global::PUI_GameObjectives> ObjectivesCleaned = new("GameHooks.ObjectivesCleaned", typeof(ObjectivesCleanedHook));
     public static readonly Bracket<IntelMessage> SubObjectiveShown = new("GameHooks.SubObjectiveShown", typeof(SubObjectiveShownHook));
     public static readonly Bracket<IntelMessage> PrioritySubObjectiveShown = new("GameHooks.PrioritySubObjectiveShown", typeof(PrioritySubObjectiveShownHook));
-    public static readonly Bracket<(CellMenu.CM_ExpeditionWindow window, bool visible, bool pauseGame)> ExpeditionWindowVisible = new("GameHooks.ExpeditionWindowVisible", typeof(ExpeditionWindowVisibleHook));
+    public static readonly Bracket<(CellMenu.CM_ExpeditionWindow window, bool visible, bool inMenuBar)> ExpeditionWindowVisible = new("GameHooks.ExpeditionWindowVisible", typeof(ExpeditionWindowVisibleHook));
     public static readonly Bracket<SNetwork.SNet_SyncManager> MasterMigrationFound = new("GameHooks.MasterMigrationFound", typeof(MasterMigrationFoundHook));
     public static readonly Bracket<SNetwork.SNet_SyncManager> MasterFound = new("GameHooks.MasterFound", typeof(MasterFoundHook));
     public static readonly Bracket<SNetwork.SNet_Player> SessionPlayerAdded = new("GameHooks.SessionPlayerAdded", typeof(SessionPlayerAddedHook));

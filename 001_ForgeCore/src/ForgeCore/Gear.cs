@@ -444,6 +444,19 @@ public static partial class Gear {
     }
 
     /// <summary>
+    /// Records the tool slot as it is now, then raises the depth count, so class-slot deploys are
+    /// skipped until EndToolSlotWatch. Without a backpack the watch only holds the depth count.
+    /// </summary>
+    private static ToolSlotWatch BeginToolSlotWatch(PlayerBackpack backpack, string owner, string step) {
+        var watch = new ToolSlotWatch { Backpack = backpack, Owner = owner, Step = step };
+        // The slot is read before the count is raised, so a failed read leaves the count as it was.
+        if (backpack is not null && backpack.Pointer != IntPtr.Zero)
+            ReadToolSlot(backpack, watch);
+        _toolSlotDepth++;
+        return watch;
+    }
+
+    /// <summary>
     /// The depth count is lowered even when the backpack is gone, so the deploy skip does not stay
     /// on.
     /// </summary>

@@ -5,34 +5,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 namespace ForgeCore;
 
 /// <summary>
-/// Every read of ReloadTime returns the native time scaled by the factor. For example, a native 2.4
-/// with factor 0.5 reads as 1.2. A null instance keeps the native value.
-/// </summary>
-internal static class GearReloadHooks
-{
-    [HarmonyPatch(typeof(global::Gear.BulletWeapon), "get_ReloadTime")]
-    [HarmonyPostfix]
-    private static void Postfix(global::Gear.BulletWeapon __instance, ref float __result)
-    {
-        if (__instance == null)
-            return;
-        try
-        {
-            // The factor is computed before the assignment, so a throw leaves __result at the
-            // native time.
-            __result *= Gear.ReloadFactor(__instance, __result);
-        }
-        catch (Exception e)
-        {
-            // The final value is the ORIGINAL reload with the factor dropped. Never
-            // swallow this silently — a broken reload multiplication must be visible.
-            Plugin.Logger.ErrorOnce("core-reload-lease-failed",
-                $"A reload lease failed: {e}");
-        }
-    }
-}
-
-/// <summary>
 /// The before-phase rulings game code consults. Set Skipped to have the hook return
 /// before <c>BulletHit</c> runs; the ruling rides to the after-phase, which still
 /// gets the chance to log and restore state. Stack-pooled; read within the invocation.
@@ -629,71 +601,4 @@ internal static class ThrowableThrownHook
             GameHooks.ThrowableThrown.RunFaulted(__instance, __exception);
         return __exception;
     }
-}
-
-/// <summary>
-/// The core gear authority over the game's two presentation-gear entry points:
-/// the host's <c>GearManager.GetAllGearForSlot</c> offer, and the local loadout
-/// merge. Gear.cs holds the pure admission and projection rules; these hooks are
-/// the narrow seams.
-/// </summary>
-internal static class GearOfferHooks
-{
-    // After the native offer: carried-weapon ranges leave the inaccessible pocket
-    // slots, unclaimed presentations fill the host's safety defaults, and lent
-    // occurrences stand in for the owners they belong to.
-    [HarmonyPatch(typeof(global::Gear.GearManager), nameof(global::Gear.GearManager.GetAllGearForSlot))]
-    [HarmonyPostfix]
-    [HarmonyPriority(Priority.Last)]
-    private static void Offered(
-        Player.InventorySlot slot,
-        ref Il2CppReferenceArray<global::Gear.GearIDRange> __result)
-    {
-        // Running last among postfixes, this projects the array as other patches left it. A null
-        // from Project means no change, and the native array is kept.
-        try
-        {
-            var projected = Gear.Project(slot, __result);
-            if (projected != null)
-                __result = projected;
-        }
-        catch (Exception e)
-        {
-            // The offer stays native, which is always a playable equip; say so.
-            Plugin.Logger.ErrorOnce("core-gear-offer-hook-failed",
-                $"Projecting the gear offer failed; the game's offer stands: {e}");
-        }
-    }
-
-    // Strictly pre-equip, one site (CheckEquipLocalGear), never in GearManager.IsValid.
-    [HarmonyPatch(typeof(Player.PlayerBackpackManager), nameof(Player.PlayerBackpackManager.EquipLocalGear))]
-    [HarmonyPrefix]
-    [HarmonyPriority(Priority.Last)]
-    private static bool Equipping(ref global::Gear.GearIDRange gearSetup)
-    {
-        // A null local choice (no temporary backpack) is the game's own error/
-        // fallback path; admission never touches it.
-        if (gearSetup == null)
-            return true;
-        try
-        {
-            var admitted = Gear.Admit(gearSetup);
-            // A null from Admit refuses the choice. Returning false skips EquipLocalGear, so
-            // nothing is equipped from it.
-            if (admitted == null)
-                return false;
-            // Through the ref, the admitted range replaces the argument the native method
-            // receives.
-            gearSetup = admitted;
-            return true;
-        }
-        catch (Exception e)
-        {
-            // The player's own choice stands, unadmitted; say so.
-            Plugin.Logger.ErrorOnce("core-gear-admission-hook-failed",
-                $"Ruling on a local gear choice failed; the choice stands: {e}");
-            return true;
-        }
-    }
-
 }

@@ -24,6 +24,47 @@ namespace ForgeCore
                 delivery == NetDelivery.Lossy ? SNet_ChannelType.GameNotification : SNet_ChannelType.GameOrderCritical);
         }
 
+        public void Register<T>(string name, System.Action<ulong, T> receive) where T : unmanaged =>
+            GTFO.API.NetworkAPI.RegisterEvent(name, receive);
+
+        public void RegisterBytes(string name, System.Action<ulong, byte[]> receive) =>
+            GTFO.API.NetworkAPI.RegisterFreeSizedEvent(name, receive);
+
+        public unsafe void Send<T>(string name, T message, ulong to, NetDelivery delivery) where T : unmanaged
+        {
+            var channel = delivery == NetDelivery.Lossy ? SNet_ChannelType.GameNotification : SNet_ChannelType.GameOrderCritical;
+            // A target of 0 sends to everyone in the session.
+            if (to == 0)
+            {
+                GTFO.API.NetworkAPI.InvokeEvent(name, message, channel);
+            }
+            else if (SNet.TryGetPlayer(to, out var player) && player != null)
+            {
+                GTFO.API.NetworkAPI.InvokeEvent(name, message, player, channel);
+            }
+            else return;
+
+            // Only the payload size of T is counted, with no framing. For example, a message of two
+            // ints counts as 8 bytes.
+            Net.CountSent(sizeof(T), delivery);
+        }
+
+        public void SendBytes(string name, byte[] data, ulong to, NetDelivery delivery)
+        {
+            var channel = delivery == NetDelivery.Lossy ? SNet_ChannelType.GameNotification : SNet_ChannelType.GameOrderCritical;
+            if (to == 0)
+            {
+                GTFO.API.NetworkAPI.InvokeFreeSizedEvent(name, data, channel);
+            }
+            else if (SNet.TryGetPlayer(to, out var player) && player != null)
+            {
+                GTFO.API.NetworkAPI.InvokeFreeSizedEvent(name, data, player, channel);
+            }
+            else return;
+
+            Net.CountSent(data.Length, delivery);
+        }
+
         /// <summary>
         /// Both lookups read 0 when there is no local player or master.
         /// </summary>

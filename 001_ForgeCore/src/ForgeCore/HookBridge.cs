@@ -9,6 +9,7 @@ using Il2CppInterop.Common;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using MonoMod.Utils;
+using Code = Mono.Cecil.Cil.Code;
 
 namespace ForgeCore;
 

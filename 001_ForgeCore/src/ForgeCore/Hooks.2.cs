@@ -8,43 +8,6 @@ using System.Linq;
 namespace ForgeCore;
 
 /// <summary>
-/// <c>SNet_SyncManager.OnFoundNewMasterDuringMigration</c> — publishes to subscribers before
-/// the game body runs, after it returns, and when it throws.
-/// </summary>
-[HarmonyPatch(typeof(SNet_SyncManager), nameof(SNet_SyncManager.OnFoundNewMasterDuringMigration))]
-internal static class MasterMigrationFoundHook
-{
-    /// <summary>
-    /// First priority so subscribers see the call before any other mod's prefix can change or skip
-    /// it.
-    /// </summary>
-    [HarmonyPrefix, HarmonyPriority(Priority.First)]
-    private static void Before(SNet_SyncManager __instance)
-        => GameHooks.MasterMigrationFound.RunBefore(__instance);
-
-    /// <summary>
-    /// Last priority so subscribers see the result after every other postfix; __runOriginal tells
-    /// them whether a prefix skipped the game body.
-    /// </summary>
-    [HarmonyPostfix, HarmonyPriority(Priority.Last)]
-    private static void After(SNet_SyncManager __instance, bool __runOriginal)
-        => GameHooks.MasterMigrationFound.RunAfter(__instance, __runOriginal);
-
-    // Observer, not filter: __exception is returned unchanged.
-    [HarmonyFinalizer, HarmonyPriority(Priority.Last)]
-    private static Exception? Faulted(Exception? __exception, SNet_SyncManager __instance)
-    {
-        // The finalizer also runs on normal return with a null exception, so subscribers hear only
-        // of real faults.
-        if (__exception != null)
-            GameHooks.MasterMigrationFound.RunFaulted(__instance, __exception);
-        // Returning the exception keeps it thrown; returning null would swallow it for every
-        // caller.
-        return __exception;
-    }
-}
-
-/// <summary>
 /// <c>SNet_SyncManager.OnFoundMaster</c> — publishes to subscribers before the game body runs,
 /// after it returns, and when it throws.
 /// </summary>

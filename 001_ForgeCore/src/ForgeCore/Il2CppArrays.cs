@@ -59,5 +59,16 @@ namespace ForgeCore
                 Store(result, index, source[index]);
             return result;
         }
+
+        /// <summary>Writes one element of a game reference array.</summary>
+        public static void Store<T>(Il2CppReferenceArray<T> array, int index, T value)
+            where T : Il2CppObjectBase
+            => array[index] = value;
+
+        /// <summary>
+        /// Sets a texture's pixels from a managed array, bottom row first. The caller applies them.
+        /// </summary>
+        public static void Upload(UnityEngine.Texture2D texture, UnityEngine.Color32[] pixels)
+            => texture.SetPixels32(ToGame(pixels));
     }
 }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using UnityEngine;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Object = UnityEngine.Object;
 
 namespace ForgeCore;
 
@@ -247,6 +248,40 @@ public static class Images
     private static Texture2D Upload(ImageJob job, out string failure)
         => UploadRaw(job.Image, job.Offset, job.Width, job.Height, job.Format, job.MipChain,
             job.Linear, out failure);
+
+    /// Uploads RGBA that the pool decoded, bottom row first and followed by its mip chain when
+    /// mipChain is set.
+    private static Texture2D Upload(byte[] rgba, int width, int height, bool linear, bool mipChain,
+        bool compress)
+    {
+        var texture = new Texture2D(width, height, TextureFormat.RGBA32, mipChain, linear);
+        var bytes = new Il2CppStructArray<byte>(rgba);
+        try { texture.LoadRawTextureData(bytes); }
+        finally { System.GC.KeepAlive(bytes); }
+        // The mips are already in the bytes, so they are not rebuilt. Only compression needs the
+        // CPU copy afterwards.
+        texture.Apply(false, !compress);
+        return texture;
+    }
+
+    /// <summary>
+    /// Raw texels in the given format, from offset on, uploaded as they are with their own mip
+    /// chain. Null, with the failure, when the game refuses them.
+    /// </summary>
+    internal static Texture2D UploadRaw(byte[] data, int offset, int width, int height,
+        TextureFormat format, bool mipChain, bool linear, out string failure)
+    {
+        failure = "";
+        var texture = new Texture2D(width, height, format, mipChain, linear);
+        var bytes = new Il2CppStructArray<byte>(data[offset..]);
+        try { texture.LoadRawTextureData(bytes); }
+        catch (System.Exception e)
+        { failure = "the game could not upload the texels: " + e; Object.Destroy(texture); return null; }
+        finally { System.GC.KeepAlive(bytes); }
+        // Nothing reads raw texels back, so the CPU copy goes.
+        texture.Apply(false, true);
+        return texture;
+    }
 
     /// Compresses where the size allows it and drops the CPU copy nobody asked to keep.
     private static void Finish(Texture2D texture, bool readable, bool normalMap, bool compress)

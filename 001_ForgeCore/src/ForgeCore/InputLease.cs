@@ -145,19 +145,19 @@ public sealed class InputLease : IDisposable
         // Focus is always passed as FPS. While wrapped, this is the delegate Wrap captured; a
         // missing delegate reads as not pressed.
         var query = _wrapped ? _down : InputMapper.GetButtonDown;
-        return query != null && query(action, eFocusState.FPS);
+        return query != null && query.Invoke(action, eFocusState.FPS);
     }
 
     public static bool Held(InputAction action)
     {
         var query = _wrapped ? _button : InputMapper.GetButton;
-        return query != null && query(action, eFocusState.FPS);
+        return query != null && query.Invoke(action, eFocusState.FPS);
     }
 
     public static float Axis(InputAction action)
     {
         var query = _wrapped ? _axis : InputMapper.GetAxis;
-        return query != null ? query(action, eFocusState.FPS) : 0f;
+        return query != null ? query.Invoke(action, eFocusState.FPS) : 0f;
     }
 
     public string Owner => _entry.Owner;
@@ -364,19 +364,19 @@ public sealed class InputLease : IDisposable
         _ownButton = DelegateSupport.ConvertDelegate<InputMapper.DelGetButton>(
             (Func<InputAction, eFocusState, bool>)((action, focus) =>
                 Pressed(action, Query.GetButton, out var held) ? held
-                : !Blocks(action) && button(action, focus)));
+                : !Blocks(action) && button.Invoke(action, focus)));
         _ownDown = DelegateSupport.ConvertDelegate<InputMapper.DelGetButton>(
             (Func<InputAction, eFocusState, bool>)((action, focus) =>
                 Pressed(action, Query.GetButtonDown, out var fresh) ? fresh
-                : !Blocks(action) && down(action, focus)));
+                : !Blocks(action) && down.Invoke(action, focus)));
         _ownUp = DelegateSupport.ConvertDelegate<InputMapper.DelGetButton>(
             (Func<InputAction, eFocusState, bool>)((action, focus) =>
                 Pressed(action, Query.GetButtonUp, out var released) ? released
-                : !Blocks(action) && up(action, focus)));
+                : !Blocks(action) && up.Invoke(action, focus)));
         _ownAxis = DelegateSupport.ConvertDelegate<InputMapper.DelGetAxis>(
             (Func<InputAction, eFocusState, float>)((action, focus) =>
                 Drives(action, out var value) ? value
-                : Blocks(action) ? Steered(action) : axis(action, focus)));
+                : Blocks(action) ? Steered(action) : axis.Invoke(action, focus)));
         InputMapper.GetButton = _ownButton;
         InputMapper.GetButtonDown = _ownDown;
         InputMapper.GetButtonUp = _ownUp;

@@ -57,15 +57,12 @@ public static class Items
         // Read straight after the call, before any other spawn can overwrite the slot.
         var replicator = manager.m_internalSpawnCallbackReturnReplicator;
         // A missing or collected replicator counts as refused; every refusal returns null.
-        refusal = replicator == null || replicator.WasCollected ? ItemSpawnRefusal.Refused : ItemSpawnRefusal.None;
+        refusal = replicator == null || replicator.WasCollected ? ItemSpawnRefusal.ResultUnavailable : ItemSpawnRefusal.None;
         return refusal == ItemSpawnRefusal.None ? replicator : null;
     }
 
     public static void Despawn(SNetwork.IReplicator replicator) => ItemReplicationManager.DeSpawn(replicator);
 }
-
-/// <summary>What a spawn returned instead of an item, if it returned none.</summary>
-public enum ItemSpawnRefusal { None, NotReady, ModeMissing, Refused }
 
 /// <summary>
 /// One item of a level, and the game's object for it once one is found.

@@ -54,7 +54,7 @@ public static class LoanedGun
 
         var storage = backpack.AmmoStorage;
         Gear.SpecialSlot.OwnLeaves(
-            storage.GetClipAmmoFromSlot(InventorySlot.GearSpecial), storage.SpecialAmmo.AmmoInPack);
+            (int)storage.GetClipAmmoFromSlot(InventorySlot.GearSpecial), storage.SpecialAmmo.AmmoInPack);
     }
 
     /// <summary>
@@ -126,6 +126,30 @@ public static class LoanedGun
     {
         _swapping = false;
         Assembling.Clear();
+    }
+
+    /// <summary>
+    /// Follows one step of a part assembly while a swap is open: an assembly is recorded at its
+    /// first step and dropped at its last. Once the special slot holds a settled weapon other than
+    /// the one swapped from, the loan is matched, and the swap ends when no recorded assembly is
+    /// still running.
+    /// </summary>
+    internal static void PartsStepped(global::Gear.GearPartSpawner spawner,
+        global::Gear.GearPartSpawner._SpawnAllParts_d__15 parts, bool more)
+    {
+        if (!_swapping) return;
+        var index = Assembling.FindIndex(entry => entry.Spawner == spawner.Pointer);
+        if (more)
+        {
+            if (index < 0) Assembling.Add((spawner.Pointer, parts.Cast<Il2CppSystem.Collections.IEnumerator>()));
+            return;
+        }
+
+        if (index >= 0) Assembling.RemoveAt(index);
+        // The instance is compared by pointer, because each read gives a fresh wrapper.
+        _matched = _matched || (TryLocalSpecial(out _, out var item) && Settled(item, out var weapon)
+            && weapon.Pointer != _swappedFrom);
+        if (_matched && Assembling.Count == 0) EndSwap();
     }
 
     /// <summary>

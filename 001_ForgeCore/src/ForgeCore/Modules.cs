@@ -580,6 +580,56 @@ internal static class Modules
         [
             new("PUI_GameEventLog", "AddLogItem"),
         ]),
+        ("GameHooks.ReloadAnimationStarted",
+        [
+            new("ItemEquippable", "TryTriggerReloadAnimationSequence"),
+        ]),
+        ("GameHooks.SentryGearSpawned",
+        [
+            new("SentryGunInstance", "OnGearSpawnComplete"),
+        ]),
+        ("GameHooks.SentryDespawned",
+        [
+            new("SentryGunInstance", "OnDespawn"),
+        ]),
+        ("GameHooks.ItemSpawned",
+        [
+            new("ItemSpawnManager", "SpawnItem"),
+        ]),
+        ("GameHooks.LocalItemHeld",
+        [
+            new("Player.PlayerBackpackManager", "HasItem_Local"),
+        ]),
+        ("GameHooks.MeleeAttackDamage",
+        [
+            new("Gear.MeleeWeaponFirstPerson", "DoAttackDamage"),
+        ]),
+        ("GameHooks.SessionPlayerAdded",
+        [
+            new("SNetwork.SNet_SessionHub", "AddPlayerToSession"),
+        ]),
+        ("GameHooks.SessionPlayerRemoved",
+        [
+            new("SNetwork.SNet_SessionHub", "RemovePlayerFromSession"),
+        ]),
+        ("GameHooks.WieldedSlotBlocked",
+        [
+            new("PlayerInventoryBase", "get_WieldedSlotBlocked"),
+        ]),
+        ("GameHooks.WorldEventExecuted",
+        [
+            new("WorldEventManager", "ExecuteEvent_Internal"),
+        ]),
+        ("GameHooks.FirstPersonRender",
+        [
+            new("FPS_Render", "OnRenderImage"),
+        ]),
+        ("GameHooks.SupplyGiven",
+        [
+            new("Player.PlayerAgent", "GiveHealth"),
+            new("Player.PlayerAgent", "GiveAmmoRel"),
+            new("Player.PlayerAgent", "GiveDisinfection"),
+        ]),
         (ItemSpawned,
         [
             new("ItemReplicationManager", "OnItemSpawn"),

@@ -1,7 +1,5 @@
-using GameConstructQueue = GameData.GameResourceBlockConstructQueue;
-using GameVector2 = Vector2;
-using GameVector3 = Vector3;
-using GameQuaternion = Quaternion;
+using HarmonyLib;
+using UnityEngine;
 using GameAsset = UnityEngine.Object;
 
 namespace ForgeCore;

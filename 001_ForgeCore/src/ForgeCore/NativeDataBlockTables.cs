@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace ForgeCore;
 
@@ -15,6 +16,16 @@ public static partial class NativeDataBlockTables
     private const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy;
     private const BindingFlags Fields = BindingFlags.Public | BindingFlags.Instance;
     private static PropertyInfo? _pointer;
+    private static MethodInfo? _serializer;
+
+    /// <summary>Fields of a block that the game changes while it runs, by table, left out of a block's hash.</summary>
+    private static readonly Dictionary<string, HashSet<string>> RuntimeState = new(StringComparer.Ordinal)
+    {
+        ["MusicStateDataBlock"] = new(StringComparer.OrdinalIgnoreCase)
+        {
+            "active", "nextTrigger", "timeIsClockRelative"
+        }
+    };
 
     private sealed record NativeBlockReader(Func<uint, object?> Get, Func<object, uint> PersistentId);
 
@@ -171,6 +182,67 @@ public static partial class NativeDataBlockTables
                 return (_pointer ??= type.GetProperty("Pointer", BindingFlags.Public | BindingFlags.Instance))!.GetValue(value);
         // Non-Il2Cpp values act as their own key.
         return value;
+    }
+
+    /// <summary>
+    /// Two wrappers of one native block are the same object; anything else, a non-Il2Cpp value
+    /// included, is the same only by reference.
+    /// </summary>
+    private static bool SameObject(object? left, object? right)
+    {
+        if (ReferenceEquals(left, right)) return true;
+        if (left == null || right == null) return false;
+        var pointer = NativePointer(left);
+        return pointer != IntPtr.Zero && pointer == NativePointer(right);
+    }
+
+    /// <summary>
+    /// Returns zero for objects that are not interop wrappers, and also when the Pointer value is
+    /// missing.
+    /// </summary>
+    internal static nint NativePointer(object value)
+    {
+        for (var type = value.GetType(); type != null; type = type.BaseType)
+            if (type.FullName == "Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase")
+                return type.GetProperty("Pointer", BindingFlags.Public | BindingFlags.Instance)?.GetValue(value) is nint pointer
+                    ? pointer : IntPtr.Zero;
+        return IntPtr.Zero;
+    }
+
+    /// <summary>A block as the game's own serializer writes it.</summary>
+    internal static string Serialize(object block)
+    {
+        var serializer = NativeType("CellJSON");
+        _serializer ??= serializer.GetMethods(Members).Single(candidate => candidate.Name ==
+            "SerializeNoFormatting" && !candidate.IsGenericMethodDefinition && candidate.GetParameters().Length == 2);
+        return _serializer.Invoke(null, [block, Get(serializer, "JSONSettings_GameData")]) as string ??
+            throw new InvalidOperationException("Native block serialization returned null.");
+    }
+
+    /// <summary>
+    /// Removes known mutable runtime state from a block's JSON; other block types pass through unchanged.
+    /// </summary>
+    internal static string WithoutRuntimeState(string blockType, string json)
+    {
+        if (!RuntimeState.TryGetValue(blockType, out var names)) return json;
+        var node = JsonNode.Parse(json);
+        Strip(node, names);
+        // A JSON null document parses to a null node and is returned as the original text.
+        return node?.ToJsonString() ?? json;
+    }
+
+    private static void Strip(JsonNode? node, HashSet<string> names)
+    {
+        if (node is JsonObject item)
+        {
+            // Keys are collected before removal because a JsonObject cannot be changed while it is
+            // being enumerated. Matching is case-insensitive through the set's comparer.
+            foreach (var name in item.Select(pair => pair.Key).Where(names.Contains).ToList()) item.Remove(name);
+            foreach (var pair in item) Strip(pair.Value, names);
+            return;
+        }
+        if (node is JsonArray items)
+            foreach (var value in items) Strip(value, names);
     }
 
     private static void Validate(JsonElement value, Type type, string path, object? actual = null, bool compare = false)

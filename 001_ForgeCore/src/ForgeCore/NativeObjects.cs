@@ -29,7 +29,7 @@ public static class NativeObjects
     /// Reads UnityEngine.Object.m_CachedPtr directly instead of relying on
     /// Unity's own null check.
     /// </remarks>
-    public static bool Gone([NotNullWhen(false)] UnityEngine.Object target) =>
+    public static bool Gone([NotNullWhen(false)] this UnityEngine.Object target) =>
         target is null || target.WasCollected || target.m_CachedPtr == System.IntPtr.Zero;
 
     /// <inheritdoc cref="Gone(UnityEngine.Object)" />
@@ -50,6 +50,12 @@ public static class NativeObjects
     /// </remarks>
     public static bool Same(Il2CppObjectBase a, Il2CppObjectBase b) =>
         (object)a == (object)b || (a != null && b != null && a.Pointer == b.Pointer);
+
+    /// <summary>
+    /// True when the native object is a <typeparamref name="T"/>, whatever the wrapper's own type.
+    /// </summary>
+    public static bool Is<T>(Il2CppObjectBase obj) where T : Il2CppObjectBase =>
+        obj is not null && obj.TryCast<T>() is not null;
 
     /// <summary>
     /// The byte offset of a native class's instance field, read from the

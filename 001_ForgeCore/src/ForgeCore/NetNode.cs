@@ -781,8 +781,11 @@ namespace ForgeCore
             if (_predicted && now - _askedAt >= AskSeconds)
             {
                 _askedAt = now;
-                // A seven-byte body passes the host's length check in ReceiveWorld.
-                Send(WorldEvent, new byte[7], _host, NetDelivery.Reliable);
+                // A seven-byte body passes the host's length check in ReceiveWorld; its reason
+                // byte is the ask.
+                var ask = new byte[7];
+                ask[6] = (byte)NetWorldReason.Request;
+                Send(WorldEvent, ask, _host, NetDelivery.Reliable);
             }
             foreach (var channel in _channels)
                 Guard(channel, c => c.Tick());

@@ -402,6 +402,24 @@ internal static partial class OwnHits
         Settle(hit, health <= 0f, health <= 0f ? TypeOf(receiver) : 0);
     }
 
+    // Queues an enemy's new health for the next report. An enemy already queued keeps its one row,
+    // which takes the latest health.
+    private static void Note(Dam_EnemyDamageBase receiver, float health)
+    {
+        for (var i = 0; i < Changed.Count; i++)
+            if (Changed[i].Receiver == receiver.Pointer)
+            {
+                var row = Changed[i];
+                row.Health = health;
+                Changed[i] = row;
+                return;
+            }
+
+        var told = new Told { Receiver = receiver.Pointer, Health = health };
+        if (!Handle(receiver, out told.Enemy)) return;
+        Changed.Add(told);
+    }
+
     private static void Receive(ulong sender, Settled message)
     {
         if (!_channel.FromHost(sender)) { if (Net.FirstDrop(Channel, "net-not-host")) Net.NoteDrop(Channel, "net-not-host", "a settled hit from player " + sender + ", who is not the host"); return; }

@@ -19,6 +19,10 @@ public enum PatchKinds
     Postfix = 2,
     /// <summary>The class's finalizers.</summary>
     Finalizer = 4,
+    /// <summary>The hooks that run once the call has left: the postfixes.</summary>
+    Epilogue = Postfix,
+    /// <summary>The hooks that run when the call throws: the finalizers.</summary>
+    Faulted = Finalizer,
 }
 
 public static class Patches

@@ -1,8 +1,5 @@
-using GameConstructQueue = GameData.GameResourceBlockConstructQueue;
-using GameVector2 = Vector2;
-using GameVector3 = Vector3;
-using GameQuaternion = Quaternion;
-using GameAsset = UnityEngine.Object;
+using Agents;
+using HarmonyLib;
 
 namespace ForgeCore;
 

@@ -1,7 +1,4 @@
-using GameConstructQueue = GameData.GameResourceBlockConstructQueue;
-using GameVector2 = Vector2;
-using GameVector3 = Vector3;
-using GameQuaternion = Quaternion;
+using HarmonyLib;
 using GameAsset = UnityEngine.Object;
 
 namespace ForgeCore;

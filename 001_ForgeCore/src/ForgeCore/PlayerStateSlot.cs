@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace ForgeCore;
@@ -113,6 +114,51 @@ public sealed partial class PlayerStateSlot<T> where T : unmanaged
         // Example: arrival at 10.0 on this clock with age 0.25 gives a start of 9.75.
         _values[sender] = (value, _row.ArrivedAt(sender) - age);
         Changed?.Invoke(sender, true);
+    }
+
+    /// <summary>
+    /// Where T keeps its float and double fields, nested structs and fixed buffers included: each
+    /// field's offset is found by writing an all-ones value into it and seeing which bytes change.
+    /// </summary>
+    private static (int Offset, int Size)[] FloatsOf()
+    {
+        var found = new List<(int Offset, int Size)>();
+        Walk(typeof(T), new List<FieldInfo>(), found);
+        return found.ToArray();
+    }
+
+    private static void Walk(Type type, List<FieldInfo> path, List<(int Offset, int Size)> found)
+    {
+        if (type.IsPrimitive || type.IsEnum || type.IsPointer) return;
+        foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+        {
+            path.Add(field);
+            var buffer = field.GetCustomAttribute<FixedBufferAttribute>();
+            var element = buffer?.ElementType ?? field.FieldType;
+            if (element == typeof(float) || element == typeof(double))
+            {
+                var size = element == typeof(float) ? 4 : 8;
+                if (buffer != null) path.Add(field.FieldType.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)[0]);
+                var offset = OffsetOf(path, size == 4 ? (object)BitConverter.Int32BitsToSingle(-1) : BitConverter.Int64BitsToDouble(-1));
+                for (var i = 0; i < (buffer?.Length ?? 1); i++) found.Add((offset + i * size, size));
+                if (buffer != null) path.RemoveAt(path.Count - 1);
+            }
+            else if (buffer == null && field.FieldType.IsValueType) Walk(field.FieldType, path, found);
+            path.RemoveAt(path.Count - 1);
+        }
+    }
+
+    private static int OffsetOf(List<FieldInfo> path, object ones)
+    {
+        // Boxed copies down the path; the innermost takes the value, and each is written back into
+        // the one that holds it.
+        var boxes = new object[path.Count + 1];
+        boxes[0] = default(T);
+        for (var i = 0; i < path.Count - 1; i++) boxes[i + 1] = path[i].GetValue(boxes[i]);
+        path[^1].SetValue(boxes[path.Count - 1], ones);
+        for (var i = path.Count - 2; i >= 0; i--) path[i].SetValue(boxes[i], boxes[i + 1]);
+        var bytes = BytesOf(ref Unsafe.Unbox<T>(boxes[0]));
+        return bytes.IndexOf((byte)0xFF);
     }
 
     /// <summary>Whether every float and double field of the value holds a finite number.</summary>

@@ -176,7 +176,7 @@ public static partial class Players
     {
         PlayerLocomotion? locomotion = agent == null || agent.WasCollected ? null : agent.Locomotion;
         // Default when the agent is null, collected or has no locomotion.
-        return locomotion == null ? default : locomotion.m_currentStateEnum;
+        return locomotion == null ? default : (PlayerMotion)locomotion.m_currentStateEnum;
     }
 
     /// <summary>Turn a locally owned body to face a point on the horizontal plane.</summary>
@@ -219,6 +219,22 @@ public static partial class Players
     {
         if (_motionChanged == null) return;
         Agents(false, (_, agent) => Observe(agent, agent.PlayerSlotIndex));
+    }
+
+    /// <summary>
+    /// Raises MotionChanged when the agent's motion differs from what was seen last in its slot. The
+    /// first sighting in a slot, or of another agent there, only records the motion. Slots outside
+    /// the record are skipped.
+    /// </summary>
+    private static void Observe(PlayerAgent agent, int slot)
+    {
+        if ((uint)slot >= (uint)Seen.Length) return;
+        PlayerMotion now = Motion(agent);
+        (nint player, PlayerMotion before) = Seen[slot];
+        Seen[slot] = (agent.Pointer, now);
+        if (player != agent.Pointer || before == now) return;
+        Log.For("ForgeCore").RaiseEach(_motionChanged, agent, before, now, "core-player-motion-handler-failed",
+            "Players.MotionChanged");
     }
 
     /// <summary>The level's player agent list is readable.</summary>
@@ -275,9 +291,9 @@ public static partial class Players
 
         try
         {
-            // Checkpoint warps go through the sync request; other modes teleport directly and then
+            // Synced warps go through the sync request; other modes teleport directly and then
             // set the facing.
-            if (mode == WarpMode.Checkpoint) agent!.RequestWarpToSync(dimension, position, forward, default);
+            if (mode == WarpMode.Synced) agent!.RequestWarpToSync(dimension, position, forward, default);
             else
             {
                 agent!.TeleportTo(position);
@@ -293,7 +309,7 @@ public static partial class Players
 
         // The body is not simulated here, so its position cannot be checked yet. The warp is
         // reported sent but not arrived.
-        if (mode == WarpMode.Checkpoint && !here) return new WarpResult(true, false, float.NaN, WarpRefusal.None);
+        if (mode == WarpMode.Synced && !here) return new WarpResult(true, false, float.NaN, WarpRefusal.None);
 
         try
         {

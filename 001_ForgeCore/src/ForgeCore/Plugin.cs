@@ -88,6 +88,7 @@ internal sealed class Plugin : BasePlugin
             Enemies.Clear();
             SpecialSlot.Local.Clear();
             Gear.ForgetToolSlotSentries();
+            PlayerNoise.Clear();
         };
         EventAPI.OnCheckpointReached += SpecialSlotHooks.CheckpointReached;
         EventAPI.OnCheckpointReloaded += SpecialSlotHooks.CheckpointReloaded;

@@ -50,6 +50,9 @@ public static class SharedNativeBodies
         return Decide($"{target.DeclaringType?.Name}.{target.Name}",
             body.ToInt64() - handle.ToInt64(), sharers.ConvertAll(MethodName), Registered());
     }
+    /// <summary>"Class.Method" of every method on a shared body; none for a body that is not shared.</summary>
+    internal static IEnumerable<string> Sharers(nint body) =>
+        (_shared ??= Index()).TryGetValue(body, out var sharers) ? sharers.ConvertAll(MethodName) : [];
     internal static string? Decide(string target, long rva,
         IReadOnlyCollection<string> onBody,
         IEnumerable<Entry> registered)

@@ -1,7 +1,7 @@
 namespace ForgeCore;
 
 using Agents;
-using Enemies;
+using global::Enemies;
 using Il2CppInterop.Runtime.InteropTypes;
 using Player;
 using UnityEngine;

@@ -150,3 +150,43 @@ internal sealed class VolumeBoxes
         return VolumePick.Choose(new ReadOnlySpan<VolumeBox>(_live), dimension, x, y, z);
     }
 }
+
+/// <summary>
+/// Picks the box that a point stands in.
+/// </summary>
+internal static class VolumePick
+{
+    /// <summary>
+    /// The index of the box in dimension that holds x/z, or -1. A box that also holds y wins;
+    /// otherwise the least gap in y, and between equal gaps the smaller box. Example: a floor box
+    /// y 0..4 and the room above y 4..8, both over the point: y 6 gives the room above, y 10 also
+    /// (gap 2 against 6).
+    /// </summary>
+    public static int Choose(ReadOnlySpan<VolumeBox> boxes, int dimension, float x, float y, float z)
+    {
+        var best = -1;
+        var bestGap = float.MaxValue;
+        var bestSize = float.MaxValue;
+        for (var index = 0; index < boxes.Length; index++)
+        {
+            ref readonly var box = ref boxes[index];
+            if (box.Dimension != dimension || !box.ContainsXz(x, z))
+            {
+                continue;
+            }
+
+            // GapY is 0 exactly when the box holds y, so the least gap also prefers a box that
+            // holds y.
+            var gap = box.GapY(y);
+            var size = box.Size;
+            if (gap < bestGap || (gap == bestGap && size < bestSize))
+            {
+                best = index;
+                bestGap = gap;
+                bestSize = size;
+            }
+        }
+
+        return best;
+    }
+}

@@ -1,17 +1,5 @@
 namespace ForgeCore;
 
-/// <summary>Why a move was refused. <see cref="None" /> (0) means it was accepted.</summary>
-public enum WarpRefusal
-{
-    None = 0,
-    NoAgent,
-    NotLocal,
-    NotHost,
-    NotAlive,
-    State,
-    Dimension
-}
-
 /// <summary>A move's opinion of itself. Landed means the target agreed within tolerance;
 /// Distance is how far off when it had an opinion (0 otherwise); Refusal is why a move
 /// was declined.</summary>

@@ -1,0 +1,6 @@
+// Stand-in for the game's AssetShards.AssetBundleShard, written from ForgeCore's callers (no values are named there).
+namespace AssetShards;
+
+public enum AssetBundleShard
+{
+}

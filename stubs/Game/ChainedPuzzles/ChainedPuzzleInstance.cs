@@ -1,0 +1,23 @@
+// Stand-in for the game's ChainedPuzzleInstance, written from ForgeCore's callers.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace ChainedPuzzles;
+
+/// <summary>A chain of scan puzzles.</summary>
+public class ChainedPuzzleInstance : MonoBehaviour
+{
+    public ChainedPuzzleInstance(nint pointer) : base(pointer) { }
+    public ChainedPuzzleInstance() : base(0) { }
+
+    public pChainedPuzzleState State;
+
+    /// <summary>The interactions attempted, oldest first.</summary>
+    public readonly List<eChainedPuzzleInteraction> Interactions = new();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnStateChange(pChainedPuzzleState oldState, pChainedPuzzleState newState, bool isRecall) => State = newState;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AttemptInteract(eChainedPuzzleInteraction interaction) => Interactions.Add(interaction);
+}

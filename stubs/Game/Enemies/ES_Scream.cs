@@ -1,0 +1,26 @@
+// Stand-in for the game's ES_Scream, written from ForgeCore's callers.
+using System.Runtime.CompilerServices;
+
+namespace Enemies;
+
+/// <summary>An enemy's scream state.</summary>
+public class ES_Scream : Il2CppSystem.Object
+{
+    public ES_Scream(nint pointer) : base(pointer) { }
+    public ES_Scream() : base(0) { }
+
+    /// <summary>Whether the scream was activated here, and whether the master told it to be.</summary>
+    public bool Activated;
+    public bool ShouldBeActivated;
+    public pES_EnemyScreamData Data;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ActivateState() => Activated = true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnStateShouldBeActivated(pES_EnemyScreamData data)
+    {
+        ShouldBeActivated = true;
+        Data = data;
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for the game's focus states (eFocusState), written from ForgeCore's callers.
+public enum eFocusState
+{
+    None,
+    FPS,
+    StateGame,
+    ComputerTerminal,
+    Hacking,
+    InElevator,
+    ItemInspect,
+    ItemInspectFromGear,
+    PopupPage,
+}

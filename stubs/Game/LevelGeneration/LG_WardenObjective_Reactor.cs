@@ -1,0 +1,33 @@
+// Stand-in for the game's LG_WardenObjective_Reactor, written from ForgeCore's callers.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace LevelGeneration;
+
+/// <summary>A reactor objective.</summary>
+public class LG_WardenObjective_Reactor : MonoBehaviour
+{
+    public LG_WardenObjective_Reactor(nint pointer) : base(pointer) { }
+    public LG_WardenObjective_Reactor() : base(0) { }
+
+    /// <summary>The reactor's state.</summary>
+    public pReactorState State;
+
+    /// <summary>The message it shows, and whether it shows it.</summary>
+    public bool MessageVisible;
+    public string Message;
+    public string TimerPrefix;
+    public string TimerSuffix;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetGUIMessage(bool visible, string msg, string timerPrefix, string timerSuffix)
+    {
+        MessageVisible = visible;
+        Message = msg;
+        TimerPrefix = timerPrefix;
+        TimerSuffix = timerSuffix;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnStateChange(pReactorState oldState, pReactorState newState, bool isDropinState) => State = newState;
+}

@@ -1,0 +1,39 @@
+// Stand-in for the game's SNet_SessionHub, written from ForgeCore's callers.
+using System.Runtime.CompilerServices;
+
+namespace SNetwork;
+
+/// <summary>The players in the session. ForgeCore patches AddPlayerToSession and RemovePlayerFromSession.</summary>
+public class SNet_SessionHub : Il2CppSystem.Object
+{
+    public SNet_SessionHub(nint pointer) : base(pointer) { }
+    public SNet_SessionHub() : base(0) { }
+
+    /// <summary>ForgeCore names no value: it passes the default.</summary>
+    public enum eSessionType { }
+
+    public Il2CppSystem.Collections.Generic.List<SNet_Player> PlayersInSession = new();
+
+    /// <summary>Opens a lobby for the local player, who is then in it.</summary>
+    public void CreateHub(LobbyType lobbyType, bool isPublic, eSessionType sessionType)
+    {
+        SNet.IsInLobby = true;
+        if (SNet.LocalPlayer != null)
+        {
+            SNet.LocalPlayer.IsInSessionHub = true;
+            if (!SNet.LobbyPlayers.Contains(SNet.LocalPlayer)) SNet.LobbyPlayers.Add(SNet.LocalPlayer);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddPlayerToSession(SNet_Player player)
+    {
+        if (player != null && !PlayersInSession.Contains(player)) PlayersInSession.Add(player);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RemovePlayerFromSession(SNet_Player player)
+    {
+        if (player != null) PlayersInSession.Remove(player);
+    }
+}

@@ -1,0 +1,54 @@
+// Stand-in for Il2CppInterop's Il2CppArrayBase<T> (the base of game arrays), written from ForgeCore's callers: Length,
+// the indexer and enumeration; managed arrays convert to and from it.
+using System.Collections;
+using Il2CppInterop.Runtime.InteropTypes;
+
+namespace Il2CppInterop.Runtime.InteropTypes.Arrays;
+
+public abstract class Il2CppArrayBase<T> : Il2CppObjectBase, IEnumerable<T>
+{
+    protected Il2CppArrayBase(nint pointer) : base(pointer)
+    {
+    }
+
+    public abstract int Length { get; }
+
+    public abstract T this[int index] { get; set; }
+
+    public IEnumerator<T> GetEnumerator()
+    {
+        for (var i = 0; i < Length; i++)
+            yield return this[i];
+    }
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+    /// <summary>A managed copy of the elements.</summary>
+    public static implicit operator T[](Il2CppArrayBase<T> array)
+    {
+        if (array == null)
+            return null;
+        var copy = new T[array.Length];
+        for (var i = 0; i < copy.Length; i++)
+            copy[i] = array[i];
+        return copy;
+    }
+
+    public static implicit operator Il2CppArrayBase<T>(T[] array) => array == null ? null : new Held(array);
+
+    /// <summary>A game array over a managed one (what an engine call hands back).</summary>
+    private sealed class Held : Il2CppArrayBase<T>
+    {
+        private readonly T[] _items;
+
+        public Held(T[] items) : base(0) => _items = items;
+
+        public override int Length => _items.Length;
+
+        public override T this[int index]
+        {
+            get => _items[index];
+            set => _items[index] = value;
+        }
+    }
+}
