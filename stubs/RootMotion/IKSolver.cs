@@ -73,6 +73,8 @@ public class IKSolver : Il2CppSystem.Object
 
 public class IKSolverTrigonometric : IKSolver
 {
+    public Transform target;
+
     public TrigonometricBone bone1 = new();
     public TrigonometricBone bone2 = new();
     public TrigonometricBone bone3 = new();

@@ -20,6 +20,13 @@ public class TMP_Text : MaskableGraphic
 
     public string text { get; set; } = "";
 
+    /// <summary>The text colour's alpha.</summary>
+    public float alpha
+    {
+        get => color.a;
+        set { var c = color; c.a = value; color = c; }
+    }
+
     public TMP_FontAsset font { get; set; }
 
     /// <summary>The font's material unless one was set.</summary>
@@ -92,6 +99,8 @@ public class TMP_Text : MaskableGraphic
 
     public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
 
+    public void SetText(string sourceText) => text = sourceText;
+
     /// <summary>Nothing is meshed here.</summary>
     public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing)
     {
@@ -101,6 +110,9 @@ public class TMP_Text : MaskableGraphic
     /// The plain estimate: each character half the font size wide plus the spacing, lines one font size high;
     /// with wrapping, a line longer than the width wraps.
     /// </summary>
+    /// <summary>The size the text would take with no limit on width or height.</summary>
+    public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
+
     public Vector2 GetPreferredValues(string text, float width, float height)
     {
         var lines = (text ?? "").Split('\n');

@@ -1,6 +1,6 @@
 // Stand-in for Unity's AssetBundle, written from ForgeCore's callers. A bundle keeps the file or bytes it was loaded
 // from; a bundle file may hold any bytes (it is art), and its assets are whatever a test registered for that file
-// in Files, or none. As in Unity, a bundle that is still loaded can't be loaded a second time.
+// in Files (or for those bytes in Memory), or none. As in Unity, a bundle that is still loaded can't be loaded a second time.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
@@ -19,6 +19,10 @@ public class AssetBundle : Object
 
     /// <summary>A test's contents of bundle files, by full path: asset name to object.</summary>
     public static readonly Dictionary<string, Dictionary<string, Object>> Files = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>A test's contents of bundles loaded from bytes, by the SHA-256 of the bytes in lower-case hex: asset
+    /// name to object.</summary>
+    public static readonly Dictionary<string, Dictionary<string, Object>> Memory = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The bundle's assets by name (a copy of its file's entry in Files when it was loaded).</summary>
     public readonly Dictionary<string, Object> Assets = new(StringComparer.OrdinalIgnoreCase);
@@ -53,6 +57,9 @@ public class AssetBundle : Object
         if (Live().Any(b => b.Bytes != null && b.Bytes.AsSpan().SequenceEqual(bytes)))
             return null;
         var bundle = new AssetBundle { name = "memory", Bytes = bytes };
+        if (Memory.TryGetValue(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)), out var contents))
+            foreach (var (name, asset) in contents)
+                bundle.Assets[name] = asset;
         lock (Loaded)
             Loaded.Add(bundle);
         return bundle;

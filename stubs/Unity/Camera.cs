@@ -80,6 +80,8 @@ public class Camera : Behaviour
     /// <summary>Width over height of the pixels.</summary>
     private float Aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
 
+    public float aspect => Aspect;
+
     /// <summary>World to camera space: the transform's inverse (without scale), z flipped so the camera looks down -z.</summary>
     public Matrix4x4 worldToCameraMatrix
     {

@@ -57,6 +57,14 @@ public class Component : Object
 
     public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) where T : class => Owner.GetComponentsInParent<T>(includeInactive);
 
+    /// <summary>Fills results (cleared first) with the components found, nearest first.</summary>
+    public void GetComponentsInParent<T>(bool includeInactive, Il2CppSystem.Collections.Generic.List<T> results) where T : class
+    {
+        results.Clear();
+        foreach (var found in Owner.GetComponentsInParent<T>(includeInactive))
+            results.Add(found);
+    }
+
     internal override void Kill()
     {
         // As in Unity, a Transform goes only with its GameObject.

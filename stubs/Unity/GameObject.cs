@@ -44,11 +44,14 @@ public sealed class GameObject : Object
 
     /// <summary>
     /// Creates T through its pointer constructor with a fresh pointer, as Il2CppInterop does. A RectTransform takes
-    /// the place of the Transform, as in Unity.
+    /// the place of the Transform, as in Unity, and a UI graphic (text included) brings its RectTransform with it, as
+    /// its RequireComponent does in Unity.
     /// </summary>
     public T AddComponent<T>() where T : Component
     {
         var made = (T)Activator.CreateInstance(typeof(T), Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase.NewPointer());
+        if (made is UI.Graphic && transform is not RectTransform)
+            AddComponent<RectTransform>();
         if (made is not Transform replacing)
             return Attach(made);
         var old = transform;

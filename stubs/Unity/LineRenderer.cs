@@ -40,6 +40,8 @@ public class LineRenderer : Renderer
 
     public void SetPosition(int index, Vector3 position) => _positions[index] = position;
 
+    public Vector3 GetPosition(int index) => _positions[index];
+
     internal override Object Copy()
     {
         var copy = (LineRenderer)base.Copy();

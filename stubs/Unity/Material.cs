@@ -85,6 +85,8 @@ public class Material : Object
 
     public Color GetColor(int nameID) => _values.TryGetValue(nameID, out var value) && value is Color c ? c : default;
 
+    public Vector4 GetVector(int nameID) => _values.TryGetValue(nameID, out var value) && value is Vector4 v ? v : default;
+
     public Texture GetTexture(int nameID) => _values.TryGetValue(nameID, out var value) ? value as Texture : null;
 
     public void EnableKeyword(string keyword) => _keywords.Add(keyword);

@@ -7,6 +7,7 @@ public static class Mathf
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
     public static float Sin(float f) => MathF.Sin(f);
+    public static float Tan(float f) => MathF.Tan(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sqrt(float f) => MathF.Sqrt(f);

@@ -14,10 +14,13 @@ public class ParticleSystem : Component
 
     public int particleCount { get; private set; }
 
-    /// <summary>Nothing simulates here.</summary>
-    public void Play()
-    {
-    }
+    /// <summary>Whether it was told to play; nothing simulates here, so it never stops on its own.</summary>
+    public bool isPlaying { get; private set; }
+
+    public void Play() => isPlaying = true;
+
+    /// <summary>Alive while it plays or still holds particles.</summary>
+    public bool IsAlive(bool withChildren) => isPlaying || particleCount > 0;
 
     public void Emit(int count) => particleCount += count;
 

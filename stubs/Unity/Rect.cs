@@ -3,10 +3,10 @@ namespace UnityEngine;
 
 public struct Rect : IEquatable<Rect>
 {
-    private float m_XMin;
-    private float m_YMin;
-    private float m_Width;
-    private float m_Height;
+    public float m_XMin;
+    public float m_YMin;
+    public float m_Width;
+    public float m_Height;
 
     public Rect(float x, float y, float width, float height)
     {

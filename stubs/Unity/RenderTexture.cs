@@ -49,6 +49,9 @@ public class RenderTexture : Texture
     /// <summary>Drops the contents: the pixels read as cleared again.</summary>
     public void Release() => Pixels = new Color32[width * height];
 
+    /// <summary>Makes the texture on the device: here it exists from the start, so it says so.</summary>
+    public bool Create() => true;
+
     internal override Color32 Sample(float u, float v) =>
         Pixels.Length == 0 ? default : Pixels[Nearest(u, v, width, height)];
 

@@ -47,7 +47,7 @@ sealed class PointSoundPool
     /// <summary>
     /// The global player is created on first use and then reused.
     /// </summary>
-    internal uint PlayGlobal(uint sound) => (_global ??= new CellSoundPlayer(default)).Post(sound, true);
+    internal uint PlayGlobal(uint sound) => (_global ??= new CellSoundPlayer(default(Vector3))).Post(sound, true);
 
     internal int Stop(uint sound)
     {

@@ -4,7 +4,6 @@ using Enemies;
 using Agents;
 using Gear;
 using Player;
-using Feedback;
 using UnityEngine;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;

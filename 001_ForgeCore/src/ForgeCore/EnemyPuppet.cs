@@ -443,7 +443,7 @@ public sealed class EnemyPuppet : IDisposable
             if (remove || !spread) return;
             detection.SpawnAntennaDetection();
             // No targets, so the feelers pick nobody up.
-            detection.m_antennaDetection?.SetTargets(new List<AgentTarget>());
+            detection.m_antennaDetection?.SetTargets(new Il2CppSystem.Collections.Generic.List<AgentTarget>());
         }
         catch (Exception e)
         { Log.For(_owner).ErrorOnce("core-puppet-scout-could-not-show-feelers",

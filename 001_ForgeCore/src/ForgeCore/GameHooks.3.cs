@@ -15,7 +15,6 @@ using ChainedPuzzles;
 using Enemies;
 using HarmonyLib;
 using UnityEngine;
-using Lobby;
 using static SNetwork.SNet_Player;
 using P = ForgeCore.Patches;
 

@@ -61,5 +61,40 @@ namespace ForgeCore
             // forward turned 90° about up.
             right = new Vector3(forward.z, 0f, -forward.x);
         }
+
+        /// <summary>
+        /// A part that rides rigidly with a node: its rest pose, taken while the node stood at
+        /// <paramref name="nodeRest"/>, carried along to where the node stands now. All three
+        /// frames are in the same (holder) space.
+        /// </summary>
+        public static ForgeVisual.GunFrame Follow(in ForgeVisual.GunFrame nodeRest, in ForgeVisual.GunFrame nodeNow,
+            in ForgeVisual.GunFrame partRest)
+        {
+            // The node's turn since rest, applied to the part's offset from the node and to the
+            // part's own rotation.
+            var turn = System.Numerics.Quaternion.Normalize(
+                nodeNow.Rotation * System.Numerics.Quaternion.Inverse(nodeRest.Rotation));
+            var offset = System.Numerics.Vector3.Transform(partRest.Position - nodeRest.Position, turn);
+            return new ForgeVisual.GunFrame(nodeNow.Position + offset,
+                System.Numerics.Quaternion.Normalize(turn * partRest.Rotation));
+        }
+
+        /// <summary>
+        /// A hand target that moves with a hand node as well as with the gun: it stays at its
+        /// rest offset from the hand, that offset turned as the gun (the grip) has turned, and it
+        /// takes on the hand's own turn since rest. A hand that stands still against the gun
+        /// gives exactly <see cref="Follow"/>.
+        /// </summary>
+        public static ForgeVisual.GunFrame FollowHand(in ForgeVisual.GunFrame gripRest, in ForgeVisual.GunFrame gripNow,
+            in ForgeVisual.GunFrame handRest, in ForgeVisual.GunFrame handNow, in ForgeVisual.GunFrame targetRest)
+        {
+            var gunTurn = System.Numerics.Quaternion.Normalize(
+                gripNow.Rotation * System.Numerics.Quaternion.Inverse(gripRest.Rotation));
+            var handTurn = System.Numerics.Quaternion.Normalize(
+                handNow.Rotation * System.Numerics.Quaternion.Inverse(handRest.Rotation));
+            var offset = System.Numerics.Vector3.Transform(targetRest.Position - handRest.Position, gunTurn);
+            return new ForgeVisual.GunFrame(handNow.Position + offset,
+                System.Numerics.Quaternion.Normalize(handTurn * targetRest.Rotation));
+        }
     }
 }

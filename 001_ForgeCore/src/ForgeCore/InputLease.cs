@@ -131,8 +131,8 @@ public sealed class InputLease : IDisposable
     {
         return action switch
         {
-            InputAction.MoveVertical => Book.Steered(sidewaysStick: false),
-            InputAction.MoveHorizontal => Book.Steered(sidewaysStick: true),
+            InputAction.MoveVertical => Book.Steered(sideways: false),
+            InputAction.MoveHorizontal => Book.Steered(sideways: true),
             _ => 0f,
         };
     }

@@ -59,6 +59,77 @@ internal static class ChatDock
     private static float _last;
     private static float _lastLine;
 
+    /// <summary>
+    /// Late in the frame, from the HUD claims: with a chat move active, docks the game's chat box
+    /// into the move's slot, hides the lines that rise above it, skins it and drives the plate;
+    /// with none, puts the box back as the game had it.
+    /// </summary>
+    internal static void Update(GameChatMove owner)
+    {
+        if (owner == null || !ForgeCore.GameEventSources.InLevel)
+        {
+            if (_owner != null || _moved) Reset();
+            Idle = null;
+            if (_plate != null && _plate.Visible) _plate.Visible = false;
+            return;
+        }
+
+        Subscribe();
+        var log = GuiManager.PlayerLayer?.m_gameEventLog;
+        if (log == null || log.WasCollected)
+        {
+            if (_log != null) Reset();
+            return;
+        }
+        if (_log == null || _log.Pointer != log.Pointer) Attach(log);
+        _owner = owner;
+        var look = owner.Look;
+        Accent = owner.Accent;
+        Stripe = look?.Stripe ?? 0f;
+
+        var now = ForgeCore.Frame.UnscaledTime;
+        if (now >= _nextCheck)
+        {
+            _nextCheck = now + Recheck;
+            // Measured again whenever the screen size changed since.
+            if (_measuredWidth != ForgeCore.Frame.ScreenWidth || _measuredHeight != ForgeCore.Frame.ScreenHeight) Measure();
+            Size(owner);
+        }
+
+        var hud = owner.Space.HudElement;
+        var docked = hud != null && hud.State == LayoutState.Placed;
+        HudBox? moved = null;
+        if (docked)
+        {
+            var slot = hud.Box;
+            Place(slot);
+            _top = Lines(slot.Top);
+            moved = slot;
+        }
+
+        var items = log.m_logItems;
+        var count = items != null ? items.Count : 0;
+        if (look != null && (now >= _nextSkin || count != _skinCount))
+        {
+            _nextSkin = now + SkinRecheck;
+            _skinCount = count;
+            ChatSkin.Apply(log, look, _gameLine > 0f && _line > 0f ? _gameLine / _line : 1f, _line,
+                moved is { } box ? box.Right - 8f : null);
+        }
+
+        // While idle, the newest lines stay up over a faint backing for the look's idle seconds.
+        _idle = !_typing && look != null && look.IdleLines > 0 && now - _lastLine < look.IdleSeconds;
+        Idle = docked && _idle ? moved : null;
+        IdleAlpha = look?.IdleOpacity ?? 1f;
+        if (count != _count)
+        {
+            _count = count;
+            _lastLine = Math.Max(_lastLine, now);
+        }
+        if (ChatSkin.On) ChatSkin.Fade(_typing || _idle ? 1f : 0f);
+        Focus(moved, docked);
+    }
+
     private static void Subscribe()
     {
         if (_subscribed) return;

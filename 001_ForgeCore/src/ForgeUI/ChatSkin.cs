@@ -192,6 +192,43 @@ static class ChatSkin
             text.enableWordWrapping = false;
     }
 
+    /// <summary>
+    /// Brings the game's event log onto the look: each line recoloured once, set in the look's
+    /// face and size (<paramref name="scale"/> chat units to a HUD unit, rows of
+    /// <paramref name="line"/>) and widened to <paramref name="right"/> when docked; its sender's
+    /// colour noted for the bars, and its alpha tracked for fading; the input line and caret too.
+    /// </summary>
+    internal static void Apply(PUI_GameEventLog log, ChatLook look, float scale, float line, float? right)
+    {
+        if (_log != null && _log.Pointer != log.Pointer) Restore();
+        _log = log;
+        _look = look;
+        var items = log.m_logItems;
+        if (items != null)
+        {
+            for (var i = 0; i < items.Count; i++)
+            {
+                var item = items[i];
+                if (item == null || item.WasCollected) continue;
+                Recolour(item, look);
+                var text = item.m_text;
+                if (text == null || text.WasCollected) continue;
+                Skin(text, Size(look.TextPx, scale, line), null, false, right);
+                Senders[item.Pointer] = Sender(text.text);
+                Track(text);
+            }
+        }
+
+        var input = log.m_inputText;
+        if (input != null && !input.WasCollected)
+            Skin(input, Size(look.InputPx, scale, line), look.Input, false, right);
+
+        // The caret blinks in the look's caret colour; the game's own suffix is kept for Restore.
+        _caretWas ??= log.m_blinkSuffix;
+        var caret = "<color=#" + ColorUtility.ToHtmlStringRGBA(look.Caret) + ">_</color>";
+        if (log.m_blinkSuffix != caret) log.m_blinkSuffix = caret;
+    }
+
     // Remembers a fading text once, with its current alpha.
     static void Track(TextMeshPro text)
     {

@@ -31,7 +31,7 @@ internal sealed class ConfirmView : HudWidget
     static int _drawnFrame = -10;
 
     internal override void Build(HudElement hud) =>
-        _canvas = new HudCanvas(hud, left: -100, top: -50, depth: -5, widen: -20);
+        _canvas = new HudCanvas(hud, rectOrder: -100, lineOrder: -50, cellOrder: -5, spriteOrder: -20);
 
     internal override void Tick(HudElement hud, float now, float dt)
     {

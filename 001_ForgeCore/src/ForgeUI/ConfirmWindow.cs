@@ -63,7 +63,7 @@ internal static class ConfirmWindow
         var window = MenuBar.CreateWindow(bar, RichText.Plain(question.TitleText), Size,
             out var panel, out var body);
         _page = new MenuBarPage("ForgeUI/Confirm", question.Mod.Texts, window, panel, body,
-            Cancelled) { Bar = bar };
+            Cancelled, null) { Bar = bar };
 
         _page.AddRect(-24f, 24f, body.x + 48f, body.y + 48f, Plate);
         var text = question.BodyText;

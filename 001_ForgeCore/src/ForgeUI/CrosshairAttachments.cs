@@ -46,6 +46,52 @@ internal static class CrosshairAttachments
     }
 
     /// <summary>
+    /// Late in the frame: finds the game's reticle image, builds each registered attachment's
+    /// pieces beside it (all over again when the game's reticle is a new one), and places them.
+    /// </summary>
+    internal static void LateUpdate()
+    {
+        var attachments = Registered.Ordered;
+        if (attachments.Count == 0) return;
+        var layer = GuiManager.CrosshairLayer;
+        var template = layer != null && !layer.WasCollected ? layer.GetComponentInChildren<Image>(true) : null;
+        if (template == null || template.WasCollected) return;
+        var parent = template.transform.parent;
+        if (parent == null) return;
+
+        // A new reticle drops every piece built beside the old one.
+        if (_builtFor != template.Pointer)
+        {
+            foreach (var pieces in Built.Values)
+                if (pieces.Root != null && !pieces.Root.WasCollected) UnityEngine.Object.Destroy(pieces.Root);
+            Built.Clear();
+            _builtFor = template.Pointer;
+        }
+
+        // The canvas the reticle stands on, measured from its centre; its height is 1080 design units.
+        var canvas = parent.TryCast<RectTransform>();
+        var size = canvas != null ? canvas.rect.size : new Vector2(ForgeCore.Frame.ScreenWidth, ForgeCore.Frame.ScreenHeight);
+        if (size.x <= 0f || size.y <= 0f) size = new Vector2(ForgeCore.Frame.ScreenWidth, ForgeCore.Frame.ScreenHeight);
+        var unit = size.y / 1080f;
+        var centre = template.transform.localPosition;
+        var dt = Time.unscaledDeltaTime;
+        for (var i = 0; i < attachments.Count; i++)
+        {
+            var attachment = attachments[i];
+            try
+            {
+                if (!Built.TryGetValue(attachment, out var pieces) || pieces.Root == null || pieces.Root.WasCollected)
+                    Built[attachment] = pieces = Build(attachment, template, parent);
+                Place(attachment, pieces, centre, size, unit, dt);
+            }
+            catch (Exception error)
+            {
+                Plugin.Error("ui-crosshair-attachment-failed", $"Crosshair attachment '{attachment.Id}' failed to draw: {error}");
+            }
+        }
+    }
+
+    /// <summary>
     /// The pieces one attachment is drawn with, each a copy of the game's own
     /// reticle image. Each attachment gets its own copy, so removing one frees
     /// its pieces and the rest keep theirs.

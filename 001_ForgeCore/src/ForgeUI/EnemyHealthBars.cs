@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BepInEx.Configuration;
 using Enemies;
 using ForgeCore;
-using ForgeUI.Internal;
 using GameData;
 using HarmonyLib;
 using UnityEngine;

@@ -261,6 +261,16 @@ public sealed class MenuBarPage
         return renderer;
     }
 
+    /// <summary>
+    /// Shows the window and opens the page, so its close and Close take it down again.
+    /// </summary>
+    internal void Show()
+    {
+        IsOpen = true;
+        if (Window != null && Window.WasCollected == false)
+            Window.SetVisible(true);
+    }
+
     public void Close()
     {
         if (IsOpen == false)

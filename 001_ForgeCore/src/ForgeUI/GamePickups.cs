@@ -35,6 +35,56 @@ public sealed class GamePickups
     /// <summary>How many items are shown, 0 to 8.</summary>
     public int Count { get; private set; }
 
+    /// <summary>
+    /// Reads the game's pickup list, at most every <see cref="Every"/> seconds: the lines it has on
+    /// show, in its order, up to <see cref="Max"/>. A changed set moves the version and raises Changed.
+    /// </summary>
+    internal void Tick()
+    {
+        var now = ForgeCore.Frame.UnscaledTime;
+        if (now < _next) return;
+        _next = now + Every;
+        var changed = false;
+        var n = 0;
+        try
+        {
+            var log = GuiManager.PlayerLayer?.m_pickupLog;
+            var lines = log != null && !log.WasCollected ? log.m_items : null;
+            if (lines != null)
+            {
+                for (var i = 0; i < lines.Count && n < Max; i++)
+                {
+                    var line = lines[i];
+                    if (line == null || line.WasCollected || !line.gameObject.activeInHierarchy) continue;
+                    var text = line.m_text != null && !line.m_text.WasCollected ? line.m_text.text ?? "" : "";
+                    if (_items[n] != line.Pointer || !string.Equals(_texts[n], text, StringComparison.Ordinal)) changed = true;
+                    _items[n] = line.Pointer;
+                    _texts[n] = text;
+                    n++;
+                }
+            }
+        }
+        catch (Exception e)
+        {
+            Plugin.Error("ui-reading-pickups-failed", "Reading the pickups failed: " + e);
+        }
+        if (n != Count) changed = true;
+        for (var i = n; i < Max; i++) { _items[i] = 0; _texts[i] = ""; }
+        Count = n;
+        if (!changed) return;
+        Version++;
+        try { Changed?.Invoke(); }
+        catch (Exception e) { Plugin.Error("ui-pickups-listener-failed", "A pickups listener failed: " + e); }
+    }
+
+    /// <summary>The game wrote a new line: the next tick reads at once.</summary>
+    [PatchGroup(PatchGroup.Pickups)]
+    [HarmonyLib.HarmonyPatch(typeof(PUI_PickupLog), nameof(PUI_PickupLog.AddItem))]
+    private static class Added
+    {
+        private static void Postfix() => UIKit.PickupsReading._next = 0f;
+    }
+
     /// <summary>What item <paramref name="index"/> reads as, as the game wrote it.</summary>
     public string Text(int index)
     {

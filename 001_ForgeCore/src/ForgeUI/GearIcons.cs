@@ -180,6 +180,30 @@ public static class GearIcons
         ForgeCore.Patches.Ensure("Gear.Parts", typeof(GearPartsStartedHook));
     }
 
+    /// <summary>
+    /// One step of a gear's part assembly. The parts the followed gear (the one spawned for a
+    /// weapon picture) gets as it is assembled are moved onto the unseen layer with the rest of
+    /// it, so its picture is drawn from it without it showing in the world. The gear's spawner is
+    /// noted at its first step, and only its steps count after that.
+    /// </summary>
+    internal static void PartsStepped(GearPartSpawner spawner)
+    {
+        if (spawner == null || _built == null) return;
+        if (_built.WasCollected)
+        {
+            _built = null;
+            _builtHolder = IntPtr.Zero;
+            return;
+        }
+        if (_builtHolder == IntPtr.Zero)
+        {
+            if (!spawner.transform.IsChildOf(_built.transform)) return;
+            _builtHolder = spawner.Pointer;
+        }
+        else if (spawner.Pointer != _builtHolder) return;
+        HideNew(_built.gameObject);
+    }
+
     private static void Spawned(ItemSpawn spawn)
     {
         // Only the first spawn after Building is set is taken; clearing the flag ignores later

@@ -15,6 +15,8 @@ public sealed class HitEdge
     internal HitEdge(string id)
     {
         Id = id;
+        // Its bands join the stack's gather for good, so its flashes are drawn.
+        ScreenStack.AddEdge(this);
     }
 
     /// <summary>Who owns this instance.</summary>

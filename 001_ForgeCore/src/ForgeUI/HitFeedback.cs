@@ -286,6 +286,75 @@ internal sealed class HitFeedbackView : HudWidget
         _canvas = new HudCanvas(hud, -100, -50, -5, -20, 0, false);
     }
 
+    /// <summary>
+    /// Draws the live style's numbers, marker and kill marks. With no style, or the setting off,
+    /// what was drawn is cleared once.
+    /// </summary>
+    internal override void Tick(HudElement hud, float now, float dt)
+    {
+        if (_canvas == null) return;
+        var style = HitFeedbacks.Live;
+        if (style == null || hud.HalfWidth <= 0f)
+        {
+            if (_drawn && _canvas.Begin()) { _canvas.End(); _drawn = false; }
+            return;
+        }
+        if (!_canvas.Begin()) return;
+        _drawn = true;
+        var book = HitFeedbacks.Book;
+        float hw = hud.HalfWidth, hh = hud.HalfHeight;
+        var unit = _canvas.Unit;
+        var world = WorldView.Read(out var clip, out _);
+
+        if (style.Numbers)
+        {
+            var numbers = book.Numbers;
+            for (var i = 0; i < numbers.Capacity; i++)
+            {
+                if (!numbers.Fresh(i, now)) continue;
+                ref readonly var n = ref numbers[i];
+                var t = Ease.Clamp01((now - n.At) / numbers.Seconds);
+                float x, y;
+                if (n.World)
+                {
+                    if (!world || !Project(in clip, n.X, n.Y, n.Z, hw, hh, out x, out y)) continue;
+                }
+                else
+                {
+                    x = n.X * unit;
+                    y = n.Y * unit;
+                }
+                // The number rises as it ages and fades over its last part.
+                y += style.Rise * unit * Ease.OutCubic(t);
+                var colour = n.Kind == HitKind.Critical ? style.CriticalColour
+                    : n.Kind == HitKind.Kill ? style.KillColour : style.NumberColour;
+                colour = UIKitColors.Faded(colour, 1f - Ease.InCubic(t));
+                _canvas.Text(NumberText.Count((int)MathF.Round(n.Amount)), x, y, style.NumberPx, colour, HudAlign.Centre, n.Kind != HitKind.Hit);
+            }
+        }
+
+        var pulseAge = now - book.PulseAt;
+        if (pulseAge >= 0f && pulseAge < HitFeedbackBook.PulseSeconds)
+        {
+            var t = pulseAge / HitFeedbackBook.PulseSeconds;
+            if (style.HitMarker) DrawMarker(_canvas, book.PulseKind, t, style);
+            if (style.KillConfirm && book.PulseKind == HitKind.Kill) DrawConfirm(_canvas, t, style.KillColour);
+        }
+
+        if (style.KillMark && world)
+        {
+            for (var i = 0; i < book.Kills.Length; i++)
+            {
+                ref readonly var kill = ref book.Kills[i];
+                var age = now - kill.At;
+                if (!kill.Used || age < 0f || age >= HitFeedbackBook.KillSeconds) continue;
+                if (!Project(in clip, kill.X, kill.Y, kill.Z, hw, hh, out var x, out var y)) continue;
+                DrawKill(_canvas, x, y, age / HitFeedbackBook.KillSeconds, style.KillColour);
+            }
+        }
+        _canvas.End();
+    }
+
     private static bool Project(in ClipTransform clip, float wx, float wy, float wz, float hw, float hh, out float x, out float y)
     {
         x = y = 0f;

@@ -266,6 +266,215 @@ internal static class Hud
     private static float _nextVitalScan;
     private static readonly List<Renderer> VitalRenderers = new();
 
+    /// <summary>
+    /// Once a frame: ticks the readings that follow the weapon list, captures the game's weapon
+    /// list when it is new (its text, material, layer and order), measures the strip and the
+    /// game's own list and vitals on it, lays the elements out, builds each on this list, prepares
+    /// them, lays them out again for what preparing changed, then places, ticks and measures each.
+    /// </summary>
+    internal static void Update()
+    {
+        if (PatchGroups.Has(PatchGroup.Inventory)) UIKit.InventoryReading.Tick();
+        if (PatchGroups.Has(PatchGroup.Pickups)) UIKit.PickupsReading.Tick();
+
+        float now = Frame.GameTime;
+        // The first frame, and one after a pause in frames, ticks with no time passed.
+        float dt = _lastTick > 0f ? Math.Max(0f, now - _lastTick) : 0f;
+        _lastTick = now;
+        var elements = Registered.Ordered;
+        if (elements.Count == 0) return;
+
+        var list = Capture(now, elements);
+        if (list == null) return;
+        HudScreen.Measure(list);
+        // Nothing is placed before the strip's first settled measurement.
+        if (HudScreen.HalfWidth <= 0f || HudScreen.HalfHeight <= 0f) return;
+        _matrix = list.transform.worldToLocalMatrix;
+
+        float unit = HudScreen.HalfHeight / 540f;
+        MeasureGame(list, now);
+        var hidden = GameHud.Claims.Hidden;
+        _scene = new HudScene
+        {
+            Screen = new HudBox(HudScreen.CentreX - HudScreen.HalfWidth, HudScreen.CentreY - HudScreen.HalfHeight,
+                HudScreen.CentreX + HudScreen.HalfWidth, HudScreen.CentreY + HudScreen.HalfHeight),
+            Margin = Plugin.HudSafeMargin * unit,
+            OffsetX = Plugin.HudOffsetX * unit,
+            OffsetY = Plugin.HudOffsetY * unit,
+            WeaponList = _weaponList,
+            Vitals = _vitals,
+            BarCentre = _barCentre,
+            // A part the mods hid leaves its room free to them.
+            WeaponListFree = (hidden & GameHudPart.WeaponList) != 0,
+            VitalsFree = (hidden & GameHudPart.Vitals) != 0 || !_healthDrawn,
+        };
+
+        Lay(elements);
+        for (int i = 0; i < elements.Count; i++)
+            if (!elements[i].BuiltFor(list)) Build(elements[i], list);
+        for (int i = 0; i < elements.Count; i++) elements[i].Prepare(now);
+        // Preparing may show, hide or resize an element, so the layout is set out again.
+        Lay(elements);
+        for (int i = 0; i < elements.Count; i++)
+        {
+            var element = elements[i];
+            if (!Place(element)) continue;
+            element.Tick(now, dt);
+            element.MeasureDrawn(now);
+        }
+    }
+
+    /// <summary>Tells each entry whether it shows and how big the strip is, then lays them all out.</summary>
+    private static void Lay(IReadOnlyList<HudElement> elements)
+    {
+        for (int i = 0; i < elements.Count; i++)
+        {
+            var element = elements[i];
+            element.Entry.Shown = element.Visible && !element.Faulted && (AloneMod == null || element.Mod == AloneMod);
+            element.HalfWidth = HudScreen.HalfWidth;
+            element.HalfHeight = HudScreen.HalfHeight;
+            element.BarWidth = _barWidth;
+        }
+        Layout.Place(_scene);
+    }
+
+    /// <summary>
+    /// Switches an element's root on where the layout placed it and off otherwise, and moves it,
+    /// writing only what changed; whether it is on.
+    /// </summary>
+    private static bool Place(HudElement element)
+    {
+        var root = element.RootObject;
+        if (root == null) return false;
+        var entry = element.Entry;
+        bool active = entry.Shown && !HudFocus.Away && entry.State is LayoutState.Placed or LayoutState.Free;
+        if (element.WrittenActive != active)
+        {
+            root.SetActive(active);
+            element.WrittenActive = active;
+        }
+        if (!active) return false;
+        var at = new Vector3(entry.RootX, entry.RootY, 0f);
+        if (element.WrittenPosition != at)
+        {
+            root.transform.localPosition = at;
+            element.WrittenPosition = at;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// The game's weapon list, with what the elements copy from it: a text to copy, the sprites'
+    /// material, sorting layer and order, and the layer. A new list hides every element until each
+    /// is built on it; a missing one is looked for again every <see cref="Rescan"/> seconds.
+    /// </summary>
+    private static PUI_Inventory Capture(float now, IReadOnlyList<HudElement> elements)
+    {
+        var list = GuiManager.PlayerLayer?.Inventory;
+        if (list == null || list.WasCollected)
+        {
+            if (_list != null) HideAll(elements);
+            _list = null;
+            return null;
+        }
+        if (_list != null && _list.Pointer == list.Pointer && _text != null && !_text.WasCollected) return _list;
+        if (now < _nextScan) return null;
+        _nextScan = now + Rescan;
+
+        TextMeshPro text = null;
+        foreach (var candidate in list.GetComponentsInChildren<TextMeshPro>(true))
+            if (candidate != null && !Ours(candidate.transform, list.transform)) { text = candidate; break; }
+        if (text == null) return null;
+        SpriteRenderer sprite = null;
+        foreach (var candidate in list.GetComponentsInChildren<SpriteRenderer>(true))
+            if (candidate != null && !Ours(candidate.transform, list.transform)) { sprite = candidate; break; }
+
+        bool fresh = _list == null || _list.Pointer != list.Pointer;
+        _list = list;
+        _text = text;
+        // The copy's scale in the list's own units, whatever stands between them.
+        var own = text.transform.lossyScale;
+        var under = list.transform.lossyScale;
+        _textScale = new Vector3(under.x != 0f ? own.x / under.x : 1f, under.y != 0f ? own.y / under.y : 1f, under.z != 0f ? own.z / under.z : 1f);
+        _material = sprite != null ? sprite.sharedMaterial : null;
+        _sortingLayer = sprite != null ? sprite.sortingLayerID : 0;
+        _order = sprite != null ? sprite.sortingOrder : 0;
+        _layer = list.gameObject.layer;
+        GameFace = text.font;
+        GameMaterial = text.fontSharedMaterial;
+        _nextRendererScan = 0f;
+        if (fresh)
+        {
+            HudScreen.Reset();
+            HideAll(elements);
+        }
+        return list;
+    }
+
+    /// <summary>Whether a piece is one of the elements' own, under a root they made.</summary>
+    private static bool Ours(Transform piece, Transform list)
+    {
+        for (var t = piece; t != null && t.Pointer != list.Pointer; t = t.parent)
+            if (t.gameObject.name.StartsWith("ForgeUI.", StringComparison.Ordinal)) return true;
+        return false;
+    }
+
+    /// <summary>
+    /// Measures the game's own weapon list and vitals on the strip: the list from its renderers
+    /// (collected again every <see cref="RendererRescan"/> seconds), the vitals through the strip's
+    /// camera, each kept steady by <see cref="HudBoxes.Settle"/>.
+    /// </summary>
+    private static void MeasureGame(PUI_Inventory list, float now)
+    {
+        if (now >= _nextRendererScan)
+        {
+            _nextRendererScan = now + RendererRescan;
+            Anchors.Clear();
+            foreach (var renderer in list.GetComponentsInChildren<Renderer>(true))
+                if (renderer != null && !Ours(renderer.transform, list.transform))
+                    Anchors.Add(new Anchor { Renderer = renderer });
+        }
+
+        float left = float.MaxValue, bottom = float.MaxValue, right = float.MinValue, top = float.MinValue;
+        var space = list.transform.worldToLocalMatrix;
+        foreach (var anchor in Anchors)
+        {
+            var renderer = anchor.Renderer;
+            anchor.Visible = !renderer.Gone() && renderer.enabled && renderer.gameObject.activeInHierarchy;
+            if (!anchor.Visible) continue;
+            anchor.Bounds = renderer.bounds;
+            Extend(anchor.Bounds, space, ref left, ref bottom, ref right, ref top);
+        }
+        _weaponList = HudBoxes.Settle(_weaponList, right >= left ? new HudBox(left, bottom, right, top) : null);
+
+        var status = GuiManager.PlayerLayer?.m_playerStatus;
+        if (status == null || status.WasCollected)
+        {
+            _vitals = null;
+            _healthDrawn = false;
+            return;
+        }
+        if (status.Pointer != _vitalsFor || now >= _nextVitalScan)
+        {
+            _vitalsFor = status.Pointer;
+            _nextVitalScan = now + RendererRescan;
+            VitalRenderers.Clear();
+            foreach (var renderer in status.GetComponentsInChildren<Renderer>(true))
+                if (renderer != null) VitalRenderers.Add(renderer);
+        }
+        _healthDrawn = HealthDrawn(status);
+        left = bottom = float.MaxValue;
+        right = top = float.MinValue;
+        foreach (var renderer in VitalRenderers)
+            if (!renderer.Gone() && renderer.enabled && renderer.gameObject.activeInHierarchy)
+                HudScreen.Project(renderer.bounds, ref left, ref bottom, ref right, ref top);
+        _vitals = HudBoxes.Settle(_vitals, right >= left ? new HudBox(left, bottom, right, top) : null);
+        if (_vitals is { } box)
+        {
+            _barCentre = (box.Left + box.Right) / 2f;
+            _barWidth = box.Width / 2f;
+        }
+    }
 }
 
 // ======================== HudElement ========================

@@ -92,7 +92,7 @@ public sealed class HudBootMessage : HudWidget
 
     private float Measure(string text, float px)
     {
-        var width = _canvas != null ? _canvas.TextWidth(text, px, setColour: false) : 0f;
+        var width = _canvas != null ? _canvas.TextWidth(text, px, bold: false) : 0f;
         // A zero width, whether from no canvas or an unmeasured string, falls back to the
         // estimate.
         return width > 0f ? width : BootMessage.TextWidth(text, px);

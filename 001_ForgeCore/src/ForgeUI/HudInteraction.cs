@@ -279,7 +279,7 @@ public sealed class HudInteraction : HudWidget
     // The canvas rides over the game's own prompt layers in the UI camera's stack, behind the cockpit widgets.
     internal override void Build(HudElement hud)
     {
-        _canvas = new HudCanvas(hud, order: -100, order2d: -50, between: -5, behind: -20);
+        _canvas = new HudCanvas(hud, rectOrder: -100, lineOrder: -50, cellOrder: -5, spriteOrder: -20);
         // This forces the text to be re-read and re-toned on the first tick after a rebuild.
         _version = -1;
     }

@@ -147,13 +147,13 @@ namespace ForgeUI
         internal static bool Draws(HudElement element) => _view is not null && _view.Element == element;
 
         /// <summary>Whether the mouse's left button went down on the pointer this frame.</summary>
-        public static bool Pressed => _shown && Input.GetMouseButtonDown(0);
+        public static bool Pressed => _shown && UnityEngine.Input.GetMouseButtonDown(0);
 
         /// <summary>Whether the mouse's left button is held down.</summary>
-        public static bool Held => _shown && Input.GetMouseButton(0);
+        public static bool Held => _shown && UnityEngine.Input.GetMouseButton(0);
 
         /// <summary>Whether the mouse's left button came up.</summary>
-        public static bool Released => _shown && Input.GetMouseButtonUp(0);
+        public static bool Released => _shown && UnityEngine.Input.GetMouseButtonUp(0);
 
         /// <summary>
         /// The pointer's position as horizontal and vertical offsets from <paramref name="hud"/>'s centre, in layout
@@ -381,9 +381,9 @@ namespace ForgeUI
             if (Toggles.Count > 0)
             {
                 // Either Control key counts, and every toggle gets the same reading.
-                bool held = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
-                bool pressed = Input.GetKeyDown(KeyCode.LeftControl) || Input.GetKeyDown(KeyCode.RightControl);
-                bool released = Input.GetKeyUp(KeyCode.LeftControl) || Input.GetKeyUp(KeyCode.RightControl);
+                bool held = UnityEngine.Input.GetKey(KeyCode.LeftControl) || UnityEngine.Input.GetKey(KeyCode.RightControl);
+                bool pressed = UnityEngine.Input.GetKeyDown(KeyCode.LeftControl) || UnityEngine.Input.GetKeyDown(KeyCode.RightControl);
+                bool released = UnityEngine.Input.GetKeyUp(KeyCode.LeftControl) || UnityEngine.Input.GetKeyUp(KeyCode.RightControl);
                 foreach (PointerToggle toggle in Toggles)
                 {
                     toggle.Update(held, pressed, released, ForgeCore.Frame.UnscaledTime);
@@ -456,11 +456,11 @@ namespace ForgeUI
             _shown = show;
             // Read as !show || (!held && !up), so the release frame keeps _pressing for Clicked to
             // read; it clears the frame after.
-            if (!show || !Input.GetMouseButton(0) && !Input.GetMouseButtonUp(0))
+            if (!show || !UnityEngine.Input.GetMouseButton(0) && !UnityEngine.Input.GetMouseButtonUp(0))
             {
                 _pressing = false;
             }
-            else if (Input.GetMouseButtonDown(0))
+            else if (UnityEngine.Input.GetMouseButtonDown(0))
             {
                 // The press point is the position Move set earlier in this frame.
                 _pressing = true;
@@ -513,12 +513,12 @@ namespace ForgeUI
                 // screen at speed 1 moves 2 units per axis unit. The floor of 1 guards a zero
                 // width.
                 float scale = Speed * (right - left) / Math.Max(1, ForgeCore.Frame.ScreenWidth);
-                _x = Math.Clamp(_x + Input.GetAxisRaw("Mouse X") * scale, left, right);
-                _y = Math.Clamp(_y + Input.GetAxisRaw("Mouse Y") * scale, bottom, top);
+                _x = Math.Clamp(_x + UnityEngine.Input.GetAxisRaw("Mouse X") * scale, left, right);
+                _y = Math.Clamp(_y + UnityEngine.Input.GetAxisRaw("Mouse Y") * scale, bottom, top);
                 return;
             }
 
-            Vector3 mouse = Input.mousePosition;
+            Vector3 mouse = UnityEngine.Input.mousePosition;
             // An unmoved cursor leaves the position alone, so a Place or locked-phase position
             // holds until the mouse moves.
             if (mouse == _mouse)

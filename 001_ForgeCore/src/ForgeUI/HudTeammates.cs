@@ -267,7 +267,7 @@ public sealed class HudTeammates : HudWidget
             // Only tags placed Left are drawn in this row; a tag whose Read returns false is
             // hidden for this player.
             for (var t = 0; t < tags.Count; t++)
-                _tagShown[t] = tags[t].Place == TagPlace.Left
+                _tagShown[t] = tags[t].Place == TeammateTagPlace.Left
                     && tags[t].Read(r.Player, out _tags[t]);
             for (var t = 0; t < tags.Count; t++)
             {

@@ -286,7 +286,7 @@ public sealed class HudTimeline : HudWidget
 		}
 
 		// A wheel over the timeline seeks a second per notch.
-		float wheel = Input.mouseScrollDelta.y;
+		float wheel = UnityEngine.Input.mouseScrollDelta.y;
 		if (Busy && HudPointer.Shown && wheel != 0 && !_dragging)
 		{
 			// The sum is computed as long so that a backward scroll near the start clamps to 0

@@ -1,3 +1,4 @@
+using Gear;
 using UnityEngine;
 
 namespace ForgeUI

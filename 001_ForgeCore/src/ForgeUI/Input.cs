@@ -69,7 +69,7 @@ internal static class Input
 
     // Menus build and tear down often; routes are released by their owners
     // or pruned once their item is gone, so no delegate is held forever.
-    internal static RouteKey Route(CM_Item item, Action onClick, Action<bool>? onHover)
+    internal static RouteKey Route(CM_Item item, Action onClick, Action<bool>? onHover = null)
     {
         // The click patches are applied on first use.
         PatchGroups.Ensure(PatchGroup.Clicks);

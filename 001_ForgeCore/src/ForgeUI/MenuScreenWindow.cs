@@ -382,7 +382,7 @@ public sealed class MenuScreenWindow
             return false;
         }
 
-        Vector3 point = Input.mousePosition;
+        Vector3 point = UnityEngine.Input.mousePosition;
         // The pointer is unprojected at the row's own depth, so the world point lands on the row's
         // plane.
         float depth = camera.WorldToScreenPoint(row.transform.position).z;

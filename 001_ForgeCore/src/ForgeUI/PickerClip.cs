@@ -482,6 +482,42 @@ namespace ForgeUI
             return canvas;
         }
 
+        /// <summary>
+        /// Draws each tab of the window over the game's own: the current one lit, the others as plates. No tabs
+        /// takes the canvases down; a new header gets a canvas of its own.
+        /// </summary>
+        internal void Draw(CM_ScrollWindow window, string[] tabs, int current)
+        {
+            var headers = window.m_headers;
+            int count = headers == null ? 0 : System.Math.Min(tabs.Length, headers.Length);
+            // Canvases of headers that are gone or no longer tabs go first.
+            for (int i = _tabs.Count - 1; i >= 0; i--)
+            {
+                var (header, canvas) = _tabs[i];
+                if (i < count && header != null && !header.WasCollected && header.Pointer == headers[i].Pointer) continue;
+                canvas?.Destroy();
+                _tabs.RemoveAt(i);
+            }
+            for (int i = 0; i < count; i++)
+            {
+                var header = headers[i];
+                if (header == null || header.WasCollected) continue;
+                if (i == _tabs.Count) _tabs.Add((header, Make(header)));
+                var canvas = _tabs[i].Item2;
+                if (canvas == null || !canvas.Alive) continue;
+                bool on = i == current;
+                var box = MenuCanvas.BoxIn(header.transform, header.GetComponent<UnityEngine.BoxCollider2D>()
+                    ?? header.GetComponentInChildren<UnityEngine.BoxCollider2D>(true), new Rect(-80f, -20f, 160f, 40f));
+                float cut = box.height * 0.2f;
+                canvas.Begin();
+                canvas.Plate(box, cut, on ? MenuLook.Faded(MenuLook.Amber, 0.9f) : MenuLook.Bay);
+                canvas.Frame(box, cut, on ? MenuLook.Amber : MenuLook.LineMid);
+                canvas.Text(RichText.Plain(tabs[i]), box.center.x, box.center.y, box.height * 0.42f,
+                    on ? MenuLook.Ink : MenuLook.Text, HudAlign.Centre, box.width - 8f, false, true);
+                canvas.End();
+            }
+        }
+
         internal void Destroy()
         {
             // Entries may hold a null canvas, hence the conditional; clearing the list makes a

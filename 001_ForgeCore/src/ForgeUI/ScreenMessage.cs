@@ -24,7 +24,7 @@ public sealed class ScreenMessage
 
     public string Text => _text;
 
-    public static ScreenMessage Show(string text, float? seconds)
+    public static ScreenMessage Show(string text, float? seconds = null)
     {
         var data = new WardenObjectiveEventData
         {

@@ -321,7 +321,7 @@ namespace ForgeUI
         /// mod's words file. See ForgeUI.GearNames.Register.</summary>
         public static void GearText(UITexts texts, string find, string key)
         {
-            GearNames.Register(texts, find, key, aliasNames: false);
+            GearNames.Register(texts, find, key, byPacket: false);
         }
 
         /// <summary>Registers a gear name known as `packetName` under `key` in
@@ -329,7 +329,7 @@ namespace ForgeUI
         /// ForgeUI.GearNames.Register.</summary>
         public static void GearName(UITexts texts, string packetName, string key)
         {
-            GearNames.Register(texts, packetName, key, aliasNames: true);
+            GearNames.Register(texts, packetName, key, byPacket: true);
         }
 
         /// <summary>Registers the name shown for the gear `packetName`, asked

@@ -61,9 +61,9 @@ public delegate GameObject GearIconModel(Gear.GearIDRange gear, out string failu
 public enum HitKind : byte { Hit, Critical, Kill }
 public enum HudAlign : byte { Left, Centre, Right }
 public enum HudAnchor : byte { TopLeft, Top, TopRight, Left, Middle, Right, BottomLeft, Bottom, BottomRight }
-public enum HudBarStyle : byte { Cells, Hairline, Hatched }
+public enum HudBarStyle : byte { Cells, Hairline, Hatched, Classic }
 public enum HudKeyStyle : byte { Outline, Dark, Rounded }
-public enum HudPanelStyle : byte { Plate, Bare }
+public enum HudPanelStyle : byte { Plate, Bare, Classic }
 internal enum HudPart : byte { Inventory, Statusbar, Objective, Intel, Subtitles }
 public enum HudPlacedKind : byte { Text, Bar, Segments, Time }
 
@@ -104,7 +104,7 @@ public enum LayoutState : byte { Hidden, Placed, Collapsed, Unavailable, Free }
 public enum LobbyArea { Below, Right, Top }
 public enum LobbyWidth { Full, Half, Third }
 public enum MenuTone : byte { Bright, Dim, Alert, Warn, Mark }
-public enum MeterPulse : byte { Pulse, FlashThenSteady, None, FlashOnLoss }
+public enum MeterPulse : byte { Pulse, FlashThenSteady, None, FlashOnLoss, Critical }
 public enum MeterTone : byte { Normal, Warn, Critical }
 public enum NoticeTone : byte { Info, Good, Warn, Alert }
 [Flags]

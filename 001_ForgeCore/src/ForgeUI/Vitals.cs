@@ -179,7 +179,7 @@ public sealed class GameTeammates
     internal static PlayerHold HoldOf(Player.PlayerAgent agent) => Players.Motion(agent) switch
     {
         PlayerMotion.Stunned => PlayerHold.Stunned,
-        PlayerMotion.GrabbedByPrisoner or PlayerMotion.GrabbedByTentacle or PlayerMotion.GrabbedByPouncer => PlayerHold.Grabbed,
+        PlayerMotion.GrabbedByTrap or PlayerMotion.GrabbedByTank or PlayerMotion.GrabbedByPouncer => PlayerHold.Grabbed,
         _ => PlayerHold.None,
     };
 

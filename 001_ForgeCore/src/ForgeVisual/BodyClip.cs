@@ -121,7 +121,7 @@ public sealed class BodyClip
 
         var local = BodyConvert.IsLocal(agent);
         return new BodyClip(agent, rig, local, map,
-            options.PauseIk ? IkPause.Of(agent) : IkPause.None,
+            options.PauseIk ? IkPause.Of(agent, null) : IkPause.None,
             new OwnBodyOptions { HeadAndArms = false, KeepHead = !options.FirstPersonHead, Skip = options.FirstPersonSkip });
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace ForgeVisual;
 

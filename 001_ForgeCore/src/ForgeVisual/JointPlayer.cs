@@ -22,13 +22,13 @@ public sealed class JointPlayer
     private const float CaptureRate = 1f / 30f;
 
     private readonly Transform _root;
-    private readonly Transform[] _bone = new Transform[ClipRig.JointCount];
-    private readonly Quaternion[] _base = new Quaternion[ClipRig.JointCount];
-    private readonly System.Numerics.Quaternion[] _turn = new System.Numerics.Quaternion[ClipRig.JointCount];
-    private readonly Quaternion[] _clipWorld = new Quaternion[ClipRig.JointCount];
+    private readonly Transform[] _bone = new Transform[ClipRig.Count];
+    private readonly Quaternion[] _base = new Quaternion[ClipRig.Count];
+    private readonly System.Numerics.Quaternion[] _turn = new System.Numerics.Quaternion[ClipRig.Count];
+    private readonly Quaternion[] _clipWorld = new Quaternion[ClipRig.Count];
     private readonly List<Track> _tracks = new();
     private readonly List<int> _activeTracks = new();
-    private readonly float[] _covered = new float[ClipRig.JointCount];
+    private readonly float[] _covered = new float[ClipRig.Count];
 
     // The rest pose of the hip the body was bound in.
     private readonly Vector3 _restHip;
@@ -37,14 +37,14 @@ public sealed class JointPlayer
     // The pose each bone held before a clip first wrote it, restored when
     // the last track claiming it stops.
     private readonly IkPause _ik;
-    private readonly Quaternion[] _heldRotation = new Quaternion[ClipRig.JointCount];
-    private readonly Vector3[] _heldPosition = new Vector3[ClipRig.JointCount];
-    private readonly bool[] _held = new bool[ClipRig.JointCount];
+    private readonly Quaternion[] _heldRotation = new Quaternion[ClipRig.Count];
+    private readonly Vector3[] _heldPosition = new Vector3[ClipRig.Count];
+    private readonly bool[] _held = new bool[ClipRig.Count];
 
     // A bone being handed from one pose to another over HandoffSeconds.
-    private readonly Quaternion[] _from = new Quaternion[ClipRig.JointCount];
-    private readonly float[] _handAt = new float[ClipRig.JointCount];
-    private readonly bool[] _hand = new bool[ClipRig.JointCount];
+    private readonly Quaternion[] _from = new Quaternion[ClipRig.Count];
+    private readonly float[] _handAt = new float[ClipRig.Count];
+    private readonly bool[] _hand = new bool[ClipRig.Count];
     private const float HandoffSeconds = 0.15f;
     /// <summary>
     /// This is the number of bones with _hand set. Busy keeps the player in Active until it reaches
@@ -61,7 +61,7 @@ public sealed class JointPlayer
         _root = root;
         _restHip = restHip;
         _legHeight = legHeight;
-        for (var i = 0; i < ClipRig.JointCount; i++)
+        for (var i = 0; i < ClipRig.Count; i++)
         {
             _bone[i] = bone[i];
             _base[i] = align[i];
@@ -102,8 +102,8 @@ public sealed class JointPlayer
             return null;
         }
         var root = animator.transform;
-        var bone = new Transform[ClipRig.JointCount];
-        for (var i = 0; i < ClipRig.JointCount; i++)
+        var bone = new Transform[ClipRig.Count];
+        for (var i = 0; i < ClipRig.Count; i++)
         {
             // The first 20 joints take their fallback name from the humanoid bone, and the rest
             // from the clip joint name with its first letter upper-cased. Humanoid is indexed for
@@ -119,9 +119,9 @@ public sealed class JointPlayer
     // A body whose joints a map names by path.
     internal static JointPlayer Bind(Transform root, RigMap map, Func<Transform[], IkPause> ik, string label)
     {
-        var bone = new Transform[ClipRig.JointCount];
+        var bone = new Transform[ClipRig.Count];
         var missing = "";
-        for (var i = 0; i < ClipRig.JointCount; i++)
+        for (var i = 0; i < ClipRig.Count; i++)
         {
             var path = map.PathOf(i);
             if (path == null)
@@ -162,10 +162,10 @@ public sealed class JointPlayer
         // Every bone takes its rest from whichever renderer's bind pose binds it.
         var rest = BodyConvert.BindRest(root, root);
         var missing3 = "";
-        var ok = new bool[ClipRig.JointCount];
-        var pos3 = new System.Numerics.Vector3[ClipRig.JointCount];
-        var rot3 = new System.Numerics.Quaternion[ClipRig.JointCount];
-        for (var joint = 0; joint < ClipRig.JointCount; joint++)
+        var ok = new bool[ClipRig.Count];
+        var pos3 = new System.Numerics.Vector3[ClipRig.Count];
+        var rot3 = new System.Numerics.Quaternion[ClipRig.Count];
+        for (var joint = 0; joint < ClipRig.Count; joint++)
         {
             if (bone[joint] == null)
                 continue;
@@ -195,11 +195,11 @@ public sealed class JointPlayer
             RigMap.TurnAround(ok, pos3, rot3);
         // A bone carries one clip joint -- one retarget, one turn, one base.
         var names = "";
-        for (var joint = 0; joint < ClipRig.JointCount; joint++)
+        for (var joint = 0; joint < ClipRig.Count; joint++)
         {
             if (bone[joint] == null)
                 continue;
-            for (var other = joint + 1; other < ClipRig.JointCount; other++)
+            for (var other = joint + 1; other < ClipRig.Count; other++)
                 if (bone[other] != null && bone[other].Pointer == bone[joint].Pointer)
                     names += " The joints " + ClipRig.Names[joint] + " and " + ClipRig.Names[other] +
                              " are one bone.";
@@ -222,8 +222,8 @@ public sealed class JointPlayer
         }
         RigMap.DropBrokenFingers(ok, bone);
         var aligns = JointRetarget.Aligned(ok, pos3, rot3);
-        var align = new Quaternion[ClipRig.JointCount];
-        for (var j = 0; j < ClipRig.JointCount; j++)
+        var align = new Quaternion[ClipRig.Count];
+        for (var j = 0; j < ClipRig.Count; j++)
             align[j] = BodyConvert.U(aligns[j]);
         // The leg height: the hip's rest above the feet.
         var sum = 0f;
@@ -299,7 +299,7 @@ public sealed class JointPlayer
         // joints past the clip's count.
         mask.Resolve(track.Mask, UnderPath);
         var claimed = false;
-        for (var j = 0; j < ClipRig.JointCount; j++)
+        for (var j = 0; j < ClipRig.Count; j++)
         {
             // A bone with no transform, or one the clip carries no relation
             // for, cannot be played: it stays at its held pose.
@@ -312,7 +312,7 @@ public sealed class JointPlayer
         // Take every claimed bone into this player's hold before the first
         // pose writes it, so stopping reaches a bone only that clip held --
         // an older clip may still claim it, which keeps that clip's hand.
-        for (var j = 0; j < ClipRig.JointCount; j++)
+        for (var j = 0; j < ClipRig.Count; j++)
         {
             if (track.Mask[j] <= 0f)
                 continue;
@@ -356,7 +356,7 @@ public sealed class JointPlayer
         if (!Reports || !ForgeCore.Recording.Watched || track.Clip.Name.Length == 0)
             return;
         var anchor = ForgeCore.Recording.Anchor(_root);
-        if (anchor.Kind == ForgeCore.ShownAnchorKind.Untracked)
+        if (anchor.Kind == ForgeCore.AnchorKind.World)
             return;
         track.Reported = true;
         var start = new ShownPose(ShownPoseKind.Start, anchor, slot,
@@ -456,9 +456,9 @@ public sealed class JointPlayer
         var frames = Math.Max(2, Mathf.CeilToInt(clip.length / rate) + 1);
         // Only the first 20 joints, the body joints without the fingers, are captured.
         var joints = 20;
-        var heldRotation = new Quaternion[ClipRig.JointCount];
-        var heldPosition = new Vector3[ClipRig.JointCount];
-        for (var j = 0; j < ClipRig.JointCount; j++)
+        var heldRotation = new Quaternion[ClipRig.Count];
+        var heldPosition = new Vector3[ClipRig.Count];
+        for (var j = 0; j < ClipRig.Count; j++)
             if (_bone[j] is { } bone)
             {
                 heldRotation[j] = bone.localRotation;
@@ -499,7 +499,7 @@ public sealed class JointPlayer
             var height = carried.y * (ClipRig.LegHeight / _legHeight);
             hips[t] = new System.Numerics.Vector3(0f, height, 0f);
         }
-        for (var j = 0; j < ClipRig.JointCount; j++)
+        for (var j = 0; j < ClipRig.Count; j++)
             if (_bone[j] is { } bone)
             {
                 bone.localRotation = heldRotation[j];
@@ -567,7 +567,7 @@ public sealed class JointPlayer
         var track = _tracks[slot];
         // CopyTo throws if the span holds more than JointCount weights. A shorter span leaves the
         // remaining entries as they were.
-        weights.CopyTo(track.Weights ??= new float[ClipRig.JointCount]);
+        weights.CopyTo(track.Weights ??= new float[ClipRig.Count]);
         track.UsesWeights = true;
     }
 
@@ -597,7 +597,7 @@ public sealed class JointPlayer
         }
         else
             HoldIk();
-        for (var j = 0; j < ClipRig.JointCount; j++)
+        for (var j = 0; j < ClipRig.Count; j++)
         {
             // A bone another track still covers keeps its held pose stored for that track's stop.
             if (!_held[j] || _covered[j] > 0f)
@@ -633,7 +633,7 @@ public sealed class JointPlayer
     {
         Array.Clear(_covered);
         foreach (var slot in _activeTracks)
-            for (var j = 0; j < ClipRig.JointCount; j++)
+            for (var j = 0; j < ClipRig.Count; j++)
                 _covered[j] = Mathf.Max(_covered[j], _tracks[slot].Mask[j]);
         _ik.Hold(_covered);
     }
@@ -760,7 +760,7 @@ public sealed class JointPlayer
     {
         if (_handing == 0)
             return;
-        for (var j = 0; j < ClipRig.JointCount; j++)
+        for (var j = 0; j < ClipRig.Count; j++)
         {
             if (!_hand[j])
                 continue;
@@ -837,7 +837,7 @@ public sealed class JointPlayer
         internal JointClip Clip;
         internal float Start;
         internal float Weight;
-        internal readonly float[] Mask = new float[ClipRig.JointCount];
+        internal readonly float[] Mask = new float[ClipRig.Count];
         internal float Began;
         internal float FadeIn;
         internal float FadeOut;

@@ -2,6 +2,10 @@ using System;
 using ForgeCore;
 using UnityEngine;
 using UnityEngine.Rendering;
+using Il2CppMesh = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UnityEngine.Vector3>;
+using Il2CppUV = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UnityEngine.Vector2>;
+using Il2CppColors = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UnityEngine.Color32>;
+using Il2CppTriangles = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>;
 
 namespace ForgeVisual;
 

@@ -1,3 +1,4 @@
+using AssetShards;
 using ForgeCore;
 using GameData;
 using UnityEngine;

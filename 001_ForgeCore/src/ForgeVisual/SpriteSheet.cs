@@ -174,6 +174,17 @@ public sealed class SpriteSheet
             return _cells = made;
         }
     }
+
+    /// <summary>
+    /// The material its sprites are drawn with in <paramref name="blend"/>, made on first use and again if the
+    /// engine collected it. Null while the particle shader cannot be had.
+    /// </summary>
+    internal Material Material(FxBlend blend)
+    {
+        if (blend == FxBlend.Additive)
+            return _additive != null && !_additive.WasCollected ? _additive : _additive = Shaders.Make(Texture, blend, Name + " additive");
+        return _alpha != null && !_alpha.WasCollected ? _alpha : _alpha = Shaders.Make(Texture, blend, Name + " alpha");
+    }
 }
 
 /// <summary>
@@ -437,7 +448,7 @@ public static class SpritePool
         if (!Ready() || s.Sheet == null) return Sprite.None;
         // reused means a live sprite was pushed out of this slot. It is hidden and its OnEnd is
         // never run.
-        int slot = Book.Take(s.Priority, attached: false, out bool reused);
+        int slot = Book.Take(s.Priority, pinned: false, out bool reused);
         if (slot < 0) return Sprite.None;
 
         SpriteParticle p = All[slot];
@@ -459,7 +470,7 @@ public static class SpritePool
     {
         if (!Ready() || s.Sheet == null) return Sprite.None;
         // An attached sprite asks with the highest priority there is.
-        int slot = Book.Take(int.MaxValue, attached: true, out bool reused);
+        int slot = Book.Take(int.MaxValue, pinned: true, out bool reused);
         if (slot < 0) return Sprite.None;
 
         SpriteParticle p = All[slot];

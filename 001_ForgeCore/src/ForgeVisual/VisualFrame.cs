@@ -24,6 +24,8 @@ internal static class VisualFrame
         try { Chains.TickAll(); } catch (Exception ex) { Scene.StepFailed("chain physics", ex); }
         try { FirstPersonArms.TickAll(); } catch (Exception ex) { Scene.StepFailed("first-person arms", ex); }
         try { FirstPersonWear.TickAll(); } catch (Exception ex) { Scene.StepFailed("first-person wear", ex); }
+        // Drawn once everything held has been placed for the frame, so batches under a held item follow it.
+        try { InstancedMeshBatches.Draw(); } catch (Exception ex) { Scene.StepFailed("instanced meshes", ex); }
         // CameraFacing.NewFrame runs without a try, and only after the pose, chain and
         // first-person steps; the outline tick follows it.
         CameraFacing.NewFrame();

@@ -83,7 +83,7 @@ internal sealed class ZoneMesh : IDisposable
                 }
             }
         }
-        else if (shape == ZoneShape.Box)
+        else if (shape == ZoneShape.Cube)
         {
             for (int i = 0; i < 8; i++)
             {

@@ -100,7 +100,7 @@ public sealed class ZoneVolume : IDisposable
                 else
                 {
                     // Triangles come from an explicit mesh rather than a primitive.
-                    _volume = ZoneMesh.Create(shape, flatten: false);
+                    _volume = ZoneMesh.Create(shape, disc: false);
                     _body.AddComponent<MeshFilter>().sharedMesh = _volume.Mesh;
                     if (_sensor)
                     {
@@ -119,7 +119,7 @@ public sealed class ZoneVolume : IDisposable
                     renderer.sharedMaterial = _material;
                     if (_sensor)
                     {
-                        _disc = ZoneMesh.Create(shape, flatten: true);
+                        _disc = ZoneMesh.Create(shape, disc: true);
                         _discObject = new GameObject("ground disc");
                         _discObject.transform.SetParent(_root.transform, false);
                         // Just above the floor, clear of its surface.

@@ -20,4 +20,6 @@ public class ChainedPuzzleInstance : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AttemptInteract(eChainedPuzzleInteraction interaction) => Interactions.Add(interaction);
+
+    public CellSoundPlayer m_sound;
 }

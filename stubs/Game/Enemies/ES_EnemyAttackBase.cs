@@ -22,4 +22,13 @@ public class ES_EnemyAttackBase : Il2CppSystem.Object
         AnimIndex = animIndex;
         Attacking = true;
     }
+
+    /// <summary>The attack the master started last.</summary>
+    public pES_EnemyAttackData StartData;
+
+    public void RecieveAttackStart(pES_EnemyAttackData data)
+    {
+        StartData = data;
+        Attacking = true;
+    }
 }

@@ -9,4 +9,12 @@ public class CheckpointManager : Il2CppSystem.Object
 
     /// <summary>The checkpoint's synced state.</summary>
     public CheckpointStateReplicator m_stateReplicator;
+
+    public static CheckpointUsageType CheckpointUsage;
+
+    public enum CheckpointUsageType
+    {
+        NoCheckpoint,
+        Checkpoint,
+    }
 }

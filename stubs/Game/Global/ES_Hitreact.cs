@@ -12,4 +12,12 @@ public class ES_Hitreact : Il2CppSystem.Object
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoHitReact() => Reactions++;
+
+    public Enemies.pES_HitreactData Data;
+
+    public void RecieveStateData(Enemies.pES_HitreactData data)
+    {
+        Data = data;
+        Reactions++;
+    }
 }

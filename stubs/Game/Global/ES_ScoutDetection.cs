@@ -11,4 +11,8 @@ public class ES_ScoutDetection : Il2CppSystem.Object
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CommonEnter() => Entered = true;
+
+    public ScoutAntennaDetection m_antennaDetection;
+
+    public void SpawnAntennaDetection() => m_antennaDetection ??= new ScoutAntennaDetection();
 }

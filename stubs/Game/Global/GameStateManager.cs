@@ -6,4 +6,10 @@ public class GameStateManager : Il2CppSystem.Object
     public GameStateManager() : base(0) { }
 
     public static eGameStateName CurrentStateName;
+
+    public static bool IsReady;
+
+    public static bool EveryoneReady;
+
+    public static bool IsEveryoneReady(bool includeBots) => EveryoneReady;
 }

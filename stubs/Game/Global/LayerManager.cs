@@ -11,4 +11,18 @@ public class LayerManager : Il2CppSystem.Object
     }
 
     public static int MASK_UNITY_NAVMESH_GENERATION;
+
+    public static int MASK_WORLD;
+
+    public static int MASK_EXPLOSION_BLOCKERS;
+
+    public static int MASK_AGENT;
+
+    public static int MASK_ENEMY;
+
+    public static int MASK_ENEMY_DAMAGABLE;
+
+    public static int MASK_EXPLOSION_TARGETS;
+
+    public static int MASK_BULLETWEAPON_RAY;
 }

@@ -20,4 +20,18 @@ public class PUI_GameObjectives : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnLevelCleanup() => Progression.Clear();
+
+    /// <summary>The objectives' heading.</summary>
+    public TMPro.TextMeshPro m_header;
+    /// <summary>Each layer's tag, main and sub text, main, secondary and overload in order.</summary>
+    public TMPro.TextMeshPro[] m_layerTag = new TMPro.TextMeshPro[3];
+    public TMPro.TextMeshPro[] m_layerMain = new TMPro.TextMeshPro[3];
+    public TMPro.TextMeshPro[] m_layerSub = new TMPro.TextMeshPro[3];
+    /// <summary>Each layer's status, by its value.</summary>
+    public int[] m_layerStatus = new int[3];
+    public TMPro.TextMeshPro m_timerTitle;
+    public TMPro.TextMeshPro m_timerText;
+    /// <summary>How many players are looking at the map, and the prompt shown meanwhile.</summary>
+    public int m_mapViewers;
+    public string m_mapPrompt = "";
 }

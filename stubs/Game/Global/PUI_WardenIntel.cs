@@ -25,4 +25,29 @@ public class PUI_WardenIntel : MonoBehaviour
         SubObjective = isAdditional ? lastSubObj + newSubObj : newSubObj;
         Priority = true;
     }
+
+    /// <summary>The panel's text, and the fade-out the last message started; null while the panel is hidden.</summary>
+    public TMPro.TextMeshPro m_intelText;
+    public Coroutine m_disableCoroutine;
+
+    /// <summary>Whether the panel is up.</summary>
+    public bool IsVisible => gameObject.activeSelf && m_disableCoroutine != null;
+
+    /// <summary>Shows a message for some seconds: the panel comes up and a new fade-out starts.</summary>
+    public void ShowIntel(string text, float seconds)
+    {
+        gameObject.SetActive(true);
+        SetIntelText(text);
+        m_disableCoroutine = new Coroutine();
+        HideAt = Time.time + seconds;
+    }
+
+    /// <summary>When the fade-out takes the panel down.</summary>
+    public float HideAt;
+
+    /// <summary>Writes the panel's text in place; the fade-out keeps running.</summary>
+    public void SetIntelText(string text)
+    {
+        if (m_intelText != null) m_intelText.text = text;
+    }
 }

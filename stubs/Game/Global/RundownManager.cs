@@ -28,4 +28,49 @@ public class RundownManager : Il2CppSystem.Object
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void OnExpeditionEnded(ExpeditionEndState endState) => LastEndState = endState;
+
+    /// <summary>The active expedition's data; a test sets it.</summary>
+    public static GameData.ExpeditionInTierData ActiveExpedition;
+
+    public static pActiveExpedition ActiveExpeditionData;
+
+    public static string ActiveExpeditionUniqueKey;
+
+    public static string ActiveRundownKey;
+
+    public static bool RundownProgressionReady;
+
+    /// <summary>Local rundown keys by rundown id; a test fills it.</summary>
+    public static readonly Dictionary<uint, string> LocalRundownKeys = new();
+
+    public static pActiveExpedition GetActiveExpeditionData() => ActiveExpeditionData;
+
+    public static string GetLocalRundownKey(uint rundownId) => "Local_" + rundownId;
+
+    public static bool TryGetIdFromLocalRundownKey(string key, out uint rundownId)
+    {
+        rundownId = 0;
+        return key != null && key.StartsWith("Local_") && uint.TryParse(key.Substring(6), out rundownId);
+    }
+
+    public static string GetRundownProgressionExpeditionKey(eRundownTier tier, int expeditionIndex) => tier + "_" + expeditionIndex;
+
+    public static bool HasSecondaryLayer(GameData.ExpeditionInTierData expedition) => expedition?.SecondaryLayerEnabled == true;
+
+    public static bool HasThirdLayer(GameData.ExpeditionInTierData expedition) => expedition?.ThirdLayerEnabled == true;
+
+    public static bool HasAllCompletetionPossibility(GameData.ExpeditionInTierData expedition) => HasSecondaryLayer(expedition) || HasThirdLayer(expedition);
+
+    /// <summary>The progression this manager was handed last.</summary>
+    public DropServer.DropServerManager.RundownProgressionResponse Progression;
+
+    public void SetPlayerRundownProgression(DropServer.DropServerManager.RundownProgressionResponse response) => Progression = response;
+
+    public void RequestRundownProgressionUpdate() => UpdateRundownProgression(ActiveRundownKey, true);
+
+    public bool TrySetActiveExpedition(pActiveExpedition data)
+    {
+        ActiveExpeditionData = data;
+        return ActiveExpedition != null;
+    }
 }

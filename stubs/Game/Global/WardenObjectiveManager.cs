@@ -16,4 +16,6 @@ public class WardenObjectiveManager : Il2CppSystem.Object
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CheckExpeditionSuccess() => ObjectivesDone;
+
+    public static pWardenObjectiveState CurrentState;
 }

@@ -1,7 +1,6 @@
 // Stand-in for the game's focus states (eFocusState), written from ForgeCore's callers.
 public enum eFocusState
 {
-    None,
     FPS,
     StateGame,
     ComputerTerminal,

@@ -5,4 +5,7 @@ public struct pActiveExpedition
     public eRundownKey rundownType;
     public eRundownTier tier;
     public int expeditionIndex;
+
+    public int hostIDSeed;
+    public int sessionSeed;
 }

@@ -9,4 +9,9 @@ public class Global : Il2CppSystem.Object
 
     /// <summary>The rundown the game loads.</summary>
     public static uint RundownIdToLoad;
+
+    /// <summary>The rundowns on offer; a test fills it.</summary>
+    public static Il2CppSystem.Collections.Generic.List<uint> ActiveRundownIds = new();
+
+    public static bool UseLocalRundownOverride;
 }

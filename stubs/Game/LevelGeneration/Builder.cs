@@ -14,4 +14,45 @@ public class Builder : Il2CppSystem.Object
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void OnLevelCleanup() => LevelCleanups++;
-}
+
+    /// <summary>The built level; null outside a level, a test sets it.</summary>
+    public static LG_Floor CurrentFloor;
+
+    public static uint BuildSeed;
+
+    public static SeedRandom HostIDSeedRandom;
+
+    public static SeedRandom SessionSeedRandom;
+
+    public static LevelChecksum CombinedCheckSum;
+
+    public static LevelExpedition LevelGenExpedition;
+
+    /// <summary>A seeded random source.</summary>
+    public class SeedRandom : Il2CppSystem.Object
+    {
+        public SeedRandom(nint pointer) : base(pointer) { }
+        public SeedRandom() : base(0) { }
+
+        public int Seed;
+    }
+
+    /// <summary>The level's combined checksum.</summary>
+    public class LevelChecksum : Il2CppSystem.Object
+    {
+        public LevelChecksum(nint pointer) : base(pointer) { }
+        public LevelChecksum() : base(0) { }
+
+        public ulong Checksum;
+    }
+
+    /// <summary>The expedition the level was built for.</summary>
+    public class LevelExpedition : Il2CppSystem.Object
+    {
+        public LevelExpedition(nint pointer) : base(pointer) { }
+        public LevelExpedition() : base(0) { }
+
+        public uint Checksum;
+
+        public uint GetChecksum() => Checksum;
+    }}

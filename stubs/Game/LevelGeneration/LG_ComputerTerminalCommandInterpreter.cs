@@ -14,4 +14,39 @@ public class LG_ComputerTerminalCommandInterpreter : Il2CppSystem.Object
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReceiveCommand(TERM_Command cmd, string inputLine, string param1, string param2) => Received.Add((cmd, inputLine));
+
+    /// <summary>The lines on the screen, oldest first.</summary>
+    public Il2CppSystem.Collections.Generic.List<string> m_screenBuffer = new();
+
+    public int m_maxLines = 20;
+
+    /// <summary>The typed line the screen shows.</summary>
+    public string ScreenLine = "";
+
+    public void AddOutput(TerminalLineType type, string line, float time) => m_screenBuffer.Add(line);
+
+    public void AddOutput(string line, bool spacing) => m_screenBuffer.Add(line);
+
+    public void UpdateTerminalScreen(string inputLine) => ScreenLine = inputLine;
+
+    public void ClearOutputQueueAndScreenBuffer() => m_screenBuffer.Clear();
+
+    /// <summary>The line split into screen rows of at most 60 characters.</summary>
+    public List<TerminalLine> GetLinebreakedLines(string line, int indent, bool extraSpacing)
+    {
+        var rows = new List<TerminalLine>();
+        for (var start = 0; start < line.Length || start == 0; start += 60)
+        {
+            rows.Add(new TerminalLine { Text = line.Substring(start, System.Math.Min(60, line.Length - start)) });
+            if (line.Length == 0) break;
+        }
+
+        return rows;
+    }
+
+    /// <summary>One screen row.</summary>
+    public struct TerminalLine
+    {
+        public string Text;
+    }
 }

@@ -15,4 +15,10 @@ public class LG_WeakDoor : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSyncDoorStateChange(pDoorState state, bool isRecall) => State = state;
+
+    public float m_healthMax = 100f;
+
+    public bool Destroyed;
+
+    public void OnSyncDoorGotDestroyed(float damage, bool destroyedByEnemy, bool isRecall, Agents.Agent source) => Destroyed = true;
 }

@@ -5,4 +5,6 @@ namespace LevelGeneration;
 public struct pPickupItemState
 {
     public ePickupItemStatus status;
+
+    public pPickupPlacement placement;
 }

@@ -5,4 +5,15 @@ public enum Language
 {
     InvalidLanguage,
     English,
+    French,
+    Italian,
+    German,
+    Spanish,
+    Russian,
+    Portuguese_Brazil,
+    Polish,
+    Japanese,
+    Korean,
+    ChineseTraditional,
+    ChineseSimplified,
 }

@@ -21,4 +21,7 @@ public class SNet_Player : Il2CppSystem.Object
     public int Slot = -1;
 
     public int PlayerSlotIndex() => Slot;
+
+    /// <summary>The player's slot colour.</summary>
+    public UnityEngine.Color PlayerColor = UnityEngine.Color.white;
 }

@@ -1,5 +1,6 @@
 // Stand-in for Il2CppSystem.Action and Action<...>, written from ForgeCore's callers: a managed delegate converts
-// to one (as Il2CppInterop's implicit conversions do), and Invoke calls it.
+// to one (as Il2CppInterop's implicit conversions do), Invoke calls it, and + and - combine and remove (so += and -=
+// work on the game's events).
 using Il2CppInterop.Runtime;
 
 namespace Il2CppSystem;
@@ -31,6 +32,10 @@ public class Action<T> : MulticastDelegate
 
     public static implicit operator Action<T>(System.Action<T> managed) =>
         managed == null ? null : DelegateSupport.ConvertDelegate<Action<T>>(managed);
+
+    public static Action<T> operator +(Action<T> a, Action<T> b) => (Action<T>)Combine(a, b);
+
+    public static Action<T> operator -(Action<T> a, Action<T> b) => (Action<T>)Remove(a, b);
 }
 
 public class Action<T1, T2> : MulticastDelegate
@@ -43,4 +48,8 @@ public class Action<T1, T2> : MulticastDelegate
 
     public static implicit operator Action<T1, T2>(System.Action<T1, T2> managed) =>
         managed == null ? null : DelegateSupport.ConvertDelegate<Action<T1, T2>>(managed);
+
+    public static Action<T1, T2> operator +(Action<T1, T2> a, Action<T1, T2> b) => (Action<T1, T2>)Combine(a, b);
+
+    public static Action<T1, T2> operator -(Action<T1, T2> a, Action<T1, T2> b) => (Action<T1, T2>)Remove(a, b);
 }

@@ -10,4 +10,13 @@ public class UnityEvent : Il2CppSystem.Object
     public UnityEvent() : this(0)
     {
     }
+
+    private System.Action _listeners;
+
+    public void AddListener(System.Action call) => _listeners += call;
+
+    public void RemoveListener(System.Action call) => _listeners -= call;
+
+    /// <summary>Runs the listeners added.</summary>
+    public void Invoke() => _listeners?.Invoke();
 }

@@ -33,4 +33,7 @@ public class Dictionary<TKey, TValue> : Object
     public void Clear() => _items.Clear();
 
     public System.Collections.Generic.Dictionary<TKey, TValue>.Enumerator GetEnumerator() => _items.GetEnumerator();
+
+    /// <summary>The values, in the dictionary's order.</summary>
+    public System.Collections.Generic.Dictionary<TKey, TValue>.ValueCollection Values => _items.Values;
 }

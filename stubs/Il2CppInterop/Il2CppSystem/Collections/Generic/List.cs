@@ -30,6 +30,8 @@ public class List<T> : Object
 
     public void RemoveAt(int index) => _items.RemoveAt(index);
 
+    public void RemoveRange(int index, int count) => _items.RemoveRange(index, count);
+
     public void Clear() => _items.Clear();
 
     public bool Contains(T item) => _items.Contains(item);

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using CellMenu;
+using ForgeUI.Internal;
+using SNetwork;
+
+namespace ForgeUI;
+
+/// <summary>
+/// One mod's surface of the kit (UIKit.Mod): its words, and what it puts into the game's menus, lobby and HUD,
+/// each under a name of its own that the mod's id makes unique.
+/// </summary>
+public sealed class UIKitMod
+{
+    private UITexts? _texts;
+
+    internal UIKitMod(string id) => Id = id;
+
+    /// <summary>The mod's id, its BepInEx GUID.</summary>
+    public string Id { get; }
+
+    /// <summary>The mod's words: its language files in the lang folder beside its plugin file.</summary>
+    public UITexts Texts => _texts ??= Language.ForPlugin(Id);
+
+    /// <summary>The text of a key of the mod's words in the language shown, with {0}, {1} ... filled from args.</summary>
+    public string Text(string key, params object[] args) => Texts.Text(key, args);
+
+    /// <summary>
+    /// The full id of one of the mod's things, a noun (a "banner", a "lobby button" ...) by the name given; null,
+    /// with the reason logged, when the name cannot be used.
+    /// </summary>
+    internal string Full(string name, string noun)
+    {
+        var problem = ModIds.Problem(name, noun + " name");
+        if (problem == null) return ModIds.Join(Id, name);
+        Plugin.Error("ui-name-refused", $"{Id}: {problem}; nothing is added.");
+        return null;
+    }
+
+    /// <summary>
+    /// A button on each lobby bar that calls onClick with the bar pressed on. Null when it was refused
+    /// ("ui-lobby-button-not-added").
+    /// </summary>
+    public LobbyButton AddLobbyButton(string name, UIText title, Action<CM_PlayerLobbyBar> onClick)
+    {
+        if (onClick == null) throw new ArgumentNullException(nameof(onClick));
+        var id = Full(name, "lobby button");
+        return id == null ? null : LobbyButtons.Add(new LobbyButton(this, id, title, onClick));
+    }
+
+    /// <summary>
+    /// A row of up to max glanceable items under each player's APPAREL button, asked of items for each player. Null
+    /// when it was refused ("ui-lobby-strip-not-added").
+    /// </summary>
+    public LobbyStrip AddLobbyStrip(string name, Func<SNet_Player, IReadOnlyList<LobbyStripItem>> items, int max = 6)
+    {
+        if (items == null) throw new ArgumentNullException(nameof(items));
+        if (max < 1) throw new ArgumentOutOfRangeException(nameof(max));
+        var id = Full(name, "lobby strip");
+        if (id == null) return null;
+        var strip = new LobbyStrip(id, this, items, max);
+        return LobbyStrips.Add(strip) ? strip : null;
+    }
+
+    /// <summary>
+    /// Rows on one of the game's settings pages, under the mod's name; onReset runs when the player resets the
+    /// page. False when they were refused. Add them in the plugin's Load, before the game builds its pages.
+    /// </summary>
+    public bool AddSettings(string name, SettingsBlock block, IReadOnlyList<SettingsRow> rows, Action onReset = null)
+    {
+        var id = Full(name, "settings rows");
+        return id != null && SettingsPages.AddRows(this, id, block, rows, onReset);
+    }
+
+    /// <summary>A button on the main menu's bar that opens a screen of the mod's, built by build each time it opens.</summary>
+    public MenuBarButton AddMenuButton(string name, UIText title, Action<MenuScreen> build)
+    {
+        if (build == null) throw new ArgumentNullException(nameof(build));
+        var id = Full(name, "menu button");
+        return id == null ? null : MenuBar.Add(new MenuBarButton(this, id, title, build));
+    }
+
+    /// <summary>
+    /// An action bound to a key the player can change on the key-mapping page: nameKey names it in the mod's
+    /// words (nameKey + ".tip" is its tooltip), groupKey the group it is listed under. Register it in the plugin's
+    /// Load.
+    /// </summary>
+    public KeyAction AddKey(string name, string nameKey, KeyChord key, KeyMode mode = KeyMode.Press,
+        KeyModes allowed = KeyModes.All, string groupKey = "")
+    {
+        var id = Full(name, "key action");
+        return id == null ? null : KeyBinds.Add(this, id, nameKey ?? name, key, mode, allowed, groupKey ?? "");
+    }
+
+    /// <summary>
+    /// Asks the player a yes-or-no question; answered hears the answer. Questions wait their turn; yes and no
+    /// replace the answers' words.
+    /// </summary>
+    public void Confirm(UIText title, UIText body, Action<ConfirmAnswer> answered, UIText yes = null, UIText no = null)
+    {
+        if (answered == null) throw new ArgumentNullException(nameof(answered));
+        ConfirmDialogs.Ask(new ConfirmQuestion(this, title, body, answered, yes, no));
+    }
+
+    /// <summary>A pack of the mod's icons, under a pack name it claims for itself (refused claims are logged by the book).</summary>
+    public IconPack Icons(string pack)
+    {
+        UIKitIcons.Book.ClaimPack(pack, Id);
+        return new IconPack(this, pack);
+    }
+
+    /// <summary>A centre-screen banner of the mod's; a higher priority shows over a lower one.</summary>
+    public HudBanner Banner(string name, int priority = 0) => BannerView.Register(this, name, priority);
+
+    /// <summary>A tag on teammates' markers, read for each teammate. Null when it was refused.</summary>
+    public TeammateTagSource AddTeammateTag(string name, Func<SNet_Player, TeammateTag> read,
+        TeammateTagPlace place = TeammateTagPlace.Overhead)
+    {
+        if (read == null) throw new ArgumentNullException(nameof(read));
+        var id = Full(name, "teammate tag");
+        return id == null ? null : TeammateTags.Add(new TeammateTagSource(id, read, place));
+    }
+}

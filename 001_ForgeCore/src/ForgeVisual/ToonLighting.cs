@@ -1,0 +1,8 @@
+namespace ForgeVisual;
+
+/// <summary>The rendering path a toon material is made for.</summary>
+public enum ToonLighting
+{
+    Forward,
+    Deferred,
+}

@@ -1,0 +1,21 @@
+// Stand-in for the game's CM_PageStart, written from ForgeCore's callers.
+namespace CellMenu;
+
+
+/// <summary>The start page.</summary>
+public class CM_PageStart : UnityEngine.MonoBehaviour
+{
+    public CM_PageStart(nint pointer) : base(pointer)
+    {
+    }
+
+    public CM_PageStart() : base(0)
+    {
+    }
+
+    public bool m_ready;
+
+    public bool StartPressed { get; private set; }
+
+    public void EXT_PressStart() => StartPressed = true;
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's ImpactDirection, written from ForgeCore's callers.
+namespace CharacterDestruction;
+
+public enum ImpactDirection
+{
+}

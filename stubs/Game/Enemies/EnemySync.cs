@@ -1,0 +1,25 @@
+// Stand-in for the game's EnemySync, written from ForgeCore's callers.
+using System.Runtime.CompilerServices;
+
+namespace Enemies;
+
+/// <summary>Syncs an enemy's spawn and despawn.</summary>
+public class EnemySync : Il2CppSystem.Object
+{
+    public EnemySync(nint pointer) : base(pointer) { }
+    public EnemySync() : base(0) { }
+
+    /// <summary>The spawn data it last spawned with, and whether it is spawned.</summary>
+    public pEnemySpawnData SpawnData;
+    public bool Spawned;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawn(pEnemySpawnData spawnData)
+    {
+        SpawnData = spawnData;
+        Spawned = true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDespawn() => Spawned = false;
+}

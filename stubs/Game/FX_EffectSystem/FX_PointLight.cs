@@ -1,0 +1,38 @@
+// Stand-in for the game's pooled point light record (FX_EffectSystem.FX_PointLight), written from ForgeCore's
+// callers: what is set on it is held; nothing is lit.
+using UnityEngine;
+
+namespace FX_EffectSystem;
+
+public class FX_PointLight : Il2CppSystem.Object
+{
+    public FX_PointLight(nint pointer) : base(pointer)
+    {
+    }
+
+    public FX_PointLight()
+    {
+    }
+
+    /// <summary>Whether the engine's pool has handed it out and not taken it back.</summary>
+    public bool m_isInUse;
+
+    public float m_intensity;
+
+    public Vector3 m_position;
+
+    public Color m_color;
+
+    public float m_range;
+
+    /// <summary>How often the light's data and transform were pushed, for a test to read.</summary>
+    public int m_dataUpdates, m_transformUpdates;
+
+    public void SetColor(Color color) => m_color = color;
+
+    public void SetRange(float range) => m_range = range;
+
+    public void UpdateData() => m_dataUpdates++;
+
+    public void UpdateTransform() => m_transformUpdates++;
+}

@@ -1,0 +1,17 @@
+// Stand-in for the game's MWS_Push, written from ForgeCore's callers.
+using System.Runtime.CompilerServices;
+
+namespace Gear;
+
+/// <summary>A melee weapon's push state.</summary>
+public class MWS_Push : Il2CppSystem.Object
+{
+    public MWS_Push(nint pointer) : base(pointer) { }
+    public MWS_Push() : base(0) { }
+
+    /// <summary>How often the push state was entered.</summary>
+    public int Entered;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Enter() => Entered++;
+}

@@ -1,0 +1,17 @@
+// Stand-in for the game's MeleeWeaponFirstPerson, written from ForgeCore's callers.
+using System.Runtime.CompilerServices;
+
+namespace Gear;
+
+/// <summary>A melee weapon, held in first person.</summary>
+public class MeleeWeaponFirstPerson : ItemEquippable
+{
+    public MeleeWeaponFirstPerson(nint pointer) : base(pointer) { }
+    public MeleeWeaponFirstPerson() : base(0) { }
+
+    /// <summary>The hits it dealt, oldest first.</summary>
+    public readonly List<(MeleeWeaponDamageData Data, bool IsPush)> Hits = new();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DoAttackDamage(MeleeWeaponDamageData data, bool isPush) => Hits.Add((data, isPush));
+}

@@ -1,0 +1,20 @@
+// Stand-in for the game's EAB_MovingEnemeyTentacle, written from ForgeCore's callers.
+
+public class EAB_MovingEnemeyTentacle : EnemyAbility
+{
+    public EAB_MovingEnemeyTentacle(nint pointer) : base(pointer)
+    {
+    }
+
+    public EAB_MovingEnemeyTentacle() : base(0)
+    {
+    }
+
+    public int Attacks { get; private set; }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Attack(Agents.Agent target) => Attacks++;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Attack(UnityEngine.Vector3 target) => Attacks++;
+}

@@ -1,0 +1,15 @@
+// Stand-in for the game's GlueGun, written from ForgeCore's callers.
+using System.Runtime.CompilerServices;
+
+/// <summary>The C-foam launcher.</summary>
+public class GlueGun : ItemEquippable
+{
+    public GlueGun(nint pointer) : base(pointer) { }
+    public GlueGun() : base(0) { }
+
+    /// <summary>How many bursts it fired.</summary>
+    public int Bursts;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void FireBurst() => Bursts++;
+}

@@ -1,0 +1,62 @@
+// Stand-in for the game's SentryGunInstance (global namespace), written from ForgeCore's callers: a placed sentry
+// with its firing and visuals parts, set by the start or a test.
+using UnityEngine;
+
+public class SentryGunInstance : MonoBehaviour
+{
+    public SentryGunInstance(nint pointer) : base(pointer)
+    {
+    }
+
+    public SentryGunInstance() : base(0)
+    {
+    }
+
+    /// <summary>The part that fires; a <see cref="SentryGunInstance_Firing_Bullets"/> for a bullet sentry.</summary>
+    public MonoBehaviour m_firingComp;
+
+    /// <summary>The part that shows; a <see cref="SentryGunInstance_ScannerVisuals_Plane"/> for a scanning sentry.</summary>
+    public MonoBehaviour m_visualsComp;
+
+    /// <summary>The sentry's last spawn data, the lifecycle steps it went through, and who picked it up last.</summary>
+    public pGearSpawnData SpawnData;
+    public readonly List<string> Steps = new();
+    public Player.PlayerAgent PickedUpBy;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnSpawn(pGearSpawnData spawnData) => SpawnData = spawnData;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnGearSpawnComplete() => Steps.Add(nameof(OnGearSpawnComplete));
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void PickUp(Player.PlayerAgent player)
+    {
+        PickedUpBy = player;
+        Steps.Add(nameof(PickUp));
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SyncedPickup(Player.PlayerAgent player)
+    {
+        PickedUpBy = player;
+        Steps.Add(nameof(SyncedPickup));
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnDespawn() => Steps.Add(nameof(OnDespawn));
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnDestroy() => Steps.Add(nameof(OnDestroy));
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnBackpackCleanupCallback() => Steps.Add(nameof(OnBackpackCleanupCallback));
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void CleanUp() => Steps.Add(nameof(CleanUp));
+
+    public float Ammo { get; set; }
+    public float AmmoMaxCap { get; set; }
+
+    public Player.PlayerBackpack m_belongsToBackpack;
+}

@@ -1,0 +1,26 @@
+// Stand-in for the game's UIClipFeeder, written from ForgeCore's callers.
+
+/// <summary>Feeds a clip rectangle to the text meshes under its scan root.</summary>
+public class UIClipFeeder : UnityEngine.MonoBehaviour
+{
+    public UIClipFeeder(nint pointer) : base(pointer)
+    {
+    }
+
+    public UIClipFeeder() : base(0)
+    {
+    }
+
+    /// <summary>The root whose text meshes are clipped.</summary>
+    public UnityEngine.Transform m_clippingScanRoot;
+
+    /// <summary>Whether Setup has run, and whether it was asked to scan the root again.</summary>
+    public bool m_isSetup;
+    public bool m_rescan;
+
+    public void Setup(bool rescan)
+    {
+        m_isSetup = true;
+        m_rescan = rescan;
+    }
+}

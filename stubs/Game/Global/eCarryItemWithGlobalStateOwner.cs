@@ -1,0 +1,5 @@
+// Stand-in for the game's eCarryItemWithGlobalStateOwner, written from ForgeCore's callers.
+
+public enum eCarryItemWithGlobalStateOwner : byte
+{
+}

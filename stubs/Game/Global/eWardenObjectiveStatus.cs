@@ -1,0 +1,6 @@
+// Stand-in for the game's eWardenObjectiveStatus, written from ForgeCore's callers.
+
+public enum eWardenObjectiveStatus
+{
+    WardenObjective_Success,
+}

@@ -1,0 +1,11 @@
+// Stand-in for the game's pGearSpawnData, written from ForgeCore's callers.
+
+/// <summary>The synced data a gear item spawns with.</summary>
+public struct pGearSpawnData
+{
+    public pItemData itemData;
+
+    public SNetwork.pPlayer owner;
+
+    public pGearIDRange gearIDRange;
+}

@@ -1,0 +1,7 @@
+// Stand-in for the game's eDisinfectionStationStatus, written from ForgeCore's callers.
+
+namespace LevelGeneration;
+
+public enum eDisinfectionStationStatus
+{
+}

@@ -1,0 +1,7 @@
+// Stand-in for the game's eWeakLockStatus, written from ForgeCore's callers.
+
+namespace LevelGeneration;
+
+public enum eWeakLockStatus
+{
+}
