@@ -5,6 +5,7 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using GTFO.API;
+using LevelGeneration;
 using SNetwork;
 using UnityEngine;
 
@@ -17,6 +18,15 @@ SNet.LocalPlayer = local;
 SNet.Master = local;
 SNet.SessionHub = new SNet_SessionHub();
 SNet.SessionHub.PlayersInSession.Add(local);
+
+// The game's own settings, as it loads them before any plug-in.
+CellSettingsManager.SettingsData = new CellSettingsData
+{
+    Audio = new CellAudioSettings
+    {
+        MasterVolume = new(1f), SFXVolume = new(1f), MusicVolume = new(1f), DialogVolume = new(1f), MuteInBackground = new(false),
+    },
+};
 
 IL2CPPChainloader.Instance.LoadPlugins(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "ForgeCore.dll")));
 if (IL2CPPChainloader.Instance.Plugins.Count == 0)
@@ -43,6 +53,9 @@ Frames(10);
 State(eGameStateName.Lobby);
 // One level: the build, the drop into it, a checkpoint, then the level's end.
 LevelAPI.BuildStart();
+var floor = new LG_Floor();
+floor.m_dimensions.Add(new Dimension { DimensionIndex = eDimensionIndex.Reality });
+Builder.CurrentFloor = floor;
 Frames(5);
 LevelAPI.BuildDone();
 State(eGameStateName.StopElevatorRide);
