@@ -27,7 +27,15 @@ public class TMP_Text : MaskableGraphic
         set { var c = color; c.a = value; color = c; }
     }
 
-    public TMP_FontAsset font { get; set; }
+    /// <summary>TMPro's default font asset (its settings' default, which a new label starts with): a blank asset here.</summary>
+    private static readonly TMP_FontAsset DefaultFont = new()
+    {
+        name = "LiberationSans SDF",
+        material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "LiberationSans SDF Material" },
+    };
+
+    /// <summary>The label's font asset; TMPro's default one until another is set.</summary>
+    public TMP_FontAsset font { get; set; } = DefaultFont;
 
     /// <summary>The font's material unless one was set.</summary>
     public Material fontSharedMaterial

@@ -141,12 +141,15 @@ public class Object : Il2CppSystem.Object
     public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type type) =>
         LiveObjects().Where(o => type.ManagedType.IsInstanceOfType(o) && Findable(o)).ToArray();
 
-    /// <summary>As in Unity, the finds skip components of inactive objects and disabled behaviours.</summary>
+    /// <summary>
+    /// As in Unity, the finds skip components of inactive objects and disabled behaviours, and components made with
+    /// new on no game object, which the engine never sees.
+    /// </summary>
     private static bool Findable(Object o) => o switch
     {
         GameObject go => go.activeInHierarchy,
-        Behaviour b => b.gameObject.activeInHierarchy && b.enabled,
-        Component c => c.gameObject.activeInHierarchy,
+        Behaviour b => b.gameObject != null && b.gameObject.activeInHierarchy && b.enabled,
+        Component c => c.gameObject != null && c.gameObject.activeInHierarchy,
         _ => true,
     };
 }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using AIGraph;
 using Enemies;
 using ForgeCore;
@@ -16,11 +15,11 @@ namespace ForgeCore.Tests;
 // over the game stand-in.
 public class GameApiTests : IDisposable
 {
-    public GameApiTests()
-    {
-        var logger = typeof(Plugin).GetProperty(nameof(Plugin.Logger), BindingFlags.NonPublic | BindingFlags.Static)!;
-        if (Plugin.Logger == null) logger.SetValue(null, Log.For(Plugin.Id));
-    }
+    /// <summary>
+    /// The plug-in is started for its logger: one made here before the plug-in's load would keep the console sink, and
+    /// the plug-in's errors would miss BepInEx's log.
+    /// </summary>
+    public GameApiTests() => PluginStart.Ensure();
 
     /// <summary>The level's players go again, so other tests find none.</summary>
     public void Dispose()
@@ -56,7 +55,7 @@ public class GameApiTests : IDisposable
         return agent;
     }
 
-    [Fact(Skip = "fails after the parts were joined: being mended")]
+    [Fact]
     public void LiveCountFollowsAnEnemySetUpAndKilled()
     {
         _ = Enemies.Live;
@@ -95,7 +94,7 @@ public class GameApiTests : IDisposable
         Assert.Equal(1, zone.Slowed);
     }
 
-    [Fact(Skip = "fails after the parts were joined: being mended")]
+    [Fact]
     public void DamageRequestsReachTheReceiverAndReportTheDamageDealt()
     {
         var enemy = Enemy(new Vector3(0, 0, 900));

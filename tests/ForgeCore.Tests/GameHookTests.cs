@@ -134,7 +134,7 @@ public class GameHookTests
         Assert.Equal(11, runs);
     }
 
-    [Fact(Skip = "fails after the parts were joined: being mended")]
+    [Fact]
     public void AThrowingHandlerIsReportedAndTheGameMethodStillRuns()
     {
         var errors = new ErrorLines();

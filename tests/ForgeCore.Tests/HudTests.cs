@@ -142,7 +142,7 @@ public class HudTests
         Assert.False(taken.IsHeld);
     }
 
-    [Fact(Skip = "fails after the parts were joined: being mended")]
+    [Fact]
     public void APredictedHitShowsOnTheEnemysBarAndAsANumberAndARefusedKillIsUndone()
     {
         var bars = EnemyHealthBars.Add(new EnemyHealthBar(ModIds.Join(Mod, "Bars"), new EnemyHealthBarStyle()));

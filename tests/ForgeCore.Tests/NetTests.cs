@@ -322,7 +322,7 @@ public class NetTests
             typeof(OwnHits).GetField(OwnHitsFields[i], BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, state[i]);
     }
 
-    [Fact(Skip = "fails after the parts were joined: being mended")]
+    [Fact]
     public void AHitTheHostSettlesForARemotePlayerReachesThatPlayersOwnHitSettled()
     {
         // The plug-in is started for its logger, which OwnHits writes to; its node and channel are put back after.

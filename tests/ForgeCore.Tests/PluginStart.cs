@@ -15,8 +15,8 @@ namespace ForgeCore.Tests;
 /// <summary>
 /// Starts the plug-in once, the way the start does (example/Program.cs): BepInEx's paths under a new folder, a
 /// two-player session that this machine hosts, the chainloader's load of ForgeCore.dll, then frames. The config
-/// file is written first, so the bound settings come from it, and ForgeVisual's shader bundles are given their
-/// shaders.
+/// file is written first, so the bound settings come from it, ForgeVisual's shader bundles are given their
+/// shaders and ForgeUI's font bundle its fonts.
 /// </summary>
 internal static class PluginStart
 {
@@ -40,6 +40,12 @@ internal static class PluginStart
                     ShaderBundle.ProceduralAsset, ShaderBundle.ToonForwardAsset, ShaderBundle.ToonDeferredAsset,
                     ShaderBundle.ToonOverlayAsset, ShaderBundle.LitCutoutAsset);
                 Contents(ZoneShaderBytes.Read(), "Assets/TriggerZone.shader");
+                // ForgeUI's fonts are art too: its placeholder font bundle, copied beside the assembly, holds them.
+                Fonts("Rajdhani-Medium.ttf", "Rajdhani-SemiBold.ttf", "ForgeUISymbols-Medium.ttf", "ForgeUISymbols-SemiBold.ttf",
+                    "GlowSansSC-Condensed-Medium-common.ttf", "GlowSansSC-Condensed-Bold-common.ttf", "Barlow-Light.ttf",
+                    "Barlow-Medium.ttf", "NotoSerifRegular.ttf", "NotoSerifSemiBold.ttf", "NotoSerifSCRegularcommon.ttf",
+                    "NotoSerifSCSemiBoldcommon.ttf", "SairaSemiCondensed-Medium.ttf", "SairaSemiCondensed-SemiBold.ttf",
+                    "SairaStencilOne-Regular.ttf");
                 Hub.PlayersInSession.Add(Host);
                 Hub.PlayersInSession.Add(Peer);
                 // The plug-in's node registers its events in an install of its own, apart from other tests' nodes.
@@ -57,6 +63,14 @@ internal static class PluginStart
         var assets = new Dictionary<string, UnityEngine.Object>();
         foreach (var name in shaders) assets[name] = new Shader { name = name };
         AssetBundle.Memory[Convert.ToHexString(SHA256.HashData(bytes))] = assets;
+    }
+
+    private static void Fonts(params string[] files)
+    {
+        var bundle = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "fonts", "ForgeUI-fonts.bundle");
+        var assets = new Dictionary<string, UnityEngine.Object>();
+        foreach (var file in files) assets["Assets/Fonts/" + file] = new Font { name = Path.GetFileNameWithoutExtension(file) };
+        AssetBundle.Files[Path.GetFullPath(bundle)] = assets;
     }
 
     /// <summary>The game's statics read as this machine's: it is player 1 and hosts.</summary>

@@ -155,7 +155,7 @@ public class VisualBodiesTests
         Assert.True(mount.Model == null);
     }
 
-    [Fact(Skip = "fails after the parts were joined: being mended")]
+    [Fact]
     public void AClipGivesItsTurnsBackAndAJointPlayerPlaysItOnARig()
     {
         var turns = new NQuaternion[2 * 20];
@@ -242,7 +242,7 @@ public class VisualBodiesTests
         Assert.True(FingerFit.Gap(1, 0.03f, FingerFit.GloveRatio(1, 0.03f)) < 0f);
     }
 
-    [Fact(Skip = "fails after the parts were joined: being mended")]
+    [Fact]
     public void ABodyIsWornOnTheFirstPersonBodyAndDestroyTakesItOff()
     {
         var agent = new GameObject("wear test player").AddComponent<PlayerAgent>();
@@ -259,8 +259,10 @@ public class VisualBodiesTests
 
         var model = new GameObject("wear test model");
         Skin(model.transform, Skeleton(model.transform, j => ClipRig.Names[j]));
+        // Hips is listed but not worn: with the upper arms it frames both skeletons.
         var worn = new[]
         {
+            new WearBone("hip", BodyBone.Hips, worn: false),
             new WearBone("leftUpperArm", BodyBone.LeftUpperArm), new WearBone("leftLowerArm", BodyBone.LeftLowerArm),
             new WearBone("leftHand", BodyBone.LeftHand), new WearBone("rightUpperArm", BodyBone.RightUpperArm),
             new WearBone("rightLowerArm", BodyBone.RightLowerArm), new WearBone("rightHand", BodyBone.RightHand),

@@ -216,7 +216,7 @@ public class VisualEffectsTests : IDisposable
         Assert.True(Vector3.Distance(new Vector3(4, 4, 4), mesh.bounds.size) < 0.01f, mesh.bounds.size.ToString());
     }
 
-    [Fact(Skip = "fails after the parts were joined: being mended")]
+    [Fact]
     public void ASignBoardShowsItsText()
     {
         var face = new GameObject("visual test sign").transform;

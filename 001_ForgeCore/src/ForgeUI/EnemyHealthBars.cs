@@ -55,6 +55,13 @@ internal static partial class EnemyHealthBars
             return null;
         }
 
+        // The anchors and sight checks read through the engine calls, which are resolved before any of them runs.
+        if (!EngineCalls.Prepare(out var missing))
+        {
+            Plugin.Error("ui-enemy-health-bars-not-added-engine", $"{bars.Id}: enemy health bars not added: an engine call is missing ({missing}).");
+            return null;
+        }
+
         // The hooks are added once, on the first bar added, and serve every bar after it.
         if (!_goneHooked)
         {

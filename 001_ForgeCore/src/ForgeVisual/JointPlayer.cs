@@ -330,7 +330,7 @@ public sealed class JointPlayer
             }
         }
         track.Clip = clip;
-        track.Start = playback.Start;
+        track.Start = Time.time - playback.Start;
         track.Loop = playback.Loop;
         track.Weight = playback.Weight;
         track.Began = Time.time;
