@@ -23,11 +23,5 @@ public class BepInDependency : Attribute
 {
     public BepInDependency(string guid, string version)
     {
-        DependencyGUID = guid;
-        VersionRange = version;
     }
-
-    public string DependencyGUID { get; }
-
-    public string VersionRange { get; }
 }

@@ -9,11 +9,6 @@ namespace MonoMod.Cil
     public class ILContext
     {
         public delegate void Manipulator(ILContext il);
-
-        internal ILContext(MethodBase method) => Method = method;
-
-        /// <summary>The method being manipulated.</summary>
-        public MethodBase Method { get; }
     }
 }
 
@@ -51,7 +46,7 @@ namespace MonoMod.RuntimeDetour
         {
             if (IsApplied)
                 return;
-            Manipulator(new ILContext(Method));
+            Manipulator(new ILContext());
             IsApplied = true;
         }
 
@@ -70,12 +65,9 @@ namespace MonoMod.Utils
     {
         public DynamicMethodDefinition(MethodBase method)
         {
-            OriginalMethod = method;
             var module = ModuleDefinition.ReadModule(method.Module.FullyQualifiedName);
             Definition = (MethodDefinition)module.LookupToken(method.MetadataToken);
         }
-
-        public MethodBase OriginalMethod { get; }
 
         public MethodDefinition Definition { get; }
     }

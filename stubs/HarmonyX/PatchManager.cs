@@ -1,7 +1,7 @@
-// Stand-in for HarmonyX's HarmonyLib.Public.Patching (PatchManager, MethodPatcher, HarmonyManipulator), written from
-// ForgeCore's callers. HarmonyX asks ResolvePatcher for the back end that patches a method (IL2CPP's for game
-// methods); Lib.Harmony patches here without asking, so GetMethodPatcher (for the tests) is what raises it.
-// GetPatchInfo gives a copy of the patches Lib.Harmony holds for a method.
+// Stand-in for HarmonyX's HarmonyLib.Public.Patching (PatchManager, HarmonyManipulator), written from ForgeCore's
+// callers. HarmonyX asks ResolvePatcher for the back end that patches a method (IL2CPP's for game methods);
+// Lib.Harmony patches here without asking, so nothing raises it. GetPatchInfo gives a copy of the patches Lib.Harmony
+// holds for a method.
 using System.Reflection;
 
 namespace HarmonyLib.Public.Patching;
@@ -9,14 +9,6 @@ namespace HarmonyLib.Public.Patching;
 public static class PatchManager
 {
     public static event EventHandler<PatcherResolverEventArgs> ResolvePatcher;
-
-    /// <summary>Asks the resolvers for the patcher of a method, as HarmonyX does before it patches one.</summary>
-    public static MethodPatcher GetMethodPatcher(MethodBase original)
-    {
-        var args = new PatcherResolverEventArgs { Original = original };
-        ResolvePatcher?.Invoke(null, args);
-        return args.MethodPatcher;
-    }
 
     /// <summary>The method's patches, or null when it has none.</summary>
     public static PatchInfo GetPatchInfo(MethodBase original)
@@ -35,18 +27,8 @@ public static class PatchManager
 
     public class PatcherResolverEventArgs : EventArgs
     {
-        public MethodBase Original { get; internal set; }
-
-        public MethodPatcher MethodPatcher { get; set; }
+        public MethodBase Original { get; }
     }
-}
-
-/// <summary>A patch back end for one method.</summary>
-public abstract class MethodPatcher
-{
-    protected MethodPatcher(MethodBase original) => Original = original;
-
-    public MethodBase Original { get; }
 }
 
 public static class HarmonyManipulator

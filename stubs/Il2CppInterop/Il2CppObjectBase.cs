@@ -61,7 +61,7 @@ public class Il2CppObjectBase
     }
 
     /// <summary>A fresh native object: a zeroed block whose m_CachedPtr word holds its own address.</summary>
-    public static nint NewPointer()
+    internal static nint NewPointer()
     {
         var block = Block();
         Marshal.WriteIntPtr(block, CachedPtrOffset, block);

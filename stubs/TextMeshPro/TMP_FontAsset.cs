@@ -40,5 +40,5 @@ public class TMP_FontAsset : UnityEngine.Object
         };
     }
 
-    public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => true;
+    public bool HasCharacter(char character, bool searchFallbacks) => true;
 }

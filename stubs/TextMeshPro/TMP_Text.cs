@@ -93,7 +93,7 @@ public class TMP_Text : MaskableGraphic
 
     public bool enableVertexGradient { get; set; }
 
-    public float preferredWidth => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity).x;
+    public float preferredWidth => GetPreferredValues(text).x;
 
     /// <summary>The box of the text as it stands, around the origin.</summary>
     public Bounds textBounds
@@ -114,13 +114,13 @@ public class TMP_Text : MaskableGraphic
     {
     }
 
+    /// <summary>The size the text would take with no limit on width or height.</summary>
+    public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
+
     /// <summary>
     /// The plain estimate: each character half the font size wide plus the spacing, lines one font size high;
     /// with wrapping, a line longer than the width wraps.
     /// </summary>
-    /// <summary>The size the text would take with no limit on width or height.</summary>
-    public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
-
     public Vector2 GetPreferredValues(string text, float width, float height)
     {
         var lines = (text ?? "").Split('\n');

@@ -20,7 +20,7 @@ public class AssetBundle : Object
     /// <summary>A test's contents of bundle files, by full path: asset name to object.</summary>
     public static readonly Dictionary<string, Dictionary<string, Object>> Files = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>A test's contents of bundles loaded from bytes, by the SHA-256 of the bytes in lower-case hex: asset
+    /// <summary>A test's contents of bundles loaded from bytes, by the SHA-256 of the bytes in hex: asset
     /// name to object.</summary>
     public static readonly Dictionary<string, Dictionary<string, Object>> Memory = new(StringComparer.OrdinalIgnoreCase);
 
@@ -51,9 +51,7 @@ public class AssetBundle : Object
     /// <summary>The bundle of the bytes, or null when the same bytes are already loaded.</summary>
     public static AssetBundle LoadFromMemory(Il2CppStructArray<byte> binary)
     {
-        var bytes = new byte[binary.Length];
-        for (var i = 0; i < bytes.Length; i++)
-            bytes[i] = binary[i];
+        byte[] bytes = binary;
         if (Live().Any(b => b.Bytes != null && b.Bytes.AsSpan().SequenceEqual(bytes)))
             return null;
         var bundle = new AssetBundle { name = "memory", Bytes = bytes };

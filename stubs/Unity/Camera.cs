@@ -78,9 +78,7 @@ public class Camera : Behaviour
     public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
     /// <summary>Width over height of the pixels.</summary>
-    private float Aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
-
-    public float aspect => Aspect;
+    public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
 
     /// <summary>World to camera space: the transform's inverse (without scale), z flipped so the camera looks down -z.</summary>
     public Matrix4x4 worldToCameraMatrix
@@ -105,13 +103,13 @@ public class Camera : Behaviour
             if (orthographic)
                 return new Matrix4x4
                 {
-                    m00 = 1f / (orthographicSize * Aspect), m11 = 1f / orthographicSize,
+                    m00 = 1f / (orthographicSize * aspect), m11 = 1f / orthographicSize,
                     m22 = -2f / depth, m23 = -(far + near) / depth, m33 = 1f,
                 };
             var f = 1f / (float)Math.Tan(fieldOfView * Math.PI / 360.0);
             return new Matrix4x4
             {
-                m00 = f / Aspect, m11 = f, m22 = -(far + near) / depth, m23 = -2f * far * near / depth, m32 = -1f,
+                m00 = f / aspect, m11 = f, m22 = -(far + near) / depth, m23 = -2f * far * near / depth, m32 = -1f,
             };
         }
     }

@@ -24,40 +24,18 @@ public struct Color : IEquatable<Color>
     public static Color black => new(0f, 0f, 0f, 1f);
     public static Color clear => new(0f, 0f, 0f, 0f);
 
-    public float this[int index]
-    {
-        get => index switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!") };
-        set
-        {
-            switch (index)
-            {
-                case 0: r = value; break;
-                case 1: g = value; break;
-                case 2: b = value; break;
-                case 3: a = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
-            }
-        }
-    }
-
     public static Color Lerp(Color a, Color b, float t)
     {
         t = Mathf.Clamp01(t);
         return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
 
-    public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-    public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
     public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-    public static Color operator *(Color a, float b) => new(a.r * b, a.g * b, a.b * b, a.a * b);
-    public static Color operator *(float b, Color a) => a * b;
-    public static Color operator /(Color a, float b) => new(a.r / b, a.g / b, a.b / b, a.a / b);
 
     public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
     public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
 
     public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
 
     public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
     public override bool Equals(object other) => other is Color c && Equals(c);

@@ -31,12 +31,6 @@ public class Component : Object
         }
     }
 
-    public string tag
-    {
-        get => Owner.tag;
-        set => Owner.tag = value;
-    }
-
     public T GetComponent<T>() where T : class => Owner.GetComponent<T>();
 
     public Il2CppArrayBase<T> GetComponents<T>() where T : class => Owner.GetComponents<T>();
@@ -50,10 +44,6 @@ public class Component : Object
     public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) where T : class => Owner.GetComponentsInChildren<T>(includeInactive);
 
     public T GetComponentInParent<T>() where T : class => Owner.GetComponentInParent<T>();
-
-    public T GetComponentInParent<T>(bool includeInactive) where T : class => Owner.GetComponentInParent<T>(includeInactive);
-
-    public Il2CppArrayBase<T> GetComponentsInParent<T>() where T : class => Owner.GetComponentsInParent<T>();
 
     public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) where T : class => Owner.GetComponentsInParent<T>(includeInactive);
 

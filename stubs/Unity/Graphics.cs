@@ -7,8 +7,6 @@ namespace UnityEngine;
 
 public static class Graphics
 {
-    public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, new Vector2(1f, 1f), Vector2.zero);
-
     public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) =>
         Blit(source, dest, new Vector2(1f, 1f), Vector2.zero);
 

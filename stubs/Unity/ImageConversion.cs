@@ -10,10 +10,7 @@ public static class ImageConversion
 {
     public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable)
     {
-        var bytes = new byte[data.Length];
-        for (var i = 0; i < bytes.Length; i++)
-            bytes[i] = data[i];
-        if (!TryDecodePng(bytes, out var width, out var height, out var rgba))
+        if (!TryDecodePng(data, out var width, out var height, out var rgba))
             return false;
         tex.Resize(width, height);
         var pixels = new Color32[width * height];

@@ -52,15 +52,15 @@ public static class InternalCalls
     }
 
     // Kept in fields, so the delegates (and any native pointers made for them) stay alive.
-    private static readonly ReadVector Position = (nint self, out Vector3 value) => value = TransformAt(self).position;
-    private static readonly WriteVector SetPosition = (nint self, ref Vector3 value) => TransformAt(self).position = value;
-    private static readonly ReadVector LocalPosition = (nint self, out Vector3 value) => value = TransformAt(self).localPosition;
-    private static readonly WriteVector SetLocalPosition = (nint self, ref Vector3 value) => TransformAt(self).localPosition = value;
-    private static readonly ReadQuaternion Rotation = (nint self, out Quaternion value) => value = TransformAt(self).rotation;
-    private static readonly WriteQuaternion SetRotation = (nint self, ref Quaternion value) => TransformAt(self).rotation = value;
-    private static readonly ReadQuaternion LocalRotation = (nint self, out Quaternion value) => value = TransformAt(self).localRotation;
-    private static readonly WriteQuaternion SetLocalRotation = (nint self, ref Quaternion value) => TransformAt(self).localRotation = value;
-    private static readonly ReadMatrix LocalToWorld = (nint self, out Matrix4x4 value) => value = TransformAt(self).localToWorldMatrix;
+    private static readonly ReadVector Position = (nint self, out Vector3 value) => value = At<Transform>(self).position;
+    private static readonly WriteVector SetPosition = (nint self, ref Vector3 value) => At<Transform>(self).position = value;
+    private static readonly ReadVector LocalPosition = (nint self, out Vector3 value) => value = At<Transform>(self).localPosition;
+    private static readonly WriteVector SetLocalPosition = (nint self, ref Vector3 value) => At<Transform>(self).localPosition = value;
+    private static readonly ReadQuaternion Rotation = (nint self, out Quaternion value) => value = At<Transform>(self).rotation;
+    private static readonly WriteQuaternion SetRotation = (nint self, ref Quaternion value) => At<Transform>(self).rotation = value;
+    private static readonly ReadQuaternion LocalRotation = (nint self, out Quaternion value) => value = At<Transform>(self).localRotation;
+    private static readonly WriteQuaternion SetLocalRotation = (nint self, ref Quaternion value) => At<Transform>(self).localRotation = value;
+    private static readonly ReadMatrix LocalToWorld = (nint self, out Matrix4x4 value) => value = At<Transform>(self).localToWorldMatrix;
     private static readonly ReadMatrix WorldToCamera = (nint self, out Matrix4x4 value) => value = At<Camera>(self).worldToCameraMatrix;
     private static readonly ReadMatrix Projection = (nint self, out Matrix4x4 value) => value = At<Camera>(self).projectionMatrix;
     private static readonly ReadInt PixelHeight = self => At<Camera>(self).pixelHeight;
@@ -88,8 +88,6 @@ public static class InternalCalls
         "UnityEngine.PhysicsScene::Internal_RaycastTest_Injected" => Raycast,
         _ => null,
     };
-
-    private static Transform TransformAt(nint pointer) => (Transform)Il2CppObjectBase.At(pointer);
 
     private static T At<T>(nint pointer) where T : Il2CppObjectBase => (T)Il2CppObjectBase.At(pointer);
 }

@@ -65,14 +65,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 
     public Vector4 GetColumn(int index) => new(this[0, index], this[1, index], this[2, index], this[3, index]);
 
-    public void SetColumn(int index, Vector4 column)
-    {
-        this[0, index] = column.x;
-        this[1, index] = column.y;
-        this[2, index] = column.z;
-        this[3, index] = column.w;
-    }
-
     public Matrix4x4 inverse => Inverse(this);
 
     /// <summary>The rotation part, the scale taken out of the columns.</summary>
@@ -148,13 +140,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         return m;
     }
 
-    public Vector3 MultiplyPoint(Vector3 point)
-    {
-        Vector3 p = MultiplyPoint3x4(point);
-        float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-        return p / w;
-    }
-
     public Vector3 MultiplyPoint3x4(Vector3 point) => new(
         m00 * point.x + m01 * point.y + m02 * point.z + m03,
         m10 * point.x + m11 * point.y + m12 * point.z + m13,
@@ -180,8 +165,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
         m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
-    public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) => lhs.Equals(rhs);
-    public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !lhs.Equals(rhs);
 
     public bool Equals(Matrix4x4 other)
     {

@@ -206,13 +206,5 @@ public class Mesh : Object
 
     private static Il2CppStructArray<T> Copy<T>(T[] values) where T : unmanaged => new((T[])values.Clone());
 
-    private static T[] Read<T>(Il2CppStructArray<T> values) where T : unmanaged
-    {
-        if (values == null)
-            return new T[0];
-        var result = new T[values.Length];
-        for (var i = 0; i < result.Length; i++)
-            result[i] = values[i];
-        return result;
-    }
+    private static T[] Read<T>(Il2CppStructArray<T> values) where T : unmanaged => (T[])values ?? new T[0];
 }

@@ -6,12 +6,6 @@ namespace UnityEngine;
 
 public static class Physics
 {
-    /// <summary>Every layer but "Ignore Raycast" (2).</summary>
-    private const int DefaultRaycastLayers = ~(1 << 2);
-
-    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) =>
-        Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
         Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
@@ -33,9 +27,6 @@ public static class Physics
     public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, Il2CppStructArray<RaycastHit> results,
         float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
         Fill(All(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), results);
-
-    public static bool Linecast(Vector3 start, Vector3 end, int layerMask) =>
-        Linecast(start, end, layerMask, QueryTriggerInteraction.UseGlobal);
 
     /// <summary>True when a collider lies between the two points.</summary>
     public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction)

@@ -29,5 +29,4 @@ public struct RaycastHit
 
     public Collider collider => Physics.ColliderOf(m_Collider);
 
-    public Transform transform => collider != null ? collider.transform : null;
 }

@@ -49,12 +49,7 @@ public class Renderer : Component
     public Il2CppReferenceArray<Material> sharedMaterials
     {
         get => new((Material[])_materials.Clone());
-        set
-        {
-            _materials = new Material[value?.Length ?? 0];
-            for (var i = 0; i < _materials.Length; i++)
-                _materials[i] = value[i];
-        }
+        set => _materials = (Material[])value ?? new Material[0];
     }
 
     /// <summary>The renderer's own copies of its materials, made on first use, as in Unity.</summary>

@@ -27,12 +27,7 @@ public class SkinnedMeshRenderer : Renderer
     public Il2CppReferenceArray<Transform> bones
     {
         get => new((Transform[])_bones.Clone());
-        set
-        {
-            _bones = new Transform[value?.Length ?? 0];
-            for (var i = 0; i < _bones.Length; i++)
-                _bones[i] = value[i];
-        }
+        set => _bones = (Transform[])value ?? new Transform[0];
     }
 
     /// <summary>Copies the shared mesh into the given one: the pose as it stands, without skinning.</summary>

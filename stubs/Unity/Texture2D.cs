@@ -32,9 +32,6 @@ public class Texture2D : Texture
 
     public bool isReadable { get; private set; } = true;
 
-    /// <summary>The raw bytes of a texture loaded in a format other than RGBA32 (kept as they came).</summary>
-    internal byte[] RawData { get; private set; }
-
     public static Texture2D blackTexture => _black != null ? _black : _black = Filled(new Color32(0, 0, 0, 0));
 
     private static Texture2D Filled(Color32 colour)
@@ -74,21 +71,15 @@ public class Texture2D : Texture
 
     public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
 
-    /// <summary>Takes RGBA32 texels (the first level of a mip chain) as pixels; other formats are kept raw.</summary>
+    /// <summary>Takes RGBA32 texels (the first level of a mip chain) as pixels; other formats are not decoded.</summary>
     public void LoadRawTextureData(Il2CppStructArray<byte> data)
     {
-        var bytes = new byte[data.Length];
-        for (var i = 0; i < bytes.Length; i++)
-            bytes[i] = data[i];
         if (format != TextureFormat.RGBA32)
-        {
-            RawData = bytes;
             return;
-        }
-        if (bytes.Length < _pixels.Length * 4)
-            throw new ArgumentException($"{bytes.Length} bytes do not fill a {width} x {height} RGBA32 texture");
+        if (data.Length < _pixels.Length * 4)
+            throw new ArgumentException($"{data.Length} bytes do not fill a {width} x {height} RGBA32 texture");
         for (var i = 0; i < _pixels.Length; i++)
-            _pixels[i] = new Color32(bytes[i * 4], bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3]);
+            _pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
     }
 
     /// <summary>Copies pixels of the active render texture into this texture at (destX, destY).</summary>

@@ -24,22 +24,12 @@ public struct Vector4 : IEquatable<Vector4>
 
     public float sqrMagnitude => x * x + y * y + z * z + w * w;
 
-    public float magnitude => MathF.Sqrt(sqrMagnitude);
-
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static Vector4 operator -(Vector4 a) => new(-a.x, -a.y, -a.z, -a.w);
-    public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
-    public static Vector4 operator *(float d, Vector4 a) => a * d;
-    public static Vector4 operator /(Vector4 a, float d) => new(a.x / d, a.y / d, a.z / d, a.w / d);
 
     public static bool operator ==(Vector4 lhs, Vector4 rhs) => (lhs - rhs).sqrMagnitude < 9.99999944e-11f;
     public static bool operator !=(Vector4 lhs, Vector4 rhs) => !(lhs == rhs);
 
-    public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0f);
     public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
-    public static implicit operator Vector4(Vector2 v) => new(v.x, v.y, 0f, 0f);
-    public static implicit operator Vector2(Vector4 v) => new(v.x, v.y);
 
     public bool Equals(Vector4 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
     public override bool Equals(object other) => other is Vector4 v && Equals(v);

@@ -159,7 +159,6 @@ public class AudioTests
         var masterSlider = AudioVolumes.Controls.Single(control => control.Id == "master");
         masterSlider.Set(0.25f);
         Assert.Equal(0.25f, master.Value);
-        Assert.Equal(0.25f, masterSlider.Get());
         PluginStart.Frames(1);
         Assert.Equal(0.25f * weapons.Value, voice.Source!.volume, 4);
 

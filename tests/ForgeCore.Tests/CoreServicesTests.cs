@@ -36,8 +36,7 @@ public class CoreServicesTests
     [Fact]
     public void TheDeveloperSwitchLetsInfoLinesThrough()
     {
-        var listener = new InfoLines();
-        lock (BepInEx.Logging.Logger.Listeners) BepInEx.Logging.Logger.Listeners.Add(listener);
+        using var listener = new LogLines(LogLevel.Info);
         // The plug-in's own switch, [Logging] DeveloperLogs; the plug-in hands its info-line writer to the services
         // (here the shared-body index's notice), and the writer passes lines on only while the switch is on.
         var developer = Settings.Bind(Plugin.Id, "Logging", "DeveloperLogs", false, "");
@@ -48,21 +47,9 @@ public class CoreServicesTests
             developer.Value = true;
             SharedNativeBodies.Notice("test.notice.heard");
         }
-        finally
-        {
-            developer.Value = false;
-            lock (BepInEx.Logging.Logger.Listeners) BepInEx.Logging.Logger.Listeners.Remove(listener);
-        }
+        finally { developer.Value = false; }
         Assert.DoesNotContain("test.notice.quiet", listener.Lines);
         Assert.Contains("test.notice.heard", listener.Lines);
-    }
-
-    private sealed class InfoLines : ILogListener
-    {
-        public readonly List<string> Lines = new();
-        public LogLevel LogLevelFilter => LogLevel.Info;
-        public void LogEvent(object sender, LogEventArgs eventArgs) { lock (Lines) Lines.Add(eventArgs.Data.ToString()); }
-        public void Dispose() { }
     }
 
     [Fact]

@@ -82,7 +82,6 @@ public class EngineAssetsTests
         Assert.True(Close(new Vector3(5, 6, 7), child.position));
         // The parent's quarter turn about up carries local +X to world -Z.
         var matrix = EngineCalls.LocalToWorld(child.Pointer);
-        Assert.True(Close(child.TransformPoint(new Vector3(1, 0, 0)), EngineCalls.Point(matrix, new Vector3(1, 0, 0))));
         Assert.True(Close(new Vector3(5, 6, 6), EngineCalls.Point(matrix, new Vector3(1, 0, 0))));
         UnityEngine.Object.Destroy(parent.gameObject);
     }

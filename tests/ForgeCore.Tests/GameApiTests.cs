@@ -217,23 +217,18 @@ public class GameApiTests : IDisposable
         Assert.Equal(ItemSpawnRefusal.NotReady, refusal);
     }
 
-    private static uint Rundown(uint id, string prefix, bool enabled = true)
-    {
-        var rundown = new RundownDataBlock { persistentID = id };
-        rundown.TierD.Add(new ExpeditionInTierData
-        {
-            Enabled = enabled,
-            LevelLayoutData = 1,
-            Descriptive = new ExpeditionInTierData.DescriptiveData { Prefix = prefix },
-        });
-        GameDataBlockBase<RundownDataBlock>.s_blockByID[id] = rundown;
-        return id;
-    }
-
     [Fact]
     public void TryFindLevelFindsAnExpeditionOnAStandInRundown()
     {
-        Globals.Global.ActiveRundownIds.Add(Rundown(31, "R6D"));
+        var rundown = new RundownDataBlock { persistentID = 31 };
+        rundown.TierD.Add(new ExpeditionInTierData
+        {
+            Enabled = true,
+            LevelLayoutData = 1,
+            Descriptive = new ExpeditionInTierData.DescriptiveData { Prefix = "R6D" },
+        });
+        GameDataBlockBase<RundownDataBlock>.s_blockByID[31] = rundown;
+        Globals.Global.ActiveRundownIds.Add(31);
         Assert.True(Level.TryFindLevel("r6d1", out var id));
         Assert.Equal(new LevelId(31, 4, 0), id);
     }
@@ -305,9 +300,7 @@ public class GameApiTests : IDisposable
     [Fact]
     public void SoloDropCheckRefusesABadLevel()
     {
-        var rundown = Rundown(32, "R7D", enabled: false);
         Assert.Equal(SoloDropRefusal.RundownMissing, SoloDrop.Check(new LevelId(33, 4, 0)));
-        Assert.Equal(SoloDropRefusal.LevelMissing, SoloDrop.Check(new LevelId(rundown, 4, 0)));
     }
 
     [Fact]

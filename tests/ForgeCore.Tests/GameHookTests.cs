@@ -137,28 +137,12 @@ public class GameHookTests
     [Fact]
     public void AThrowingHandlerIsReportedAndTheGameMethodStillRuns()
     {
-        var errors = new ErrorLines();
-        lock (BepInEx.Logging.Logger.Listeners) BepInEx.Logging.Logger.Listeners.Add(errors);
-        try
-        {
-            var detection = new ES_Hibernate();
-            using (GameHooks.HibernateDetectionStarted.Before(_ => throw new InvalidOperationException("mod fault")))
-                detection.DoStartDetection();
-            Assert.True(detection.Detecting);
-            Assert.Contains(errors.Lines, line => line.Contains("core-bracket-handler-failed") && line.Contains("mod fault"));
-        }
-        finally
-        {
-            lock (BepInEx.Logging.Logger.Listeners) BepInEx.Logging.Logger.Listeners.Remove(errors);
-        }
-    }
-
-    /// <summary>The error lines written to BepInEx's log, where the plug-in's logger writes.</summary>
-    private sealed class ErrorLines : ILogListener
-    {
-        public readonly List<string> Lines = new();
-        public LogLevel LogLevelFilter => LogLevel.Error;
-        public void LogEvent(object sender, LogEventArgs eventArgs) { lock (Lines) Lines.Add(eventArgs.Data.ToString()); }
-        public void Dispose() { }
+        // The error lines go to BepInEx's log, where the plug-in's logger writes.
+        using var errors = new LogLines(LogLevel.Error);
+        var detection = new ES_Hibernate();
+        using (GameHooks.HibernateDetectionStarted.Before(_ => throw new InvalidOperationException("mod fault")))
+            detection.DoStartDetection();
+        Assert.True(detection.Detecting);
+        Assert.Contains(errors.Lines, line => line.Contains("core-bracket-handler-failed") && line.Contains("mod fault"));
     }
 }

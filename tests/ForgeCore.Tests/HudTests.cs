@@ -108,9 +108,9 @@ public class HudTests
     public void ALabelIsLaidOutInItsSlotAndTheVitalsShowTheLocalPlayersHealth()
     {
         var label = new HudLabel(new Func<string>[] { () => "Hello HUD" });
-        Assert.Same(label, Hud.Add(ModIds.Join(Mod, "Label"), label, new HudSlot(HudRegion.TopLeft, 0, 300f, 60f)));
+        Assert.Same(label, UIKit.Mod(Mod).AddHud("Label", label, new HudSlot(HudRegion.TopLeft, 0, 300f, 60f)));
         var vitals = new HudVitals(new HudLook());
-        Assert.Same(vitals, Hud.Add(ModIds.Join(Mod, "Vitals"), vitals, new HudSlot(HudRegion.World)));
+        Assert.Same(vitals, UIKit.Mod(Mod).AddHud("Vitals", vitals, new HudSlot(HudRegion.World)));
         PluginStart.Frames(30); // long enough for the strip's measurement to settle
 
         var element = label.HudElement;

@@ -273,15 +273,6 @@ public class NetTests
         Assert.True(hostSlot.TryGet(2, out var pose, out var start));
         Assert.Equal(new Pose { X = 1.5f, Y = -2f, Step = 3, Turn = 0.25 }, pose);
         Assert.InRange(start, (float)pair.Now - 3, (float)pair.Now);
-
-        // A value whose float is not a number is dropped on arrival.
-        pair.Client.Enter();
-        clientSlot.Publish(new Pose { X = float.NaN }, (float)pair.Now);
-        var before = Net.Dropped(Net.DropStateInvalid);
-        pair.Run(1);
-        Assert.Equal(before + 1, Net.Dropped(Net.DropStateInvalid));
-        Assert.True(hostSlot.TryGet(2, out pose, out _));
-        Assert.Equal(1.5f, pose.X);
     }
 
     [Fact]

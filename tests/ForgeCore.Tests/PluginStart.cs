@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using BepInEx;
+using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using ForgeVisual;
 using GTFO.API;
@@ -97,4 +98,20 @@ internal static class PluginStart
         EventAPI.GameStateChanged(was, next);
         Frames(1);
     }
+}
+
+/// <summary>The lines of BepInEx's log, at the level given and above, from its making until it is disposed.</summary>
+internal sealed class LogLines : ILogListener
+{
+    public readonly List<string> Lines = new();
+
+    internal LogLines(LogLevel filter)
+    {
+        LogLevelFilter = filter;
+        lock (Logger.Listeners) Logger.Listeners.Add(this);
+    }
+
+    public LogLevel LogLevelFilter { get; }
+    public void LogEvent(object sender, LogEventArgs eventArgs) { lock (Lines) Lines.Add(eventArgs.Data?.ToString()); }
+    public void Dispose() { lock (Logger.Listeners) Logger.Listeners.Remove(this); }
 }

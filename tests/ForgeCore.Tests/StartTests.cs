@@ -23,26 +23,10 @@ public class StartTests
             Assert.Contains(section, config);
 
         // Frames advance the core's clock and reach each part without a part failing.
-        var failures = new Failures();
-        Logger.Listeners.Add(failures);
-        try
-        {
-            var count = Frame.Count;
-            PluginStart.Frames(3);
-            Assert.Equal(count + 3, Frame.Count);
-            Assert.DoesNotContain(failures.Lines, line => line.Contains("core-frame-update-failed"));
-        }
-        finally
-        {
-            Logger.Listeners.Remove(failures);
-        }
-    }
-
-    private sealed class Failures : ILogListener
-    {
-        public readonly List<string> Lines = new();
-        public LogLevel LogLevelFilter => LogLevel.Error;
-        public void LogEvent(object sender, LogEventArgs eventArgs) => Lines.Add(eventArgs.Data?.ToString());
-        public void Dispose() { }
+        using var failures = new LogLines(LogLevel.Error);
+        var count = Frame.Count;
+        PluginStart.Frames(3);
+        Assert.Equal(count + 3, Frame.Count);
+        Assert.DoesNotContain(failures.Lines, line => line.Contains("core-frame-update-failed"));
     }
 }

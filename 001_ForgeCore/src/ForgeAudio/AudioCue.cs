@@ -14,9 +14,6 @@ public sealed class AudioCue
     public AudioLibrary Library { get; }
     public string Name { get; }
 
-    /// <summary>Whether the library has the cue (false while it loads).</summary>
-    public bool Exists => Library.Has(Name);
-
     public PlayResult Play(PlayOptions? options = null) => Library.Play(Name, options);
     public PlayResult Play(Vector3 position, PlayOptions? options = null) => Library.Play(Name, position, options);
     public PlayResult Play(Transform follow, PlayOptions? options = null) => Library.Play(Name, follow, options);

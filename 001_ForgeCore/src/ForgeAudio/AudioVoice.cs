@@ -16,7 +16,4 @@ public sealed class AudioVoice
     public Transform Anchor { get; }
 
     public PlayResult Play(string cue, PlayOptions? options = null) => Library.Play(cue, Anchor, options);
-
-    public AudioSustain Sustain(string cue, PlayOptions? options = null, Func<bool>? keepWhile = null) =>
-        Library.Sustain(cue, Anchor, options, keepWhile);
 }

@@ -29,9 +29,8 @@ internal static class AudioVolumes
         return controls;
     }
 
-    /// <summary>Before Plugin.Load binds the entries, a slider reads 1 and sets nothing.</summary>
     private static Control Over(string id, Func<ConfigEntry<float>> entry) =>
-        new(id, "volume." + id, () => entry()?.Value ?? 1f, value =>
+        new(id, "volume." + id, () => entry().Value, value =>
         {
             Plugin.SetVolume(entry(), value);
             _unsaved = true;
@@ -41,8 +40,7 @@ internal static class AudioVolumes
     /// <summary>The page's reset: every slider back to its default, written at once.</summary>
     internal static void ResetAll()
     {
-        foreach (var entry in Entries())
-            if (entry != null) Plugin.SetVolume(entry, (float)entry.DefaultValue);
+        foreach (var entry in Entries()) Plugin.SetVolume(entry, (float)entry.DefaultValue);
         _unsaved = false;
         Plugin.SaveVolumes();
     }

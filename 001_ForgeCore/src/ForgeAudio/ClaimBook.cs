@@ -43,10 +43,7 @@ internal sealed class ClaimBook<T> where T : class
     }
 
     /// <summary>New objects for a claim, which keeps its place in the order.</summary>
-    internal void Reset(Entry entry, HashSet<nint> collected)
-    {
-        if (entry.Live) entry.Collected = collected;
-    }
+    internal void Reset(Entry entry, HashSet<nint> collected) => entry.Collected = collected;
 
     internal void Clear()
     {

@@ -127,7 +127,6 @@ internal static class Engine
             Follow = follow,
             Emitter = emitter,
             Request = request,
-            Profile = profile,
             Started = now,
         };
         // A 2D voice is heard in every dimension; a placed one only in its own.
@@ -284,7 +283,7 @@ internal static class Engine
         if (voice.Source != null)
         {
             voice.Source.volume = voice.Volume;
-            if (voice.Host != null) voice.Host.transform.position = voice.Position;
+            voice.Host!.transform.position = voice.Position;
         }
     }
 

@@ -10,14 +10,12 @@ internal sealed class Field
         Kind = kind;
         MinF = min;
         MaxF = max;
-        MinI = (int)min;
-        MaxI = (int)max;
     }
 
     internal string Key { get; }
     internal FieldKind Kind { get; }
-    internal int MinI { get; }
-    internal int MaxI { get; }
+    internal int MinI => (int)MinF;
+    internal int MaxI => (int)MaxF;
     internal float MinF { get; }
     internal float MaxF { get; }
 }

@@ -16,8 +16,7 @@ internal sealed class Playback
     /// <summary>What the per-emitter limit counts by: the caller's emitter, else the followed object.</summary>
     internal object? Emitter;
     internal PlayRequest Request;
-    internal int Profile;
-    /// <summary>Play time at the start, and the clip's seconds already skipped by StartSeconds.</summary>
+    /// <summary>Play time at the start.</summary>
     internal double Started;
     /// <summary>Seconds of play until the voice completes; infinite for a loop.</summary>
     internal double Length;

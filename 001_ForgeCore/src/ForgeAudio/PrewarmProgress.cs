@@ -26,8 +26,8 @@ internal sealed class PrewarmProgress
     /// a wait plays the same cue again. A given-up cue is the one outcome worth a warning.</summary>
     internal string? Report(PrewarmStep step, string detail)
     {
-        if (Done || step is PrewarmStep.Wait or PrewarmStep.Waiting or PrewarmStep.Started) return null;
+        if (Done || step == PrewarmStep.Wait) return null;
         var cue = _cues[_next++];
-        return step is PrewarmStep.GaveUp or PrewarmStep.Refused ? $"{_identity}: cue '{cue}' could not be prewarmed ({detail})." : null;
+        return step == PrewarmStep.GaveUp ? $"{_identity}: cue '{cue}' could not be prewarmed ({detail})." : null;
     }
 }

@@ -56,6 +56,5 @@ internal static class Sustains
     internal static void Clear()
     {
         foreach (var sustain in Live.ToArray()) End(sustain, 0);
-        Live.Clear();
     }
 }

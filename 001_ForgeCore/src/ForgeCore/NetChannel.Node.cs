@@ -65,7 +65,6 @@ public sealed class NetChannel
     private readonly Dictionary<ulong, Peer> _peers = new();
     private readonly Dictionary<string, Route> _routes = new(StringComparer.Ordinal);
     private readonly Dictionary<(Route Route, ulong Sender), Piece> _pieces = new();
-    private readonly List<(Route, ulong)> _stale = new(4);
 
     // This mod's messages in the order they were registered, and the fingerprint over them:
     // cached, reset when a message claims its name.
@@ -323,9 +322,9 @@ public sealed class NetChannel
         if (left)
         {
             _peers.Remove(player);
+            // Removing while enumerating is allowed for a Dictionary.
             foreach (var key in _pieces.Keys)
-                if (key.Sender == player) _stale.Add(key);
-            DropStale();
+                if (key.Sender == player) _pieces.Remove(key);
         }
 
         foreach (var part in _parts) part.Forget(player);
@@ -342,15 +341,8 @@ public sealed class NetChannel
     {
         // Pieces of a transfer framed for the old world can never be finished.
         foreach (var key in _pieces.Keys)
-            if (key.Route.Scope != NetScope.Session) _stale.Add(key);
-        DropStale();
+            if (key.Route.Scope != NetScope.Session) _pieces.Remove(key);
         foreach (var part in _parts) part.OnWorld(old, next);
-    }
-
-    private void DropStale()
-    {
-        foreach (var key in _stale) _pieces.Remove(key);
-        _stale.Clear();
     }
 
     internal void Tick()

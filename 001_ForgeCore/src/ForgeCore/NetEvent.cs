@@ -12,6 +12,6 @@ public sealed class NetEvent<T> where T : unmanaged
         _route = route;
     }
 
-    /// <summary>Sends the message to one player, if their channel matches this one.</summary>
+    /// <summary>Sends the message to one player, or with 0 to every player, whose channel matches this one.</summary>
     public void To(ulong player, T message) => _channel.SendOwned(_route, NetBody.Of(in message), player);
 }

@@ -1,5 +1,6 @@
 using Agents;
 using HarmonyLib;
+using GameAsset = UnityEngine.Object;
 
 namespace ForgeCore;
 

@@ -33,8 +33,8 @@ internal sealed class BootMessage
     /// <summary>The words of the next play.</summary>
     internal void Prepare(BootMessageWords words) => _words = words ?? new BootMessageWords("", Array.Empty<string>());
 
-    /// <summary>A text's width estimated from its length: 0.55 of the size a character.</summary>
-    internal static float TextWidth(string text, float px) => string.IsNullOrEmpty(text) ? 0f : text.Length * px * 0.55f;
+    /// <summary>A text's width estimated without a font.</summary>
+    internal static float TextWidth(string text, float px) => ForgeUI.TextWidth.Estimate(text, px);
 
     /// <summary>
     /// The scene <paramref name="boot"/> seconds into the boot or <paramref name="down"/> seconds

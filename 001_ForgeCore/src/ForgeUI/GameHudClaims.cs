@@ -23,8 +23,6 @@ internal sealed class GameHudClaims
 
     internal int Version { get; private set; }
 
-    internal IReadOnlyList<Claim> All => _claims;
-
     /// <summary>A new claim, off until it is turned on.</summary>
     internal Claim Add(string id, GameHudPart hides = GameHudPart.None, GameHudPart keep = GameHudPart.None)
     {

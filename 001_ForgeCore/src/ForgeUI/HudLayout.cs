@@ -99,14 +99,4 @@ internal sealed class HudLayout
             if (height > 0f) along += (fy == 0 && along <= 0f ? height / 2f : height) + Hud.Gap + slot.Gap;
         }
     }
-
-    /// <summary>The layout as text, for the log.</summary>
-    public override string ToString()
-    {
-        var text = new System.Text.StringBuilder();
-        foreach (var e in _entries)
-            text.Append(e.Id).Append(' ').Append(e.Slot.Region).Append(' ').Append(e.State)
-                .Append(" at ").Append(Hud.N(e.RootX)).Append(',').Append(Hud.N(e.RootY)).Append('\n');
-        return text.ToString();
-    }
 }

@@ -78,18 +78,14 @@ public sealed class HudLook
     /// <summary>Sprites the look brings itself, by the game's sprite name; the rest are the game's own.</summary>
     public Dictionary<string, Sprite> Sprites { get; set; } = new();
 
-    /// <summary>What goes before a percent sign, a count's times sign and so on.</summary>
-    public string PercentSign { get; set; } = "%";
-    public string TimesSign { get; set; } = "×";
-
     /// <summary>A whole number as the look writes figures.</summary>
     public string Figure(int n) => n.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>A share in whole percent: 42 reads "42%".</summary>
-    public string Percent(int n) => Figure(n) + PercentSign;
+    public string Percent(int n) => Figure(n) + "%";
 
     /// <summary>A count: 3 reads "×3".</summary>
-    public string Times(int n) => TimesSign + Figure(n);
+    public string Times(int n) => "×" + Figure(n);
 
     /// <summary>A copy at <paramref name="factor"/> times this look's scale; this look when the factor is 1.</summary>
     public HudLook Scaled(float factor)

@@ -43,19 +43,25 @@ internal static class HudReveal
     /// <summary>Where the sweep's front stands; a centred sweep has a second front, else NaN.</summary>
     internal static float Front(int flow, float x0, float x1, float sweep, out float second)
     {
-        second = float.NaN;
-        if (flow > 0) return x0 + sweep * (x1 - x0);
-        if (flow < 0) return x1 - sweep * (x1 - x0);
-        var mid = (x0 + x1) / 2f;
-        var half = sweep * (x1 - x0) / 2f;
-        second = mid - half;
-        return mid + half;
+        Swept(flow, x0, x1, sweep, out var low, out var high);
+        second = flow == 0 ? low : float.NaN;
+        return flow < 0 ? low : high;
     }
 
     /// <summary>How much of a piece from <paramref name="left"/> to <paramref name="right"/> the sweep has passed, 0 to 1.</summary>
     internal static float Passed(int flow, float x0, float x1, float sweep, float left, float right)
     {
-        float low, high;
+        // What lies outside the box counts as passed once the sweep is done.
+        if (sweep >= 1f) return 1f;
+        Swept(flow, x0, x1, sweep, out var low, out var high);
+        if (right <= left) return left >= low && left <= high ? 1f : 0f;
+        var covered = Math.Min(right, high) - Math.Max(left, low);
+        return Math.Clamp(covered / (right - left), 0f, 1f);
+    }
+
+    /// <summary>The stretch from <paramref name="x0"/> to <paramref name="x1"/> the sweep has passed.</summary>
+    private static void Swept(int flow, float x0, float x1, float sweep, out float low, out float high)
+    {
         if (flow > 0) { low = x0; high = x0 + sweep * (x1 - x0); }
         else if (flow < 0) { low = x1 - sweep * (x1 - x0); high = x1; }
         else
@@ -65,10 +71,5 @@ internal static class HudReveal
             low = mid - half;
             high = mid + half;
         }
-        // What lies outside the box counts as passed once the sweep is done.
-        if (sweep >= 1f) return 1f;
-        if (right <= left) return left >= low && left <= high ? 1f : 0f;
-        var covered = Math.Min(right, high) - Math.Max(left, low);
-        return Math.Clamp(covered / (right - left), 0f, 1f);
     }
 }

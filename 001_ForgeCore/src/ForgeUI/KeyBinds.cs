@@ -122,15 +122,15 @@ internal static class KeyBinds
             var chord = entry.Effective;
             action.Code = !chord.IsNone && Enum.TryParse(chord.Key, true, out KeyCode code) ? (int)code : 0;
             action.OwnMod = (int)chord.Mods;
-            // While a key is being read for the page, no action fires.
+            // While a key is being read for the page, no action fires. A modifier key bound alone counts as itself.
             bool down = !capturing && action.Code != 0 && UnityEngine.Input.GetKey((KeyCode)action.Code)
-                        && (int)mods == action.OwnMod;
+                        && (int)(mods & ~KeyChords.ModOf(chord.Key)) == action.OwnMod;
             down |= action.DrivenDown();
             action.Pulse.Step(down, entry.Mode, entry.Hold, entry.Window, now);
         }
     }
 
-    /// <summary>The modifiers held now; a modifier key bound alone counts as itself.</summary>
+    /// <summary>The modifiers held now.</summary>
     internal static KeyMods HeldMods()
     {
         var mods = KeyMods.None;

@@ -78,7 +78,7 @@ public sealed class PowerOnTimeline
     /// <summary>The forward time powering down plays at: the sequence run backwards over the down length.</summary>
     private float Back(float d) => _end * Math.Clamp(1f - d / DownSeconds, 0f, 1f);
 
-    public float DownShift(int panel, float d) => d <= 0f ? 0f : Shift(panel, Back(d)) > 0f && !Plain(panel, Back(d)) ? Shift(panel, Back(d)) : 0f;
+    public float DownShift(int panel, float d) => d <= 0f ? 0f : Shift(panel, Back(d));
 
     public float DownBlack(int panel, float d) => d > 0f && Black(panel, Back(d)) ? 1f : 0f;
 }

@@ -19,12 +19,11 @@ internal sealed class ScreenEffectBook
     private struct Entry
     {
         internal bool Used;
-        internal bool Withdrawn;
         internal ScreenChannel Channel;
         internal float Strength, R, G, B, A, Seconds, FadeIn, FadeOut, Rate;
         internal int Priority;
         internal float Start;
-        /// <summary>When the fall began, for a withdrawn effect; NaN while it follows its own clock.</summary>
+        /// <summary>When the fall began, for a withdrawn effect; NaN while it follows its own clock (not withdrawn).</summary>
         internal float FallFrom;
         internal float FallLevel;
         internal float Level;
@@ -79,14 +78,13 @@ internal sealed class ScreenEffectBook
 
     /// <summary>Whether the slot still holds that effect, not withdrawn and not faded away.</summary>
     internal bool Live(int slot, int generation) =>
-        (uint)slot < Slots && _generations[slot] == generation && _entries[slot].Used && !_entries[slot].Withdrawn;
+        (uint)slot < Slots && _generations[slot] == generation && _entries[slot].Used && float.IsNaN(_entries[slot].FallFrom);
 
     /// <summary>Ends the effect early: it is no longer live, and falls from where it stands over its fade-out.</summary>
     internal void Withdraw(int slot, int generation, float now)
     {
         if (!Live(slot, generation)) return;
         ref var e = ref _entries[slot];
-        e.Withdrawn = true;
         e.FallFrom = now;
         e.FallLevel = e.Level;
     }

@@ -29,7 +29,7 @@ internal static class ScreenPatterns
         var hash = Hash(row);
         var streak = hash > 0.85f ? 1f : hash * 0.5f;
         var fade = 1f - MathF.Abs(u - 0.5f) * 2f * (1f - streak);
-        return Clamp(line * streak * fade);
+        return Ease.Clamp01(line * streak * fade);
     }
 
     /// <summary>A band bright in the middle and soft to both edges; v runs 0 to 1 across it.</summary>
@@ -50,11 +50,9 @@ internal static class ScreenPatterns
         return Smooth(1f - r);
     }
 
-    private static float Clamp(float x) => x < 0f ? 0f : x > 1f ? 1f : x;
-
     private static float Smooth(float x)
     {
-        x = Clamp(x);
+        x = Ease.Clamp01(x);
         return x * x * (3f - 2f * x);
     }
 

@@ -70,7 +70,7 @@ internal static partial class TeammateOverheads
         }
 
         var text = line.Text;
-        if (!ReferenceEquals(line.Shown, shown) && line.Shown != shown)
+        if (line.Shown != shown)
         {
             text.SetText(shown, true);
             line.Shown = shown;

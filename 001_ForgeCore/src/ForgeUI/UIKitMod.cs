@@ -112,6 +112,14 @@ public sealed class UIKitMod
     /// <summary>A centre-screen banner of the mod's; a higher priority shows over a lower one.</summary>
     public HudBanner Banner(string name, int priority = 0) => BannerView.Register(this, name, priority);
 
+    /// <summary>A HUD widget of the mod's, laid out in its slot. Null when it was refused.</summary>
+    public T AddHud<T>(string name, T widget, HudSlot slot) where T : HudWidget
+    {
+        if (widget == null) throw new ArgumentNullException(nameof(widget));
+        var id = Full(name, "HUD widget");
+        return id == null ? null : Hud.Add(id, widget, slot);
+    }
+
     /// <summary>A tag on teammates' markers, read for each teammate. Null when it was refused.</summary>
     public TeammateTagSource AddTeammateTag(string name, Func<SNet_Player, TeammateTag> read,
         TeammateTagPlace place = TeammateTagPlace.Overhead)

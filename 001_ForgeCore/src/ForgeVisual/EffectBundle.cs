@@ -10,7 +10,7 @@ namespace ForgeVisual;
 /// </summary>
 internal static class EffectBundle
 {
-    /// <summary>The embedded bundle. It is art, kept out of Git; without it the pack is not there.</summary>
+    /// <summary>The embedded bundle. It is art, kept out of Git; without it the pack is not registered.</summary>
     internal const string Resource = "ForgeVisual.Effects.forge-effects.bundle";
 
     private const string Prefix = VisualNames.Forge + ":";
@@ -30,13 +30,8 @@ internal static class EffectBundle
     {
         if (_loaded) return;
         _loaded = true;
-        var bytes = Assets.Embedded(Resource);
-        if (bytes.Length == 0)
-        {
-            Plugin.Notice("visual-forge-effects-not-installed " + Resource);
-            return;
-        }
-        var bundle = Bundles.RegisterBuiltIn(Resource, bytes);
+        // A build without the bundle embeds no bytes, which the registration refuses with its reason.
+        var bundle = Bundles.RegisterBuiltIn(Resource, Assets.Embedded(Resource));
         if (bundle == null) return;
         foreach (var effect in ForgeEffects.All)
             Fx.Register(bundle, effect.Item, effect.Item, new FxOptions

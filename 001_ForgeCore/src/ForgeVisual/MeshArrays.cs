@@ -10,30 +10,6 @@ namespace ForgeVisual;
 public static class MeshArrays
 {
     /// <summary>
-    /// Assemble a mesh from raw arrays as the Build below does, as one triangle list with the tangents worked out,
-    /// and with a second uv set (two floats per vertex) and vertex colours (four floats per vertex: red, green, blue
-    /// and alpha) where they are given.
-    /// </summary>
-    public static Mesh Build(string name, float[] vertices, float[] normals, float[] uvs, float[] uv1, int[] triangles, float[] colours)
-    {
-        Mesh mesh = Build(name, vertices, normals, uvs, null, triangles);
-        int count = mesh.vertexCount;
-        if (uv1 != null)
-        {
-            Vector2[] second = new Vector2[count];
-            for (int i = 0; i < count; i++) second[i] = new Vector2(uv1[i * 2], uv1[i * 2 + 1]);
-            mesh.uv2 = new Il2CppStructArray<Vector2>(second);
-        }
-        if (colours != null)
-        {
-            Color[] tint = new Color[count];
-            for (int i = 0; i < count; i++) tint[i] = new Color(colours[i * 4], colours[i * 4 + 1], colours[i * 4 + 2], colours[i * 4 + 3]);
-            mesh.colors = new Il2CppStructArray<Color>(tint);
-        }
-        return mesh;
-    }
-
-    /// <summary>
     /// Assemble a mesh from raw arrays: three floats per vertex for positions and normals, two for uv,
     /// four for tangents, and the triangle indices. The index width follows the vertex count.
     /// Missing normals and tangents are worked out from the triangles.

@@ -178,7 +178,7 @@ public static class SightLenses
         // A unit quad in the plane z = 0, facing -z, with UVs running 0 to 1 over its corners.
         var uv = new[] { 0f, 0f, 0f, 1f, 1f, 1f, 1f, 0f };
         var mesh = MeshArrays.Build("ForgeVisual sight lens",
-            vertices: new[]
+            positions: new[]
             {
                 -.5f, -.5f, 0f,
                 -.5f, .5f, 0f,
@@ -192,10 +192,9 @@ public static class SightLenses
                 0f, 0f, -1f,
                 0f, 0f, -1f,
             },
-            uvs: uv,
-            uv1: null,
-            triangles: new[] { 0, 1, 2, 0, 2, 3 },
-            colours: null);
+            uv: uv,
+            tangents: null,
+            indices: new[] { 0, 1, 2, 0, 2, 3 });
         // Passing true frees the CPU copy, so scripts can no longer read or change the mesh.
         mesh.UploadMeshData(true);
         // HideAndDontSave keeps the shared mesh across scene loads and unused-asset unloads.

@@ -4,10 +4,6 @@ namespace BepInEx.Configuration;
 
 public abstract class AcceptableValueBase
 {
-    protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
-    public Type ValueType { get; }
-
     public abstract object Clamp(object value);
 
     /// <summary>The comment line written above the setting in the .cfg file.</summary>
@@ -16,7 +12,7 @@ public abstract class AcceptableValueBase
 
 public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
-    public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+    public AcceptableValueRange(T minValue, T maxValue)
     {
         if (maxValue.CompareTo(minValue) < 0)
             throw new ArgumentException("minValue has to be lower than maxValue");

@@ -4,19 +4,15 @@ namespace BepInEx.Configuration;
 
 public abstract class ConfigEntryBase
 {
-    protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue,
-        ConfigDescription configDescription)
+    protected ConfigEntryBase(ConfigFile configFile, Type settingType, object defaultValue, ConfigDescription configDescription)
     {
         ConfigFile = configFile;
-        Definition = definition;
         SettingType = settingType;
         DefaultValue = defaultValue;
         Description = configDescription ?? new ConfigDescription("");
     }
 
     public ConfigFile ConfigFile { get; }
-
-    public ConfigDefinition Definition { get; }
 
     public ConfigDescription Description { get; }
 
@@ -39,8 +35,8 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
 {
     private T _value;
 
-    internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue,
-        ConfigDescription configDescription) : base(configFile, definition, typeof(T), defaultValue, configDescription)
+    internal ConfigEntry(ConfigFile configFile, T defaultValue, ConfigDescription configDescription)
+        : base(configFile, typeof(T), defaultValue, configDescription)
     {
         _value = ClampValue(defaultValue);
     }

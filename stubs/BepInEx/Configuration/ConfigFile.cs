@@ -45,7 +45,7 @@ public class ConfigFile
             if (_entries.TryGetValue(definition, out var bound))
                 return bound as ConfigEntry<T> ?? throw new ArgumentException(
                     $"The setting {definition} is already bound as {bound.SettingType.Name}, not {typeof(T).Name}");
-            entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            entry = new ConfigEntry<T>(this, defaultValue, configDescription);
             // A value in the file that does not read as T leaves the default, as BepInEx does.
             if (_unbound.Remove(definition, out var text))
                 try

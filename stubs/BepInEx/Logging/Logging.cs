@@ -69,11 +69,5 @@ public class ManualLogSource
 
     public void LogError(object data) => Log(LogLevel.Error, data);
 
-    public void LogWarning(object data) => Log(LogLevel.Warning, data);
-
-    public void LogMessage(object data) => Log(LogLevel.Message, data);
-
     public void LogInfo(object data) => Log(LogLevel.Info, data);
-
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
 }

@@ -11,12 +11,7 @@ public class CM_ExpeditionWindow : MonoBehaviour
     public CM_ExpeditionWindow() : base(0) { }
 
     public bool Visible;
-    public bool InMenuBar;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetVisible(bool visible, bool inMenuBar)
-    {
-        Visible = visible;
-        InMenuBar = inMenuBar;
-    }
+    public void SetVisible(bool visible, bool inMenuBar) => Visible = visible;
 }

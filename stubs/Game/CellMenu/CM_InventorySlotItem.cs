@@ -24,10 +24,9 @@ public class CM_InventorySlotItem : CM_LobbyScrollItem
     public TMPro.TextMeshPro m_subTitleText;
     public TMPro.TextMeshPro m_descText;
 
-    /// <summary>Whether the slot is set up as a card of the weapon picker.</summary>
-    public bool m_isWeaponPicker;
-
-    public void SetupAsWeaponPicker() => m_isWeaponPicker = true;
+    public void SetupAsWeaponPicker()
+    {
+    }
 
     /// <summary>Takes the gear's name from its id range and shows it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -12,15 +12,8 @@ public class CM_MenuBarItem : CM_Item
     {
     }
 
-    /// <summary>The page the item leads to.</summary>
-    public eCM_MenuPage m_targetPage;
-
     /// <summary>Readies the item under the bar's root, leading to a page.</summary>
-    public void Setup(UnityEngine.Transform root, eCM_MenuPage targetPage)
-    {
-        Setup();
-        m_targetPage = targetPage;
-    }
+    public void Setup(UnityEngine.Transform root, eCM_MenuPage targetPage) => Setup();
 
     /// <summary>Sizes the item to its text's preferred width plus padding, at most maxWidth, keeping its
     /// height.</summary>

@@ -21,7 +21,7 @@ public class CM_PageIntro : UnityEngine.MonoBehaviour
 
     public bool m_enemiesLoaded;
 
-    public bool InjectPressed { get; private set; }
-
-    public void EXT_PressInject(int index) => InjectPressed = true;
+    public void EXT_PressInject(int index)
+    {
+    }
 }

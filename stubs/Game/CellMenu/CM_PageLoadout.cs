@@ -22,11 +22,11 @@ public class CM_PageLoadout : CM_PageBase
 
     public CM_Item m_dropButton;
 
-    public bool ReadyClicked { get; private set; }
+    public void OnReadyButtonClicked()
+    {
+    }
 
-    public bool Started { get; private set; }
-
-    public void OnReadyButtonClicked() => ReadyClicked = true;
-
-    public void EXT_StartExpedition() => Started = true;
+    public void EXT_StartExpedition()
+    {
+    }
 }

@@ -15,7 +15,7 @@ public class CM_PageStart : UnityEngine.MonoBehaviour
 
     public bool m_ready;
 
-    public bool StartPressed { get; private set; }
-
-    public void EXT_PressStart() => StartPressed = true;
+    public void EXT_PressStart()
+    {
+    }
 }

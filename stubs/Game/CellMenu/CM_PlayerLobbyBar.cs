@@ -41,9 +41,6 @@ public class CM_PlayerLobbyBar : UnityEngine.MonoBehaviour
     public UnityEngine.GameObject m_scrollWindowCardPrefab;
     public UnityEngine.GameObject m_popupInfoBoxWeaponPrefab;
 
-    /// <summary>What the pop-up window last showed.</summary>
-    public string m_popupShown;
-
     public void ShowPopup()
     {
         if (m_popupScrollWindow != null) m_popupScrollWindow.SetVisible(true);
@@ -56,20 +53,19 @@ public class CM_PlayerLobbyBar : UnityEngine.MonoBehaviour
 
     /// <summary>The bar's own pop-ups: each readies the window for its list and shows it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowWeaponSelectionPopup(Player.InventorySlot slot) => Popup("weapons " + slot);
+    public void ShowWeaponSelectionPopup(Player.InventorySlot slot) => Popup();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowClothesSelect() => Popup("clothes");
+    public void ShowClothesSelect() => Popup();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowBoosterImplantTeamView() => Popup("boosters of the team");
+    public void ShowBoosterImplantTeamView() => Popup();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowBoosterImplantSelect(int category) => Popup("boosters " + category);
+    public void ShowBoosterImplantSelect(int category) => Popup();
 
-    private void Popup(string shown)
+    private void Popup()
     {
-        m_popupShown = shown;
         if (m_popupScrollWindow != null) m_popupScrollWindow.ClearContent();
         ShowPopup();
     }

@@ -1,7 +1,7 @@
 // Stand-in for the game's scroll bar of a scroll window, written from ForgeCore's callers.
 namespace CellMenu;
 
-/// <summary>A scroll window's bar: where its handle stands.</summary>
+/// <summary>A scroll window's bar.</summary>
 public class CM_ScrollBar : UnityEngine.MonoBehaviour
 {
     public CM_ScrollBar(nint pointer) : base(pointer)
@@ -12,13 +12,7 @@ public class CM_ScrollBar : UnityEngine.MonoBehaviour
     {
     }
 
-    /// <summary>The handle's place, 0 at the top to 1 at the bottom, and the window height it was set for.</summary>
-    public float m_handlePosition;
-    public float m_windowHeight;
-
     public void SetHandlePosition(float position, float windowHeight)
     {
-        m_handlePosition = position;
-        m_windowHeight = windowHeight;
     }
 }

@@ -34,10 +34,6 @@ public class CM_ScrollWindow : CM_PopupOverlay
 
     public Il2CppReferenceArray<CM_ScrollWindowHeader> m_headers = new(0);
 
-    /// <summary>The header text SetHeader gave, and the header tab selected.</summary>
-    public string m_headerText;
-    public int m_selectedHeader;
-
     /// <summary>How far the rows are scrolled, the window's height and the rows' height.</summary>
     public float m_posOffset;
     public float m_windowHeight;
@@ -72,7 +68,6 @@ public class CM_ScrollWindow : CM_PopupOverlay
     /// <summary>Sets the header text, on the first tab too where there is one.</summary>
     public void SetHeader(string header)
     {
-        m_headerText = header;
         if (m_headers.Length > 0 && m_headers[0] != null)
             m_headers[0].SetText(header);
     }
@@ -100,10 +95,11 @@ public class CM_ScrollWindow : CM_PopupOverlay
         foreach (var header in m_headers)
             if (header != null) UnityEngine.Object.Destroy(header.gameObject);
         m_headers = new Il2CppReferenceArray<CM_ScrollWindowHeader>(0);
-        m_selectedHeader = 0;
     }
 
-    public void SelectHeader(int index) => m_selectedHeader = index;
+    public void SelectHeader(int index)
+    {
+    }
 
     /// <summary>Replaces the info box with a copy of the prefab.</summary>
     public void RespawnInfoBoxFromPrefab(GameObject prefab)

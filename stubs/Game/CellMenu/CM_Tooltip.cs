@@ -14,9 +14,8 @@ public class CM_Tooltip : UnityEngine.MonoBehaviour
     {
     }
 
-    /// <summary>The info last set.</summary>
-    public TooltipInfo m_info;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetTooltip(TooltipInfo info) => m_info = info;
+    public void SetTooltip(TooltipInfo info)
+    {
+    }
 }

@@ -15,32 +15,17 @@ public class CP_Bioscan_Core : MonoBehaviour
     /// <summary>Who the scan needs: 0 anyone, 1 the whole team, 2 one player alone.</summary>
     public int m_playerRequirement;
 
-    public bool Active;
-    public float Progress;
-    public int PlayersInScan;
-    public int PlayersMax;
-
     /// <summary>The scan's shared state changed: whether it runs, how far, and how many are in it of how many.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSyncStateChange(bool active, float progress, int playersInScan, int playersMax)
     {
-        Active = active;
-        Progress = progress;
-        PlayersInScan = playersInScan;
-        PlayersMax = playersMax;
     }
 
     public iChainedPuzzleHolopathSpline m_spline;
 
     public CellSoundPlayer m_sound;
 
-    public eBioscanStatus Status;
-
     public void OnSyncStateChange(eBioscanStatus status, float progress, Il2CppSystem.Collections.Generic.List<Player.PlayerAgent> playersInScan, int playersMax, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<bool> reqItemStatus, bool isRecall)
     {
-        Status = status;
-        Progress = progress;
-        PlayersInScan = playersInScan?.Count ?? 0;
-        PlayersMax = playersMax;
     }
 }

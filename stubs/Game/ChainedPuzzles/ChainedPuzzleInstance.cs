@@ -12,14 +12,13 @@ public class ChainedPuzzleInstance : MonoBehaviour
 
     public pChainedPuzzleState State;
 
-    /// <summary>The interactions attempted, oldest first.</summary>
-    public readonly List<eChainedPuzzleInteraction> Interactions = new();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnStateChange(pChainedPuzzleState oldState, pChainedPuzzleState newState, bool isRecall) => State = newState;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AttemptInteract(eChainedPuzzleInteraction interaction) => Interactions.Add(interaction);
+    public void AttemptInteract(eChainedPuzzleInteraction interaction)
+    {
+    }
 
     public CellSoundPlayer m_sound;
 }

@@ -9,14 +9,8 @@ public class EB_Hibernating : Il2CppSystem.Object
     public EB_Hibernating(nint pointer) : base(pointer) { }
     public EB_Hibernating() : base(0) { }
 
-    /// <summary>The last noise heard, and how far it was (0 to 1).</summary>
-    public NM_NoiseData HeardNoise;
-    public float HeardDistance01;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnNoiseDetected(ref NM_NoiseData noiseData, float distance01)
     {
-        HeardNoise = noiseData;
-        HeardDistance01 = distance01;
     }
 }

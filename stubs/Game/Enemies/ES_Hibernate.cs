@@ -18,13 +18,7 @@ public class ES_Hibernate : Il2CppSystem.Object
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoEndDetection() => Detecting = false;
 
-    /// <summary>The last heartbeat: its strength and whether a player was sensed.</summary>
-    public float HeartbeatStrength;
-    public UnityEngine.Vector3 HeartbeatSensed;
-
     public void DoHeartbeat(float strength, UnityEngine.Vector3 sensed)
     {
-        HeartbeatStrength = strength;
-        HeartbeatSensed = sensed;
     }
 }

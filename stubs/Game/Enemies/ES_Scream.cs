@@ -9,18 +9,13 @@ public class ES_Scream : Il2CppSystem.Object
     public ES_Scream(nint pointer) : base(pointer) { }
     public ES_Scream() : base(0) { }
 
-    /// <summary>Whether the scream was activated here, and whether the master told it to be.</summary>
+    /// <summary>Whether the scream was activated here, and what the master told it.</summary>
     public bool Activated;
-    public bool ShouldBeActivated;
     public pES_EnemyScreamData Data;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActivateState() => Activated = true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnStateShouldBeActivated(pES_EnemyScreamData data)
-    {
-        ShouldBeActivated = true;
-        Data = data;
-    }
+    public void OnStateShouldBeActivated(pES_EnemyScreamData data) => Data = data;
 }

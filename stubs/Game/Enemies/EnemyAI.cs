@@ -15,16 +15,15 @@ public class EnemyAI : UnityEngine.MonoBehaviour
 
     public Agents.AgentMode Mode { get; set; }
 
-    public bool NavMeshAgentEnabled { get; set; } = true;
-
-    public void SetNavMeshAgent(bool enabled) => NavMeshAgentEnabled = enabled;
-
-    /// <summary>The target the enemy was last told of by a neighbour.</summary>
-    public Agents.Agent PropagatedTarget { get; set; }
+    public void SetNavMeshAgent(bool enabled)
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ModeChange(Agents.AgentMode mode) => Mode = mode;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void InjectPropagatedTarget(Agents.Agent target) => PropagatedTarget = target;
+    public void InjectPropagatedTarget(Agents.Agent target)
+    {
+    }
 }

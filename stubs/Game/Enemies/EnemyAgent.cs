@@ -29,8 +29,6 @@ public class EnemyAgent : Agent
 
     public bool ForceNoAnimationCulling { get; set; }
 
-    public uint EnemyDataID { get; set; }
-
     /// <summary>The enemy's sound player: its voice and body sounds are posted on it.</summary>
     public CellSoundPlayer Sound { get; set; }
 

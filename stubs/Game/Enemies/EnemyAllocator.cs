@@ -22,7 +22,6 @@ public class EnemyAllocator : Il2CppSystem.Object
     {
         var enemy = new GameObject("Enemy " + persistantID).AddComponent<EnemyAgent>();
         enemy.transform.SetPositionAndRotation(position, rotation);
-        enemy.EnemyDataID = persistantID;
         enemy.CourseNode = courseNode;
         enemy.AI = enemy.gameObject.AddComponent<EnemyAI>();
         enemy.AI.Mode = mode;

@@ -9,16 +9,11 @@ public class EnemySync : Il2CppSystem.Object
     public EnemySync(nint pointer) : base(pointer) { }
     public EnemySync() : base(0) { }
 
-    /// <summary>The spawn data it last spawned with, and whether it is spawned.</summary>
-    public pEnemySpawnData SpawnData;
+    /// <summary>Whether it is spawned.</summary>
     public bool Spawned;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSpawn(pEnemySpawnData spawnData)
-    {
-        SpawnData = spawnData;
-        Spawned = true;
-    }
+    public void OnSpawn(pEnemySpawnData spawnData) => Spawned = true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDespawn() => Spawned = false;

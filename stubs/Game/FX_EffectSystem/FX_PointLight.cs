@@ -21,18 +21,19 @@ public class FX_PointLight : Il2CppSystem.Object
 
     public Vector3 m_position;
 
-    public Color m_color;
+    public void SetColor(Color color)
+    {
+    }
 
-    public float m_range;
+    public void SetRange(float range)
+    {
+    }
 
-    /// <summary>How often the light's data and transform were pushed, for a test to read.</summary>
-    public int m_dataUpdates, m_transformUpdates;
+    public void UpdateData()
+    {
+    }
 
-    public void SetColor(Color color) => m_color = color;
-
-    public void SetRange(float range) => m_range = range;
-
-    public void UpdateData() => m_dataUpdates++;
-
-    public void UpdateTransform() => m_transformUpdates++;
+    public void UpdateTransform()
+    {
+    }
 }

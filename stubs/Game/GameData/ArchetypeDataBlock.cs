@@ -16,6 +16,4 @@ public class ArchetypeDataBlock : GameDataBlockBase<ArchetypeDataBlock>
     public string PublicName { get; set; }
 
     public float Damage { get; set; }
-
-    public int DefaultClipSize { get; set; }
 }

@@ -5,5 +5,4 @@ namespace GameData;
 public struct WorldEventConditionPair
 {
     public int ConditionIndex;
-    public bool IsTrue;
 }

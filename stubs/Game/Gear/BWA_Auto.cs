@@ -9,9 +9,8 @@ public class BWA_Auto : Il2CppSystem.Object
     public BWA_Auto(nint pointer) : base(pointer) { }
     public BWA_Auto() : base(0) { }
 
-    /// <summary>How often it clicked on an empty clip.</summary>
-    public int DryFires;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnFireShotEmptyClip() => DryFires++;
+    public void OnFireShotEmptyClip()
+    {
+    }
 }

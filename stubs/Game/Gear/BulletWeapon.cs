@@ -1,9 +1,8 @@
 // Stand-in for the game's BulletWeapon, written from ForgeCore's callers.
-using UnityEngine;
 
 namespace Gear;
 
-/// <summary>A gun: its clip, reload time and muzzle.</summary>
+/// <summary>A gun: its clip and reload time.</summary>
 public class BulletWeapon : Weapon
 {
     public BulletWeapon(nint pointer) : base(pointer)
@@ -16,17 +15,13 @@ public class BulletWeapon : Weapon
 
     public int CurrentClip { get; set; }
 
-    public new Transform MuzzleAlign { get => base.MuzzleAlign; set => base.MuzzleAlign = value; }
-
     public GameData.ArchetypeDataBlock ArchetypeData { get; set; }
 
-    public float DefaultReloadTime { get; set; } = 2f;
-
     /// <summary>Seconds a reload takes (its getter is patched by the reload leases).</summary>
-    public float ReloadTime
+    public new float ReloadTime
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        get => DefaultReloadTime;
+        get => base.ReloadTime;
     }
 
     public void SetCurrentClip(int clip) => CurrentClip = clip;
@@ -48,25 +43,26 @@ public class BulletWeapon : Weapon
         return true;
     }
 
-    /// <summary>How many shots it fired, and whether its magazine shows.</summary>
-    public int Shots { get; set; }
-    public bool MagazineVisible { get; set; } = true;
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public virtual void Fire()
     {
-        Shots++;
         if (CurrentClip > 0) CurrentClip--;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public override void OnWield() => Wielded = true;
+    public override void OnWield()
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public override void OnUnWield() => Wielded = false;
+    public override void OnUnWield()
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void SetMagazineVisibile(bool value) => MagazineVisible = value;
+    public void SetMagazineVisibile(bool value)
+    {
+    }
 
     public int ClipSize { get; set; }
 

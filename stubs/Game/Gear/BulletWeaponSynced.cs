@@ -10,8 +10,10 @@ public class BulletWeaponSynced : BulletWeapon
     public BulletWeaponSynced() : base(0) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Fire() => Shots++;
+    public override void Fire()
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void OnGearSpawnComplete() => GearSpawned = true;
+    public override void OnGearSpawnComplete() => m_gearSpawnComplete = true;
 }

@@ -42,7 +42,9 @@ public class GearIconRendering : MonoBehaviour
 
     /// <summary>Draws the job's loaded gear into its icon.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RenderIconJob(IconRenderJob job) => job.rendered = true;
+    public void RenderIconJob(IconRenderJob job)
+    {
+    }
 
     /// <summary>Frames the job's loaded gear: the bounds of its renderers.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -70,7 +72,6 @@ public class GearIconRendering : MonoBehaviour
         public bool asyncLoadingStarted;
         public bool asyncLoadingDone;
         public GameObject loadedGearGO;
-        public bool rendered;
     }
 }
 

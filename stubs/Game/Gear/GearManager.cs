@@ -17,15 +17,8 @@ public class GearManager : UnityEngine.MonoBehaviour
     /// <summary>The icon textures drawn, one layer per instance key, by checksum.</summary>
     public Dictionary<uint, UnityEngine.Texture2D>[] m_allGearIconTexturesPerInstanceKey = { new() };
 
-    /// <summary>The gear whose icon jobs were posted, in order.</summary>
-    public static readonly List<GearIDRange> Posted = new();
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public static void PostIconJobs(GearIDRange gear)
-    {
-        Posted.Add(gear);
-        m_allGearWithPostedIconJobs.Add(gear.GetChecksum());
-    }
+    public static void PostIconJobs(GearIDRange gear) => m_allGearWithPostedIconJobs.Add(gear.GetChecksum());
 
     public static readonly Dictionary<Player.InventorySlot, GearIDRange[]> Offers = new();
 

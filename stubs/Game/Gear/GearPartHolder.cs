@@ -10,11 +10,10 @@ public class GearPartHolder : MonoBehaviour
     public GearPartHolder(nint pointer) : base(pointer) { }
     public GearPartHolder() : base(0) { }
 
-    /// <summary>Whether all its parts have spawned.</summary>
-    public bool AllPartsSpawned;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnAllPartsSpawned() => AllPartsSpawned = true;
+    public void OnAllPartsSpawned()
+    {
+    }
 
     /// <summary>The nodes the hands, muzzle, sight, shell ejection, flashlight and magazine align to.</summary>
     public Transform m_aRightHand;

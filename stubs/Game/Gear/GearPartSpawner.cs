@@ -12,8 +12,6 @@ public class GearPartSpawner : MonoBehaviour
     /// <summary>The parts to spawn, in order, as children of the spawner.</summary>
     public readonly List<string> Parts = new();
 
-    public _SpawnAllParts_d__15 SpawnAllParts() => new() { __4__this = this };
-
     /// <summary>The assembly coroutine: each step spawns one part; false once all are spawned.</summary>
     public class _SpawnAllParts_d__15 : Il2CppSystem.Collections.IEnumerator
     {

@@ -9,9 +9,8 @@ public class MWS_Push : Il2CppSystem.Object
     public MWS_Push(nint pointer) : base(pointer) { }
     public MWS_Push() : base(0) { }
 
-    /// <summary>How often the push state was entered.</summary>
-    public int Entered;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Enter() => Entered++;
+    public void Enter()
+    {
+    }
 }

@@ -9,9 +9,8 @@ public class MeleeWeaponFirstPerson : ItemEquippable
     public MeleeWeaponFirstPerson(nint pointer) : base(pointer) { }
     public MeleeWeaponFirstPerson() : base(0) { }
 
-    /// <summary>The hits it dealt, oldest first.</summary>
-    public readonly List<(MeleeWeaponDamageData Data, bool IsPush)> Hits = new();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DoAttackDamage(MeleeWeaponDamageData data, bool isPush) => Hits.Add((data, isPush));
+    public void DoAttackDamage(MeleeWeaponDamageData data, bool isPush)
+    {
+    }
 }

@@ -13,7 +13,7 @@ public class MeleeWeaponThirdPerson : ItemEquippable
     {
     }
 
-    public PlayerInventoryBase.pSimpleItemSyncData LastSync { get; private set; }
-
-    public void ReceiveClassItemSync(PlayerInventoryBase.pSimpleItemSyncData data) => LastSync = data;
+    public void ReceiveClassItemSync(PlayerInventoryBase.pSimpleItemSyncData data)
+    {
+    }
 }

@@ -9,11 +9,10 @@ public class ResourcePackFirstPerson : ItemEquippable
     public ResourcePackFirstPerson(nint pointer) : base(pointer) { }
     public ResourcePackFirstPerson() : base(0) { }
 
-    /// <summary>How often it was applied.</summary>
-    public int Applied;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ApplyPack() => Applied++;
+    public void ApplyPack()
+    {
+    }
 
     public eResourceContainerSpawnType m_packType;
 }

@@ -12,7 +12,6 @@ public class Shotgun : BulletWeapon
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Fire()
     {
-        Shots++;
         if (CurrentClip > 0) CurrentClip--;
     }
 }

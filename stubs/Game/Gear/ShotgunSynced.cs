@@ -10,5 +10,7 @@ public class ShotgunSynced : Shotgun
     public ShotgunSynced() : base(0) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Fire() => Shots++;
+    public override void Fire()
+    {
+    }
 }

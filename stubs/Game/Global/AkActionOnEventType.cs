@@ -3,6 +3,4 @@
 public enum AkActionOnEventType
 {
     AkActionOnEventType_Stop,
-    AkActionOnEventType_Pause,
-    AkActionOnEventType_Resume,
 }

@@ -1,29 +1,14 @@
 // Stand-in for the game's sound engine wrapper AkSoundEngine (global namespace), written from ForgeCore's callers.
-// No sound plays: the engine keeps which playing ids are live and which event each plays, and records every post,
-// stop and action, so a test can read what was asked of it.
+// No sound plays: the engine keeps which playing ids are live and which event each plays.
 using UnityEngine;
 
 public static class AkSoundEngine
 {
-    /// <summary>A post: the event, the game object it went on (null for a sound player's post), its playing id.</summary>
-    public readonly record struct Post(uint EventId, GameObject Target, uint PlayingId);
-
-    /// <summary>Every post made, in order.</summary>
-    public static readonly List<Post> Posts = new();
-
-    /// <summary>Every action on an event, in order.</summary>
-    public static readonly List<(uint EventId, AkActionOnEventType Action)> Actions = new();
-
     private static readonly Dictionary<uint, uint> Playing = new();
     private static uint _nextPlayingId;
 
     /// <summary>Starts an event: a fresh playing id, live until stopped.</summary>
-    public static uint PostEvent(uint in_eventID, GameObject in_gameObjectID)
-    {
-        var id = Start(in_eventID);
-        Posts.Add(new Post(in_eventID, in_gameObjectID, id));
-        return id;
-    }
+    public static uint PostEvent(uint in_eventID, GameObject in_gameObjectID) => Start(in_eventID);
 
     /// <summary>The playing id a sound player's post gets (CellSoundPlayer and CellSound post through here).</summary>
     internal static uint Start(uint eventId)
@@ -41,7 +26,6 @@ public static class AkSoundEngine
     /// <summary>Stopping an event stops every playing id of it.</summary>
     public static int ExecuteActionOnEvent(uint in_eventID, AkActionOnEventType in_ActionType)
     {
-        Actions.Add((in_eventID, in_ActionType));
         if (in_ActionType == AkActionOnEventType.AkActionOnEventType_Stop)
             foreach (var id in Playing.Where(row => row.Value == in_eventID).Select(row => row.Key).ToArray())
                 Playing.Remove(id);

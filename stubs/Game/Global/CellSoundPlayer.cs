@@ -25,11 +25,6 @@ public class CellSoundPlayer : Il2CppSystem.Object
     /// <summary>Where the emitter stands.</summary>
     public Vector3 Position { get; set; }
 
-    public bool Recycled { get; private set; }
-
-    /// <summary>The switch values set on the emitter: group -> value.</summary>
-    public readonly Dictionary<uint, uint> Switches = new();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public uint Post(uint eventID, Vector3 pos)
     {
@@ -47,10 +42,14 @@ public class CellSoundPlayer : Il2CppSystem.Object
         return id;
     }
 
-    public void SetSwitch(uint switchGroup, uint switchID) => Switches[switchGroup] = switchID;
+    public void SetSwitch(uint switchGroup, uint switchID)
+    {
+    }
 
     /// <summary>Hands the emitter back to the game's pool.</summary>
-    public void Recycle() => Recycled = true;
+    public void Recycle()
+    {
+    }
 
     public void Stop()
     {

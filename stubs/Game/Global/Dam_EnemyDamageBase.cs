@@ -25,9 +25,6 @@ public class Dam_EnemyDamageBase : Dam_SyncedDamageBase
 
     public Dam_EnemyDamageLimb[] DamageLimbs { get; set; } = System.Array.Empty<Dam_EnemyDamageLimb>();
 
-    /// <summary>The origin and magnitude of the last explosion force sent.</summary>
-    public Vector3 LastForceOrigin { get; private set; }
-
     public override Agent GetBaseAgent() => Owner;
 
     protected override void TakeDamage(float dam, Agent sourceAgent)
@@ -53,7 +50,9 @@ public class Dam_EnemyDamageBase : Dam_SyncedDamageBase
     public void ExplosionDamage(float dam, Vector3 position, Vector3 force, int limbID, uint gearCategoryId)
         => ProcessReceivedDamage(dam, null, position, force, default(ES_HitreactType), false, limbID, 1f, DamageNoiseLevel.Normal, gearCategoryId);
 
-    public void SendExplosionForce(Vector3 origin, float magnitude) => LastForceOrigin = origin;
+    public void SendExplosionForce(Vector3 origin, float magnitude)
+    {
+    }
 
     public void InstantDead(bool useHitreact)
     {

@@ -27,13 +27,10 @@ public class Dam_EnemyDamageLimb : IDamageable
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public virtual void DestroyLimb(UnityEngine.Vector3 impactDirection) => IsDestroyed = true;
 
-    /// <summary>The last hit indicator shown on this limb: whether it hit a weak spot, and whether it was shown as a kill.</summary>
-    public (bool WeakSpot, bool Kill) LastIndicator;
-
+    /// <summary>A hit indicator on this limb; one shown as a kill marks the enemy's death indicator shown.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ShowHitIndicator(bool hitWeakspot, bool willDie, Vector3 position, bool hitArmor)
     {
-        LastIndicator = (hitWeakspot, willDie);
         if (willDie && m_base != null) m_base.DeathIndicatorShown = true;
     }
 }

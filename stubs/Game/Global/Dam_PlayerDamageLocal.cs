@@ -12,11 +12,10 @@ public class Dam_PlayerDamageLocal : Dam_PlayerDamageBase
     {
     }
 
-    /// <summary>How often the body flinched.</summary>
-    public int Hitreacts { get; private set; }
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void Hitreact(float damage, Vector3 direction) => Hitreacts++;
+    public void Hitreact(float damage, Vector3 direction)
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public override void ReceiveBulletDamage(pBulletDamageData data) => base.ReceiveBulletDamage(data);

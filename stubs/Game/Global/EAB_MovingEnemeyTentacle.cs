@@ -10,11 +10,13 @@ public class EAB_MovingEnemeyTentacle : EnemyAbility
     {
     }
 
-    public int Attacks { get; private set; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Attack(Agents.Agent target)
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void Attack(Agents.Agent target) => Attacks++;
-
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void Attack(UnityEngine.Vector3 target) => Attacks++;
+    public void Attack(UnityEngine.Vector3 target)
+    {
+    }
 }

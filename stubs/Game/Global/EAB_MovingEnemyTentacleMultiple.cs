@@ -12,11 +12,13 @@ public class EAB_MovingEnemyTentacleMultiple : EnemyAbility
     {
     }
 
-    public int Attacks { get; private set; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Attack(int index, Agent target, int seed)
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void Attack(int index, Agent target, int seed) => Attacks++;
-
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void Attack(int index, Vector3 target, int seed) => Attacks++;
+    public void Attack(int index, Vector3 target, int seed)
+    {
+    }
 }

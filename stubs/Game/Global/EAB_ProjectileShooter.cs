@@ -10,8 +10,8 @@ public class EAB_ProjectileShooter : EnemyAbility
     {
     }
 
-    public int Bursts { get; private set; }
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void FireBurst() => Bursts++;
+    public void FireBurst()
+    {
+    }
 }

@@ -7,10 +7,10 @@ public class ES_ScoutDetection : Il2CppSystem.Object
     public ES_ScoutDetection(nint pointer) : base(pointer) { }
     public ES_ScoutDetection() : base(0) { }
 
-    public bool Entered;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CommonEnter() => Entered = true;
+    public void CommonEnter()
+    {
+    }
 
     public ScoutAntennaDetection m_antennaDetection;
 

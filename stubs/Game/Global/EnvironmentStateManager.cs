@@ -17,15 +17,15 @@ public class EnvironmentStateManager : Il2CppSystem.Object
 
     public static uint FogId;
 
-    public static int EnvironmentUpdates;
-
-    public static pEnvironmentState LightsApplied;
-
     public static void SetFogSettingsLocal(uint fogId) => FogId = fogId;
 
     public static uint GetCurrentFogID(eDimensionIndex dimension) => FogId;
 
-    public static void UpdateAllLightModes(pEnvironmentState state, bool instant) => LightsApplied = state;
+    public static void UpdateAllLightModes(pEnvironmentState state, bool instant)
+    {
+    }
 
-    public static void InstantUpdateEnvironmentSettings() => EnvironmentUpdates++;
+    public static void InstantUpdateEnvironmentSettings()
+    {
+    }
 }

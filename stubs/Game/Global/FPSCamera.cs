@@ -32,25 +32,12 @@ public class FPSCamera : MonoBehaviour
         transform.rotation = Quaternion.LookRotation(dir);
     }
 
-    /// <summary>The last shake asked for, for a test to read: seconds, amplitude, frequency and direction (zero for
-    /// every way).</summary>
-    public float m_shakeSeconds, m_shakeAmplitude, m_shakeFrequency;
+    /// <summary>The amplitude of the last shake asked for.</summary>
+    public float m_shakeAmplitude;
 
-    public Vector3 m_shakeDirection;
+    public void Shake(float time, float amplitude, float frequency) => m_shakeAmplitude = amplitude;
 
-    public void Shake(float time, float amplitude, float frequency)
-    {
-        m_shakeSeconds = time;
-        m_shakeAmplitude = amplitude;
-        m_shakeFrequency = frequency;
-        m_shakeDirection = Vector3.zero;
-    }
-
-    public void Shake(float time, float amplitude, float frequency, Vector3 direction)
-    {
-        Shake(time, amplitude, frequency);
-        m_shakeDirection = direction;
-    }
+    public void Shake(float time, float amplitude, float frequency, Vector3 direction) => m_shakeAmplitude = amplitude;
 
     public void OverridePositionAndRotation(Vector3 pos, Quaternion rot)
     {

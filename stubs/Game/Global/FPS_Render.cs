@@ -8,9 +8,8 @@ public class FPS_Render : MonoBehaviour
     public FPS_Render(nint pointer) : base(pointer) { }
     public FPS_Render() : base(0) { }
 
-    /// <summary>How many frames it rendered.</summary>
-    public int Rendered;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnRenderImage(RenderTexture source, RenderTexture destination) => Rendered++;
+    public void OnRenderImage(RenderTexture source, RenderTexture destination)
+    {
+    }
 }

@@ -22,11 +22,10 @@ public class FirstPersonItemHolder : MonoBehaviour
 
     public void DontRelax() => ItemRelaxedTrigger = false;
 
-    /// <summary>How many late updates it ran.</summary>
-    public int LateUpdates;
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void LateUpdate() => LateUpdates++;
+    public void LateUpdate()
+    {
+    }
 
     /// <summary>The first-person arms.</summary>
     public Player.PlayerFPSBody FPSArms;

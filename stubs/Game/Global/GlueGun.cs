@@ -7,9 +7,8 @@ public class GlueGun : ItemEquippable
     public GlueGun(nint pointer) : base(pointer) { }
     public GlueGun() : base(0) { }
 
-    /// <summary>How many bursts it fired.</summary>
-    public int Bursts;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void FireBurst() => Bursts++;
+    public void FireBurst()
+    {
+    }
 }

@@ -20,11 +20,9 @@ public class GuiManager : MonoBehaviour
     public SyncedNavMarkerWrapper m_locatorBeacon;
     public SyncedNavMarkerWrapper m_terminalPing;
 
-    /// <summary>The last ping each player set: whether it is on, where, and its style.</summary>
-    public static readonly Dictionary<nint, (bool On, Vector3 At, eNavMarkerStyle Style)> Pings = new();
-
     public static void AttemptSetPlayerPingStatus(Player.PlayerAgent player, bool status, Vector3 worldPos, eNavMarkerStyle style)
-        => Pings[player.Pointer] = (status, worldPos, style);
+    {
+    }
 
     public static MainMenuGuiLayer MainMenuLayer { get; set; }
 }

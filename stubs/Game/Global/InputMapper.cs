@@ -2,7 +2,7 @@
 
 /// <summary>
 /// The game's input queries: each is a replaceable game delegate. The stand-in's default delegates
-/// read the buttons and axes that a test sets in Buttons and Axes.
+/// read the buttons that a test sets in Buttons; no axis moves and no key is bound.
 /// </summary>
 public class InputMapper : UnityEngine.MonoBehaviour
 {
@@ -18,13 +18,8 @@ public class InputMapper : UnityEngine.MonoBehaviour
     /// <summary>Buttons held now; a test sets them.</summary>
     public static readonly HashSet<InputAction> Buttons = new();
 
-    /// <summary>The name the game prints for the key each action is bound to; a test sets them.</summary>
-    public static readonly Dictionary<InputAction, string> BindingNames = new();
-
-    public static string GetBindingName(InputAction action) => BindingNames.TryGetValue(action, out var name) ? name : "";
-
-    /// <summary>Axis values; a test sets them.</summary>
-    public static readonly Dictionary<InputAction, float> Axes = new();
+    /// <summary>The name the game prints for the key an action is bound to.</summary>
+    public static string GetBindingName(InputAction action) => "";
 
     public static DelGetButton GetButton = Il2CppInterop.Runtime.DelegateSupport.ConvertDelegate<DelGetButton>(
         (Func<InputAction, eFocusState, bool>)((action, focus) => Buttons.Contains(action)));
@@ -36,7 +31,7 @@ public class InputMapper : UnityEngine.MonoBehaviour
         (Func<InputAction, eFocusState, bool>)((action, focus) => !Buttons.Contains(action)));
 
     public static DelGetAxis GetAxis = Il2CppInterop.Runtime.DelegateSupport.ConvertDelegate<DelGetAxis>(
-        (Func<InputAction, eFocusState, float>)((action, focus) => Axes.TryGetValue(action, out var value) ? value : 0f));
+        (Func<InputAction, eFocusState, float>)((action, focus) => 0f));
 
     public class DelGetButton : Il2CppSystem.MulticastDelegate
     {

@@ -10,27 +10,17 @@ public class InteractionGuiLayer : MonoBehaviour
     public PUI_InteractionPrompt m_interactPrompt;
     public PUI_InteractionPrompt m_message;
 
-    public string PromptText = "";
-    public string PromptButton = "";
-    public ePUIMessageStyle PromptStyle;
-    public string AdditionalText = "";
-    public float Timer;
-    public string MessageText = "";
-    public ePUIMessageStyle MessageStyle;
-    public float MessageTimer;
-
     private bool _promptVisible, _timerVisible, _messageVisible, _messageTimerVisible;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetInteractPrompt(string text, string button, ePUIMessageStyle style)
     {
-        PromptText = text;
-        PromptButton = button;
-        PromptStyle = style;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetInteractPromptAdditionalText(string text) => AdditionalText = text;
+    public void SetInteractPromptAdditionalText(string text)
+    {
+    }
 
     public bool InteractPromptVisible
     {
@@ -40,7 +30,9 @@ public class InteractionGuiLayer : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetTimer(float fill) => Timer = fill;
+    public void SetTimer(float fill)
+    {
+    }
 
     public bool TimerVisible
     {
@@ -52,8 +44,6 @@ public class InteractionGuiLayer : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMessage(string text, ePUIMessageStyle style, int priority)
     {
-        MessageText = text;
-        MessageStyle = style;
     }
 
     public bool MessageVisible
@@ -64,7 +54,9 @@ public class InteractionGuiLayer : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetMessageTimer(float fill) => MessageTimer = fill;
+    public void SetMessageTimer(float fill)
+    {
+    }
 
     public bool MessageTimerVisible
     {

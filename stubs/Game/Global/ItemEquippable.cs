@@ -27,38 +27,40 @@ public class ItemEquippable : Item
     {
     }
 
-    /// <summary>Whether the item's gear is assembled, it is wielded, reloading, and its flashlight on.</summary>
-    public bool GearSpawned { get; set; }
-    public bool Wielded { get; set; }
-    public bool Reloading { get; set; }
-    public bool AttachedFlashlightEnabled { get; set; }
+    /// <summary>Whether the item is reloading.</summary>
+    public bool IsReloading { get; private set; }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public virtual void OnGearSpawnComplete() => GearSpawned = m_gearSpawnComplete = true;
+    public virtual void OnGearSpawnComplete() => m_gearSpawnComplete = true;
 
     /// <summary>Whether its gear has spawned completely.</summary>
     public bool m_gearSpawnComplete;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public virtual void OnWield() => Wielded = true;
+    public virtual void OnWield()
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public virtual void OnUnWield() => Wielded = false;
+    public virtual void OnUnWield()
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void TryTriggerReloadAnimationSequence() => Reloading = true;
+    public void TryTriggerReloadAnimationSequence() => IsReloading = true;
 
     /// <summary>The reload animation's end callback.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void _TryTriggerReloadAnimationSequence_b__145_0() => Reloading = false;
+    public void _TryTriggerReloadAnimationSequence_b__145_0() => IsReloading = false;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void SetAttachedFlashlightEnabled(bool enabled) => AttachedFlashlightEnabled = enabled;
+    public void SetAttachedFlashlightEnabled(bool enabled)
+    {
+    }
 
     public string ArchetypeName { get; set; } = "";
     public Player.AmmoType AmmoType { get; set; }
     public bool AimButtonHeld { get; set; }
-    public bool IsReloading => Reloading;
     public float ReloadTime { get; set; } = 2f;
 
     /// <summary>The nodes its hands, muzzle and sight align to.</summary>

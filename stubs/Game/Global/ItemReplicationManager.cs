@@ -20,19 +20,15 @@ public class ItemReplicationManager : Il2CppSystem.Object
     public static void SpawnItem(pItemData data, delItemCallback callback, ItemMode mode, Vector3 position, Quaternion rotation, AIGraph.AIG_CourseNode courseNode, Player.PlayerAgent owner)
     {
         var manager = Current?.m_SNetReplicationManager_Item;
-        var spawnData = new pItemSpawnData { itemData = data, mode = mode };
-        var replicator = new ItemReplicator { SpawnData = spawnData };
+        var spawnData = new pItemSpawnData { mode = mode };
+        var replicator = new ItemReplicator();
         OnItemSpawn(spawnData, replicator);
         if (manager != null) manager.m_internalSpawnCallbackReturnReplicator = replicator;
     }
 
     public static void SpawnGear(Gear.GearIDRange gear, delItemCallback callback, ItemMode mode, Vector3 position, Quaternion rotation, AIGraph.AIG_CourseNode courseNode, Player.PlayerAgent owner, float ammo, float ammoMaxCap)
     {
-        SpawnedGear.Add((gear, ammo, ammoMaxCap));
     }
-
-    /// <summary>The gear SpawnGear was asked for, with its ammunition.</summary>
-    public static readonly List<(Gear.GearIDRange Gear, float Ammo, float AmmoMaxCap)> SpawnedGear = new();
 
     public static void DeSpawn(SNetwork.IReplicator replicator)
     {

@@ -10,6 +10,4 @@ public class ItemReplicator : Il2CppSystem.Object
     public ItemReplicator() : base(0)
     {
     }
-
-    public pItemSpawnData SpawnData;
 }

@@ -9,16 +9,12 @@ public class LG_MarkerSpawner : MonoBehaviour
     public LG_MarkerSpawner(nint pointer) : base(pointer) { }
     public LG_MarkerSpawner() : base(0) { }
 
-    /// <summary>The prefab it spawned, if any.</summary>
-    public GameObject Spawned;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TrySpawnRandomPrefab(ExpeditionFunction func, float randomSel, float randomRot, float randomRotNoise,
         out bool functionWasSpawned, out GameObject spawnedGO)
     {
-        Spawned = new GameObject(func.ToString());
         functionWasSpawned = true;
-        spawnedGO = Spawned;
+        spawnedGO = new GameObject(func.ToString());
         return true;
     }
 }

@@ -9,8 +9,6 @@ public class Mastermind : Il2CppSystem.Object
     public Mastermind(nint pointer) : base(pointer) { }
     public Mastermind() : base(0) { }
 
-    public static Mastermind Current;
-
     /// <summary>The waves started, by event ID.</summary>
     public readonly Dictionary<ushort, (AIG_CourseNode Node, uint Settings, uint Population, SurvivalWaveSpawnType SpawnType, Vector3 Position, string Filter)> Waves = new();
 

@@ -8,13 +8,13 @@ public class MineDeployerInstance : MonoBehaviour
     public MineDeployerInstance(nint pointer) : base(pointer) { }
     public MineDeployerInstance() : base(0) { }
 
-    /// <summary>The data it spawned with, and who picked it up last.</summary>
-    public pGearSpawnData SpawnData;
-    public Player.PlayerAgent PickedUpBy;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawn(pGearSpawnData spawnData)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSpawn(pGearSpawnData spawnData) => SpawnData = spawnData;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SyncedPickup(Player.PlayerAgent player) => PickedUpBy = player;
+    public void SyncedPickup(Player.PlayerAgent player)
+    {
+    }
 }

@@ -8,10 +8,7 @@ public class NavMarker : MonoBehaviour
     public NavMarker(nint pointer) : base(pointer) { }
     public NavMarker() : base(0) { }
 
-    public NavMarkerOption m_options;
-    public GameObject m_trackingObj;
     public string Title = "";
-    public Color Colour = Color.white;
 
     /// <summary>The marker's text, which the game writes its title and extra info into.</summary>
     public TextMeshPro m_title;
@@ -24,5 +21,7 @@ public class NavMarker : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetColor(Color color) => Colour = color;
+    public void SetColor(Color color)
+    {
+    }
 }

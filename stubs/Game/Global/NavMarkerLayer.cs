@@ -20,8 +20,6 @@ public class NavMarkerLayer : MonoBehaviour
         var text = new GameObject("Title");
         text.transform.SetParent(go.transform, false);
         marker.m_title = text.AddComponent<TextMeshPro>();
-        marker.m_options = options;
-        marker.m_trackingObj = trackingObj;
         marker.SetTitle(title);
         Markers.Add(marker);
         return marker;

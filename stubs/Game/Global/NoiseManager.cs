@@ -7,9 +7,8 @@ public class NoiseManager : Il2CppSystem.Object
     public NoiseManager(nint pointer) : base(pointer) { }
     public NoiseManager() : base(0) { }
 
-    /// <summary>Every noise made, oldest first.</summary>
-    public static readonly List<NM_NoiseData> Made = new();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void MakeNoise(NM_NoiseData noiseData) => Made.Add(noiseData);
+    public static void MakeNoise(NM_NoiseData noiseData)
+    {
+    }
 }

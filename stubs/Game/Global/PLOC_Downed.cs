@@ -7,9 +7,8 @@ public class PLOC_Downed : Il2CppSystem.Object
     public PLOC_Downed(nint pointer) : base(pointer) { }
     public PLOC_Downed() : base(0) { }
 
-    /// <summary>Whether the player was revived from it.</summary>
-    public bool Revived;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnPlayerRevived() => Revived = true;
+    public void OnPlayerRevived()
+    {
+    }
 }

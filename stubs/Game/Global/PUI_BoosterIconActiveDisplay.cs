@@ -9,10 +9,11 @@ public class PUI_BoosterIconActiveDisplay : MonoBehaviour
 
     public CellMenu.CM_BoosterIcon[] m_boosterIcons = System.Array.Empty<CellMenu.CM_BoosterIcon>();
     public BoosterImplant[] m_boosterImplantInstances = System.Array.Empty<BoosterImplant>();
-    public int Updates;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateBoosterIconsActiveState() => Updates++;
+    public void UpdateBoosterIconsActiveState()
+    {
+    }
 }
 
 /// <summary>One booster a player wears.</summary>

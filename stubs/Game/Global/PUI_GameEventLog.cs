@@ -8,11 +8,10 @@ public class PUI_GameEventLog : MonoBehaviour
     public PUI_GameEventLog(nint pointer) : base(pointer) { }
     public PUI_GameEventLog() : base(0) { }
 
-    /// <summary>The lines added, oldest first.</summary>
-    public readonly List<(string Log, eGameEventChatLogType Type)> Lines = new();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AddLogItem(string log, eGameEventChatLogType type) => Lines.Add((log, type));
+    public void AddLogItem(string log, eGameEventChatLogType type)
+    {
+    }
 
     /// <summary>The log's lines as the game shows them, oldest first.</summary>
     public Il2CppSystem.Collections.Generic.List<PUI_GameEventLog_Item> m_logItems = new();

@@ -14,24 +14,28 @@ public class PUI_Inventory : MonoBehaviour
     /// <summary>The slots in the order the list shows them; null until the list's layout is built.</summary>
     public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<InventorySlot> m_slotGUIOrder;
 
-    /// <summary>The melee stamina last shown, 0 to 1.</summary>
-    public float MeleeStamina;
-
-    /// <summary>The game's calls, in order, so a test can tell which went through.</summary>
-    public readonly List<string> Calls = new();
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateAllSlots()
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateAllSlots() => Calls.Add(nameof(UpdateAllSlots));
+    public void UpdateInfoForItem(BackpackItem bpItem)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateInfoForItem(BackpackItem bpItem) => Calls.Add(nameof(UpdateInfoForItem));
+    public void UpdateAmmoForItem(BackpackItem bpItem)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateAmmoForItem(BackpackItem bpItem) => Calls.Add(nameof(UpdateAmmoForItem));
+    public void SetSlotAmmo(InventorySlot slot, int clipAbs, int inPackAbs, float inPackRel)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetSlotAmmo(InventorySlot slot, int clipAbs, int inPackAbs, float inPackRel) => Calls.Add(nameof(SetSlotAmmo));
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetMeleeStamina(float stamina) => MeleeStamina = stamina;
+    public void SetMeleeStamina(float stamina)
+    {
+    }
 }

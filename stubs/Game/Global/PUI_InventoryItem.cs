@@ -13,15 +13,17 @@ public class PUI_InventoryItem : MonoBehaviour
     public TextMeshPro m_slim_archetypeName;
 
     public eInventoryItemStatus State;
-    public Sprite Icon;
-    public float AmmoRel;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetState(eInventoryItemStatus status) => State = status;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetIcon(Sprite icon) => Icon = icon;
+    public void SetIcon(Sprite icon)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnAmmoUpdated(float ammoRel) => AmmoRel = ammoRel;
+    public void OnAmmoUpdated(float ammoRel)
+    {
+    }
 }

@@ -7,18 +7,13 @@ public class PUI_Subtitles : MonoBehaviour
     public PUI_Subtitles(nint pointer) : base(pointer) { }
     public PUI_Subtitles() : base(0) { }
 
-    public string Speaker = "";
     public string Text = "";
-    public bool Shown;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowSubtitle(string speaker, string text)
+    public void ShowSubtitle(string speaker, string text) => Text = text;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HideSubtitle()
     {
-        Speaker = speaker;
-        Text = text;
-        Shown = true;
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void HideSubtitle() => Shown = false;
 }

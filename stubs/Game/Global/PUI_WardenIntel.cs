@@ -8,22 +8,14 @@ public class PUI_WardenIntel : MonoBehaviour
     public PUI_WardenIntel(nint pointer) : base(pointer) { }
     public PUI_WardenIntel() : base(0) { }
 
-    /// <summary>The sub-objective message shown last, and whether it was a priority one.</summary>
-    public string SubObjective;
-    public bool Priority;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowSubObjectiveMessage(string lastSubObj, string newSubObj, bool isAdditional, float size, float duration)
     {
-        SubObjective = isAdditional ? lastSubObj + newSubObj : newSubObj;
-        Priority = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowPrioritySubObjectiveMessage(string lastSubObj, string newSubObj, bool isAdditional, float size, float duration)
     {
-        SubObjective = isAdditional ? lastSubObj + newSubObj : newSubObj;
-        Priority = true;
     }
 
     /// <summary>The panel's text, and the fade-out the last message started; null while the panel is hidden.</summary>
@@ -39,11 +31,7 @@ public class PUI_WardenIntel : MonoBehaviour
         gameObject.SetActive(true);
         SetIntelText(text);
         m_disableCoroutine = new Coroutine();
-        HideAt = Time.time + seconds;
     }
-
-    /// <summary>When the fade-out takes the panel down.</summary>
-    public float HideAt;
 
     /// <summary>Writes the panel's text in place; the fade-out keeps running.</summary>
     public void SetIntelText(string text)

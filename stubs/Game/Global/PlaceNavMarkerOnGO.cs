@@ -10,13 +10,12 @@ public class PlaceNavMarkerOnGO : MonoBehaviour
     /// <summary>The player the marker is on, for a teammate's marker.</summary>
     public Player.PlayerAgent m_player;
     public NavMarker m_marker;
-    public string ExtraInfo = "";
 
     /// <summary>The game refreshes the marker's text (name, health, distance).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateExtraInfo()
     {
-        if (m_marker != null && m_marker.m_title != null) m_marker.m_title.text = m_marker.Title + ExtraInfo;
+        if (m_marker != null && m_marker.m_title != null) m_marker.m_title.text = m_marker.Title;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -14,9 +14,7 @@ public class PlayerChatManager : UnityEngine.MonoBehaviour
     /// <summary>Who is speaking on voice chat, or null.</summary>
     public SNet_Player CurrentSNetSpeaker { get; set; }
 
-    /// <summary>Messages posted to the local chat, oldest first.</summary>
-    public static readonly List<(SNet_Player From, string Message)> Posted = new();
-
     public static void PostChatMessageLocaly(SNet_Player fromPlayer, string message, SNet_Player toPlayer)
-        => Posted.Add((fromPlayer, message));
+    {
+    }
 }

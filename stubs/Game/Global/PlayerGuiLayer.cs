@@ -14,24 +14,19 @@ public class PlayerGuiLayer : MonoBehaviour
     public PUI_WardenIntel m_wardenIntel;
     public PUI_PickupLog m_pickupLog;
     public PUI_Subtitles m_subtitles;
-    public PUI_BoosterIconActiveDisplay m_boosterIconDisplay;
 
     /// <summary>The layer's root object.</summary>
     public Transform Root => transform;
 
     public float Health;
-    public bool MeleeBuffActive;
-    public int Cleanups;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateHealth(float health, bool meleeBuffActive)
+    public void UpdateHealth(float health, bool meleeBuffActive) => Health = health;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnLevelCleanup()
     {
-        Health = health;
-        MeleeBuffActive = meleeBuffActive;
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnLevelCleanup() => Cleanups++;
 
     /// <summary>The layer's kept teammate status item, the template its teammates' items are copied from.</summary>
     public static PUI_TeammateStatusItem s_teammate;

@@ -19,10 +19,6 @@ public class PlayerInventoryBase : UnityEngine.MonoBehaviour
 
     public UnityEngine.Light m_flashlight;
 
-    public pGenericInteractAnimation.TypeEnum LastInteraction { get; private set; }
-
-    public pPlayerThrowStatus.StatusEnum LastThrowStatus { get; private set; }
-
     public void SetFlashlightEnabled(bool enabled, bool sync, bool playSound) => FlashlightEnabled = enabled;
 
     public void SyncWieldItem(ItemEquippable item)
@@ -30,9 +26,13 @@ public class PlayerInventoryBase : UnityEngine.MonoBehaviour
         WieldedItem = item;
     }
 
-    public void SyncGenericInteract(pGenericInteractAnimation.TypeEnum type) => LastInteraction = type;
+    public void SyncGenericInteract(pGenericInteractAnimation.TypeEnum type)
+    {
+    }
 
-    public void SyncThrowState(pPlayerThrowStatus.StatusEnum status) => LastThrowStatus = status;
+    public void SyncThrowState(pPlayerThrowStatus.StatusEnum status)
+    {
+    }
 
     /// <summary>A class item's synced aim and fire state.</summary>
     public struct pSimpleItemSyncData

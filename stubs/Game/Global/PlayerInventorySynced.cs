@@ -13,9 +13,9 @@ public class PlayerInventorySynced : PlayerInventoryBase
 
     public bool IsEquiping { get; set; }
 
-    public bool ItemsPlaced { get; private set; }
-
     public void FinishOngoingAction() => IsEquiping = false;
 
-    public void PlaceAllBackpackItems() => ItemsPlaced = true;
+    public void PlaceAllBackpackItems()
+    {
+    }
 }

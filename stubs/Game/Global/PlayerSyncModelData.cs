@@ -26,8 +26,7 @@ public class PlayerSyncModelData : MonoBehaviour
     public Material m_ghostMaterial;
     public bool m_ghostEnabled;
 
-    /// <summary>Whether the whole model is drawn.</summary>
-    public bool AllVisible = true;
-
-    public void SetAllVisible(bool visible) => AllVisible = visible;
+    public void SetAllVisible(bool visible)
+    {
+    }
 }

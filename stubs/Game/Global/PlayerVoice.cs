@@ -11,7 +11,7 @@ public class PlayerVoice : UnityEngine.MonoBehaviour
     {
     }
 
-    public uint LastLine { get; private set; }
-
-    public void SayLine(uint eventId, uint seed, uint inDialog, uint startDialog, uint subtitle) => LastLine = eventId;
+    public void SayLine(uint eventId, uint seed, uint inDialog, uint startDialog, uint subtitle)
+    {
+    }
 }

@@ -19,10 +19,6 @@ public class RectTransformComp : UnityEngine.MonoBehaviour
     /// <summary>Whether Setup has run.</summary>
     public bool m_isSetup;
 
-    /// <summary>Whether the rectangle is kept on the pop-up layer, and the object left out of it.</summary>
-    public bool m_forcePopupLayer;
-    public GameObject m_forcePopupLayerExclude;
-
     public virtual void Setup() => m_isSetup = true;
 
     public void SetSize(Vector2 size) => m_size = size;
@@ -37,7 +33,5 @@ public class RectTransformComp : UnityEngine.MonoBehaviour
 
     public void ForcePopupLayer(bool force, GameObject exclude)
     {
-        m_forcePopupLayer = force;
-        m_forcePopupLayerExclude = exclude;
     }
 }

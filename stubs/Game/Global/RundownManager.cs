@@ -9,25 +9,25 @@ public class RundownManager : Il2CppSystem.Object
 
     public static RundownManager Current;
 
-    /// <summary>The expedition selected last, and how the last one ended.</summary>
-    public static pActiveExpedition SelectedExpedition;
-    public static ExpeditionEndState LastEndState;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void MasterSelectActiveExpedition(eRundownKey rundownKey, eRundownTier tier, int expeditionIndex, string rundownKeyText, uint rundownId)
-        => SelectedExpedition = new pActiveExpedition { rundownType = rundownKey, tier = tier, expeditionIndex = expeditionIndex };
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void SetActiveExpedition(pActiveExpedition expPackage) => SelectedExpedition = expPackage;
-
-    /// <summary>The rundown whose progression was asked for last.</summary>
-    public string ProgressionRequested;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateRundownProgression(string rundownKey, bool force) => ProgressionRequested = rundownKey;
+    public static void SetActiveExpedition(pActiveExpedition expPackage)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void OnExpeditionEnded(ExpeditionEndState endState) => LastEndState = endState;
+    public void UpdateRundownProgression(string rundownKey, bool force)
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void OnExpeditionEnded(ExpeditionEndState endState)
+    {
+    }
 
     /// <summary>The active expedition's data; a test sets it.</summary>
     public static GameData.ExpeditionInTierData ActiveExpedition;
@@ -39,9 +39,6 @@ public class RundownManager : Il2CppSystem.Object
     public static string ActiveRundownKey;
 
     public static bool RundownProgressionReady;
-
-    /// <summary>Local rundown keys by rundown id; a test fills it.</summary>
-    public static readonly Dictionary<uint, string> LocalRundownKeys = new();
 
     public static pActiveExpedition GetActiveExpeditionData() => ActiveExpeditionData;
 

@@ -13,13 +13,13 @@ public class ScoutAntennaDetection : Il2CppSystem.Object
 
     public eDetectionState State { get; private set; }
 
-    public bool Despawned { get; private set; }
-
-    public Il2CppSystem.Collections.Generic.List<Agents.AgentTarget> Targets { get; private set; }
-
-    public void Despawn() => Despawned = true;
+    public void Despawn()
+    {
+    }
 
     public void SetState(eDetectionState state, bool sync) => State = state;
 
-    public void SetTargets(Il2CppSystem.Collections.Generic.List<Agents.AgentTarget> targets) => Targets = targets;
+    public void SetTargets(Il2CppSystem.Collections.Generic.List<Agents.AgentTarget> targets)
+    {
+    }
 }

@@ -18,42 +18,45 @@ public class SentryGunInstance : MonoBehaviour
     /// <summary>The part that shows; a <see cref="SentryGunInstance_ScannerVisuals_Plane"/> for a scanning sentry.</summary>
     public MonoBehaviour m_visualsComp;
 
-    /// <summary>The sentry's last spawn data, the lifecycle steps it went through, and who picked it up last.</summary>
-    public pGearSpawnData SpawnData;
-    public readonly List<string> Steps = new();
-    public Player.PlayerAgent PickedUpBy;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnSpawn(pGearSpawnData spawnData)
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void OnSpawn(pGearSpawnData spawnData) => SpawnData = spawnData;
-
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void OnGearSpawnComplete() => Steps.Add(nameof(OnGearSpawnComplete));
+    public void OnGearSpawnComplete()
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void PickUp(Player.PlayerAgent player)
     {
-        PickedUpBy = player;
-        Steps.Add(nameof(PickUp));
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SyncedPickup(Player.PlayerAgent player)
     {
-        PickedUpBy = player;
-        Steps.Add(nameof(SyncedPickup));
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void OnDespawn() => Steps.Add(nameof(OnDespawn));
+    public void OnDespawn()
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void OnDestroy() => Steps.Add(nameof(OnDestroy));
+    public void OnDestroy()
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void OnBackpackCleanupCallback() => Steps.Add(nameof(OnBackpackCleanupCallback));
+    public void OnBackpackCleanupCallback()
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void CleanUp() => Steps.Add(nameof(CleanUp));
+    public void CleanUp()
+    {
+    }
 
     public float Ammo { get; set; }
     public float AmmoMaxCap { get; set; }

@@ -13,9 +13,8 @@ public class SentryGunInstance_Firing_Bullets : MonoBehaviour
 
     public Transform ShellEjectAlign;
 
-    /// <summary>How many bullets it fired.</summary>
-    public int Fired;
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void FireBullet() => Fired++;
+    public void FireBullet()
+    {
+    }
 }

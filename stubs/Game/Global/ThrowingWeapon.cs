@@ -7,14 +7,8 @@ public class ThrowingWeapon : ItemEquippable
     public ThrowingWeapon(nint pointer) : base(pointer) { }
     public ThrowingWeapon() : base(0) { }
 
-    /// <summary>The charge of the last throw, and how many throws.</summary>
-    public float ThrowCharge;
-    public int Throws;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Throw(float throwCharge)
     {
-        ThrowCharge = throwCharge;
-        Throws++;
     }
 }

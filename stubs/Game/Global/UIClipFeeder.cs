@@ -14,13 +14,8 @@ public class UIClipFeeder : UnityEngine.MonoBehaviour
     /// <summary>The root whose text meshes are clipped.</summary>
     public UnityEngine.Transform m_clippingScanRoot;
 
-    /// <summary>Whether Setup has run, and whether it was asked to scan the root again.</summary>
+    /// <summary>Whether Setup has run.</summary>
     public bool m_isSetup;
-    public bool m_rescan;
 
-    public void Setup(bool rescan)
-    {
-        m_isSetup = true;
-        m_rescan = rescan;
-    }
+    public void Setup(bool rescan) => m_isSetup = true;
 }

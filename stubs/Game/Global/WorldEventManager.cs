@@ -8,21 +8,14 @@ public class WorldEventManager : Il2CppSystem.Object
     public WorldEventManager(nint pointer) : base(pointer) { }
     public WorldEventManager() : base(0) { }
 
-    /// <summary>Every event executed, oldest first.</summary>
-    public static readonly List<WardenObjectiveEventData> Executed = new();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool ExecuteEvent_Internal(WardenObjectiveEventData e, float currentDuration)
-    {
-        Executed.Add(e);
-        return true;
-    }
+    public static bool ExecuteEvent_Internal(WardenObjectiveEventData e, float currentDuration) => true;
 
     /// <summary>The level's manager; none outside a level until the start or a test sets one.</summary>
     public static WorldEventManager Current { get; set; }
 
     /// <summary>
-    /// Runs an event: recorded in Executed; an event with a Warden intel shows it on the local player's intel
+    /// Runs an event: an event with a Warden intel shows it on the local player's intel
     /// panel for its duration.
     /// </summary>
     public static void ExecuteEvent(WardenObjectiveEventData eventToTrigger, float currentDuration)

@@ -3,8 +3,6 @@
 /// <summary>The synced data a gear item spawns with.</summary>
 public struct pGearSpawnData
 {
-    public pItemData itemData;
-
     public SNetwork.pPlayer owner;
 
     public pGearIDRange gearIDRange;

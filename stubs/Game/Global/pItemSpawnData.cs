@@ -3,7 +3,5 @@
 /// <summary>A spawned item's replicated data.</summary>
 public struct pItemSpawnData
 {
-    public pItemData itemData;
-
     public ItemMode mode;
 }

@@ -3,8 +3,6 @@
 /// <summary>The expedition's objective state, by layer.</summary>
 public struct pWardenObjectiveState
 {
-    public eWardenObjectiveStatus main_status;
-
     public eWardenObjectiveStatus second_status;
 
     public eWardenObjectiveStatus third_status;

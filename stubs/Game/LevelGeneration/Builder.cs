@@ -9,11 +9,10 @@ public class Builder : Il2CppSystem.Object
     public Builder(nint pointer) : base(pointer) { }
     public Builder() : base(0) { }
 
-    /// <summary>How many levels were cleaned up.</summary>
-    public static int LevelCleanups;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void OnLevelCleanup() => LevelCleanups++;
+    public static void OnLevelCleanup()
+    {
+    }
 
     /// <summary>The built level; null outside a level, a test sets it.</summary>
     public static LG_Floor CurrentFloor;

@@ -9,25 +9,23 @@ public class LG_ComputerTerminalCommandInterpreter : Il2CppSystem.Object
     public LG_ComputerTerminalCommandInterpreter(nint pointer) : base(pointer) { }
     public LG_ComputerTerminalCommandInterpreter() : base(0) { }
 
-    /// <summary>The commands received, oldest first.</summary>
-    public readonly List<(TERM_Command Command, string InputLine)> Received = new();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ReceiveCommand(TERM_Command cmd, string inputLine, string param1, string param2) => Received.Add((cmd, inputLine));
+    public void ReceiveCommand(TERM_Command cmd, string inputLine, string param1, string param2)
+    {
+    }
 
     /// <summary>The lines on the screen, oldest first.</summary>
     public Il2CppSystem.Collections.Generic.List<string> m_screenBuffer = new();
 
     public int m_maxLines = 20;
 
-    /// <summary>The typed line the screen shows.</summary>
-    public string ScreenLine = "";
-
     public void AddOutput(TerminalLineType type, string line, float time) => m_screenBuffer.Add(line);
 
     public void AddOutput(string line, bool spacing) => m_screenBuffer.Add(line);
 
-    public void UpdateTerminalScreen(string inputLine) => ScreenLine = inputLine;
+    public void UpdateTerminalScreen(string inputLine)
+    {
+    }
 
     public void ClearOutputQueueAndScreenBuffer() => m_screenBuffer.Clear();
 

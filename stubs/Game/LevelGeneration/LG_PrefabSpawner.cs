@@ -10,9 +10,6 @@ public class LG_PrefabSpawner : MonoBehaviour
     public LG_PrefabSpawner(nint pointer) : base(pointer) { }
     public LG_PrefabSpawner() : base(0) { }
 
-    /// <summary>What it built.</summary>
-    public GameObject Built;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public GameObject OnBuild() => Built = new GameObject(name);
+    public GameObject OnBuild() => new GameObject(name);
 }

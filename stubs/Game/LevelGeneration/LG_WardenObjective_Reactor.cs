@@ -16,16 +16,12 @@ public class LG_WardenObjective_Reactor : MonoBehaviour
     /// <summary>The message it shows, and whether it shows it.</summary>
     public bool MessageVisible;
     public string Message;
-    public string TimerPrefix;
-    public string TimerSuffix;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetGUIMessage(bool visible, string msg, string timerPrefix, string timerSuffix)
     {
         MessageVisible = visible;
         Message = msg;
-        TimerPrefix = timerPrefix;
-        TimerSuffix = timerSuffix;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -19,8 +19,6 @@ public class InventorySlotAmmo : Il2CppSystem.Object
 
     public float CostOfBullet { get; set; } = 1f;
 
-    public int BulletClipSize { get; set; }
-
     /// <summary>Whole rounds in the pack: the ammo over the cost of a round.</summary>
     public int BulletsInPack => CostOfBullet > 0f ? (int)(AmmoInPack / CostOfBullet) : 0;
     /// <summary>The pack as a share of what it holds at most.</summary>

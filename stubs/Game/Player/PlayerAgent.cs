@@ -65,35 +65,19 @@ public class PlayerAgent : Agent
         None = 0,
     }
 
-    /// <summary>Health, ammunition and disinfection this player received, as fractions, and from whom last.</summary>
-    public float HealthGiven;
-    public float AmmoStandardGiven;
-    public float AmmoSpecialGiven;
-    public float AmmoClassGiven;
-    public float DisinfectionGiven;
-    public PlayerAgent LastGiver;
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void GiveHealth(PlayerAgent sourcePlayer, float amountRel)
     {
-        HealthGiven += amountRel;
-        LastGiver = sourcePlayer;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void GiveAmmoRel(PlayerAgent sourcePlayer, float ammoStandardRel, float ammoSpecialRel, float ammoClassRel)
     {
-        AmmoStandardGiven += ammoStandardRel;
-        AmmoSpecialGiven += ammoSpecialRel;
-        AmmoClassGiven += ammoClassRel;
-        LastGiver = sourcePlayer;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void GiveDisinfection(PlayerAgent sourcePlayer, float amountRel)
     {
-        DisinfectionGiven += amountRel;
-        LastGiver = sourcePlayer;
     }
 
     public string PlayerName { get; set; } = "";

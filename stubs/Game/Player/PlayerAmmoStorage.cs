@@ -29,7 +29,6 @@ public class PlayerAmmoStorage : Il2CppSystem.Object
         var ammo = Of(ammoType);
         if (ammo == null) return;
         ammo.CostOfBullet = costOfBullet;
-        ammo.BulletClipSize = bulletsInClip;
     }
 
     /// <summary>Adds a pickup's ammunition to the reserve, up to its cap.</summary>

@@ -53,12 +53,11 @@ public static class PlayerBackpackManager
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static bool HasItem_Local(InventorySlot slot) => LocalBackpack != null && LocalBackpack.TryGetBackpackItem(slot, out _);
 
-    /// <summary>The ammunition gifts received, oldest first.</summary>
-    public static readonly List<pAmmoGive> AmmoGiven = new();
-
-    /// <summary>An ammunition gift arrives from the session: it is added to the target's pack.</summary>
+    /// <summary>An ammunition gift arrives from the session.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public static void ReceiveAmmoGive(pAmmoGive data) => AmmoGiven.Add(data);
+    public static void ReceiveAmmoGive(pAmmoGive data)
+    {
+    }
 
     /// <summary>Draws an object's materials as first-person content (or not): sets the keyword on each.</summary>
     public static void SetFPSRendering(GameObject go, bool enabled)

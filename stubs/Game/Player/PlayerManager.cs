@@ -22,24 +22,24 @@ public class PlayerManager : UnityEngine.MonoBehaviour
 
     public static PlayerAgent GetLocalPlayerAgent() => LocalPlayerAgent;
 
-    /// <summary>The last player spawned, and the last one despawned.</summary>
-    public pPlayerSpawnData LastSpawned;
-    public SNetwork.SNet_Player LastDespawned;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnPlayerSpawned(pPlayerSpawnData spawnData)
+    {
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void OnPlayerSpawned(pPlayerSpawnData spawnData) => LastSpawned = spawnData;
-
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void OnPlayerDespawned(SNetwork.SNet_Player snetPlayer) => LastDespawned = snetPlayer;
+    public void OnPlayerDespawned(SNetwork.SNet_Player snetPlayer)
+    {
+    }
 
     public float m_playerMissingTime;
 
-    public bool BotAIDisabled { get; private set; }
+    public void DisableBotAI()
+    {
+    }
 
-    public void DisableBotAI() => BotAIDisabled = true;
-
-    /// <summary>The four slots' colours; a test may set them.</summary>
-    public static readonly UnityEngine.Color[] StaticPlayerColors =
+    /// <summary>The four slots' colours.</summary>
+    private static readonly UnityEngine.Color[] StaticPlayerColors =
         { new(1f, 0f, 0f, 1f), new(0f, 1f, 0f, 1f), new(0f, 0f, 1f, 1f), new(1f, 0.92f, 0.016f, 1f) };
 
     public static UnityEngine.Color GetStaticPlayerColor(int slot) => StaticPlayerColors[((slot % 4) + 4) % 4];

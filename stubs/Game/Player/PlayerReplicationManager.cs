@@ -9,16 +9,11 @@ public class PlayerReplicationManager : Il2CppSystem.Object
     public PlayerReplicationManager(nint pointer) : base(pointer) { }
     public PlayerReplicationManager() : base(0) { }
 
-    /// <summary>The spawn data it last spawned from, and whether the agent is spawned.</summary>
-    public pPlayerSpawnData SpawnData;
+    /// <summary>Whether the agent is spawned.</summary>
     public bool Spawned;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSpawn(pPlayerSpawnData spawnData)
-    {
-        SpawnData = spawnData;
-        Spawned = true;
-    }
+    public void OnSpawn(pPlayerSpawnData spawnData) => Spawned = true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDeSpawn() => Spawned = false;

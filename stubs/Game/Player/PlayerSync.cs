@@ -15,9 +15,9 @@ public class PlayerSync : UnityEngine.MonoBehaviour
 
     public pPlayerLocomotionData m_locomotionData;
 
-    public InventorySlot WieldedSlotWanted { get; set; }
-
-    public void WantsToWieldSlot(InventorySlot slot, bool broadcastOnly) => WieldedSlotWanted = slot;
+    public void WantsToWieldSlot(InventorySlot slot, bool broadcastOnly)
+    {
+    }
 
     public void IncomingClimbLadder(pPlayerClimbLadder data)
     {

@@ -9,11 +9,10 @@ public class PlayerSyncIK : UnityEngine.MonoBehaviour
     public PlayerSyncIK(nint pointer) : base(pointer) { }
     public PlayerSyncIK() : base(0) { }
 
-    /// <summary>How often it solved.</summary>
-    public int Updates;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateIK() => Updates++;
+    public void UpdateIK()
+    {
+    }
 
     /// <summary>The left arm's limb solver.</summary>
     public RootMotion.FinalIK.IKSolverLimb m_leftArmSolver;

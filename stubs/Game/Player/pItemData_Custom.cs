@@ -6,6 +6,4 @@ namespace Player;
 public struct pItemData_Custom
 {
     public float ammo;
-
-    public int byteId;
 }

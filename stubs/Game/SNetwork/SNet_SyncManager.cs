@@ -9,22 +9,16 @@ public class SNet_SyncManager : Il2CppSystem.Object
     public SNet_SyncManager(nint pointer) : base(pointer) { }
     public SNet_SyncManager() : base(0) { }
 
-    /// <summary>How often a master was found, and found during a migration.</summary>
-    public int MastersFound;
-    public int MigrationMastersFound;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnFoundMaster() => MastersFound++;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnFoundNewMasterDuringMigration() => MigrationMastersFound++;
-
-    /// <summary>The session commands sent, in order; each is taken.</summary>
-    public readonly List<(eSessionCommandType Command, int Argument)> SessionCommands = new();
-
-    public bool SessionCommand(eSessionCommandType command, int argument)
+    public void OnFoundMaster()
     {
-        SessionCommands.Add((command, argument));
-        return true;
     }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnFoundNewMasterDuringMigration()
+    {
+    }
+
+    /// <summary>A session command; each is taken.</summary>
+    public bool SessionCommand(eSessionCommandType command, int argument) => true;
 }

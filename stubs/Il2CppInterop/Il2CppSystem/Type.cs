@@ -22,8 +22,6 @@ public class Type : Object
 
     public string Namespace => ManagedType?.Namespace;
 
-    public string FullName => ManagedType?.FullName;
-
     /// <summary>The one Type of a class.</summary>
     internal static Type Of(System.Type managed)
     {

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Events.UnityEvent, written from ForgeCore's callers.
+// Stand-in for UnityEngine.Events.UnityEvent, written from ForgeCore's callers: the code only puts fresh, empty events
+// on the game's buttons, so no listener is ever added.
 namespace UnityEngine.Events;
 
 public class UnityEvent : Il2CppSystem.Object
@@ -11,12 +12,8 @@ public class UnityEvent : Il2CppSystem.Object
     {
     }
 
-    private System.Action _listeners;
-
-    public void AddListener(System.Action call) => _listeners += call;
-
-    public void RemoveListener(System.Action call) => _listeners -= call;
-
-    /// <summary>Runs the listeners added.</summary>
-    public void Invoke() => _listeners?.Invoke();
+    /// <summary>Runs the listeners added: none are.</summary>
+    public void Invoke()
+    {
+    }
 }

@@ -1,5 +1,5 @@
 // Stand-ins for Unity's Rendering enums (ShadowCastingMode, IndexFormat, BlendMode, CompareFunction, CullMode,
-// CameraEvent, BuiltinRenderTextureType, RenderQueue, ShaderPropertyFlags), written from ForgeCore's callers.
+// CameraEvent, BuiltinRenderTextureType, ShaderPropertyFlags), written from ForgeCore's callers.
 namespace UnityEngine.Rendering;
 
 public enum ShadowCastingMode
@@ -44,11 +44,6 @@ public enum BuiltinRenderTextureType
 {
     CurrentActive = 1,
     CameraTarget = 2,
-}
-
-public enum RenderQueue
-{
-    Geometry = 2000,
 }
 
 [Flags]

@@ -14,8 +14,6 @@ public class Dictionary<TKey, TValue> : Object
     {
     }
 
-    public int Count => _items.Count;
-
     public TValue this[TKey key]
     {
         get => _items[key];

@@ -14,15 +14,5 @@ public class HashSet<T> : Object
     {
     }
 
-    public int Count => _items.Count;
-
-    public bool Add(T item) => _items.Add(item);
-
-    public bool Remove(T item) => _items.Remove(item);
-
     public bool Contains(T item) => _items.Contains(item);
-
-    public void Clear() => _items.Clear();
-
-    public System.Collections.Generic.HashSet<T>.Enumerator GetEnumerator() => _items.GetEnumerator();
 }

@@ -24,8 +24,6 @@ public class List<T> : Object
 
     public void Add(T item) => _items.Add(item);
 
-    public void Insert(int index, T item) => _items.Insert(index, item);
-
     public bool Remove(T item) => _items.Remove(item);
 
     public void RemoveAt(int index) => _items.RemoveAt(index);
@@ -35,8 +33,6 @@ public class List<T> : Object
     public void Clear() => _items.Clear();
 
     public bool Contains(T item) => _items.Contains(item);
-
-    public int IndexOf(T item) => _items.IndexOf(item);
 
     public System.Collections.Generic.List<T>.Enumerator GetEnumerator() => _items.GetEnumerator();
 }
