@@ -42,11 +42,13 @@ public sealed class GameScan
     [HarmonyPatch(typeof(ChainedPuzzles.CP_Bioscan_Core), nameof(ChainedPuzzles.CP_Bioscan_Core.OnSyncStateChange))]
     private static class ScanReported
     {
-        private static void Postfix(ChainedPuzzles.CP_Bioscan_Core __instance, bool active, float progress, int playersInScan, int playersMax)
+        private static void Postfix(ChainedPuzzles.CP_Bioscan_Core __instance, ChainedPuzzles.eBioscanStatus status, float progress,
+            Il2CppSystem.Collections.Generic.List<Player.PlayerAgent> playersInScan, int playersMax)
         {
+            var active = status == ChainedPuzzles.eBioscanStatus.Scanning;
             // Only the scan the local player can see is read: the one marked as in view.
             if (__instance == null || !__instance.m_isLocalInScanArea && !active) return;
-            UIKit.Scan.Report(active, progress, playersInScan, playersMax, __instance.m_playerRequirement);
+            UIKit.Scan.Report(active, progress, playersInScan?.Count ?? 0, playersMax, __instance.m_playerRequirement);
         }
     }
 }

@@ -10,8 +10,8 @@ public class CM_ExpeditionWindow : MonoBehaviour
     public CM_ExpeditionWindow(nint pointer) : base(pointer) { }
     public CM_ExpeditionWindow() : base(0) { }
 
-    public bool Visible;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetVisible(bool visible, bool inMenuBar) => Visible = visible;
+    public void SetVisible(bool visible, bool inMenuBar)
+    {
+    }
 }

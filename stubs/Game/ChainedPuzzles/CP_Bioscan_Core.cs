@@ -15,16 +15,12 @@ public class CP_Bioscan_Core : MonoBehaviour
     /// <summary>Who the scan needs: 0 anyone, 1 the whole team, 2 one player alone.</summary>
     public int m_playerRequirement;
 
-    /// <summary>The scan's shared state changed: whether it runs, how far, and how many are in it of how many.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSyncStateChange(bool active, float progress, int playersInScan, int playersMax)
-    {
-    }
-
     public iChainedPuzzleHolopathSpline m_spline;
 
     public CellSoundPlayer m_sound;
 
+    /// <summary>The scan's shared state changed: its status, how far, who is in it of how many it takes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSyncStateChange(eBioscanStatus status, float progress, Il2CppSystem.Collections.Generic.List<Player.PlayerAgent> playersInScan, int playersMax, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<bool> reqItemStatus, bool isRecall)
     {
     }

@@ -21,13 +21,8 @@ public class CP_Cluster_Core : UnityEngine.MonoBehaviour
 
     public Il2CppSystem.Action<int> OnPuzzleDone;
 
-    public eClusterStatus Status { get; private set; }
-
-    public float Progress { get; private set; }
 
     public void OnSyncStateChange(eClusterStatus status, float progress, bool isRecall)
     {
-        Status = status;
-        Progress = progress;
     }
 }

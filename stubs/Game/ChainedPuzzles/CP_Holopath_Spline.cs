@@ -13,13 +13,16 @@ public class CP_Holopath_Spline : iChainedPuzzleHolopathSpline
     {
     }
 
-    public bool Visible { get; private set; }
 
-    public float Progress { get; private set; }
+    public void SetVisible(bool visible)
+    {
+    }
 
-    public void SetVisible(bool visible) => Visible = visible;
+    public void SetSplineProgress(float progress)
+    {
+    }
 
-    public void SetSplineProgress(float progress) => Progress = progress;
-
-    public void Reveal(float delay) => Visible = true;
+    public void Reveal(float delay)
+    {
+    }
 }

@@ -10,10 +10,10 @@ public class ChainedPuzzleInstance : MonoBehaviour
     public ChainedPuzzleInstance(nint pointer) : base(pointer) { }
     public ChainedPuzzleInstance() : base(0) { }
 
-    public pChainedPuzzleState State;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnStateChange(pChainedPuzzleState oldState, pChainedPuzzleState newState, bool isRecall) => State = newState;
+    public void OnStateChange(pChainedPuzzleState oldState, pChainedPuzzleState newState, bool isRecall)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AttemptInteract(eChainedPuzzleInteraction interaction)

@@ -20,11 +20,8 @@ public class C_MovingCuller : MonoBehaviour
 
     public C_Node CurrentNode { get; set; }
 
-    public eDimensionIndex Dimension { get; set; }
-
     public void UpdatePosition(eDimensionIndex dimensionIndex, Vector3 position)
     {
-        Dimension = dimensionIndex;
         transform.position = position;
     }
 

@@ -9,9 +9,8 @@ public class ES_ScoutScream : Il2CppSystem.Object
     public ES_ScoutScream(nint pointer) : base(pointer) { }
     public ES_ScoutScream() : base(0) { }
 
-    /// <summary>Whether the scream state was activated.</summary>
-    public bool Activated;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ActivateState() => Activated = true;
+    public void ActivateState()
+    {
+    }
 }

@@ -9,13 +9,13 @@ public class ES_Scream : Il2CppSystem.Object
     public ES_Scream(nint pointer) : base(pointer) { }
     public ES_Scream() : base(0) { }
 
-    /// <summary>Whether the scream was activated here, and what the master told it.</summary>
-    public bool Activated;
-    public pES_EnemyScreamData Data;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ActivateState()
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ActivateState() => Activated = true;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnStateShouldBeActivated(pES_EnemyScreamData data) => Data = data;
+    public void OnStateShouldBeActivated(pES_EnemyScreamData data)
+    {
+    }
 }

@@ -9,12 +9,13 @@ public class EnemySync : Il2CppSystem.Object
     public EnemySync(nint pointer) : base(pointer) { }
     public EnemySync() : base(0) { }
 
-    /// <summary>Whether it is spawned.</summary>
-    public bool Spawned;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawn(pEnemySpawnData spawnData)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSpawn(pEnemySpawnData spawnData) => Spawned = true;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDespawn() => Spawned = false;
+    public void OnDespawn()
+    {
+    }
 }

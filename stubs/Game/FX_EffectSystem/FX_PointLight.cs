@@ -1,5 +1,5 @@
 // Stand-in for the game's pooled point light record (FX_EffectSystem.FX_PointLight), written from ForgeCore's
-// callers: what is set on it is held; nothing is lit.
+// callers: its pool state, intensity and position are held; nothing is lit.
 using UnityEngine;
 
 namespace FX_EffectSystem;

@@ -6,8 +6,8 @@ using UnityEngine;
 
 public class CellSoundPlayer : Il2CppSystem.Object
 {
-    /// <summary>A post: which player, the event, where (null for an unpositioned post), its playing id.</summary>
-    public readonly record struct Posting(CellSoundPlayer Player, uint EventId, Vector3? Position, uint PlayingId);
+    /// <summary>A post: the event, and where (null for an unpositioned post).</summary>
+    public readonly record struct Posting(uint EventId, Vector3? Position);
 
     /// <summary>Every post of every sound player, in order.</summary>
     public static readonly List<Posting> Posted = new();
@@ -20,26 +20,22 @@ public class CellSoundPlayer : Il2CppSystem.Object
     {
     }
 
-    public CellSoundPlayer(Vector3 pos) : base(0) => Position = pos;
-
-    /// <summary>Where the emitter stands.</summary>
-    public Vector3 Position { get; set; }
+    public CellSoundPlayer(Vector3 pos) : base(0)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public uint Post(uint eventID, Vector3 pos)
     {
-        Position = pos;
-        var id = AkSoundEngine.Start(eventID);
-        Posted.Add(new Posting(this, eventID, pos, id));
-        return id;
+        Posted.Add(new Posting(eventID, pos));
+        return AkSoundEngine.Start(eventID);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public uint Post(uint eventID, bool isGlobal)
     {
-        var id = AkSoundEngine.Start(eventID);
-        Posted.Add(new Posting(this, eventID, null, id));
-        return id;
+        Posted.Add(new Posting(eventID, null));
+        return AkSoundEngine.Start(eventID);
     }
 
     public void SetSwitch(uint switchGroup, uint switchID)

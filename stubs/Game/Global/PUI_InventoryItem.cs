@@ -12,10 +12,10 @@ public class PUI_InventoryItem : MonoBehaviour
     public TextMeshPro m_selected_archetypeName;
     public TextMeshPro m_slim_archetypeName;
 
-    public eInventoryItemStatus State;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetState(eInventoryItemStatus status) => State = status;
+    public void SetState(eInventoryItemStatus status)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetIcon(Sprite icon)

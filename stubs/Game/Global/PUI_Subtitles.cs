@@ -7,10 +7,10 @@ public class PUI_Subtitles : MonoBehaviour
     public PUI_Subtitles(nint pointer) : base(pointer) { }
     public PUI_Subtitles() : base(0) { }
 
-    public string Text = "";
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowSubtitle(string speaker, string text) => Text = text;
+    public void ShowSubtitle(string speaker, string text)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HideSubtitle()

@@ -18,10 +18,10 @@ public class PlayerGuiLayer : MonoBehaviour
     /// <summary>The layer's root object.</summary>
     public Transform Root => transform;
 
-    public float Health;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateHealth(float health, bool meleeBuffActive) => Health = health;
+    public void UpdateHealth(float health, bool meleeBuffActive)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnLevelCleanup()

@@ -13,8 +13,8 @@ public class PlayerStamina : UnityEngine.MonoBehaviour
 
     public Player.PlayerAgent m_owner;
 
-    public float Stamina { get; set; } = 1f;
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void UseStamina(float amount) => Stamina = System.Math.Max(0f, Stamina - amount);
+    public void UseStamina(float amount)
+    {
+    }
 }

@@ -58,10 +58,9 @@ public class RundownManager : Il2CppSystem.Object
 
     public static bool HasAllCompletetionPossibility(GameData.ExpeditionInTierData expedition) => HasSecondaryLayer(expedition) || HasThirdLayer(expedition);
 
-    /// <summary>The progression this manager was handed last.</summary>
-    public DropServer.DropServerManager.RundownProgressionResponse Progression;
-
-    public void SetPlayerRundownProgression(DropServer.DropServerManager.RundownProgressionResponse response) => Progression = response;
+    public void SetPlayerRundownProgression(DropServer.DropServerManager.RundownProgressionResponse response)
+    {
+    }
 
     public void RequestRundownProgressionUpdate() => UpdateRundownProgression(ActiveRundownKey, true);
 

@@ -7,8 +7,8 @@ public class SurvivalWave : Il2CppSystem.Object
     public SurvivalWave(nint pointer) : base(pointer) { }
     public SurvivalWave() : base(0) { }
 
-    public bool Stopped;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StopEvent() => Stopped = true;
+    public void StopEvent()
+    {
+    }
 }

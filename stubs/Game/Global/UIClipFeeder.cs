@@ -14,8 +14,7 @@ public class UIClipFeeder : UnityEngine.MonoBehaviour
     /// <summary>The root whose text meshes are clipped.</summary>
     public UnityEngine.Transform m_clippingScanRoot;
 
-    /// <summary>Whether Setup has run.</summary>
-    public bool m_isSetup;
-
-    public void Setup(bool rescan) => m_isSetup = true;
+    public void Setup(bool rescan)
+    {
+    }
 }

@@ -17,9 +17,9 @@ public class LG_ComputerTerminal : UnityEngine.MonoBehaviour
 
     public string m_currentLine = "";
 
-    public TERM_State State { get; private set; }
-
-    public void SyncChangeState(TERM_State state, Player.PlayerAgent user) => State = state;
+    public void SyncChangeState(TERM_State state, Player.PlayerAgent user)
+    {
+    }
 
     public void SyncIncomingTerminalString(string line) => m_currentLine = line;
 }

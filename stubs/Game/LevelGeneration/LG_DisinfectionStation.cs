@@ -13,7 +13,7 @@ public class LG_DisinfectionStation : UnityEngine.MonoBehaviour
     {
     }
 
-    public eDisinfectionStationStatus Status { get; private set; }
-
-    public void SyncStatusChanged(eDisinfectionStationStatus oldStatus, eDisinfectionStationStatus newStatus) => Status = newStatus;
+    public void SyncStatusChanged(eDisinfectionStationStatus oldStatus, eDisinfectionStationStatus newStatus)
+    {
+    }
 }

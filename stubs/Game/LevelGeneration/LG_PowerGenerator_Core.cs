@@ -10,8 +10,8 @@ public class LG_PowerGenerator_Core : MonoBehaviour
     public LG_PowerGenerator_Core(nint pointer) : base(pointer) { }
     public LG_PowerGenerator_Core() : base(0) { }
 
-    public pPowerGeneratorState State;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnStateChange(pPowerGeneratorState oldState, pPowerGeneratorState newState, bool isDropinState) => State = newState;
+    public void OnStateChange(pPowerGeneratorState oldState, pPowerGeneratorState newState, bool isDropinState)
+    {
+    }
 }

@@ -10,8 +10,8 @@ public class LG_ResourceContainer_Sync : MonoBehaviour
     public LG_ResourceContainer_Sync(nint pointer) : base(pointer) { }
     public LG_ResourceContainer_Sync() : base(0) { }
 
-    public pResourceContainerItemState State;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnStateChange(pResourceContainerItemState oldState, pResourceContainerItemState newState, bool isRecall) => State = newState;
+    public void OnStateChange(pResourceContainerItemState oldState, pResourceContainerItemState newState, bool isRecall)
+    {
+    }
 }

@@ -10,20 +10,14 @@ public class LG_WardenObjective_Reactor : MonoBehaviour
     public LG_WardenObjective_Reactor(nint pointer) : base(pointer) { }
     public LG_WardenObjective_Reactor() : base(0) { }
 
-    /// <summary>The reactor's state.</summary>
-    public pReactorState State;
-
-    /// <summary>The message it shows, and whether it shows it.</summary>
-    public bool MessageVisible;
+    /// <summary>The message it shows.</summary>
     public string Message;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetGUIMessage(bool visible, string msg, string timerPrefix, string timerSuffix)
-    {
-        MessageVisible = visible;
-        Message = msg;
-    }
+    public void SetGUIMessage(bool visible, string msg, string timerPrefix, string timerSuffix) => Message = msg;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnStateChange(pReactorState oldState, pReactorState newState, bool isDropinState) => State = newState;
+    public void OnStateChange(pReactorState oldState, pReactorState newState, bool isDropinState)
+    {
+    }
 }

@@ -10,15 +10,14 @@ public class LG_WeakDoor : MonoBehaviour
     public LG_WeakDoor(nint pointer) : base(pointer) { }
     public LG_WeakDoor() : base(0) { }
 
-    /// <summary>The door's synced state.</summary>
-    public pDoorState State;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSyncDoorStateChange(pDoorState state, bool isRecall) => State = state;
+    public void OnSyncDoorStateChange(pDoorState state, bool isRecall)
+    {
+    }
 
     public float m_healthMax = 100f;
 
-    public bool Destroyed;
-
-    public void OnSyncDoorGotDestroyed(float damage, bool destroyedByEnemy, bool isRecall, Agents.Agent source) => Destroyed = true;
+    public void OnSyncDoorGotDestroyed(float damage, bool destroyedByEnemy, bool isRecall, Agents.Agent source)
+    {
+    }
 }

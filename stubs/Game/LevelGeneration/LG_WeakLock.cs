@@ -13,13 +13,7 @@ public class LG_WeakLock : UnityEngine.MonoBehaviour
     {
     }
 
-    public eWeakLockStatus Status { get; private set; }
-
-    public bool Open { get; private set; }
-
     public void OnSyncStatusChanged(eWeakLockStatus status, bool open, bool isRecall)
     {
-        Status = status;
-        Open = open;
     }
 }

@@ -43,8 +43,6 @@ public class PlayerAgent : Agent
 
     public Dam_PlayerDamageBase Damage { get; set; }
 
-    public CullingSystem.C_MovingCuller MovingCuller { get; set; }
-
     public float moveSpeedMult = 1f;
 
     public Il2CppSystem.Collections.Generic.HashSet<PlayerLocomotion.PLOC_State> m_warpableStates;

@@ -9,12 +9,13 @@ public class PlayerReplicationManager : Il2CppSystem.Object
     public PlayerReplicationManager(nint pointer) : base(pointer) { }
     public PlayerReplicationManager() : base(0) { }
 
-    /// <summary>Whether the agent is spawned.</summary>
-    public bool Spawned;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawn(pPlayerSpawnData spawnData)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSpawn(pPlayerSpawnData spawnData) => Spawned = true;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDeSpawn() => Spawned = false;
+    public void OnDeSpawn()
+    {
+    }
 }

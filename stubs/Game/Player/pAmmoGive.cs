@@ -4,7 +4,6 @@ namespace Player;
 public struct pAmmoGive
 {
     public SNetwork.pPlayer targetPlayer;
-    public SNetwork.pPlayer sourcePlayer;
     public float ammoStandardRel;
     public float ammoSpecialRel;
     public float ammoClassRel;
