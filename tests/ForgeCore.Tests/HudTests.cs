@@ -125,6 +125,22 @@ public class HudTests
     }
 
     [Fact]
+    public void AGameHudHideHidesTheWeaponListAfterAFrameAndRemovePutsItBack()
+    {
+        var text = _list.transform.Find("hud test list text").gameObject;
+        Assert.True(text.activeSelf);
+        var hide = UIKit.Mod(Mod).HideGameHud("HideList", GameHudPart.WeaponList);
+        Assert.NotNull(hide);
+        hide.Active = true;
+        PluginStart.Frames(1);
+        Assert.False(text.activeSelf);
+
+        hide.Remove();
+        PluginStart.Frames(1);
+        Assert.True(text.activeSelf);
+    }
+
+    [Fact]
     public void HoldingThePointerShowsItAndTakesAnInputLeaseWhichReleasingGivesBack()
     {
         var lease = typeof(HudPointer).GetField("_lease", BindingFlags.NonPublic | BindingFlags.Static)!;

@@ -120,6 +120,42 @@ public sealed class UIKitMod
         return id == null ? null : Hud.Add(id, widget, slot);
     }
 
+    /// <summary>
+    /// A claim that hides these parts of the game's own HUD while it is active; it starts off, and can be turned
+    /// on only in a level. Null when it was refused ("ui-game-hud-claim-not-added").
+    /// </summary>
+    public GameHudHide HideGameHud(string name, GameHudPart hides)
+    {
+        var id = Full(name, "game HUD claim");
+        if (id == null) return null;
+        var hide = new GameHudHide(id, GameHud.Claims.Add(id, hides));
+        var clash = GameHud.Register(id, hide);
+        if (clash == null) return hide;
+        GameHud.Claims.Remove(hide.Claim);
+        Plugin.Error("ui-game-hud-claim-not-added", "Game HUD claim not added: " + clash + ".");
+        return null;
+    }
+
+    /// <summary>
+    /// A claim that moves the game's own chat log, lines lines high, into a space of the mod's in slot, width
+    /// wide, while it is active; it starts off, and can be turned on only in a level. Null when it was refused
+    /// ("ui-chat-move-not-added").
+    /// </summary>
+    public GameChatMove MoveChat(string name, HudSlot slot, float width, int lines)
+    {
+        var id = Full(name, "chat move");
+        if (id == null) return null;
+        var space = Hud.Add(id, new ChatSpace(), slot);
+        if (space == null) return null;
+        var move = new GameChatMove(id, GameHud.Claims.Add(id), space, width, lines);
+        var clash = GameHud.Register(id, move);
+        if (clash == null) return move;
+        GameHud.Claims.Remove(move.Claim);
+        space.Remove();
+        Plugin.Error("ui-chat-move-not-added", "Chat move not added: " + clash + ".");
+        return null;
+    }
+
     /// <summary>A tag on teammates' markers, read for each teammate. Null when it was refused.</summary>
     public TeammateTagSource AddTeammateTag(string name, Func<SNet_Player, TeammateTag> read,
         TeammateTagPlace place = TeammateTagPlace.Overhead)
