@@ -1,6 +1,8 @@
 // Stand-in for Unity's AssetBundle, written from ForgeCore's callers. A bundle keeps the file or bytes it was loaded
-// from; a bundle file may hold any bytes (it is art), and its assets are whatever a test registered for that file
-// in Files (or for those bytes in Memory), or none. As in Unity, a bundle that is still loaded can't be loaded a second time.
+// from, and these read as a plain listing of its assets, one a line: the asset's name and its Unity type, then, for a
+// prefab, the components that its children carry. It holds a blank object of that type under that name; a line that
+// names no Unity type (as other bytes read) holds nothing. As in Unity, a bundle that is still loaded can't be loaded
+// a second time.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
@@ -17,14 +19,7 @@ public class AssetBundle : Object
     {
     }
 
-    /// <summary>A test's contents of bundle files, by full path: asset name to object.</summary>
-    public static readonly Dictionary<string, Dictionary<string, Object>> Files = new(StringComparer.OrdinalIgnoreCase);
-
-    /// <summary>A test's contents of bundles loaded from bytes, by the SHA-256 of the bytes in hex: asset
-    /// name to object.</summary>
-    public static readonly Dictionary<string, Dictionary<string, Object>> Memory = new(StringComparer.OrdinalIgnoreCase);
-
-    /// <summary>The bundle's assets by name (a copy of its file's entry in Files when it was loaded).</summary>
+    /// <summary>The bundle's assets by name, as its listing names them.</summary>
     public readonly Dictionary<string, Object> Assets = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The full path it was loaded from, or null.</summary>
@@ -40,9 +35,7 @@ public class AssetBundle : Object
         if (!System.IO.File.Exists(full) || Live().Any(b => string.Equals(b.File, full, StringComparison.OrdinalIgnoreCase)))
             return null;
         var bundle = new AssetBundle { name = Path.GetFileName(full), File = full };
-        if (Files.TryGetValue(full, out var contents))
-            foreach (var (name, asset) in contents)
-                bundle.Assets[name] = asset;
+        bundle.Read(System.IO.File.ReadAllBytes(full));
         lock (Loaded)
             Loaded.Add(bundle);
         return bundle;
@@ -55,9 +48,7 @@ public class AssetBundle : Object
         if (Live().Any(b => b.Bytes != null && b.Bytes.AsSpan().SequenceEqual(bytes)))
             return null;
         var bundle = new AssetBundle { name = "memory", Bytes = bytes };
-        if (Memory.TryGetValue(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)), out var contents))
-            foreach (var (name, asset) in contents)
-                bundle.Assets[name] = asset;
+        bundle.Read(bytes);
         lock (Loaded)
             Loaded.Add(bundle);
         return bundle;
@@ -87,6 +78,30 @@ public class AssetBundle : Object
             Loaded.Remove(this);
         DestroyImmediate(this);
     }
+
+    /// <summary>A blank object for each line of the listing that names an asset and its Unity type; a prefab's
+    /// further words are components, each on a child of its own.</summary>
+    private void Read(byte[] listing)
+    {
+        foreach (var line in System.Text.Encoding.UTF8.GetString(listing).Split('\n'))
+        {
+            var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            var type = words.Length > 1 ? UnityType(words[1]) : null;
+            if (type == null)
+                continue;
+            var asset = (Object)Activator.CreateInstance(type);
+            asset.name = Path.GetFileNameWithoutExtension(words[0]);
+            foreach (var component in words.Skip(2))
+            {
+                var child = new GameObject(component);
+                child.transform.SetParent(((GameObject)asset).transform, false);
+                typeof(GameObject).GetMethod(nameof(GameObject.AddComponent)).MakeGenericMethod(UnityType(component)).Invoke(child, null);
+            }
+            Assets[words[0]] = asset;
+        }
+    }
+
+    private static Type UnityType(string name) => typeof(AssetBundle).Assembly.GetType("UnityEngine." + name);
 
     private static List<AssetBundle> Live()
     {

@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Security.Cryptography;
 using ForgeUI;
 using Gear;
 using Player;
@@ -195,24 +194,12 @@ public class HudTests
         feedback.Remove();
     }
 
-    /// <summary>The screen effects' shader bundle, given its shader as the stand-in's bundles are.</summary>
-    private static void ScreenShader()
-    {
-        var key = Convert.ToHexString(SHA256.HashData(ScreenEffectsShaderBytes.Read()));
-        if (!AssetBundle.Memory.ContainsKey(key))
-            AssetBundle.Memory[key] = new Dictionary<string, UnityEngine.Object>
-            {
-                [ScreenEffectsShaderBytes.AssetName] = new Shader { name = ScreenEffectsShaderBytes.AssetName },
-            };
-    }
-
     private static Material ScreenMaterial() =>
         (Material)typeof(ScreenStack).GetField("_material", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
 
     [Fact]
     public void APushedFlashIsActiveAfterATickAndWithdrawEndsItAndAHitEdgeDrawsABand()
     {
-        ScreenShader();
         var flash = ScreenStack.Push(Mod, ScreenChannel.Flash, new ScreenEffectSpec { Seconds = 10f });
         Assert.True(flash.Active);
         PluginStart.Frames(2);

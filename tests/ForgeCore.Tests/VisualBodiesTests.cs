@@ -133,8 +133,10 @@ public class VisualBodiesTests
         {
             Name = "TestPack:Gun",
             DrawnBounds = new Bounds(new Vector3(0f, 0f, 0.3f), new Vector3(0.1f, 0.2f, 0.7f)),
+            Sights = new() { ["PackGun"] = new GunSightFit { Sight = "reflex" } },
         });
         Assert.Same(mount, GunMount.Of(holder));
+        Assert.NotNull(mount.Model.Find("ForgeVisual.Sight.reflex"));
         Assert.Same(holder.transform, mount.Model.parent);
         // The hands now hold the model's own grip nodes, on the holder and on the weapon alike.
         Assert.NotSame(right, holder.m_aRightHand);

@@ -44,10 +44,9 @@ public class VisualEffectsTests : IDisposable
         var folder = Path.Combine(Path.GetTempPath(), "forge-fx-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         var bundle = Path.Combine(folder, "effects.bundle");
-        File.WriteAllBytes(bundle, [7, 7, 7]);
+        File.WriteAllText(bundle, "blast GameObject");
         var slots = Path.Combine(folder, "slots.json");
         File.WriteAllText(slots, "{ \"Slots\": { \"Blast\": { \"Item\": \"blast\", \"Seconds\": 2 } } }");
-        AssetBundle.Files[Path.GetFullPath(bundle)] = new() { ["blast"] = new GameObject("blast prefab") };
 
         var table = FxSlots.Load("test.visual.fx", "TestFx", bundle, slots);
         var blast = table.Find("Blast");
@@ -79,6 +78,18 @@ public class VisualEffectsTests : IDisposable
         Assert.Equal(before + 1, SpritePool.Live);
         PluginStart.Frames(12, 0.1f);
         Assert.False(sprite.Alive);
+    }
+
+    [Fact]
+    public void TheShippedArtServesDecalsToonAndCutOutMaterialsAndTheForgeEffects()
+    {
+        var decal = Decals.Shared.Place(SpriteSheet.SoftDot, new Vector3(0, 0, 3), Vector3.up, 1f, Color.white, 1f, 0.5f);
+        Assert.True(decal.Alive);
+        Assert.NotNull(Toon.Create(ToonLighting.Forward, "visual test toon"));
+        Assert.NotNull(LitMaterial.Create("visual test cut-out", SolidTextures.White, SolidTextures.White, true, 0.5f, out _));
+        var explosion = Models.Get("Forge:forge_explosion").Spawn(Vector3.zero, Quaternion.identity);
+        Assert.NotNull(explosion);
+        UnityEngine.Object.Destroy(explosion);
     }
 
     [Fact]
@@ -224,6 +235,7 @@ public class VisualEffectsTests : IDisposable
         Assert.NotNull(sign);
         var text = sign.ShowText("text", WorldTextStyle.Default, "Keep out");
         Assert.Equal("Keep out", text.Text.text);
+        Assert.Equal("ForgeUI.Tech.Latin.10", text.Text.font.name);
         Assert.True(text.Root.activeSelf);
         Assert.Same(face, text.Root.transform.parent);
         sign.Destroy();
