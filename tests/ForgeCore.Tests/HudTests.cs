@@ -105,12 +105,11 @@ public class HudTests
             : element.Root.GetComponentsInChildren<TextMeshPro>(false).Select(t => t.text).ToList();
 
     [Fact]
-    public void ALabelIsLaidOutInItsSlotAndTheVitalsShowTheLocalPlayersHealth()
+    public void ALabelIsLaidOutInItsSlotAndFollowsItsCallbackAndTheVitalsShowTheLocalPlayersHealth()
     {
-        var label = new HudLabel(new Func<string>[] { () => "Hello HUD" });
-        Assert.Same(label, UIKit.Mod(Mod).AddHud("Label", label, new HudSlot(HudRegion.TopLeft, 0, 300f, 60f)));
-        var vitals = new HudVitals(new HudLook());
-        Assert.Same(vitals, UIKit.Mod(Mod).AddHud("Vitals", vitals, new HudSlot(HudRegion.World)));
+        var line = "Hello HUD";
+        var label = UIKit.Mod(Mod).AddLabel("Label", new HudSlot(HudRegion.TopLeft, 0, 300f, 60f), () => line);
+        var vitals = UIKit.Mod(Mod).AddVitals("Vitals", new HudSlot(HudRegion.World), new HudLook());
         PluginStart.Frames(30); // long enough for the strip's measurement to settle
 
         var element = label.HudElement;
@@ -119,6 +118,9 @@ public class HudTests
         Assert.True(element.Box.Left < 0f && element.Box.Top > 0f);
         Assert.Contains("Hello HUD", Drawn(element));
         Assert.Contains("50", Drawn(vitals.HudElement));
+        line = "Bye HUD";
+        PluginStart.Frames(1);
+        Assert.Contains("Bye HUD", Drawn(element));
 
         label.Remove();
         vitals.Remove();
@@ -161,10 +163,10 @@ public class HudTests
     [Fact]
     public void APredictedHitShowsOnTheEnemysBarAndAsANumberAndARefusedKillIsUndone()
     {
-        var bars = EnemyHealthBars.Add(new EnemyHealthBar(ModIds.Join(Mod, "Bars"), new EnemyHealthBarStyle()));
+        var bars = UIKit.Mod(Mod).AddEnemyHealthBars("Bars", new EnemyHealthBarStyle());
         Assert.NotNull(bars);
         bars.Active = true;
-        var feedback = HitFeedbacks.Add(new HitFeedback(ModIds.Join(Mod, "Hits"), new HitFeedbackStyle()));
+        var feedback = UIKit.Mod(Mod).AddHitFeedback("Hits", new HitFeedbackStyle());
         Assert.NotNull(feedback);
         feedback.Active = true;
 
@@ -210,24 +212,34 @@ public class HudTests
         (Material)typeof(ScreenStack).GetField("_material", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
 
     [Fact]
-    public void APushedFlashIsActiveAfterATickAndWithdrawEndsItAndAHitEdgeDrawsABand()
+    public void AFlashAndTheVisorAreDrawnAfterATickAndAHitEdgeBandLastsHitFlashSeconds()
     {
         ScreenShader();
-        var flash = ScreenStack.Push(Mod, ScreenChannel.Flash, new ScreenEffectSpec { Seconds = 10f });
+        var kit = UIKit.Mod(Mod);
+        var flash = kit.AddScreenEffect(ScreenChannel.Flash, new ScreenEffectSpec { Seconds = 10f });
         Assert.True(flash.Active);
+        var heat = new Color(1f, 0.5f, 0f, 0.5f);
+        kit.Visor(heat, default, 0f, default, 0f);
         PluginStart.Frames(2);
         Assert.True(flash.Active);
         Assert.NotNull(ScreenMaterial());
         Assert.True(ScreenMaterial().GetColor(Shader.PropertyToID("_Flash")).a > 0f);
+        Assert.Equal(heat, ScreenMaterial().GetColor(Shader.PropertyToID("_Heat")));
 
         flash.Withdraw();
+        kit.HideVisor();
         Assert.False(flash.Active);
-
-        var edge = new HitEdge(ModIds.Join(Mod, "Edge"));
-        edge.Flash(90f, 1f);
         PluginStart.Frames(1);
+        Assert.Equal(default, ScreenMaterial().GetColor(Shader.PropertyToID("_Heat")));
+
+        var edge = kit.AddHitEdge("Edge");
+        edge.Flash(90f, 1f);
+        var frames = (int)(ForgeUI.Plugin.HitFlashSeconds * 60f);
+        PluginStart.Frames(frames * 3 / 4);
         Assert.True(ScreenMaterial().GetVector(Shader.PropertyToID("_Band0")).w > 0f);
-        edge.Clear();
+        Assert.NotNull(GameObject.Find("ForgeUI.ScreenEffects"));
+        PluginStart.Frames(frames / 4 + 1);
+        Assert.Null(GameObject.Find("ForgeUI.ScreenEffects")); // nothing left to draw, the piece is parked
     }
 
     [Fact]
@@ -268,7 +280,7 @@ public class HudTests
         Assert.Equal("B", handle.Native.Title);
         handle.Remove();
 
-        var tags = TeammateTags.Add(new TeammateTagSource(ModIds.Join(Mod, "Tag"), _ => new TeammateTag { Text = "MEDIC" }, TeammateTagPlace.Overhead));
+        var tags = UIKit.Mod(Mod).AddTeammateTag("Tag", _ => new TeammateTag { Text = "MEDIC" });
         Assert.NotNull(tags);
         var mate = new GameObject("hud test teammate").AddComponent<PlayerAgent>();
         mate.Owner = PluginStart.Peer;
@@ -311,5 +323,97 @@ public class HudTests
         _list.UpdateInfoForItem(null);
         Assert.Equal("New Gun", row.m_selected_detailedName.text);
         _list.m_inventorySlots.Remove(InventorySlot.GearSpecial);
+    }
+
+    [Fact]
+    public void ACrosshairAttachmentIsBuiltBesideTheGamesReticleAndTightensOverTheFrames()
+    {
+        var layer = new GameObject("hud test crosshair layer").AddComponent<CrosshairGuiLayer>();
+        new GameObject("hud test reticle").AddComponent<UnityEngine.UI.Image>().transform.SetParent(layer.transform, false);
+        GuiManager.CrosshairLayer = layer;
+        var attachment = UIKit.Mod(Mod).AddCrosshairAttachment("Reticle");
+        attachment.Visible = true;
+        PluginStart.Frames(1);
+        // The ring, a copy of the reticle's image, shows beside it.
+        var ring = layer.GetComponentsInChildren<UnityEngine.UI.Image>(false).Single(image => image.name == "Ring");
+        var open = ring.rectTransform.sizeDelta.x;
+
+        attachment.Tighten = 1f;
+        PluginStart.Frames(60);
+        Assert.Equal(open / 2f, ring.rectTransform.sizeDelta.x, 1);
+        attachment.Remove();
+        GuiManager.CrosshairLayer = null;
+    }
+
+    [Fact]
+    public void AnInteractPromptShowsTheGamesPromptAndTimerUntilItIsHidden()
+    {
+        var prompt = UIKit.Mod(Mod).AddInteractPrompt("Prompt");
+        var layer = GuiManager.InteractionLayer;
+        prompt.Show("Open", "E");
+        prompt.Progress(0.5f);
+        Assert.True(layer.InteractPromptVisible && layer.TimerVisible);
+        prompt.Hide();
+        Assert.False(layer.InteractPromptVisible || layer.TimerVisible);
+    }
+
+    [Fact]
+    public void APowerOnHoldsTheScreenWhileItPlaysAndLetsItGoOnceAssembled()
+    {
+        var power = UIKit.Mod(Mod).AddPowerOn("PowerOn", new PowerOnSpec
+        {
+            Timeline = new PowerOnTimeline(new[] { 0.1f }),
+            Panels = new[] { new[] { 0f, 0f, 1f, 0f, 1f, 1f, 0f, 1f } },
+            Shader = new Shader { name = "hud test power-on" },
+        });
+        Assert.False(power.PowerOn(0.05f));
+        Assert.Equal(power.Id, ScreenLayer.Arbiter.Holder);
+        Assert.True(power.PowerOn(1f));
+        Assert.Null(ScreenLayer.Arbiter.Holder);
+    }
+
+    [Fact]
+    public void AWaypointStandsOnTheCompassWhereTheObjectItFollowsIs()
+    {
+        var followed = new GameObject("hud test waypoint").transform;
+        followed.position = new Vector3(3f, 0f, 4f);
+        Assert.True(UIKit.Mod(Mod).AddWaypoint("Point", new Waypoint(default, UIText.Plain("A")) { Follow = followed }));
+        PluginStart.Frames(1);
+        var compass = UIKit.Compass;
+        Assert.Contains(Enumerable.Range(0, compass.Count), i => compass.Get(i).Position == followed.position);
+        followed.position = new Vector3(-2f, 0f, 1f);
+        PluginStart.Frames(1);
+        Assert.Contains(Enumerable.Range(0, compass.Count), i => compass.Get(i).Position == followed.position);
+        Assert.True(UIKit.Mod(Mod).RemoveWaypoint("Point"));
+    }
+
+    [Fact]
+    public void APieceIsRefusedOnAnEmptyOrATakenName()
+    {
+        var kit = UIKit.Mod(Mod);
+        var slot = new HudSlot(HudRegion.TopLeft);
+        var made = new List<object>();
+        Func<string, object>[] adds =
+        {
+            name => kit.AddLabel(name, slot, () => ""),
+            name => kit.AddEnemyHealthBars(name, new EnemyHealthBarStyle()),
+            name => kit.AddHitFeedback(name, new HitFeedbackStyle()),
+            name => kit.AddCrosshairAttachment(name),
+            name => kit.AddHitEdge(name),
+            name => kit.AddWaypoint(name, new Waypoint()) ? name : null,
+        };
+        foreach (var add in adds)
+        {
+            Assert.Null(add(""));
+            made.Add(add("Twice"));
+            Assert.NotNull(made[^1]);
+            Assert.Null(add("Twice"));
+        }
+
+        ((HudLabel)made[0]).Remove();
+        ((EnemyHealthBar)made[1]).Remove();
+        ((HitFeedback)made[2]).Remove();
+        ((CrosshairAttachment)made[3]).Remove();
+        kit.RemoveWaypoint("Twice");
     }
 }

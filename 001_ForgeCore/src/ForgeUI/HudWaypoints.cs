@@ -9,8 +9,8 @@ internal static class HudWaypoints
 {
     private static readonly Dictionary<string, Waypoint> All = new(StringComparer.Ordinal);
 
-    /// <summary>Sets or replaces the waypoint under an id.</summary>
-    internal static void Set(string id, Waypoint waypoint) => All[id] = waypoint;
+    /// <summary>Adds the waypoint under an id; false when the id holds one already.</summary>
+    internal static bool Add(string id, Waypoint waypoint) => All.TryAdd(id, waypoint);
 
     internal static bool Remove(string id) => All.Remove(id);
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using CellMenu;
 using ForgeUI.Internal;
 using SNetwork;
+using UnityEngine;
 
 namespace ForgeUI;
 
@@ -13,6 +14,7 @@ namespace ForgeUI;
 public sealed class UIKitMod
 {
     private UITexts? _texts;
+    private readonly HashSet<string> _made = new(StringComparer.Ordinal);
 
     internal UIKitMod(string id) => Id = id;
 
@@ -112,13 +114,134 @@ public sealed class UIKitMod
     /// <summary>A centre-screen banner of the mod's; a higher priority shows over a lower one.</summary>
     public HudBanner Banner(string name, int priority = 0) => BannerView.Register(this, name, priority);
 
-    /// <summary>A HUD widget of the mod's, laid out in its slot. Null when it was refused.</summary>
-    public T AddHud<T>(string name, T widget, HudSlot slot) where T : HudWidget
+    /// <summary>
+    /// The full id of one of the mod's things that no registry keeps (a hit edge, an interact prompt, a power-on
+    /// screen), taken once; null, with the reason logged, when the name cannot be used or is taken.
+    /// </summary>
+    private string Once(string name, string noun)
     {
-        if (widget == null) throw new ArgumentNullException(nameof(widget));
-        var id = Full(name, "HUD widget");
-        return id == null ? null : Hud.Add(id, widget, slot);
+        var id = Full(name, noun);
+        if (id == null || _made.Add(id)) return id;
+        Plugin.Error("ui-name-refused", $"{Id}: the {noun} name '{name}' is already taken; nothing is added.");
+        return null;
     }
+
+    /// <summary>A HUD widget of the mod's, made by make once the name is taken, laid out in its slot. Null when it was refused.</summary>
+    private T Widget<T>(string name, HudSlot slot, Func<T> make) where T : HudWidget
+    {
+        var id = Full(name, "HUD widget");
+        return id == null ? null : Hud.Add(id, make(), slot);
+    }
+
+    /// <summary>A label in its slot, a line for each callback, read every tick. Null when it was refused.</summary>
+    public HudLabel AddLabel(string name, HudSlot slot, params Func<string>[] lines)
+    {
+        if (lines == null) throw new ArgumentNullException(nameof(lines));
+        return Widget(name, slot, () => new HudLabel(lines));
+    }
+
+    /// <summary>The local player's status bar in its slot, drawn in look. Null when it was refused.</summary>
+    public HudVitals AddVitals(string name, HudSlot slot, HudLook look) => Widget(name, slot, () => new HudVitals(look));
+
+    /// <summary>The weapon cards or rows in their slot. Null when it was refused.</summary>
+    public HudLoadout AddLoadout(string name, HudSlot slot) => Widget(name, slot, () => new HudLoadout());
+
+    /// <summary>The objectives in their slot. Null when it was refused.</summary>
+    public HudObjectives AddObjectives(string name, HudSlot slot) => Widget(name, slot, () => new HudObjectives());
+
+    /// <summary>The resupplies received, in their slot, drawn in look. Null when it was refused.</summary>
+    public HudResupply AddResupply(string name, HudSlot slot, HudLook look) => Widget(name, slot, () => new HudResupply(look));
+
+    /// <summary>The subtitles in their slot. Null when it was refused.</summary>
+    public HudSubtitles AddSubtitles(string name, HudSlot slot) => Widget(name, slot, () => new HudSubtitles());
+
+    /// <summary>The teammates' rows in their slot. Null when it was refused.</summary>
+    public HudTeammates AddTeammates(string name, HudSlot slot) => Widget(name, slot, () => new HudTeammates());
+
+    /// <summary>A playback timeline in its slot. Null when it was refused.</summary>
+    public HudTimeline AddTimeline(string name, HudSlot slot) => Widget(name, slot, () => new HudTimeline());
+
+    /// <summary>The interaction prompts in their slot. Null when it was refused.</summary>
+    public HudInteraction AddInteraction(string name, HudSlot slot) => Widget(name, slot, () => new HudInteraction());
+
+    /// <summary>A boot-text block in its slot, with those beats and that look. Null when it was refused.</summary>
+    public HudBootMessage AddBootMessage(string name, HudSlot slot, BootMessageBeats beats, BootMessageLook look) =>
+        Widget(name, slot, () => new HudBootMessage(beats, look));
+
+    /// <summary>A readout placed on the screen at placement. Null when it was refused.</summary>
+    public HudPlaced AddPlaced(string name, HudPlacement placement) =>
+        Widget(name, new HudSlot(HudRegion.World), () => new HudPlaced(placement));
+
+    /// <summary>Health bars over the enemies the player hits, drawn in style while active. Null when it was refused.</summary>
+    public EnemyHealthBar AddEnemyHealthBars(string name, EnemyHealthBarStyle style)
+    {
+        var id = Full(name, "enemy health bars");
+        return id == null ? null : EnemyHealthBars.Add(new EnemyHealthBar(id, style));
+    }
+
+    /// <summary>Damage numbers, hit marker and kill marks in style while active. Null when it was refused.</summary>
+    public HitFeedback AddHitFeedback(string name, HitFeedbackStyle style)
+    {
+        var id = Full(name, "hit feedback");
+        return id == null ? null : HitFeedbacks.Add(new HitFeedback(id, style));
+    }
+
+    /// <summary>A hit flash along the screen edge a shot came from. Null when it was refused.</summary>
+    public HitEdge AddHitEdge(string name)
+    {
+        var id = Once(name, "hit edge");
+        return id == null ? null : new HitEdge(id);
+    }
+
+    /// <summary>A reticle of the mod's round the game's crosshair. Null when it was refused.</summary>
+    public CrosshairAttachment AddCrosshairAttachment(string name)
+    {
+        var id = Full(name, "crosshair attachment");
+        if (id == null) return null;
+        var attachment = new CrosshairAttachment(id);
+        return CrosshairAttachments.Add(attachment) ? attachment : null;
+    }
+
+    /// <summary>A hold on the game's own interaction prompt and its timer. Null when it was refused.</summary>
+    public InteractPrompt AddInteractPrompt(string name)
+    {
+        var id = Once(name, "interact prompt");
+        return id == null ? null : new InteractPrompt(id);
+    }
+
+    /// <summary>A screen that powers a piece of UI on and down, made from spec. Null when it was refused.</summary>
+    public ScreenPowerOn AddPowerOn(string name, PowerOnSpec spec)
+    {
+        var id = Once(name, "power-on screen");
+        return id == null ? null : new ScreenPowerOn(id, spec);
+    }
+
+    /// <summary>
+    /// A screen effect on its channel, as spec asks; untilLevelEnds drops it when the level ends. An inactive
+    /// effect when it was refused ("ui-screen-effect-refused").
+    /// </summary>
+    public ScreenEffect AddScreenEffect(ScreenChannel channel, ScreenEffectSpec spec, bool untilLevelEnds = false) =>
+        untilLevelEnds ? ScreenStack.PushOwned(Id, channel, spec) : ScreenStack.Push(Id, channel, spec);
+
+    /// <summary>Shows the visor's heat, interference (shifted by shift) and sweep (at sweepAt) until HideVisor.</summary>
+    public void Visor(Color heat, Color interference, float shift, Color sweep, float sweepAt) =>
+        ScreenStack.Visor(heat, interference, shift, sweep, sweepAt);
+
+    /// <summary>Takes the visor down.</summary>
+    public void HideVisor() => ScreenStack.HideVisor();
+
+    /// <summary>A waypoint on the compass under the name. False when it was refused.</summary>
+    public bool AddWaypoint(string name, Waypoint waypoint)
+    {
+        var id = Full(name, "waypoint");
+        if (id == null) return false;
+        if (HudWaypoints.Add(id, waypoint)) return true;
+        Plugin.Error("ui-waypoint-not-added", "Waypoint not added: another one has the id '" + id + "'.");
+        return false;
+    }
+
+    /// <summary>Takes the waypoint under the name off the compass; false when there is none.</summary>
+    public bool RemoveWaypoint(string name) => HudWaypoints.Remove(ModIds.Join(Id, name));
 
     /// <summary>
     /// A claim that hides these parts of the game's own HUD while it is active; it starts off, and can be turned
