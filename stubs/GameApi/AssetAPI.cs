@@ -1,13 +1,31 @@
-// Stand-in for the game-API library's AssetAPI (GTFO.API), written from ForgeCore's callers: the library loads the
-// asset bundles it finds beside the game; none are there, so no asset is loaded.
+// Stand-in for the game-API library's AssetAPI (GTFO.API), written from ForgeCore's callers: it answers from the assets
+// that the game's loaded shards hold and from those of the bundles registered with it.
+using AssetShards;
 using Il2CppInterop.Runtime.InteropTypes;
+using UnityEngine;
 
 namespace GTFO.API;
 
 public static class AssetAPI
 {
-    public static bool ContainsAsset(string assetName) => false;
+    private static readonly List<AssetBundle> Bundles = new();
+
+    /// <summary>Adds a bundle's assets to those the library answers from.</summary>
+    public static void RegisterAssetBundle(AssetBundle bundle) => Bundles.Add(bundle);
+
+    public static bool ContainsAsset(string assetName) => Find(assetName) != null;
 
     /// <summary>The asset at the path as a T, or null when there is none or it is not a T.</summary>
-    public static TAsset GetLoadedAsset<TAsset>(string path) where TAsset : Il2CppObjectBase => null;
+    public static TAsset GetLoadedAsset<TAsset>(string path) where TAsset : Il2CppObjectBase => Find(path) as TAsset;
+
+    private static UnityEngine.Object Find(string path)
+    {
+        foreach (var (shard, assets) in AssetShardManager.ShardAssets)
+            if (AssetShardManager.s_loadedManifests.ContainsKey(shard) && assets.TryGetValue(path, out var asset))
+                return asset;
+        foreach (var bundle in Bundles)
+            if (bundle.Assets.TryGetValue(path, out var asset))
+                return asset;
+        return null;
+    }
 }

@@ -174,15 +174,19 @@ public sealed class GameObject : Object
             foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public |
                                                  System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
             {
-                if (field.GetValue(c) is Object o && map.TryGetValue(o, out var to))
+                var value = field.GetValue(c);
+                if (value is Object o && map.TryGetValue(o, out var to))
                     field.SetValue(c, to);
-                else if (field.GetValue(c) is Object[] arr && arr.Any(map.ContainsKey))
+                // An array of objects, managed or the game's, gets a copy of its own that points into the tree's copy.
+                else if (value is IEnumerable<Il2CppSystem.Object> items && (value is Array || value.GetType().IsGenericType
+                             && value.GetType().GetGenericTypeDefinition() == typeof(Il2CppReferenceArray<>))
+                         && items.Any(item => item is Object e && map.ContainsKey(e)))
                 {
-                    var copy = (Object[])arr.Clone();
-                    for (int i = 0; i < copy.Length; i++)
-                        if (copy[i] != null && map.TryGetValue(copy[i], out var toItem))
-                            copy[i] = toItem;
-                    field.SetValue(c, copy);
+                    var copy = Array.CreateInstance(value is Array ? value.GetType().GetElementType() : value.GetType().GetGenericArguments()[0], items.Count());
+                    var i = 0;
+                    foreach (var item in items)
+                        copy.SetValue(item is Object e && map.TryGetValue(e, out var toItem) ? toItem : item, i++);
+                    field.SetValue(c, value is Array ? copy : Activator.CreateInstance(value.GetType(), copy));
                 }
             }
     }

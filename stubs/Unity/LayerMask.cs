@@ -3,9 +3,9 @@ namespace UnityEngine;
 
 public struct LayerMask
 {
-    /// <summary>The layer names by index, as the game's settings name them; the start or a test fills the game's own.</summary>
+    /// <summary>The layer names by index, as the game's settings name them: Unity's own, then the game's.</summary>
     public static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null,
-        null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
+        "PlayerAgent", "Enemy", "EnemyDamagable", null, null, null, null, null, null, null, null, null, null, null, null, null,
         null, null, null, null, null, null, null, null };
 
     public static string LayerToName(int layer) => layer is >= 0 and < 32 ? Names[layer] ?? "" : "";

@@ -122,6 +122,23 @@ public class AudioTests
     }
 
     [Fact]
+    public void ACueBehindAWallIsOccludedAndOneInTheOpenIsNot()
+    {
+        var library = Loaded("""{ "buses": { "fx": { "category": "weapon" } }, "cues": { "a": { "bus": "fx", "environment": true } } }""",
+            new Dictionary<string, byte[]> { ["a.ogg"] = Tone });
+        var wall = new GameObject("wall").AddComponent<BoxCollider>();
+        wall.transform.position = GameContext.Ear + new Vector3(0, 0, 5);
+        wall.size = new Vector3(4, 4, 0.5f);
+        var behind = library.Play("a", GameContext.Ear + new Vector3(0, 0, 10)).Handle!.Playback!;
+        var open = library.Play("a", GameContext.Ear + new Vector3(0, 0, -10)).Handle!.Playback!;
+        PluginStart.Frames(1);
+        Assert.True(behind.Occluded);
+        Assert.False(open.Occluded);
+        UnityEngine.Object.Destroy(wall.gameObject);
+        library.Dispose();
+    }
+
+    [Fact]
     public void ASustainPlaysWhileItsConditionHoldsAndStopsAfter()
     {
         var library = Loaded();

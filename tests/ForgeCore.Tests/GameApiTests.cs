@@ -1,4 +1,6 @@
 using AIGraph;
+using AssetShards;
+using CellMenu;
 using Enemies;
 using ForgeCore;
 using GameData;
@@ -79,12 +81,11 @@ public class GameApiTests : IDisposable
     [Fact]
     public void ASlowZoneSlowsTheEnemiesInsideItsRadius()
     {
-        LayerManager.MASK_ENEMY_DAMAGABLE = 1 << 13;
         var inside = Enemy(new Vector3(500, 0, 0));
         var outside = Enemy(new Vector3(520, 0, 0));
         foreach (var enemy in new[] { inside, outside })
         {
-            enemy.gameObject.layer = 13;
+            enemy.gameObject.layer = LayerMask.NameToLayer("EnemyDamagable");
             enemy.gameObject.AddComponent<SphereCollider>();
         }
         using var zone = Enemies.SlowZone(new Vector3(500, 0, 0), 5, 0.5f, 60, "test");
@@ -209,12 +210,62 @@ public class GameApiTests : IDisposable
     }
 
     [Fact]
-    public void ItemsSpawnRefusesBeforeTheLevelIsReady()
+    public void AGunWhoseMuzzleFlashIsInAShardIsReadyOnceTheShardLoadsAndEquips()
     {
-        ItemSpawnManager.ReadyToSpawnItems = false;
-        var item = Items.Spawn(1, InventorySlot.ResourcePack, null, ItemMode.Pickup, Vector3.zero, Quaternion.identity, new AIG_CourseNode(), out var refusal);
-        Assert.Null(item);
-        Assert.Equal(ItemSpawnRefusal.NotReady, refusal);
+        // The game's part: its start-up shard, loaded, holds the tracer; another shard holds the gun's muzzle flashes.
+        AssetShardManager.ShardAssets["startup"] = new() { [GearEffectAssets.TracerPath] = new GameObject("tracer") };
+        AssetShardManager.LoadShardAsync("startup", null, default);
+        var flash = new WeaponMuzzleFlashDataBlock
+        {
+            muzzleFlashFPS = "Assets/flash fps.prefab", muzzleFlash3RD = "Assets/flash 3rd.prefab", AssetBundleShard = (AssetBundleShard)5,
+        };
+        GameDataBlockBase<WeaponMuzzleFlashDataBlock>.s_blockByID[61] = flash;
+        var shard = GameAssets.ShardName(flash.AssetBundleName, flash.AssetBundleShard);
+        AssetShardManager.ShardAssets[shard] = new() { [flash.muzzleFlashFPS] = new GameObject("fps"), [flash.muzzleFlash3RD] = new GameObject("3rd") };
+        var gun = new GearIDRange("{}");
+        gun.Comps[eGearComponent.MuzzleFlash] = 61;
+        try
+        {
+            // The first ask loads the shard, the next finds the flashes in it.
+            Assert.Equal(GearAssetStatus.Loading, Gear.Prepare(gun).Status);
+            LoanedGun.Require(gun);
+            LoanedGun.Equip(gun);
+        }
+        finally
+        {
+            LoanedGun.EndSwap();
+            GameAssets.UnloadShard(shard, "test");
+            GameAssets.UnloadShard("startup", "test");
+            AssetShardManager.ShardAssets.Clear();
+            GameDataBlockBase<WeaponMuzzleFlashDataBlock>.s_blockByID.Remove(61);
+        }
+    }
+
+    [Fact]
+    public void AnItemSpawnsOnlyOnceTheLevelIsReadyAndThenDespawns()
+    {
+        // The game's part: its item replication, and an item that spawns as a pickup.
+        ItemReplicationManager.Current = new ItemReplicationManager { m_SNetReplicationManager_Item = new SNet_ReplicationManager_Item() };
+        ItemSpawnManager.Modes[1] = new List<ItemMode> { ItemMode.Pickup };
+        ItemReplicator Spawn(out ItemSpawnRefusal refusal) =>
+            Items.Spawn(1, InventorySlot.ResourcePack, null, ItemMode.Pickup, Vector3.zero, Quaternion.identity, new AIG_CourseNode(), out refusal);
+        try
+        {
+            ItemSpawnManager.ReadyToSpawnItems = false;
+            Assert.Null(Spawn(out var refusal));
+            Assert.Equal(ItemSpawnRefusal.NotReady, refusal);
+            ItemSpawnManager.ReadyToSpawnItems = true;
+            var item = Spawn(out refusal);
+            Assert.Equal(ItemSpawnRefusal.None, refusal);
+            Items.Despawn(item);
+            Assert.True(item.WasCollected);
+        }
+        finally
+        {
+            ItemSpawnManager.ReadyToSpawnItems = false;
+            ItemSpawnManager.Modes.Remove(1);
+            ItemReplicationManager.Current = null;
+        }
     }
 
     [Fact]
@@ -260,10 +311,31 @@ public class GameApiTests : IDisposable
     }
 
     [Fact]
-    public void FindStandSpotFindsASpot()
+    public void TheLevelsWalkableAreasGiveStandSpotsFreeRadiiAndRoutes()
     {
-        Assert.True(Level.FindStandSpot(new Vector3(0, 0, -800), 0, 1, false, out var spot, out _));
-        Assert.True(Vector3.Distance(spot, new Vector3(0, 0, -800)) < 5);
+        // The game's part: the navmesh of a room 10 m across and a corridor out of its side, far from what other tests
+        // place.
+        var room = new Bounds(new Vector3(0, 1, -800), new Vector3(10, 2, 10));
+        var corridor = new Bounds(new Vector3(13, 1, -800), new Vector3(20, 2, 2));
+        UnityEngine.AI.NavMesh.Areas.AddRange(new[] { room, corridor });
+        try
+        {
+            Assert.True(Level.FindStandSpot(new Vector3(0, 0, -800), 0, 1, false, out var spot, out _));
+            Assert.True(Vector3.Distance(spot, new Vector3(0, 0, -800)) < 5);
+            Assert.True(Level.TryFreeRadius(new Vector3(0, 0, -802), out var radius));
+            Assert.Equal(3f + Level.NavAgentRadius, radius);
+            // Past the room's wall there is no floor.
+            Assert.False(Level.TryFreeRadius(new Vector3(-6, 0, -800), out _));
+            // The route out turns where the room meets the corridor.
+            var corners = new Vector3[4];
+            Assert.True(Level.TryRoute(new Vector3(0, 0, -803), new Vector3(20, 0, -800), 50, corners, out var count));
+            Assert.Equal(new[] { new Vector3(4, 0, -800), new Vector3(20, 0, -800) }, corners[..count]);
+        }
+        finally
+        {
+            UnityEngine.AI.NavMesh.Areas.Remove(room);
+            UnityEngine.AI.NavMesh.Areas.Remove(corridor);
+        }
     }
 
     [Fact]
@@ -301,6 +373,82 @@ public class GameApiTests : IDisposable
     public void SoloDropCheckRefusesABadLevel()
     {
         Assert.Equal(SoloDropRefusal.RundownMissing, SoloDrop.Check(new LevelId(33, 4, 0)));
+    }
+
+    [Fact]
+    public void ASeededSoloDropSelectsEachLevelAndDropsIntoItWithItsSeeds()
+    {
+        // The game's part: a rundown of two expeditions, the main menu at the intro's inject step, the loadout page
+        // with its buttons, the lobby's slots and the players' manager.
+        var rundown = new RundownDataBlock { persistentID = 41 };
+        rundown.TierB.Add(new ExpeditionInTierData { LevelLayoutData = 1 });
+        rundown.TierB.Add(new ExpeditionInTierData { LevelLayoutData = 2 });
+        GameDataBlockBase<RundownDataBlock>.s_blockByID[41] = rundown;
+        var menu = new GameObject("main menu").AddComponent<MainMenuGuiLayer>();
+        menu.PageIntro = menu.gameObject.AddComponent<CM_PageIntro>();
+        menu.PageIntro.m_step = (CM_IntroStep)4;
+        menu.PageIntro.m_startupLoaded = menu.PageIntro.m_sharedLoaded = menu.PageIntro.m_enemiesLoaded = true;
+        menu.PageStart = menu.gameObject.AddComponent<CM_PageStart>();
+        menu.PageStart.m_ready = true;
+        menu.m_currentPageEnum = eCM_MenuPage.Startup_Intro;
+        GuiManager.MainMenuLayer = menu;
+        var loadout = CM_PageLoadout.Current = menu.gameObject.AddComponent<CM_PageLoadout>();
+        loadout.m_readyButton = new GameObject("ready").AddComponent<CM_Item>();
+        loadout.m_dropButton = new GameObject("drop").AddComponent<CM_Item>();
+        foreach (var button in new[] { loadout.m_readyButton, loadout.m_dropButton })
+            button.m_collider = button.gameObject.AddComponent<BoxCollider2D>();
+        RundownManager.Current = new RundownManager();
+        RundownManager.RundownProgressionReady = true;
+        PlayerManager.Current = menu.gameObject.AddComponent<PlayerManager>();
+        SNet.Slots = new SNet_PlayerSlotManager();
+        var selected = new List<uint?>();
+        Action<uint?, int, int> note = (rundownId, _, _) => selected.Add(rundownId);
+        GameEvents.ExpeditionSelected += note;
+        try
+        {
+            foreach (var (level, seeds) in new[] { (new LevelId(41, 2, 0), new LevelSeeds(11, 12, 13)), (new LevelId(41, 2, 1), new LevelSeeds(21, 22, 23)) })
+            {
+                LeaveLobby();
+                SoloDrop.Start(level, seeds);
+                PluginStart.Frames(6);
+                Assert.True(SoloDrop.State == SoloDropState.Requested, SoloDrop.State + " " + SoloDrop.Failure);
+                // The game builds the level it generates and drops into it.
+                GTFO.API.LevelAPI.BuildStart();
+                PluginStart.State(eGameStateName.InLevel);
+                Assert.Equal(SoloDropState.InLevel, SoloDrop.State);
+                Assert.True(Level.TryCurrentLevel(out var id, out var read));
+                Assert.Equal((level, seeds), (id, read));
+            }
+            Assert.Equal(new uint?[] { 41, 41 }, selected);
+        }
+        finally
+        {
+            GameEvents.ExpeditionSelected -= note;
+            LeaveLobby();
+            GameDataBlockBase<RundownDataBlock>.s_blockByID.Remove(41);
+            UnityEngine.Object.Destroy(menu.gameObject);
+            GuiManager.MainMenuLayer = null;
+            CM_PageLoadout.Current = null;
+            RundownManager.Current = null;
+            RundownManager.ActiveExpedition = null;
+            RundownManager.ActiveExpeditionData = default;
+            RundownManager.ActiveRundownKey = null;
+            Globals.Global.RundownIdToLoad = 0;
+            PlayerManager.Current = null;
+            SNet.Slots = null;
+        }
+    }
+
+    /// <summary>The game is out of any level and lobby: the local player is out of the hub and the slot and not ready,
+    /// and the builder's seeds are gone.</summary>
+    private static void LeaveLobby()
+    {
+        PluginStart.State(eGameStateName.NoLobby);
+        SNet.IsInLobby = false;
+        SNet.LobbyPlayers.Clear();
+        PluginStart.Host.IsInSessionHub = PluginStart.Host.IsInSlot = PluginStart.Host.IsReady = false;
+        Builder.HostIDSeedRandom = Builder.SessionSeedRandom = null;
+        Builder.BuildSeed = 0;
     }
 
     [Fact]

@@ -331,7 +331,7 @@ public class UiMenuTests
         popup.m_background = popup.gameObject.AddComponent<SpriteRenderer>();
         var header = new GameObject("header").AddComponent<CM_ScrollWindowHeader>();
         header.transform.SetParent(popup.transform, false);
-        Label(header.transform, "header text");
+        var quitTitle = Label(header.transform, "header text");
         popup.m_headers = new[] { header };
         popup.m_pageBase = new GameObject("page").AddComponent<CM_PageBase>();
         bar.m_popupQuit = popup;
@@ -342,6 +342,9 @@ public class UiMenuTests
         // The menu bar is looked for at most twice a second; out of a level the window follows the bar shown.
         PluginStart.Frames(40);
         ConfirmWindow.Follow();
+        // The window is a copy of the quit pop-up, titled on its own header.
+        Assert.Equal("Reset?", Find(Find(bar.transform, "ForgeUI.MenuBarWindow").transform, "header text").GetComponent<TextMeshPro>().text);
+        Assert.Equal("", quitTitle.text);
 
         GameObject yes = null;
         foreach (var button in bar.GetComponentsInChildren<CM_MenuBarItem>(true))

@@ -1,6 +1,7 @@
 // Stand-in for the game's AssetShards.AssetShardManager, written from ForgeCore's callers: two tables by shard
 // name (the loaded manifests and the dependency counts). Loading a shard lists it at once, counts one more
-// dependent and calls back; unloading counts one less and drops the shard at zero.
+// dependent and calls back; unloading counts one less and drops the shard at zero. What each shard holds is the
+// game's data, in ShardAssets.
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -17,6 +18,9 @@ public class AssetShardManager : Il2CppSystem.Object
     }
 
     public static bool StartupAssetsIsLoaded;
+
+    /// <summary>The assets each shard holds, by shard name: asset path to asset (the game's data).</summary>
+    public static readonly Dictionary<string, Dictionary<string, UnityEngine.Object>> ShardAssets = new();
 
     public static Il2CppSystem.Collections.Generic.Dictionary<string, Il2CppSystem.Object> s_loadedManifests = new();
 

@@ -21,7 +21,6 @@ public class CM_PageIntro : UnityEngine.MonoBehaviour
 
     public bool m_enemiesLoaded;
 
-    public void EXT_PressInject(int index)
-    {
-    }
+    /// <summary>Inject leads on to the title page.</summary>
+    public void EXT_PressInject(int index) => GuiManager.MainMenuLayer.ChangePage(eCM_MenuPage.Startup_Title, false);
 }

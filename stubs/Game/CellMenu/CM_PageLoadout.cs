@@ -22,11 +22,18 @@ public class CM_PageLoadout : CM_PageBase
 
     public CM_Item m_dropButton;
 
-    public void OnReadyButtonClicked()
-    {
-    }
+    /// <summary>The local player's ready turns over.</summary>
+    public void OnReadyButtonClicked() => SNetwork.SNet.LocalPlayer.IsReady = !SNetwork.SNet.LocalPlayer.IsReady;
 
+    /// <summary>The drop: the builder takes the active expedition's seeds and the game leaves the lobby to generate
+    /// the level.</summary>
     public void EXT_StartExpedition()
     {
+        var expedition = RundownManager.ActiveExpedition;
+        expedition.GetSeeds(out var host, out var session);
+        LevelGeneration.Builder.BuildSeed = (uint)expedition.Seeds.BuildSeed;
+        LevelGeneration.Builder.HostIDSeedRandom = new() { Seed = host };
+        LevelGeneration.Builder.SessionSeedRandom = new() { Seed = session };
+        GameStateManager.ChangeState(eGameStateName.Generation);
     }
 }

@@ -15,7 +15,6 @@ public class CM_PageStart : UnityEngine.MonoBehaviour
 
     public bool m_ready;
 
-    public void EXT_PressStart()
-    {
-    }
+    /// <summary>Start leads on to the rundown page.</summary>
+    public void EXT_PressStart() => GuiManager.MainMenuLayer.ChangePage(eCM_MenuPage.Rundown, false);
 }

@@ -19,8 +19,9 @@ public class ExpeditionInTierData : Il2CppSystem.Object
 
     public DescriptiveData Descriptive;
 
-    public ExpeditionSeeds Seeds;
+    public ExpeditionSeeds Seeds = new();
 
+    /// <summary>The host and session seeds the game stored with the expedition's selection.</summary>
     public int HostSeed;
 
     public int SessionSeed;

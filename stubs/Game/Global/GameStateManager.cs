@@ -7,9 +7,23 @@ public class GameStateManager : Il2CppSystem.Object
 
     public static eGameStateName CurrentStateName;
 
-    public static bool IsReady;
+    /// <summary>Whether the local player is ready.</summary>
+    public static bool IsReady => SNetwork.SNet.LocalPlayer?.IsReady == true;
 
-    public static bool EveryoneReady;
+    /// <summary>Whether every player of the lobby is ready, the bots only when they are included.</summary>
+    public static bool IsEveryoneReady(bool includeBots)
+    {
+        foreach (var player in SNetwork.SNet.LobbyPlayers)
+            if (!player.IsReady && (includeBots || !player.IsBot))
+                return false;
+        return true;
+    }
 
-    public static bool IsEveryoneReady(bool includeBots) => EveryoneReady;
+    /// <summary>Moves the game to a state; the game-API library tells its listeners.</summary>
+    internal static void ChangeState(eGameStateName next)
+    {
+        var was = CurrentStateName;
+        CurrentStateName = next;
+        GTFO.API.EventAPI.GameStateChanged(was, next);
+    }
 }

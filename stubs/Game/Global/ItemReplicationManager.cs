@@ -30,9 +30,8 @@ public class ItemReplicationManager : Il2CppSystem.Object
     {
     }
 
-    public static void DeSpawn(SNetwork.IReplicator replicator)
-    {
-    }
+    /// <summary>Despawns an item: its replicator is gone.</summary>
+    public static void DeSpawn(SNetwork.IReplicator replicator) => replicator.WasCollected = true;
 
     /// <summary>Runs when an item has spawned (patched by Items.Spawned).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -9,15 +9,18 @@ public class RundownManager : Il2CppSystem.Object
 
     public static RundownManager Current;
 
+    /// <summary>The host selects an expedition: its rundown's key is active and the selection is stored as every
+    /// machine stores it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void MasterSelectActiveExpedition(eRundownKey rundownKey, eRundownTier tier, int expeditionIndex, string rundownKeyText, uint rundownId)
     {
+        ActiveRundownKey = rundownKeyText;
+        SetActiveExpedition(new pActiveExpedition { rundownType = rundownKey, tier = tier, expeditionIndex = expeditionIndex });
     }
 
+    /// <summary>Stores a selection (see TrySetActiveExpedition).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void SetActiveExpedition(pActiveExpedition expPackage)
-    {
-    }
+    public static void SetActiveExpedition(pActiveExpedition expPackage) => Current.TrySetActiveExpedition(expPackage);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateRundownProgression(string rundownKey, bool force)
@@ -29,7 +32,7 @@ public class RundownManager : Il2CppSystem.Object
     {
     }
 
-    /// <summary>The active expedition's data; a test sets it.</summary>
+    /// <summary>The active expedition's data, as the last selection stored it.</summary>
     public static GameData.ExpeditionInTierData ActiveExpedition;
 
     public static pActiveExpedition ActiveExpeditionData;
@@ -64,9 +67,19 @@ public class RundownManager : Il2CppSystem.Object
 
     public void RequestRundownProgressionUpdate() => UpdateRundownProgression(ActiveRundownKey, true);
 
+    /// <summary>Stores a selection: the expedition of the rundown to load at its tier and index becomes the active
+    /// one and takes its seeds; false when the rundown has no such expedition.</summary>
     public bool TrySetActiveExpedition(pActiveExpedition data)
     {
+        var rundown = GameData.RundownDataBlock.GetBlock(Globals.Global.RundownIdToLoad);
+        var tier = rundown == null ? null : new[] { rundown.TierA, rundown.TierB, rundown.TierC, rundown.TierD, rundown.TierE }[(int)data.tier - 1];
+        var expedition = tier != null && data.expeditionIndex < tier.Count ? tier[data.expeditionIndex] : null;
+        if (expedition == null)
+            return false;
+        expedition.HostSeed = data.hostIDSeed;
+        expedition.SessionSeed = data.sessionSeed;
+        ActiveExpedition = expedition;
         ActiveExpeditionData = data;
-        return ActiveExpedition != null;
+        return true;
     }
 }

@@ -8,4 +8,5 @@ public enum eGameStateName
     StopElevatorRide,
     InLevel,
     OutLevel,
+    Generation,
 }

@@ -14,6 +14,8 @@ public class SNet_Player : Il2CppSystem.Object
     public bool IsLocal;
     public bool IsInSlot;
     public bool IsInSessionHub;
+    /// <summary>Whether the player is ready in the lobby.</summary>
+    public bool IsReady;
     /// <summary>Whether the player has an agent in the level.</summary>
     public bool HasPlayerAgent;
 

@@ -14,15 +14,22 @@ public class SNet_SessionHub : Il2CppSystem.Object
 
     public Il2CppSystem.Collections.Generic.List<SNet_Player> PlayersInSession = new();
 
-    /// <summary>Opens a lobby for the local player, who is then in it.</summary>
+    /// <summary>Opens a lobby for the local player, who is then its master, in it and in the first slot, and the game
+    /// is in the lobby.</summary>
     public void CreateHub(LobbyType lobbyType, bool isPublic, eSessionType sessionType)
     {
         SNet.IsInLobby = true;
+        SNet.Master = SNet.LocalPlayer;
+        SNet_Events.OnMasterChanged?.Invoke();
         if (SNet.LocalPlayer != null)
         {
             SNet.LocalPlayer.IsInSessionHub = true;
             if (!SNet.LobbyPlayers.Contains(SNet.LocalPlayer)) SNet.LobbyPlayers.Add(SNet.LocalPlayer);
+            SNet.Slots.PlayerSlots[0] = SNet.LocalPlayer;
+            SNet.LocalPlayer.Slot = 0;
+            SNet.LocalPlayer.IsInSlot = true;
         }
+        GameStateManager.ChangeState(eGameStateName.Lobby);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
