@@ -1,18 +1,12 @@
 // Stand-in for the game-API library's AssetAPI (GTFO.API), written from ForgeCore's callers: it answers from the assets
-// that the game's loaded shards hold and from those of the bundles registered with it.
+// that the game's loaded shards hold (no bundle is registered with it here: none lies beside the game).
 using AssetShards;
 using Il2CppInterop.Runtime.InteropTypes;
-using UnityEngine;
 
 namespace GTFO.API;
 
 public static class AssetAPI
 {
-    private static readonly List<AssetBundle> Bundles = new();
-
-    /// <summary>Adds a bundle's assets to those the library answers from.</summary>
-    public static void RegisterAssetBundle(AssetBundle bundle) => Bundles.Add(bundle);
-
     public static bool ContainsAsset(string assetName) => Find(assetName) != null;
 
     /// <summary>The asset at the path as a T, or null when there is none or it is not a T.</summary>
@@ -22,9 +16,6 @@ public static class AssetAPI
     {
         foreach (var (shard, assets) in AssetShardManager.ShardAssets)
             if (AssetShardManager.s_loadedManifests.ContainsKey(shard) && assets.TryGetValue(path, out var asset))
-                return asset;
-        foreach (var bundle in Bundles)
-            if (bundle.Assets.TryGetValue(path, out var asset))
                 return asset;
         return null;
     }
