@@ -134,11 +134,8 @@ public sealed class UIKitMod
     }
 
     /// <summary>A label in its slot, a line for each callback, read every tick. Null when it was refused.</summary>
-    public HudLabel AddLabel(string name, HudSlot slot, params Func<string>[] lines)
-    {
-        if (lines == null) throw new ArgumentNullException(nameof(lines));
-        return Widget(name, slot, () => new HudLabel(lines));
-    }
+    public HudLabel AddLabel(string name, HudSlot slot, params Func<string>[] lines) =>
+        Widget(name, slot, () => new HudLabel(lines));
 
     /// <summary>The local player's status bar in its slot, drawn in look. Null when it was refused.</summary>
     public HudVitals AddVitals(string name, HudSlot slot, HudLook look) => Widget(name, slot, () => new HudVitals(look));
