@@ -433,7 +433,7 @@ internal static class Assets
         {
             cancellation.ThrowIfCancellationRequested();
             byte[] data;
-            if (library.Bytes != null)
+            if (library.Files == null && library.Bytes != null)
                 data = library.Bytes[file];
             else
             {
