@@ -82,7 +82,7 @@ public static class Combat
     {
         if (receiver == null) throw new ArgumentNullException(nameof(receiver));
         var before = receiver.Health;
-        receiver.MeleeDamage(damage, source, position, direction, staggerMultiplier, 1, 1, 1, 1, false, DamageNoiseLevel.Normal, 0);
+        receiver.MeleeDamage(damage, source, position, direction, 0, staggerMultiplier, 1f, 1f, 1f, false, DamageNoiseLevel.Normal, 0);
         return new DamageSettlement(before, receiver.Health);
     }
 
