@@ -50,7 +50,11 @@ namespace ForgeCore
         private static readonly System.Collections.Generic.Dictionary<nint, System.Collections.Generic.List<nint>> LimbKeys = new System.Collections.Generic.Dictionary<nint, System.Collections.Generic.List<nint>>(InitialCapacity);
         /// <summary>All computed limbs in spans; valid only until the next call.</summary>
         public static ReadOnlySpan<EnemyLimb> Limbs(Vector3 position, float radius, QueryTriggerInteraction triggers)
-            => _limbs.AsSpan(0, Collect(position, radius, triggers));
+        {
+            // Collect may replace _limbs, so the array is read only after it returns.
+            var count = Collect(position, radius, triggers);
+            return _limbs.AsSpan(0, count);
+        }
         // ---- live population ------------------------------------------------------------------
         // Membership is maintained by the spawn and death hooks rather than scanned per query, so a
         // query is one span slice.
