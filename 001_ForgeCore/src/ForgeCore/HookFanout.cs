@@ -81,6 +81,7 @@ public sealed class HookFanout<T>(Func<long> world, Action<string, Exception> fa
         lease ?? ((consumer, epoch, release, ended) => new HookLease(consumer, epoch, world, release, ended));
     private long _calls;
     private Observer[] _observers = Array.Empty<Observer>();
+    private readonly object _gate = new();
 
     public long Calls => Interlocked.Read(ref _calls);
     public HookLease[] Leases => _observers.Select(static observer => observer.Lease).ToArray();
@@ -117,8 +118,10 @@ public sealed class HookFanout<T>(Func<long> world, Action<string, Exception> fa
         // The release closure reads the variable created, which is assigned on return, so the
         // lease can find itself.
         created = _lease(consumer, worldEpoch, () =>
-            _observers = _observers.Where(observer => observer.Lease != created).ToArray(), ended);
-        _observers = _observers.Append(new(created, callback)).ToArray();
+        {
+            lock (_gate) _observers = _observers.Where(observer => observer.Lease != created).ToArray();
+        }, ended);
+        lock (_gate) _observers = _observers.Append(new(created, callback)).ToArray();
         return created;
     }
 
