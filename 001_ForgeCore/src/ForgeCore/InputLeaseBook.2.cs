@@ -135,7 +135,7 @@ internal sealed class InputLeaseBook
         }
 
         ref InputButtonState state = ref entry.Buttons[action];
-        if (!state.Held && state.UpPending)
+        if (!state.Held)
         {
             return false; // releasing twice must not forge a second up edge
         }
