@@ -73,9 +73,9 @@ public static class Items
         // Whatever the call left in this field is taken as this spawn's replicator.
         var replicator = manager.m_internalSpawnCallbackReturnReplicator;
 
-        // None only with a live replicator; otherwise the result is null with NotRegistered.
+        // None only with a live replicator; otherwise the result is null with ResultUnavailable.
         refusal = replicator is null || replicator.WasCollected
-            ? ItemSpawnRefusal.NotRegistered : ItemSpawnRefusal.None;
+            ? ItemSpawnRefusal.ResultUnavailable : ItemSpawnRefusal.None;
         return refusal == ItemSpawnRefusal.None ? replicator : null;
     }
 
