@@ -507,6 +507,7 @@ public sealed class NetChannel
             _peers.Clear();
             _ready.Clear();
             _hostReady = false;
+            _greetAgain = true;
             foreach (var value in _lobby) value.ForgetAll();
             foreach (var slot in _states) slot.ForgetOthers();
         }
