@@ -358,9 +358,9 @@ public sealed class PlayerPuppet : IDisposable
     /// <returns>False when there is nothing to flash: no gun, or one without a muzzle effect.</returns>
     public bool MuzzleFlash(out Vector3 muzzle)
     {
-        // Set before the held check so the out value always holds a position, the player's, even
-        // when false is returned.
-        muzzle = Agent.Position;
+        // Set before the held check so the out value always holds a position, the player's while it
+        // exists, even when false is returned.
+        muzzle = NativeObjects.Gone(Agent) ? Vector3.zero : Agent.Position;
         if (!Held) return false;
 
         try
