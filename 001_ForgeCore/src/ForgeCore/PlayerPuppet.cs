@@ -503,7 +503,7 @@ public sealed class PlayerPuppet : IDisposable
     public bool MuzzleFlash(out Vector3 muzzle)
     {
         // Assigned first, because every return path must set the out value.
-        muzzle = Agent.Position;
+        muzzle = NativeObjects.Gone(Agent) ? Vector3.zero : Agent.Position;
         if (!Held)
         {
             return false;
