@@ -88,8 +88,8 @@ public sealed class Pool<T> where T : class
             throw new ArgumentNullException(nameof(item));
         }
 
-        // A full free array means every item is already back, so this return had no matching take.
-        if (_freeCount == _free.Length)
+        // A free count equal to Created means every item is already back, so this return had no matching take.
+        if (_freeCount >= Created)
         {
             throw new InvalidOperationException(
                 "More items returned than were taken from this pool."
