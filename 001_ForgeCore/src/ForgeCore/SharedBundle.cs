@@ -46,6 +46,9 @@ internal sealed class SharedBundle
         if (--_users > 0) return;
         // Removed so a later Take for this path starts a fresh load.
         Loaded.Remove(Path);
+        // A load still in flight is finished now so its bundle is unloaded before the path can be loaded again.
+        if (_request is not null) Bundle = _request.assetBundle;
+        _request = null;
         Bundle?.Unload(true);
         Bundle = null;
     }
