@@ -246,6 +246,15 @@ public static class SoloDrop {
         }
 
         if (!ArrangeSlots(true)) {
+            // Slots that are arranged apart from the bots count against the bot time limit.
+            if (ArrangeSlots(false)) {
+                if (_botsWaitFrom < 0f) {
+                    _botsWaitFrom = Time.realtimeSinceStartup;
+                } else if (Time.realtimeSinceStartup - _botsWaitFrom > BotsLimit) {
+                    throw new InvalidOperationException("The lobby's bots did not take their slots in " + BotsLimit + " s: " + Lobby() + ".");
+                }
+            }
+
             return;
         }
 
