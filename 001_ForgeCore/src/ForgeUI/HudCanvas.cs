@@ -69,6 +69,7 @@ public sealed class HudCanvas
 
     private readonly Dictionary<(string, float, byte, float), float> _widths = new();
     private readonly Dictionary<(string, float, bool, float, float), string> _cut = new();
+    private byte _cutFace;
 
     public HudCanvas(HudElement hud, int rectOrder = -100, int lineOrder = -50, int cellOrder = -5, int spriteOrder = -20, int layer = 0, bool effectsOverPlates = false)
     {
@@ -333,6 +334,8 @@ public sealed class HudCanvas
     {
         if (string.IsNullOrEmpty(text) || TextWidth(text, px, bold) <= width) return text;
         var key = (text, px, bold, width, Tracking);
+        var cutFace = Face(false);
+        if (cutFace != _cutFace) { _cut.Clear(); _cutFace = cutFace; }
         if (_cut.TryGetValue(key, out var known)) return known;
         // Drops one character at a time until the text plus an ellipsis fits. Each candidate goes
         // through the width cache.
@@ -704,7 +707,8 @@ public sealed class HudCanvas
             return last.D;
         if (!sameText) label.SetText(text, true);
         var size = _hud.Px(px) * CapScale(face);
-        if (Math.Abs(label.fontSize - size) > 0.001f) label.fontSize = size;
+        var resized = Math.Abs(label.fontSize - size) > 0.001f;
+        if (resized) label.fontSize = size;
         var spacing = Tracking * 100f;
         if (label.characterSpacing != spacing) label.characterSpacing = spacing;
         // Materials are swapped only when the face, outline width or outline key changes. Apply
@@ -718,7 +722,7 @@ public sealed class HudCanvas
         // Fringe and glow copies pass in the main label's width. A label with unchanged text,
         // size, face and tracking reuses its stored width, so only changed labels are measured.
         var width = knownWidth >= 0f ? knownWidth
-            : sameText && last.C == px && last.Face == face && last.T == Tracking ? last.D
+            : sameText && !resized && last.C == px && last.Face == face && last.T == Tracking ? last.D
             : Width(label, text);
         var left = align switch
         {
@@ -776,7 +780,7 @@ public sealed class HudCanvas
         // Scales the outline inversely with text size, snaps it to 0.02 steps so close sizes share
         // one material, then bounds it. With Outline 0.2 at 24 px: 0.2 * 16 / 24 = 0.133, which
         // rounds to 0.14 and stays inside [0.04, 0.3].
-        return Math.Clamp(MathF.Round(Outline * OutlinePx / px / 0.02f) * 0.02f, 0.04f, Outline * 1.5f);
+        return Math.Clamp(MathF.Round(Outline * OutlinePx / px / 0.02f) * 0.02f, Math.Min(0.04f, Outline * 1.5f), Outline * 1.5f);
     }
 
     /// <summary>How much to scale a face so its capitals match those of <see cref="CapFace"/>.</summary>
