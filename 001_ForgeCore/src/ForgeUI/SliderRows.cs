@@ -140,8 +140,9 @@ internal sealed class SliderRows : PageRows
     /// <summary>Removes the copied rows from their window and from the copies set.</summary>
     void Release()
     {
-        foreach (var row in _rows)
-            if (row.Slider != null && !row.Slider.WasCollected) BySlider.Remove(row.Slider.Pointer);
+        // Every entry of this group goes, the heading's receiver included.
+        foreach (var key in new List<nint>(BySlider.Keys))
+            if (BySlider[key].Group == this) BySlider.Remove(key);
         SettingsPages.Drop(_window, _rows.ConvertAll(row => row.Item));
         _rows.Clear();
         _window = null;
