@@ -35,8 +35,9 @@ internal static class MenuTooltip
         float per = wraps ? Math.Min(maxLine, widest * 0.6f) : widest;
         float wide = per + 2f * pad;
 
-        // Wrapped text always gets a fixed box height, not one measured from its lines.
-        float high = wraps ? size * 3.1f : size * 1.7f;
+        // Wrapped text gets a box height measured from the number of lines it breaks into.
+        float lines = wraps ? MathF.Ceiling(widest / per) : 1f;
+        float high = wraps ? size * (1.4f * lines + 0.3f) : size * 1.7f;
 
         // It is placed against the item itself.
         (float cx, float cy) = TooltipLayout.Place(
