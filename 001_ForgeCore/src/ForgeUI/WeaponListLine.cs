@@ -13,7 +13,7 @@ namespace ForgeUI;
 /// </summary>
 public sealed class WeaponListLine
 {
-    // Scans of the inventory lines are at most this often.
+    // Unforced scans of the inventory lines are at most this often.
     private const float Interval = 0.1f;
 
     private readonly string _name;
@@ -59,7 +59,7 @@ public sealed class WeaponListLine
             else
             {
                 _hide = true;
-                Scan();
+                Scan(true);
             }
         }
     }
@@ -80,15 +80,15 @@ public sealed class WeaponListLine
                 return;
             }
             _text = value;
-            Scan();
+            Scan(true);
         }
     }
 
-    private void Scan()
+    private void Scan(bool force = false)
     {
         var now = Frame.UnscaledTime;
-        // A setter call within 0.1 s of the last scan applies nothing until a later scan.
-        if (now < _next) return;
+        // An unforced call within 0.1 s of the last scan applies nothing until a later scan.
+        if (!force && now < _next) return;
         _next = now + Interval;
         var slots = GuiManager.PlayerLayer?.Inventory?.m_inventorySlots;
         if (slots == null) return;
