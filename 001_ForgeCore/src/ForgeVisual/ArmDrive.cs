@@ -256,12 +256,10 @@ public sealed class ArmDrive
         bool held = _driven[i] && rotation == _written[i] && (!_moved[i] || at == _writtenAt[i]);
         if (none)
         {
-            if (held)
-            {
+            if (rotation == _written[i])
                 bone.localRotation = _from[i];
-                if (_moved[i])
-                    bone.localPosition = _fromAt[i];
-            }
+            if (_moved[i] && at == _writtenAt[i])
+                bone.localPosition = _fromAt[i];
             (_driven[i], _moved[i]) = (false, false);
             _drivenCount--;
             return;
