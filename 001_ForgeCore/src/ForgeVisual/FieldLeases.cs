@@ -51,7 +51,7 @@ sealed class FieldLeases<T> where T : struct
 
     /// <summary>Whether <paramref name="entry"/> is alive and the field still holds what the
     /// leases placed. False when it was cut, dropped or stolen.</summary>
-    public bool Owns(Entry entry) => entry.Alive && _live && _receipt.Release(_read());
+    public bool Owns(Entry entry) => entry.Alive && _live && _receipt.Accepts(_read());
 
     /// <summary>Takes the field for <paramref name="value"/> over <paramref name="seconds"/>,
     /// reusing <paramref name="entry"/> while it is still alive.</summary>
