@@ -98,7 +98,7 @@ public sealed class FxSlots
             var (slots, none) = Read(source, d.RootElement, log);
             return new FxSlots(slots, none, modId);
         }
-        catch (Exception e) when (e is JsonException or StrictJsonException or IOException)
+        catch (Exception e) when (e is JsonException or StrictJsonException or IOException or InvalidOperationException)
         {
             log.ErrorOnce("visual-slots-refused", $"ForgeVisual effect slots {file} were refused: {e.Message}");
             return Empty;
