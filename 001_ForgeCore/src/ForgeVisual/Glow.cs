@@ -108,7 +108,7 @@ public static class Glow
                     // forces emission on.
                     material.SetTexture(EmissiveMap, SolidTextures.White);
                     if (material.HasProperty(EnableEmissive)) material.SetFloat(EnableEmissive, 1f);
-                    material.EnableKeyword(EmissiveKeyword);
+                    material.EnableKeyword(IsSurface(material) ? SelfIllumKeyword : EmissiveKeyword);
                 }
                 glow.Add(material);
                 slots[i] = material;
@@ -283,7 +283,7 @@ public static class Glow
         target.SetColor(property, color);
         if (target.HasProperty(mapProperty)) target.SetTexture(mapProperty, map ?? SolidTextures.White);
         if (target.HasProperty(EnableEmissive)) target.SetFloat(EnableEmissive, 1f);
-        target.EnableKeyword(targetEmission ? EmissionKeyword : SelfIllumKeyword);
+        target.EnableKeyword(targetEmission ? EmissionKeyword : IsSurface(target) ? SelfIllumKeyword : EmissiveKeyword);
     }
 }
 
