@@ -731,7 +731,11 @@ namespace ForgeVisual
             DestroyProxy(_rightProxy, failures);
             DestroyProxy(_leftProxy, failures);
             if (_magazineObject != null && !_magazineObject.WasCollected)
-                Attempt(() => UnityEngine.Object.Destroy(_magazineObject), failures);
+            {
+                // An adopted prefab's magazine goes back under its model and is never destroyed.
+                if (_options.Adopt) Attempt(() => _magazine.SetParent(_model, true), failures);
+                else Attempt(() => UnityEngine.Object.Destroy(_magazineObject), failures);
+            }
             if (_modelObject != null && !_modelObject.WasCollected)
             {
                 Attempt(() => _modelObject.SetActive(false), failures);
