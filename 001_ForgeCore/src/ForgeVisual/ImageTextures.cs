@@ -107,6 +107,11 @@ public sealed class ImageTextures : IDisposable
     {
         code = "";
         error = null;
+        if (_textures.TryGetValue(slot, out var existing))
+        {
+            if (texture != null && texture != existing) UnityEngine.Object.Destroy(texture);
+            return existing;
+        }
         if (texture == null || texture.width != width || texture.height != height)
         {
             if (texture != null) UnityEngine.Object.Destroy(texture);
