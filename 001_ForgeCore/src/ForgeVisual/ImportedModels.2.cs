@@ -61,7 +61,7 @@ public sealed class ImportedModels : IDisposable
         // Pictures runs before Meshes so both start in the same call; evaluating them together
         // with && could skip one of them.
         bool pictures = Pictures(descriptor, textures);
-        return mesh == null || Meshes(descriptor, mesh, textures) && pictures;
+        return (mesh == null || Meshes(descriptor, mesh, textures)) && pictures;
     }
 
     private bool Pictures(ImportedModelDescriptor descriptor, IReadOnlyList<byte[]> textures)
