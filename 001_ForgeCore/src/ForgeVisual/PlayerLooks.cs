@@ -125,7 +125,7 @@ public static class PlayerLooks
         into.Clear();
         foreach (var hung in Hung.Values)
         {
-            if (hung.Body == body && hung.Model is not null && !hung.Model.WasCollected) into.Add(hung.Model);
+            if (hung.Body == body && hung.Model != null && !hung.Model.WasCollected) into.Add(hung.Model);
         }
     }
 
