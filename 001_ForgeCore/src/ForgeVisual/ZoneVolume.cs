@@ -360,6 +360,11 @@ public sealed class ZoneVolume : IDisposable
         if (_shader != null && !_shader.WasCollected)
             return _shader;
 
+        if (_shader is not null)
+        {
+            _shader = null;
+            _shaderTried = false;
+        }
         if (_shaderTried)
             throw new InvalidOperationException("ForgeVisual's zone shader could not be loaded earlier.");
         // This is set before any step that can throw, so one failure makes every later call throw
