@@ -132,8 +132,8 @@ internal sealed class InputLeaseBook
             return false;
         }
         ref var state = ref entry.Buttons[action];
-        // A second release while the first Up is still unseen is ignored.
-        if (!state.Held && state.UpPending)
+        // A second release is ignored, so it never arms a second Up.
+        if (!state.Held)
         {
             return false;
         }
