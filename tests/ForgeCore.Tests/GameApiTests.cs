@@ -96,6 +96,15 @@ public class GameApiTests : IDisposable
     }
 
     [Fact]
+    public void LimbsGivesEveryLimbInTheRadiusPastTheFirstBuffer()
+    {
+        var enemy = Enemy(new Vector3(600, 0, 0));
+        enemy.gameObject.layer = LayerMask.NameToLayer("EnemyDamagable");
+        for (var i = 0; i < 300; i++) enemy.gameObject.AddComponent<SphereCollider>();
+        Assert.Equal(300, Enemies.Limbs(new Vector3(600, 0, 0), 2, QueryTriggerInteraction.Collide).Length);
+    }
+
+    [Fact]
     public void DamageRequestsReachTheReceiverAndReportTheDamageDealt()
     {
         var enemy = Enemy(new Vector3(0, 0, 900));
@@ -164,6 +173,19 @@ public class GameApiTests : IDisposable
         }
         Assert.True(InputMapper.GetButton.Invoke(InputAction.Jump, eFocusState.FPS));
         InputMapper.Buttons.Remove(InputAction.Jump);
+    }
+
+    [Fact]
+    public void APressReadsUpOnceEvenWhenReleasedTwice()
+    {
+        using var lease = InputLease.Take("test");
+        lease.Press(InputAction.Jump);
+        Assert.True(InputMapper.GetButtonDown.Invoke(InputAction.Jump, eFocusState.FPS));
+        lease.Release(InputAction.Jump);
+        Assert.True(InputMapper.GetButtonUp.Invoke(InputAction.Jump, eFocusState.FPS));
+        PluginStart.Frames(1);
+        lease.Release(InputAction.Jump);
+        Assert.False(InputMapper.GetButtonUp.Invoke(InputAction.Jump, eFocusState.FPS));
     }
 
     [Fact]
@@ -420,6 +442,13 @@ public class GameApiTests : IDisposable
                 Assert.Equal((level, seeds), (id, read));
             }
             Assert.Equal(new uint?[] { 41, 41 }, selected);
+            // A bot that never takes its slot fails the drop once the bots' time is up.
+            LeaveLobby();
+            SoloDrop.Start(new LevelId(41, 2, 0), bots: 1);
+            PluginStart.Frames(6);
+            Assert.Equal(SoloDropState.Ready, SoloDrop.State);
+            PluginStart.Frames(32, 1f);
+            Assert.Equal(SoloDropState.Failed, SoloDrop.State);
         }
         finally
         {

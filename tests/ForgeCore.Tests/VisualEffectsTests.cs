@@ -68,6 +68,18 @@ public class VisualEffectsTests : IDisposable
     }
 
     [Fact]
+    public void ASlotFileWithAMisTypedLaserIsRefusedWithoutThrowing()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "forge-fx-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var bundle = Path.Combine(folder, "effects.bundle");
+        File.WriteAllText(bundle, "beam GameObject");
+        var slots = Path.Combine(folder, "slots.json");
+        File.WriteAllText(slots, "{ \"Slots\": { \"Beam\": { \"Item\": \"beam\", \"LaserHead\": 5 } } }");
+        Assert.Same(FxSlots.Empty, FxSlots.Load("test.visual.fx.laser", "TestLaser", bundle, slots));
+    }
+
+    [Fact]
     public void AnEmittedSpriteIsUpAndGoneAfterItsLife()
     {
         LocalPlayer();
@@ -251,5 +263,10 @@ public class VisualEffectsTests : IDisposable
         Assert.True(lease.Active);
         lease.Release();
         Assert.Equal((1f, 10f), (light.Intensity, light.Range));
+
+        // A lease that fades in owns its field from the start, before the first step is written.
+        var fading = Ambient.Lease("test.visual.ambient", brightness: 3f, seconds: 1f);
+        Assert.Equal(1, fading.OwnedFields);
+        fading.Release();
     }
 }
