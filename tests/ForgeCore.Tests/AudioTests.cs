@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ForgeCore.Tests;
 
-// Issue 12: ForgeAudio over the stand-ins. The plug-in is started once (PluginStart: player 1 hosts a two-player
+// ForgeAudio over the stand-ins. The plug-in is started once (PluginStart: player 1 hosts a two-player
 // session, and the config file holds the volumes before the start), the game is put in a level with a main camera,
 // and frames run the audio driver. The sounds are one shipped Ogg Vorbis file (0.5 s, mono, 22.05 kHz, 4 KB, made
 // with oggenc).

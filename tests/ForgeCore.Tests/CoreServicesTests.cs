@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ForgeCore.Tests;
 
-// Issue 3: ForgeCore's services that every part rests on: logging, settings, store, frames and landing work,
+// ForgeCore's services that every part rests on: logging, settings, store, frames and landing work,
 // patches and brackets, native hook ownership, data blocks and recording.
 public class CoreServicesTests
 {

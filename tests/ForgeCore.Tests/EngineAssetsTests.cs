@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ForgeCore.Tests;
 
-// Issue 4: images, asset bundles, engine calls, physics queries and the offscreen camera, through ForgeCore's own
+// Images, asset bundles, engine calls, physics queries and the offscreen camera, through ForgeCore's own
 // code over the Unity stand-in. The plug-in is started once (PluginStart).
 public class EngineAssetsTests
 {

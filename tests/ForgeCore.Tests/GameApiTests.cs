@@ -13,7 +13,7 @@ using Xunit;
 
 namespace ForgeCore.Tests;
 
-// Issue 6: the game API (players, enemies, combat, gear, items, level and world states) through ForgeCore's own code
+// The game API (players, enemies, combat, gear, items, level and world states) through ForgeCore's own code
 // over the game stand-in.
 public class GameApiTests : IDisposable
 {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ForgeCore.Tests;
 
-// Issue 7: a mod subscribes to a GameHooks bracket, GameEvents or FactoryEvents, then the game stand-in calls the
+// A mod subscribes to a GameHooks bracket, GameEvents or FactoryEvents, then the game stand-in calls the
 // patched method (Lib.Harmony really patches it). The plug-in is started once (PluginStart).
 public class GameHookTests
 {

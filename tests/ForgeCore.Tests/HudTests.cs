@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ForgeCore.Tests;
 
-// Issue 9: ForgeUI part 2, the in-level HUD, over the stand-ins. The plug-in is started once (PluginStart), the game is
+// ForgeUI part 2, the in-level HUD, over the stand-ins. The plug-in is started once (PluginStart), the game is
 // put in a level, and a stand-in HUD is laid out: the player layer with its weapon list (a text and a sprite to copy),
 // the camera that draws the list's layer, a local player at 50 of 100 health with a backpack, and the marker layer.
 // Frames run the plug-in's CoreDriver, which drives ForgeUI's frame (Hud.Update, the pointer, the screen effects ...).

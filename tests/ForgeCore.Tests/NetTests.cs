@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ForgeCore.Tests;
 
-// The network node of issue 5. Two installs share this process: each has its own player, its own NetworkAPI
+// The network node. Two installs share this process: each has its own player, its own NetworkAPI
 // registry and outbox, and its own node over GtfoTransport. They are joined by carrying each one's outbox to
 // the other, while the clock runs.
 public class NetTests

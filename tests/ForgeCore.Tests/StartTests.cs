@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ForgeCore.Tests;
 
-// Issue 13: the plug-in starts in the stand-in host, and its frames run every part.
+// The plug-in starts in the stand-in host, and its frames run every part.
 public class StartTests
 {
     [Fact]

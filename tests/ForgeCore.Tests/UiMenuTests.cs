@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ForgeCore.Tests;
 
-// Issue 8: ForgeUI part 1, the mods' texts and what they put into the game's menus, over the stand-ins. The plug-in
+// ForgeUI part 1, the mods' texts and what they put into the game's menus, over the stand-ins. The plug-in
 // is started once (PluginStart); each test builds the stand-in menu it needs (a settings page, a lobby bar, the
 // menu bar ...), lets the game do its part (build a page, press an item) and reads what ForgeUI did.
 public class UiMenuTests

@@ -11,7 +11,7 @@ using NVector3 = System.Numerics.Vector3;
 
 namespace ForgeCore.Tests;
 
-// Issue 11: ForgeVisual part 2, through its own code over the Unity, game and RootMotion stand-ins: gun models, joint
+// ForgeVisual part 2, through its own code over the Unity, game and RootMotion stand-ins: gun models, joint
 // clips, pose copies, arms and fingers, the first-person body, hidden persons, enemy outlines and bone chains.
 // The plug-in is started once (PluginStart); frames run through the stand-in engine loop, which drives its CoreDriver.
 public class VisualBodiesTests

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ForgeCore.Tests;
 
-// Issue 10: ForgeVisual part 1, through its own code over the Unity and game stand-ins: effect slots, sprites,
+// ForgeVisual part 1, through its own code over the Unity and game stand-ins: effect slots, sprites,
 // trails and beams, point lights, camera shake, glow, imported models, zone volumes, world text and ambient leases.
 // The plug-in is started once (PluginStart); frames run through the stand-in engine loop, which drives its CoreDriver.
 public class VisualEffectsTests : IDisposable
