@@ -93,10 +93,10 @@ static class ReservedEvents
     /// <summary>Ran on the main thread, in place of the game's event. False for an id nobody took.</summary>
     public static bool Taken(uint id, IntPtr soundPlayer, Vector3 position, bool positioned)
     {
-        uint handler = id - _first;
-        if (handler >= _count) return false;
-        try { Handlers[handler](id, soundPlayer, position, positioned); }
-        catch (Exception e) { if (!Failed[handler]) AudioLog.Report(AudioError.EventHostDisabled, Owners[handler] + ": reserved game event handler failed (" + e + ")."); Failed[handler] = true; }
+        uint slot = id - _first;
+        if (slot >= _count) return false;
+        try { Handlers[slot](id, soundPlayer, position, positioned); }
+        catch (Exception e) { if (!Failed[slot]) AudioLog.Report(AudioError.EventHostDisabled, Owners[slot] + ": reserved game event handler failed (" + e + ")."); Failed[slot] = true; }
         return true;
     }
 }
