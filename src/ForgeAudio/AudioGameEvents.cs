@@ -63,13 +63,13 @@ static class ReservedEvents
     {
         try
         {
-            var fields = typeof(AK.EVENTS).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+            var properties = typeof(AK.EVENTS).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
             // The bound keeps first + Capacity from overflowing uint.
             for (uint first = FirstCandidate; first < uint.MaxValue - Capacity; first += Capacity)
             {
                 bool taken = false;
-                foreach (var f in fields)
-                    if (f.PropertyType == typeof(uint) && f.GetValue(null) is uint id && id - first < Capacity) { taken = true; break; }
+                foreach (var property in properties)
+                    if (property.PropertyType == typeof(uint) && property.GetValue(null) is uint id && id - first < Capacity) { taken = true; break; }
                 if (!taken) return first;
             }
             Disable("no free range of event IDs");
