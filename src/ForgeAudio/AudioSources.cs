@@ -61,7 +61,7 @@ internal sealed class CueHandle
   internal readonly ClipLease[][] Clips;
   internal readonly int Variants;
   internal double NextAllowed;
-  internal readonly int Seen;
+  internal readonly int RecordingName;
   /// <summary>
   /// -1 means no variant has played yet.
   /// </summary>
@@ -73,6 +73,6 @@ internal sealed class CueHandle
     // null.
     Variants = clips.First(stretch => stretch is not null).Length;
     // Keyed by identity and cue name, for example "mymod/step".
-    Seen = ForgeCore.RecordingNames.Of(library.Identity + "/" + definition.Name);
+    RecordingName = ForgeCore.RecordingNames.Of(library.Identity + "/" + definition.Name);
   }
 }

@@ -142,7 +142,7 @@ internal static class Engine
 
         if (local && request.IsSelf && !request.Prewarm) SyncPlays.Send(handle, sentKind, sentPosition, voice.Request);
         if (Recording.Watched && !request.Prewarm)
-            Recording.Sound(new ShownSound(handle.Seen, kind switch { EmitterKind.TwoD => ShownPlace.TwoD, EmitterKind.Positioned => ShownPlace.World, _ => ShownPlace.Attached },
+            Recording.Sound(new ShownSound(handle.RecordingName, kind switch { EmitterKind.TwoD => ShownPlace.TwoD, EmitterKind.Positioned => ShownPlace.World, _ => ShownPlace.Attached },
                 position, request.Variant, request.Pitch, request.Gain * request.CueGain, request.IsSelf, audio.Generation));
         return new PlayResult(beyond ? PlayStatus.Virtualized : PlayStatus.Played, audio);
     }
