@@ -131,8 +131,7 @@ internal static class Assets
         Libraries.Add(library);
         ByIdentity[library.Identity] = library;
         SyncPlays.Register(library);
-        var pending = new Loading(library, library.Catalog.Files);
-        Pending.Enqueue(pending);
+        Pending.Enqueue(new Loading(library, library.Catalog.Files));
         return library;
     }
 

@@ -267,8 +267,7 @@ public static class AudioKit
   {
     // Repeating the current state does nothing.
     if (silent == _gameSilent) return;
-    var data = CellSettingsManager.SettingsData;
-    var master = data?.Audio?.MasterVolume;
+    var master = CellSettingsManager.SettingsData?.Audio?.MasterVolume;
     // When settings are unreadable nothing changes and _gameSilent keeps its old value, so a later
     // call tries again.
     if (master is null) return;

@@ -137,8 +137,7 @@ internal static class GameContext
         if (Now >= _nextDimension)
         {
             _nextDimension = Now + 0.25;
-            var followed = Followed(Ear);
-            Dimension = followed ?? DimensionAt(Ear);
+            Dimension = Followed(Ear) ?? DimensionAt(Ear);
         }
     }
 
