@@ -83,7 +83,7 @@ internal static class AssetValidation
                 // For example, at 44.1 kHz the time cap allows 158,760,000 frames. The decoded cap
                 // allows stereo only 67,108,864 frames, about 25 minutes at that rate. A
                 // maxSeconds above 3600 is held to 3600.
-                if (granule > sampleRate * Math.Min(maxSeconds, 3600) || granule > (ulong)((long)MaxDecodedBytes / channels / 4))
+                if (granule > sampleRate * Math.Min(maxSeconds, 3600) || granule > (ulong)(MaxDecodedBytes / channels / 4))
                     return Result<OggInfo>.Fail(AudioError.AssetLimit, $"longer than {Math.Min(maxSeconds, 3600).ToString(System.Globalization.CultureInfo.InvariantCulture)} s or over {MaxDecodedBytes >> 20} MiB of decoded audio.");
             }
 
