@@ -39,7 +39,7 @@ internal static class Assets
         => ByIdentity.TryGetValue(identity, out var library) ? library : null;
 
     internal static AudioLibrary Load(string identity, string folder, IReadOnlyDictionary<string, string>? files,
-        string? cues, IReadOnlyDictionary<string, byte[]>? clips = null, double maxSeconds = 3600)
+        string? cues, IReadOnlyDictionary<string, byte[]>? clips = null, double maxSeconds = MaxSeconds)
     {
         // Keeps Identity non-null, even for a library that fails.
         var library = new AudioLibrary(identity ?? "", folder);
