@@ -21,45 +21,45 @@ public sealed partial class OwnBodyCut : IDisposable
         // entries in leftOut are ignored.
         HashSet<nint> gone = new();
         foreach (Transform t in leftOut) if (t != null) gone.Add(t.Pointer);
-        bool[] dropped = new bool[bones.Length];
-        // A bone is dropped unless it, or one of its ancestors, is in leftOut. A null bone slot
-        // stays dropped.
+        bool[] kept = new bool[bones.Length];
+        // A bone is kept unless it, or one of its ancestors, is in leftOut. A null bone slot is
+        // kept.
         for (int i = 0; i < bones.Length; i++)
         {
-            dropped[i] = true;
+            kept[i] = true;
             for (Transform t = bones[i]; t != null; t = t.parent)
-                if (gone.Contains(t.Pointer)) { dropped[i] = false; break; }
+                if (gone.Contains(t.Pointer)) { kept[i] = false; break; }
         }
-        BoneWeight[] own = Il2CppArrays.ToManaged(source.boneWeights);
-        Weights4[] weights = new Weights4[own.Length];
-        for (int v = 0; v < own.Length; v++)
+        BoneWeight[] boneWeights = Il2CppArrays.ToManaged(source.boneWeights);
+        Weights4[] weights = new Weights4[boneWeights.Length];
+        for (int v = 0; v < boneWeights.Length; v++)
         {
-            BoneWeight w = own[v];
+            BoneWeight w = boneWeights[v];
             weights[v] = new Weights4 { I0 = w.boneIndex0, I1 = w.boneIndex1, I2 = w.boneIndex2, I3 = w.boneIndex3,
                 W0 = w.weight0, W1 = w.weight1, W2 = w.weight2, W3 = w.weight3 };
         }
-        bool[] keep = MeshCut.KeepVertices(weights, dropped);
+        bool[] keep = MeshCut.KeepVertices(weights, kept);
 
-        Vector3[] place = Il2CppArrays.ToManaged(source.vertices);
+        Vector3[] positions = Il2CppArrays.ToManaged(source.vertices);
         // Positions are flattened as x, y, z per vertex, so vertex 2 fills entries 6, 7 and 8. The
         // normals below use the same layout.
-        float[] heeded = new float[place.Length * 3];
-        for (int v = 0; v < place.Length; v++) { heeded[v * 3] = place[v].x; heeded[v * 3 + 1] = place[v].y; heeded[v * 3 + 2] = place[v].z; }
-        Vector3[] aim = Il2CppArrays.ToManaged(source.normals);
-        float[] aimed = new float[aim.Length * 3];
-        for (int v = 0; v < aim.Length; v++) { aimed[v * 3] = aim[v].x; aimed[v * 3 + 1] = aim[v].y; aimed[v * 3 + 2] = aim[v].z; }
+        float[] flatPositions = new float[positions.Length * 3];
+        for (int v = 0; v < positions.Length; v++) { flatPositions[v * 3] = positions[v].x; flatPositions[v * 3 + 1] = positions[v].y; flatPositions[v * 3 + 2] = positions[v].z; }
+        Vector3[] normals = Il2CppArrays.ToManaged(source.normals);
+        float[] flatNormals = new float[normals.Length * 3];
+        for (int v = 0; v < normals.Length; v++) { flatNormals[v * 3] = normals[v].x; flatNormals[v * 3 + 1] = normals[v].y; flatNormals[v * 3 + 2] = normals[v].z; }
 
         // The shared mesh is copied rather than edited, so the whole mesh stays available to swap
         // back.
-        Mesh forMe = UnityEngine.Object.Instantiate(source);
-        forMe.name = source.name + ".first-person";
+        Mesh cut = UnityEngine.Object.Instantiate(source);
+        cut.name = source.name + ".first-person";
         for (int sub = 0; sub < source.subMeshCount; sub++)
         {
             int[] part = MeshCut.KeepTriangles(Il2CppArrays.ToManaged(source.GetTriangles(sub)), keep);
             // The true argument recalculates the bounds from the triangles that remain.
-            forMe.SetTriangles(Il2CppArrays.ToGame(MeshCut.WithoutBackCopies(part, heeded, aimed)), sub, true);
+            cut.SetTriangles(Il2CppArrays.ToGame(MeshCut.WithoutBackCopies(part, flatPositions, flatNormals)), sub, true);
         }
-        return new OwnBodyCut(renderer, source, forMe);
+        return new OwnBodyCut(renderer, source, cut);
     }
 
     private static readonly List<OwnBodyCut> Live = new();
