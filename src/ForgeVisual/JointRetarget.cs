@@ -105,10 +105,10 @@ internal static class JointRetarget
     {
         int first = hand == 13 ? 20 : 35;
         int root = first + 3;
-        int knuckles1 = first + 6;
-        int tip = first + 12;
+        int tip = first + 6;
+        int knuckles = first + 12;
 
-        return present[root] && present[knuckles1] && present[tip] ? (knuckles1, root, tip) : (-1, -1, -1);
+        return present[root] && present[tip] && present[knuckles] ? (tip, root, knuckles) : (-1, -1, -1);
     }
 
     /// <summary>The rotation of a right-handed frame whose y is the aim, x the knuckle line made square to it, and z their cross product.</summary>
