@@ -48,7 +48,7 @@ public static partial class CameraFacing
         if (!_due) return;
         _due = false;
         // A failure is reported, not thrown, so the hook keeps running.
-        try { TickAll(); } catch (Exception oops) { Scene.StepFailed("camera facing", oops); }
+        try { TickAll(); } catch (Exception ex) { Scene.StepFailed("camera facing", ex); }
     }
 
     /// <summary>The local player's camera transform, cached until it is gone.</summary>

@@ -39,18 +39,18 @@ public static class LitMaterial
         }
 
         // A cut-out material uses its own shader rather than the gear shader.
-        Shader to_use = gear;
+        Shader shader = gear;
         if (cutout)
         {
-            to_use = Shaders.LitCutout;
-            if (to_use == null)
+            shader = Shaders.LitCutout;
+            if (shader == null)
             {
                 why = "ForgeVisual's cut-out shader could not be loaded (logged)";
                 return null;
             }
         }
 
-        Material material = new Material(to_use);
+        Material material = new Material(shader);
         material.name = name;
         if (cutout)
         {
