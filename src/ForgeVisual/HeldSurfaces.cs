@@ -41,10 +41,10 @@ public sealed class HeldSurfaces
 
     public void Show(bool firstPerson)
     {
-        foreach (var (renderer, third, view) in _surfaces)
+        foreach (var (renderer, third, first) in _surfaces)
         {
             if (renderer == null || renderer.WasCollected) continue;
-            renderer.sharedMaterials = firstPerson ? view : third;
+            renderer.sharedMaterials = firstPerson ? first : third;
             // Third person always turns casting and receiving shadows on, whatever the renderer
             // had before Of.
             renderer.shadowCastingMode = firstPerson ? UnityEngine.Rendering.ShadowCastingMode.Off : UnityEngine.Rendering.ShadowCastingMode.On;

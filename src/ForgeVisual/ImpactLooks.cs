@@ -35,23 +35,23 @@ public static class Impacts
         if (look == null) return;
         // A normal shorter than 1e-4 counts as missing. The effect then gets a zero direction, the
         // model gets identity rotation, and the light and decal use up.
-        var has = normal.sqrMagnitude > 1e-8f;
-        var rotation = has ? normal.normalized : Vector3.up;
-        if (look.Fx != null) Fx.Play(look.Fx, point, has ? rotation : Vector3.zero, look.FxSize * scale);
+        var hasNormal = normal.sqrMagnitude > 1e-8f;
+        var direction = hasNormal ? normal.normalized : Vector3.up;
+        if (look.Fx != null) Fx.Play(look.Fx, point, hasNormal ? direction : Vector3.zero, look.FxSize * scale);
         if (look.Model != null)
         {
             // Models come from a shared pool rather than being spawned per hit.
             var instance = Pool.Take(look.Model);
             // The model's forward axis is pointed along the surface normal.
-            instance.Place(point, has ? Quaternion.LookRotation(rotation) : Quaternion.identity,
+            instance.Place(point, hasNormal ? Quaternion.LookRotation(direction) : Quaternion.identity,
                            look.ModelScale * scale);
             instance.Start();
         }
         // The light is lifted off the surface along the normal by LightLift, scaled by strength,
         // and timed from the current frame.
-        if (look.Light is { } light) PointLights.Flash(point + rotation * look.LightLift, light, Time.time, strength);
+        if (look.Light is { } light) PointLights.Flash(point + direction * look.LightLift, light, Time.time, strength);
         if (look.Decal != null)
-            Decals.Shared?.Place(look.Decal, point, rotation, look.DecalSize * scale, look.DecalColour, look.DecalLife, look.DecalFade);
+            Decals.Shared?.Place(look.Decal, point, direction, look.DecalSize * scale, look.DecalColour, look.DecalLife, look.DecalFade);
         if (look.Shake is { } shake) CameraShake.Shake(point, shake);
     }
 

@@ -51,14 +51,14 @@ internal static class OutlineDrawSet
     {
         // Cleared so the list holds only this frame's slice.
         into.Clear();
-        int left = 0;
+        int undrawable = 0;
         int spent = 0;
         foreach (T v in candidates)
         {
             if (!drawn(v))
             {
                 // Only non-drawable candidates are counted. Those left out for budget are not.
-                left++;
+                undrawable++;
                 continue;
             }
 
@@ -72,6 +72,6 @@ internal static class OutlineDrawSet
             }
         }
 
-        return left;
+        return undrawable;
     }
 }
