@@ -34,16 +34,16 @@ public static class ClipFingers
             throw new ArgumentException("Room for the 15 finger joints of a hand.", nameof(into));
         // The hand's joint and its first finger joint: left 13 and 20, right 17 and 35. Finger
         // joints follow at bone + finger · 3 + joint, so the right index's middle joint is 39.
-        int hand24 = right ? 17 : 13;
+        int handJoint = right ? 17 : 13;
         int bone = right ? 35 : 20;
         // The hand's world turn, converted from the rig's terms as FromTurns does.
-        var flat = Quaternion.Normalize(ClipRig.Mirror(hand) * ClipRig.RestWorld[hand24]);
+        var handWorld = Quaternion.Normalize(ClipRig.Mirror(hand) * ClipRig.RestWorld[handJoint]);
 
         for (int finger = 0; finger < 5; finger++)
         {
             // Each finger starts again from the hand and carries its world turn down its three
             // joints.
-            var walk = flat;
+            var walk = handWorld;
             for (int joint = 0; joint < 3; joint++)
             {
                 int j = bone + finger * 3 + joint;
@@ -85,7 +85,7 @@ public static class ClipFingers
     {
         if (turns.Length < 15 || joints.Length < 15 || splay.Length < 4)
             throw new ArgumentException("The 15 finger joints of a hand and its four fingers.");
-        int hand24 = right ? 17 : 13;
+        int handJoint = right ? 17 : 13;
         int bone = right ? 35 : 20;
         spread = 0f;
         oppose = 0f;
@@ -97,7 +97,7 @@ public static class ClipFingers
         for (int finger = 0; finger < 5; finger++)
         {
             // Each finger is read against the hand at its rest turn.
-            var walk = ClipRig.RestWorld[hand24];
+            var walk = ClipRig.RestWorld[handJoint];
             for (int joint = 0; joint < 3; joint++)
             {
                 int j = bone + finger * 3 + joint;

@@ -71,13 +71,13 @@ public readonly struct FingerBend
         switch (splay.Length)
         {
             case 0: case 4:
-                var total = new float[15];
-                for (int n = 0; n < 15; n++) total[n] = Check(joints[n]);
+                var bends = new float[15];
+                for (int n = 0; n < 15; n++) bends[n] = Check(joints[n]);
                 // The negated pattern also refuses NaN.
                 foreach (float b in splay) if (b is not (>= -1 and <= 1))
                     throw new ArgumentOutOfRangeException(nameof(splay), "A finger's sideways turn is from -1 to 1.");
                 // ToArray copies, so later changes to the caller's span do not reach this bend.
-                return new FingerBend(total, spread, oppose, splay.Length == 0 ? null : splay.ToArray());
+                return new FingerBend(bends, spread, oppose, splay.Length == 0 ? null : splay.ToArray());
             default:
                 throw new ArgumentException("The four fingers' sideways turns, index to pinky.", nameof(splay));
         }
