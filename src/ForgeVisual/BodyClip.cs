@@ -107,14 +107,14 @@ public sealed class BodyClip
         }
 
         // By name, never by position: a rig and a game body are two skeletons. One pass, then a lookup per bone.
-        var by = new Dictionary<string, Transform>(StringComparer.Ordinal);
+        var byName = new Dictionary<string, Transform>(StringComparer.Ordinal);
         // TryAdd keeps the first bone of a repeated name in hierarchy order.
-        foreach (var t in game.GetComponentsInChildren<Transform>(true)) by.TryAdd(t.name, t);
+        foreach (var t in game.GetComponentsInChildren<Transform>(true)) byName.TryAdd(t.name, t);
 
         var bones = rig.Bones;
         var map = new Transform[bones.Count];
         for (var i = 0; i < bones.Count; i++)
-            if (by.TryGetValue(bones[i].name, out var g))
+            if (byName.TryGetValue(bones[i].name, out var g))
                 map[i] = g;
         // Overrides any name match for slot 0.
         map[0] = game;   // the rig's root bone drives the game's hips

@@ -108,7 +108,7 @@ internal sealed class IkPause
         Release();
         _held = true;
         for (var i = 0; i < _holdJoints.Length; i++) _holdJoints[i] = covered[i] > 0;
-        var lookAboutSolvers = covered[(int)GripJoint.Head] > 0;
+        var headCovered = covered[(int)GripJoint.Head] > 0;
         for (var s = 0; s < _solvers.Length; s++)
         {
             var solver = _solvers[s];
@@ -117,7 +117,7 @@ internal sealed class IkPause
             _were[s] = false;
             if (solver == null || solver.WasCollected || !solver.enabled) continue;
             // The sync IK comes out only with the head joint; other solvers only where they touch a covered joint.
-            if (_sync != null && solver.Pointer == _sync.Pointer ? !lookAboutSolvers : !Touches(_moves[s], covered))
+            if (_sync != null && solver.Pointer == _sync.Pointer ? !headCovered : !Touches(_moves[s], covered))
                 continue;
             _were[s] = true;
             solver.enabled = false;
@@ -125,7 +125,7 @@ internal sealed class IkPause
         if (_sync == null || _sync.WasCollected) return;
         // This is false when the sync IK was already off or the head is not covered, so Release
         // never enables a sync IK the game left disabled.
-        _syncWas = lookAboutSolvers && _sync.IsEnabled();
+        _syncWas = headCovered && _sync.IsEnabled();
         if (_syncWas) _sync.Disable();
         // These ranges rely on LeftClavicle through LeftHand, and RightClavicle through RightHand,
         // being numbered consecutively in GripJoint.

@@ -192,8 +192,8 @@ public sealed class ToonDress : IDisposable
         }
         else
         {
-            var mesh = _overlay.AddComponent<MeshFilter>();
-            mesh.sharedMesh = _renderer.GetComponent<MeshFilter>().sharedMesh;
+            var filter = _overlay.AddComponent<MeshFilter>();
+            filter.sharedMesh = _renderer.GetComponent<MeshFilter>().sharedMesh;
             overlay = _overlay.AddComponent<MeshRenderer>();
         }
 
@@ -225,11 +225,11 @@ public sealed class ToonDress : IDisposable
 
         // _made holds both the toon copies and their overlay partners. The shared draw-nothing
         // material is never in it and survives.
-        foreach (var kept in _made)
+        foreach (var made in _made)
         {
-            if (kept != null && !kept.WasCollected)
+            if (made != null && !made.WasCollected)
             {
-                Object.Destroy(kept);
+                Object.Destroy(made);
             }
         }
 

@@ -110,8 +110,8 @@ internal sealed class ZoneMesh : IDisposable
                 // Rings above 8 reuse the previous latitude, so rings 8 and 9 both lie on the
                 // equator. Ring 8 moves up and ring 9 moves down. The band between them stretches
                 // into the capsule's straight wall.
-                int dome = shape == ZoneShape.Capsule && ring > Latitudes / 2 ? ring - 1 : ring;
-                float theta = dome * MathF.PI / Latitudes;
+                int latitude = shape == ZoneShape.Capsule && ring > Latitudes / 2 ? ring - 1 : ring;
+                float theta = latitude * MathF.PI / Latitudes;
                 for (int i = 0; i < Segments; i++)
                 {
                     float phi = i * MathF.PI * 2f / Segments;
