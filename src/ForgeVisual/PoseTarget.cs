@@ -123,7 +123,7 @@ public sealed class PoseTarget
         // bindpose is the model's bone-to-skin matrix; this carries the skin's own local space
         // into the root's, so every offset below is relative to the root.
         var toRoot = root.worldToLocalMatrix * ((Component)skin).transform.localToWorldMatrix;
-        var ownRoot = new UnityEngine.Transform[links.Count];
+        var bones = new UnityEngine.Transform[links.Count];
         var offset = new System.Numerics.Vector3[links.Count];
         var rotations = new System.Numerics.Quaternion[links.Count];
         var boundTo = new int[links.Count];
@@ -142,7 +142,7 @@ public sealed class PoseTarget
             // orientation.
             var m = toRoot * poses[index].inverse;
             boundTo[i] = index;
-            ownRoot[i] = source[index];
+            bones[i] = source[index];
             offset[i] = BodyConvert.N((UnityEngine.Vector3)m.GetColumn(3));
             rotations[i] = BodyConvert.N(m.rotation);
         }
@@ -157,16 +157,16 @@ public sealed class PoseTarget
 
         // Reach defaults to an empty list, never null.
         return new PoseTarget(root, skin, links, reach ?? System.Array.Empty<PoseReach>(),
-            ownRoot, PoseSolver.Skipped(links, optional), PoseSolver.Unframe(links, offset, rotations),
+            bones, PoseSolver.Skipped(links, optional), PoseSolver.Unframe(links, offset, rotations),
             offset, headHeight)
         { Fingers = FingerSkins(links, boundTo, offset, mesh, toRoot, label) };
     }
 
-    /// <summary>Per finger joint: the fitted length, the spacing and the link answering for it;
+    /// <summary>Per finger joint: the gap the fit leans it by, its span and the link answering for it;
     /// null when the model has no finger links or the fit could not be made.</summary>
-    internal (float[] lengths, float[] spacings, int[] parentLink)? Fingers { get; private init; }
+    internal (float[] gaps, float[] spans, int[] links)? Fingers { get; private init; }
 
-    private static (float[] lengths, float[] spacings, int[] parentLink)? FingerSkins(
+    private static (float[] gaps, float[] spans, int[] links)? FingerSkins(
         IReadOnlyList<PoseLink> links, int[] skinOf, System.Numerics.Vector3[] position,
         Mesh mesh, Matrix4x4 toRoot, string label)
     {
@@ -190,44 +190,44 @@ public sealed class PoseTarget
         var (bindPoints, bindBones) = bind.Value;
         var n = joints.Count;
         var bindBone = new int[n];
-        var tip = new System.Numerics.Vector3[n]; var direction = new System.Numerics.Vector3[n]; var palmTip = new System.Numerics.Vector3[n];
+        var at = new System.Numerics.Vector3[n]; var along = new System.Numerics.Vector3[n]; var next = new System.Numerics.Vector3[n];
         for (var i = 0; i < n; i++)
         {
             var link = joints[i];
-            var view = links[link];
-            var joint = FingerSkin.Joint(view.Body);
+            var fingerLink = links[link];
+            var joint = FingerSkin.Joint(fingerLink.Body);
             bindBone[i] = skinOf[link];
-            tip[i] = position[link];
+            at[i] = position[link];
             // The next finger link along the chain, if there is one, and the direction from the
             // one before it.
             var ahead = joint % 3 < 2 ? LinkOf(joint + 1) : -1;
             var behind = joint % 3 > 0 ? LinkOf(joint - 1) : -1;
-            // FingerSkin.None marks a joint with no link ahead; direction stays zero for a chain's
+            // FingerSkin.None marks a joint with no link ahead; along stays zero for a chain's
             // first joint.
-            palmTip[i] = ahead >= 0 ? position[ahead] : FingerSkin.None;
-            direction[i] = behind >= 0 ? position[link] - position[behind] : System.Numerics.Vector3.Zero;
+            next[i] = ahead >= 0 ? position[ahead] : FingerSkin.None;
+            along[i] = behind >= 0 ? position[link] - position[behind] : System.Numerics.Vector3.Zero;
         }
 
-        var gap = new float[n]; var step = new float[n];
-        FingerFit.Measure(bindPoints, bindBones, bindBone, tip, palmTip, direction, gap, step);
+        var radius = new float[n]; var length = new float[n];
+        FingerFit.Measure(bindPoints, bindBones, bindBone, at, next, along, radius, length);
         // Joint indices run 0..29, and j % 15 folds both halves onto the same 15 entries for
-        // OwnRatio and Gap. Joints never read keep -1 in thumbLink and 0 everywhere else.
-        var own = new float[30]; var read = new bool[30];
-        var lengths = new float[30]; var spacings = new float[30]; var thumbLink = new int[30];
-        System.Array.Fill(thumbLink, -1);
+        // OwnRatio and Gap. Joints never read keep -1 in jointLink and 0 everywhere else.
+        var ratios = new float[30]; var read = new bool[30];
+        var radii = new float[30]; var spans = new float[30]; var jointLink = new int[30];
+        System.Array.Fill(jointLink, -1);
         for (var i = 0; i < n; i++)
         {
             var joint = FingerSkin.Joint(links[joints[i]].Body);
             read[joint] = true;
-            (lengths[joint], spacings[joint], thumbLink[joint]) =
-                (gap[i], step[i], joints[i]);
-            own[joint] = FingerFit.OwnRatio(joint % 15, gap[i], step[i]);
+            (radii[joint], spans[joint], jointLink[joint]) =
+                (radius[i], length[i], joints[i]);
+            ratios[joint] = FingerFit.OwnRatio(joint % 15, radius[i], length[i]);
         }
         // If Say rejects the ratios, the model gets no finger fit, but the target is still made.
-        if (!FingerSkin.Say(own, read, label)) return null;
-        var grown = new float[30];
-        for (var j = 0; j < 30; j++) grown[j] = FingerFit.Gap(j % 15, lengths[j], own[j]);
-        return (grown, spacings, thumbLink);
+        if (!FingerSkin.Say(ratios, read, label)) return null;
+        var gaps = new float[30];
+        for (var j = 0; j < 30; j++) gaps[j] = FingerFit.Gap(j % 15, radii[j], ratios[j]);
+        return (gaps, spans, jointLink);
     }
 
     /// <summary>The one way a pose copy fails to start, said once here so every caller's own
