@@ -398,9 +398,9 @@ public sealed class FirstPersonWear
 		root.SetActive(false);
 
 		// scale re-mapped from the model's own render scale into the body's
-		var world = body.transform.lossyScale.x;
-		var on2 = new List<UnityEngine.Transform>();
-		var worn2 = new List<UnityEngine.Transform>();
+		var bodyScale = body.transform.lossyScale.x;
+		var onBones = new List<UnityEngine.Transform>();
+		var wornBones = new List<UnityEngine.Transform>();
 		// worldPositionStays false: the local values are overwritten just below, so nothing from
 		// the model's old placement carries over.
 		for (var i = 0; i < count; i++) if (keepBones[i]) model[i].SetParent(on[i], false);
@@ -411,13 +411,13 @@ public sealed class FirstPersonWear
 				// cancels the game bone's own scale.
 				model[i].localPosition = V3.zero;
 				model[i].localRotation = BodyConvert.U(poses[i]);
-				model[i].localScale = V3.one * WearSolver.LocalScale(scale[i], world,
+				model[i].localScale = V3.one * WearSolver.LocalScale(scale[i], bodyScale,
 					modelRest[i].Scale, on[i]!.lossyScale.x);
-				worn2.Add(model[i]);
-				on2.Add(on[i]!);
+				wornBones.Add(model[i]);
+				onBones.Add(on[i]!);
 			}
 
-		var wear = new FirstPersonWear(root, [.. worn2], [.. on2], body,
+		var wear = new FirstPersonWear(root, [.. wornBones], [.. onBones], body,
 			renderer, worn, options.Hide, fit);
 		wear.DrawOnce(label);
 		return wear;
@@ -445,32 +445,32 @@ public sealed class FirstPersonWear
 		var skin = FingerSkin.Read(source, toRoot, label);
 		if (skin is not { } pose) return null;
 		var children = WearSolver.Children(parents);
-		var masks = new int[fingers.Count];
-		var bind = new System.Numerics.Vector3[fingers.Count];
-		var line = new System.Numerics.Vector3[fingers.Count];
-		var parent = new System.Numerics.Vector3[fingers.Count];
+		var jointBone = new int[fingers.Count];
+		var at = new System.Numerics.Vector3[fingers.Count];
+		var next = new System.Numerics.Vector3[fingers.Count];
+		var along = new System.Numerics.Vector3[fingers.Count];
 		for (var k = 0; k < fingers.Count; k++)
 		{
 			var i = fingers[k];
-			masks[k] = skinIndex[i];
-			bind[k] = modelRest[i].Position;
+			jointBone[k] = skinIndex[i];
+			at[k] = modelRest[i].Position;
 			// FingerSkin.None marks a finger without a finger-joint child to measure along.
-			line[k] = children[i] >= 0 && FingerSkin.Joint(list[children[i]].Body) >= 0
+			next[k] = children[i] >= 0 && FingerSkin.Joint(list[children[i]].Body) >= 0
 				? modelRest[children[i]].Position : FingerSkin.None;
 			// Zero for a bone with no listed parent.
-			parent[k] = parents[i] >= 0
+			along[k] = parents[i] >= 0
 				? modelRest[i].Position - modelRest[parents[i]].Position
 				: System.Numerics.Vector3.Zero;
 		}
 
-		var tips = new float[fingers.Count];
-		var spans = new float[fingers.Count];
-		FingerFit.Measure(pose.Item1, pose.Item2, masks, bind, line, parent, tips, spans);
+		var radii = new float[fingers.Count];
+		var lengths = new float[fingers.Count];
+		FingerFit.Measure(pose.Item1, pose.Item2, jointBone, at, next, along, radii, lengths);
 
 		// per joint of both hands, in the model's scale
-		var factor = new float[30];
+		var radius = new float[30];
 		var measured = new bool[30];
-		var chain = new float[30];
+		var ratio = new float[30];
 		var gap = new float[30];
 		var span = new float[30];
 		for (var k = 0; k < fingers.Count; k++)
@@ -478,17 +478,17 @@ public sealed class FirstPersonWear
 			var i = fingers[k];
 			var joint = FingerSkin.Joint(list[i].Body);
 			measured[joint] = true;
-			// The measures are scaled like the model: a tip of 0.02 at a scale of 1.5 gives 0.03.
-			factor[joint] = tips[k] * scale[i];
-			span[joint] = spans[k] * scale[i];
+			// The measures are scaled like the model: a radius of 0.02 at a scale of 1.5 gives 0.03.
+			radius[joint] = radii[k] * scale[i];
+			span[joint] = lengths[k] * scale[i];
 			// Both hands share per-joint tables, so joint 17 uses the curve of joint 2. Unmeasured
-			// joints keep factor 0 and chain 0.
-			chain[joint] = FingerFit.GloveRatio(joint % 15, factor[joint]);
+			// joints keep radius 0 and ratio 0.
+			ratio[joint] = FingerFit.GloveRatio(joint % 15, radius[joint]);
 		}
 
-		if (!FingerSkin.Say(chain, measured, label)) return null;
+		if (!FingerSkin.Say(ratio, measured, label)) return null;
 
-		for (var j = 0; j < 30; j++) gap[j] = FingerFit.Gap(j % 15, factor[j], chain[j]);
+		for (var j = 0; j < 30; j++) gap[j] = FingerFit.Gap(j % 15, radius[j], ratio[j]);
 		return (gap, span);
 	}
 
@@ -544,15 +544,15 @@ public sealed class FirstPersonWear
 			t => t.parent, t => listed.TryGetValue(t.Pointer, out var at) ? at : -1,
 			worn, alignOnly, options.Descendants);
 		var weights = Il2CppArrays.ToManaged(source.boneWeights);
-		var masks = weights.Select(w => new Weights4
+		var keptWeights = weights.Select(w => new Weights4
 		{
 			I0 = w.boneIndex0, I1 = w.boneIndex1, I2 = w.boneIndex2, I3 = w.boneIndex3,
 			W0 = w.weight0, W1 = w.weight1, W2 = w.weight2, W3 = w.weight3
 		}).ToArray();
-		var keepVertex = MeshCut.KeepVertices(masks, keep);
+		var keepVertex = MeshCut.KeepVertices(keptWeights, keep);
 		// A copy, so the loaded mesh is left as it was; the copy is the Mesh this wear destroys.
-		var worn2 = Object.Instantiate(source);
-		worn2.name = source.name + ".worn";
+		var copy = Object.Instantiate(source);
+		copy.name = source.name + ".worn";
 		var any = false;
 		for (var sm = 0; sm < source.subMeshCount; sm++)
 		{
@@ -562,17 +562,17 @@ public sealed class FirstPersonWear
 				: MeshCut.KeepTriangles(Il2CppArrays.ToManaged(source.GetTriangles(sm)), keepVertex);
 
 			any |= kept.Length > 0;
-			worn2.SetTriangles(Il2CppArrays.ToGame(kept), sm, true);
+			copy.SetTriangles(Il2CppArrays.ToGame(kept), sm, true);
 		}
 
 		// A mesh with no kept triangle in any sub-mesh is thrown away.
-		if (!any) { Object.Destroy(worn2); return null; }
+		if (!any) { Object.Destroy(copy); return null; }
 
 		// Only weights are copied back for kept vertices; bone indices stay those of the source.
 		for (var i = 0; i < weights.Length; i++)
 		{
 			if (!keepVertex[i]) continue;
-			var w = masks[i];
+			var w = keptWeights[i];
 			var b = weights[i];
 			b.weight0 = w.W0;
 			b.weight1 = w.W1;
@@ -581,8 +581,8 @@ public sealed class FirstPersonWear
 			weights[i] = b;
 		}
 
-		worn2.boneWeights = Il2CppArrays.ToGame(weights);
-		return worn2;
+		copy.boneWeights = Il2CppArrays.ToGame(weights);
+		return copy;
 	}
 
 	private static void Error(string label, string why, bool fatal = true)
@@ -682,14 +682,14 @@ public sealed class FirstPersonWear
 			if (one != null && !one.WasCollected && !one.forceRenderingOff) one.forceRenderingOff = true;
 		}
 
-		var now = false;
+		var armsShown = false;
 		for (var i = 0; i < Arms.Count; i++)
-			if (Arms[i] != null && !Arms[i].WasCollected && Arms[i].activeSelf) { now = true; break; }
+			if (Arms[i] != null && !Arms[i].WasCollected && Arms[i].activeSelf) { armsShown = true; break; }
 
 		// The root is switched only when the arms' visibility changes.
-		if (now == shown) return;
-		shown = now;
-		Root.SetActive(now);
+		if (armsShown == shown) return;
+		shown = armsShown;
+		Root.SetActive(armsShown);
 	}
 
 	/// <summary>Sets a colour on the model's materials that carry the given property.</summary>
