@@ -97,9 +97,9 @@ public static class FingerFit
             {
                 var child = at[d] - at[d - 1];
                 var here = Quaternion.Inverse(turn[d - 1]);
-                var out_ = Vector3.Transform(Vector3.Transform(child, here), turn[d]);
-                crease[d] = out_.LengthSquared() > 1e-12f
-                    ? Vector3.Normalize(out_) * tip[d]
+                var turned = Vector3.Transform(Vector3.Transform(child, here), turn[d]);
+                crease[d] = turned.LengthSquared() > 1e-12f
+                    ? Vector3.Normalize(turned) * tip[d]
                     : Vector3.Zero;
             }
             else
@@ -112,13 +112,13 @@ public static class FingerFit
         for (var h = 1; h < 5; ++h)
         {
             // This spans from the finger's base to its last joint.
-            var out_ = at[3 * h + 2] - at[3 * h];
-            if (!float.IsFinite(out_.X))
+            var span = at[3 * h + 2] - at[3 * h];
+            if (!float.IsFinite(span.X))
                 continue;
 
             // The sign tells which side each finger bends toward. Summing four fingers keeps one
             // odd finger from deciding alone.
-            towards += Vector3.Dot(out_, Vector3.Cross(along, crease[3 * h]));
+            towards += Vector3.Dot(span, Vector3.Cross(along, crease[3 * h]));
         }
         // A sum this near zero leaves the facing undecided.
         if (MathF.Abs(towards) < 0.004f)
@@ -130,19 +130,19 @@ public static class FingerFit
                 ? Vector3.Normalize(crease[d])
                 : Vector3.Zero;
             // The thumb pads toward the base of the fingers; the fingers toward the palm's side.
-            var pad_ = d < 3
+            var pad = d < 3
                 ? at[3] - (at[d] + crease[d] * 0.5f)
                 : MathF.Sign(towards) * Vector3.Cross(along, fold);
             // Removes the part along the bone, so the pad direction is perpendicular to it.
-            pad_ -= fold * Vector3.Dot(pad_, fold);
+            pad -= fold * Vector3.Dot(pad, fold);
 
             // The inverse turn expresses world vectors in the bone's own frame.
-            var out_ = Quaternion.Inverse(turn[d]);
-            lever[d] = Vector3.Transform(crease[d], out_);
+            var toBone = Quaternion.Inverse(turn[d]);
+            lever[d] = Vector3.Transform(crease[d], toBone);
             // A zero normal means no pad, and Reach skips that joint.
-            normal[d] = fold == Vector3.Zero || !(pad_.LengthSquared() > 1e-12f)
+            normal[d] = fold == Vector3.Zero || !(pad.LengthSquared() > 1e-12f)
                 ? Vector3.Zero
-                : Vector3.Transform(Vector3.Normalize(pad_), out_);
+                : Vector3.Transform(Vector3.Normalize(pad), toBone);
         }
         return true;
     }

@@ -181,11 +181,11 @@ public static class InstancedMeshBatches
                             // Out of first person the mesh casts and receives
                             // shadows; in first person it does neither.
                             var bodyItem = !firstPerson;
-                            var owner = shadowOnly ? ShadowCastingMode.ShadowsOnly
+                            var casting = shadowOnly ? ShadowCastingMode.ShadowsOnly
                                 : bodyItem ? ShadowCastingMode.On : ShadowCastingMode.Off;
                             // One call per matrix; only Count entries of World are filled.
                             for (var m = 0; m < chunk.Count; m++)
-                                Graphics.DrawMesh(group.Mesh, chunk.World[m], material, layer, null, sub, null, owner, bodyItem);
+                                Graphics.DrawMesh(group.Mesh, chunk.World[m], material, layer, null, sub, null, casting, bodyItem);
                         }
                     }
             }

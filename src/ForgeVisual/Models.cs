@@ -96,8 +96,8 @@ namespace ForgeVisual
         /// Looks at the nearest ItemEquippable ancestor only, including inactive ones.
         /// </summary>
         public static bool OnFirstPersonItem(Transform t) =>
-            t != null && t.GetComponentsInParent<ItemEquippable>(true) is var none
-            && none.Length > 0 && none[0].IsFirstPerson;
+            t != null && t.GetComponentsInParent<ItemEquippable>(true) is var items
+            && items.Length > 0 && items[0].IsFirstPerson;
 
         public static bool OnGameItem(Transform t) =>
             t != null && t.GetComponentsInParent<Item>(true).Length > 0;
@@ -595,7 +595,7 @@ namespace ForgeVisual
 
             // This is the model's bounds center expressed in the native item's local space, after
             // the new scale is applied.
-            Vector3 bottom = native.InverseTransformPoint(
+            Vector3 center = native.InverseTransformPoint(
                 seen.TransformPoint(seenBounds.center));
             // Model length in native-local units. With 0.4, inverse.z 0.5 and factor 2.5 it is
             // 0.5, which matches a native local length of 0.5.
@@ -603,9 +603,9 @@ namespace ForgeVisual
             // Centers x and y on the native bounds and moves the model's near z end onto the
             // native min z, so both start at the same end.
             Vector3 offset = new Vector3(
-                nativeBounds.center.x - bottom.x,
-                nativeBounds.center.y - bottom.y,
-                nativeBounds.min.z - (bottom.z - scaledLength * 0.5f));
+                nativeBounds.center.x - center.x,
+                nativeBounds.center.y - center.y,
+                nativeBounds.min.z - (center.z - scaledLength * 0.5f));
             seen.localPosition += offset;
             return factor;
         }

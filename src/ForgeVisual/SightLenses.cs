@@ -101,9 +101,9 @@ public static class SightLenses
     /// Whether a renderer is the flat glass drawn with one of the game's two lens shaders.
     public static bool IsLens(Renderer renderer)
     {
-        var shader = renderer.sharedMaterial == null || renderer.sharedMaterial.shader == null
+        var shaderName = renderer.sharedMaterial == null || renderer.sharedMaterial.shader == null
             ? null : renderer.sharedMaterial.shader.name;
-        return (shader == Holographic || shader == Thermal) && IsFlat(renderer);
+        return (shaderName == Holographic || shaderName == Thermal) && IsFlat(renderer);
     }
 
     /// Whether a renderer's mesh is a slab no thicker than <see cref="LensThickness"/> on its
