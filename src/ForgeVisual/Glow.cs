@@ -83,14 +83,14 @@ public static class Glow
         {
             if (renderer == null || renderer.WasCollected) continue;
             // Unity's sharedMaterials getter returns a new array. Editing it changes nothing until
-            // it is assigned back; copies keeps the originals for restoring.
+            // it is assigned back; originals keeps them for restoring.
             var slots = renderer.sharedMaterials;
-            var copies = new Material[slots.Length];
+            var originals = new Material[slots.Length];
             var changed = false;
             for (var i = 0; i < slots.Length; i++)
             {
                 var source = slots[i];
-                copies[i] = source;
+                originals[i] = source;
                 // Only materials with the game's _EmissiveColor qualify; _EmissionColor alone is
                 // not enough.
                 if (source == null || !source.HasProperty(EmissiveColor)) continue;
@@ -118,7 +118,7 @@ public static class Glow
             // leaves them alone.
             if (!changed) continue;
             renderer.sharedMaterials = slots;
-            owners.Add((renderer, copies));
+            owners.Add((renderer, originals));
         }
         // Nothing was replaced at this point, so returning null leaves every renderer as it was.
         if (glow.Count == 0)

@@ -293,8 +293,8 @@ public static class Persons
     private static void Switch(PlayerAgent agent, int by)
     {
         var key = agent.Pointer;
-        Switched.TryGetValue(key, out var owed);
-        int count = owed.Count + by;
+        Switched.TryGetValue(key, out var previous);
+        int count = previous.Count + by;
         var model = agent.WasCollected ? null : agent.PlayerSyncModel;
         if (count <= 0)
         {
@@ -304,7 +304,7 @@ public static class Persons
         }
 
         Switched[key] = (agent, count);
-        if (owed.Count == 0) model?.SetAllVisible(false);
+        if (previous.Count == 0) model?.SetAllVisible(false);
     }
 
     internal static void Remove(PersonHide hold)

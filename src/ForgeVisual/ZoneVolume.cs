@@ -212,18 +212,18 @@ public sealed class ZoneVolume : IDisposable
         _volume?.Resize(sizeX, sizeY, sizeZ);
         _disc?.Resize(sizeX, sizeY, sizeZ);
 
-        float diameter, depth, spine;
+        float height, depth, spine;
         switch (_shape)
         {
         // A capsule's circles sit at either end of its straight middle, which
         // is the height left over once the two half-sphere caps are taken off.
         case ZoneShape.Sphere:
-            diameter = sizeX;
+            height = sizeX;
             depth = sizeX;
             spine = 0;
             break;
         case ZoneShape.Capsule:
-            diameter = sizeX;
+            height = sizeX;
             depth = sizeX;
             // For example, sizeX 1 and sizeY 3 give a spine of 1. The end circles then sit at ±1,
             // and the caps' half-metre radius reaches ±1.5, the full height. A capsule shorter
@@ -231,7 +231,7 @@ public sealed class ZoneVolume : IDisposable
             spine = Math.Max((sizeY - sizeX) / 2f, 0f);
             break;
         default:
-            diameter = sizeY;
+            height = sizeY;
             // A cylinder's round section uses sizeX for both horizontal axes, so its circles stay
             // round and sizeZ has no effect on its lines.
             depth = _shape == ZoneShape.Cube ? sizeZ : sizeX;
@@ -248,7 +248,7 @@ public sealed class ZoneVolume : IDisposable
                 // metres from the centre.
                 line.SetPosition(index, new Vector3(
                     point.X * sizeX,
-                    (point.Y * diameter) + (point.Spine * spine),
+                    (point.Y * height) + (point.Spine * spine),
                     point.Z * depth));
             }
         }
