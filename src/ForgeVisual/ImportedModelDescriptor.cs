@@ -233,10 +233,10 @@ public sealed class ImportedModelDescriptor
             var pivot = entry.pivot;
             if (pivot == null || pivot.Length != 3 || (!Array.TrueForAll(pivot, float.IsFinite) || !float.IsFinite(entry.yaw)))
             { failure = Refuse("facing part " + index + " needs a finite pivot and yaw"); return null; }
-            var mine = Submeshes(entry.submeshes, "facing part " + index);
-            if (mine == null) { failure = Refuse(failureDetail!); return null; }
+            var partSubmeshes = Submeshes(entry.submeshes, "facing part " + index);
+            if (partSubmeshes == null) { failure = Refuse(failureDetail!); return null; }
             next = entry.vertexStart + entry.vertexCount;
-            facing[index] = new ImportedFacingPart(entry.vertexStart, entry.vertexCount, (float[])pivot.Clone(), entry.yaw, mine);
+            facing[index] = new ImportedFacingPart(entry.vertexStart, entry.vertexCount, (float[])pivot.Clone(), entry.yaw, partSubmeshes);
             // The last part must end exactly at the mesh's vertex count, so no vertices trail
             // after the facing parts.
             if (index == facing.Length - 1 && next != document.mesh.vertices)

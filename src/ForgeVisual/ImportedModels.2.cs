@@ -223,7 +223,7 @@ public sealed class ImportedModels : IDisposable
                 foreach (UnityEngine.Object made in owned) if (made != null && !made.WasCollected) UnityEngine.Object.Destroy(made);
                 return Refuse(descriptor, failure);
             }
-            if (_keep) foreach (UnityEngine.Object products in owned) Assets.Keep(products);
+            if (_keep) foreach (UnityEngine.Object made in owned) Assets.Keep(made);
             _models.Add(key, model);
             // The budget counts the descriptor's estimate, not measured memory.
             ResidentBytes += descriptor.EstimatedBytes;
@@ -251,20 +251,20 @@ public sealed class ImportedModels : IDisposable
             int vertices = d.StillVertices;
             // The tangents are read back from the built mesh and used as the basis for the outline
             // normals.
-            Il2CppStructArray<Vector4> tangent = mesh.tangents;
-            float[] origin = new float[vertices * 4];
+            Il2CppStructArray<Vector4> built = mesh.tangents;
+            float[] tangents = new float[vertices * 4];
             for (int v = 0; v < vertices; ++v)
             {
-                Vector4 tangent4 = tangent[v];
-                origin[v * 4] = tangent4.x;
-                origin[v * 4 + 1] = tangent4.y;
-                origin[v * 4 + 2] = tangent4.z;
-                origin[v * 4 + 3] = tangent4.w;
+                Vector4 tangent = built[v];
+                tangents[v * 4] = tangent.x;
+                tangents[v * 4 + 1] = tangent.y;
+                tangents[v * 4 + 2] = tangent.z;
+                tangents[v * 4 + 3] = tangent.w;
             }
             // The source arrays can hold more vertices than the still range because facing parts
             // use other ranges. Only the first StillVertices entries are encoded, for example 3000
             // floats for 1000 vertices.
-            float[] packed = OutlineNormals.Encode(data.Normals.Length == vertices * 3 ? data.Normals : data.Normals[..(vertices * 3)], origin, outline.Length == vertices * 3 ? outline : outline[..(vertices * 3)]);
+            float[] packed = OutlineNormals.Encode(data.Normals.Length == vertices * 3 ? data.Normals : data.Normals[..(vertices * 3)], tangents, outline.Length == vertices * 3 ? outline : outline[..(vertices * 3)]);
             Vector2[] encoded = new Vector2[vertices];
             for (int v = 0; v < vertices; ++v) encoded[v] = new Vector2(packed[v * 2], packed[v * 2 + 1]);
             // Two encoded floats per vertex are stored in the second UV set.
@@ -277,10 +277,10 @@ public sealed class ImportedModels : IDisposable
             Matrix4x4[] poses = new Matrix4x4[rest.Length];
             for (int i = 0; i < rest.Length; ++i)
             {
-                float[] row = d.Bones[i].Rest;
+                float[] values = d.Bones[i].Rest;
                 // Unity's Matrix4x4(Vector4, Vector4, Vector4, Vector4) constructor takes columns,
                 // so each run of four floats in Rest becomes one column, not one row.
-                rest[i] = new Matrix4x4(new Vector4(row[0], row[1], row[2], row[3]), new Vector4(row[4], row[5], row[6], row[7]), new Vector4(row[8], row[9], row[10], row[11]), new Vector4(row[12], row[13], row[14], row[15]));
+                rest[i] = new Matrix4x4(new Vector4(values[0], values[1], values[2], values[3]), new Vector4(values[4], values[5], values[6], values[7]), new Vector4(values[8], values[9], values[10], values[11]), new Vector4(values[12], values[13], values[14], values[15]));
                 // Bind poses are the inverse of each bone's rest matrix.
                 poses[i] = rest[i].inverse;
             }
@@ -316,8 +316,8 @@ public sealed class ImportedModels : IDisposable
         {
             fault = default;
             ImportedTexture image = d.Textures[index];
-            if (_images.TryGet(image.Sha256, pngs[index], image.Width, image.Height, out Texture2D made, out string step, out Exception error, linear, normal)) return made;
-            fault = new ImportedModelFailure("imported-model-texture-decode-failed", spec.Name + ": texture " + index + " (" + step + (error == null ? "" : ", " + error.Message) + ")");
+            if (_images.TryGet(image.Sha256, pngs[index], image.Width, image.Height, out Texture2D made, out string code, out Exception error, linear, normal)) return made;
+            fault = new ImportedModelFailure("imported-model-texture-decode-failed", spec.Name + ": texture " + index + " (" + code + (error == null ? "" : ", " + error.Message) + ")");
             return null;
         }
         for (int m = 0; m < materials.Length; ++m)
