@@ -245,11 +245,11 @@ public sealed partial class PoseCopy
         }
         PoseReach[] reaches = new PoseReach[limbs.Count];
         float[] limbScales = new float[limbs.Count];
-        NumericsVector3[] rest2 = target.RestAt;
+        NumericsVector3[] restAt = target.RestAt;
         for (int i = 0; i < reaches.Length; i++)
         {
             PoseReach p = reaches[i] = limbs[i];
-            limbScales[i] = PoseSolver.LimbScale(rest2[p.Upper], rest2[p.Lower], rest2[p.End], bodyPosition[p.Upper], bodyPosition[p.Lower], bodyPosition[p.End], ratio) * heightFactor;
+            limbScales[i] = PoseSolver.LimbScale(restAt[p.Upper], restAt[p.Lower], restAt[p.End], bodyPosition[p.Upper], bodyPosition[p.Lower], bodyPosition[p.End], ratio) * heightFactor;
         }
         return new PoseCopy(body, animator, target, source, active.ToArray(), corrections, bodyPosition[0], ratio, scale, reaches, limbScales, bySight);
     }
@@ -301,12 +301,12 @@ public sealed partial class PoseCopy
         // After every bone has turned.
         if (_fitLeft is not null && !FingerSkin.Off)
         {
-            float apply = _target.Root.lossyScale.x;
-            _fitLeft.Fit(apply);
-            _fitRight.Fit(apply);
+            float rootScale = _target.Root.lossyScale.x;
+            _fitLeft.Fit(rootScale);
+            _fitRight.Fit(rootScale);
         }
         bool carried = false;
-        Vector3 handSwing = default, bodySwing = default;
+        Vector3 modelHand = default, bodyHand = default;
         if (_holding >= 0 && !NativeObjects.GoneAt(_socketAt))
         {
             // The socket turns with the hand it rides under, so this limb is done before the item is aimed.
@@ -314,8 +314,8 @@ public sealed partial class PoseCopy
             // The holding limb is bent before its hand position is read, so the item is aimed at
             // the bent hand.
             Reach(_holding, turn, default, 0f);
-            handSwing = EngineCalls.Position(_boneAt[carrier]); bodySwing = EngineCalls.Position(_sourceAt[carrier]);
-            Carry(handSwing, bodySwing, turned);
+            modelHand = EngineCalls.Position(_boneAt[carrier]); bodyHand = EngineCalls.Position(_sourceAt[carrier]);
+            Carry(modelHand, bodyHand, turned);
             carried = true;
         }
         // While the body holds something, the other hand is drawn toward where the body's own is
@@ -326,7 +326,7 @@ public sealed partial class PoseCopy
             if (i == _holding && carried) continue;
             if (i == _other && carried && _otherSolver != null)
             {
-                NumericsVector3 grip = BodyConvert.N(handSwing) + NumericsVector3.Transform(BodyConvert.Position(_sourceAt[_reach[i].End]) - BodyConvert.N(bodySwing), turn);
+                NumericsVector3 grip = BodyConvert.N(modelHand) + NumericsVector3.Transform(BodyConvert.Position(_sourceAt[_reach[i].End]) - BodyConvert.N(bodyHand), turn);
                 // The weight is clamped to 0..1 so that the lerp stays between the reached end and
                 // the grip.
                 Reach(i, turn, grip, Math.Clamp(_otherSolver.GetIKPositionWeight(), 0f, 1f));
@@ -427,8 +427,8 @@ public sealed partial class PoseCopy
             if (link < 0 || NativeObjects.GoneAt(at)) continue;
             // The offset from the body's bone is turned and scaled by Scale, e.g. 0.1 m under the
             // body's bone at Scale 1.2 becomes 0.12 m under the model's bone.
-            NumericsVector3 rideFrom = NumericsVector3.Transform(BodyConvert.Position(at) - BodyConvert.Position(_sourceAt[link]), turn) * factor;
-            EngineCalls.SetPosition(at, BodyConvert.U(BodyConvert.Position(_boneAt[link]) + rideFrom));
+            NumericsVector3 offset = NumericsVector3.Transform(BodyConvert.Position(at) - BodyConvert.Position(_sourceAt[link]), turn) * factor;
+            EngineCalls.SetPosition(at, BodyConvert.U(BodyConvert.Position(_boneAt[link]) + offset));
             // Setting the position leaves the world rotation as the body's, so turn is applied to
             // it only once.
             EngineCalls.SetRotation(at, BodyConvert.U(turn * BodyConvert.N(EngineCalls.Rotation(at))));
@@ -461,15 +461,15 @@ public sealed partial class PoseCopy
             foreach (var slot in Kinds)
             {
                 if (!backpack.TryGetBackpackItem(slot, out Player.BackpackItem item)) continue;
-                if (item?.Instance is not Item where) continue;
-                Transform a = where.transform.parent;
+                if (item?.Instance is not Item instance) continue;
+                Transform parent = instance.transform.parent;
                 // Several slots can share one parent, and the hand socket is carried by Carry, so
                 // both are skipped.
-                if (a == null || a.Pointer == _socketAt || _readAt.Contains(a.Pointer)) continue;
+                if (parent == null || parent.Pointer == _socketAt || _readAt.Contains(parent.Pointer)) continue;
                 var itemHolder = _agent.FPItemHolder;
-                if (itemHolder is not null && !itemHolder.WasCollected && itemHolder != null && (a.Pointer == itemHolder.transform.Pointer || a.IsChildOf(itemHolder.transform))) continue; // what the body holds stays with it; what is put away does not
-                _read.Add(a);
-                _readAt.Add(a.Pointer);
+                if (itemHolder is not null && !itemHolder.WasCollected && itemHolder != null && (parent.Pointer == itemHolder.transform.Pointer || parent.IsChildOf(itemHolder.transform))) continue; // what the body holds stays with it; what is put away does not
+                _read.Add(parent);
+                _readAt.Add(parent.Pointer);
             }
         }
         // When the same parents come back in the same order, the arrays are kept.
