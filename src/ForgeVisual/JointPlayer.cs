@@ -161,38 +161,38 @@ public sealed class JointPlayer
         }
         // Every bone takes its rest from whichever renderer's bind pose binds it.
         var rest = BodyConvert.BindRest(root, root);
-        var missing3 = "";
+        var missingRest = "";
         var ok = new bool[ClipRig.Count];
-        var pos3 = new System.Numerics.Vector3[ClipRig.Count];
-        var rot3 = new System.Numerics.Quaternion[ClipRig.Count];
+        var restPosition = new System.Numerics.Vector3[ClipRig.Count];
+        var restRotation = new System.Numerics.Quaternion[ClipRig.Count];
         for (var joint = 0; joint < ClipRig.Count; joint++)
         {
             if (bone[joint] == null)
                 continue;
             // A bone no mesh binds has no known rest: it goes out of
             // service, and a required one refuses the body.
-            if (!rest.TryGetValue(bone[joint].Pointer, out var unbound))
+            if (!rest.TryGetValue(bone[joint].Pointer, out var bind))
             {
                 bone[joint] = null;
                 if (Array.IndexOf(required, joint) >= 0)
-                    missing3 += (missing3.Length > 0 ? ", " : "") + ClipRig.Names[joint];
+                    missingRest += (missingRest.Length > 0 ? ", " : "") + ClipRig.Names[joint];
                 continue;
             }
             ok[joint] = true;
-            pos3[joint] = BodyConvert.N((Vector3)unbound.GetColumn(3));
-            rot3[joint] = BodyConvert.N(unbound.rotation);
+            restPosition[joint] = BodyConvert.N((Vector3)bind.GetColumn(3));
+            restRotation[joint] = BodyConvert.N(bind.rotation);
         }
-        if (missing3.Length > 0)
+        if (missingRest.Length > 0)
         {
             Plugin.Logger.ErrorOnce("visual-joint-player-bones-are-no-skinned",
-                $"ForgeVisual joint player {label}: the bones {missing3} are in no skinned mesh, so their rest " +
+                $"ForgeVisual joint player {label}: the bones {missingRest} are in no skinned mesh, so their rest " +
                 $"pose is unknown; no clip plays on it.");
             return null;
         }
         // This is read before any TurnAround.
-        var restHip = BodyConvert.U(pos3[0]);
-        if (RigMap.FacesBackwards(ok, pos3))
-            RigMap.TurnAround(ok, pos3, rot3);
+        var restHip = BodyConvert.U(restPosition[0]);
+        if (RigMap.FacesBackwards(ok, restPosition))
+            RigMap.TurnAround(ok, restPosition, restRotation);
         // A bone carries one clip joint -- one retarget, one turn, one base.
         var names = "";
         for (var joint = 0; joint < ClipRig.Count; joint++)
@@ -210,7 +210,7 @@ public sealed class JointPlayer
                 names += " " + ClipRig.Names[joint] + " is not under " +
                          ClipRig.Names[ClipRig.Parent[joint]] + ".";
         }
-        names += RigMap.Check(ok, pos3, shape);
+        names += RigMap.Check(ok, restPosition, shape);
         // From here on a refusal reports a skeleton mismatch rather than a missing humanoid body.
         refusal = SkeletonMismatch;
         if (names.Length > 0)
@@ -221,7 +221,7 @@ public sealed class JointPlayer
             return null;
         }
         RigMap.DropBrokenFingers(ok, bone);
-        var aligns = JointRetarget.Aligned(ok, pos3, rot3);
+        var aligns = JointRetarget.Aligned(ok, restPosition, restRotation);
         var align = new Quaternion[ClipRig.Count];
         for (var j = 0; j < ClipRig.Count; j++)
             align[j] = BodyConvert.U(aligns[j]);
@@ -234,7 +234,7 @@ public sealed class JointPlayer
         {
             if (!ok[joint])
                 continue;
-            sum += pos3[joint].Y;
+            sum += restPosition[joint].Y;
             count++;
         }
         var legHeight = count > 0 ? restHip.y - sum / count : 0f;
@@ -492,11 +492,11 @@ public sealed class JointPlayer
             }
             // The hip's height above its rest, body-local, scaled into the
             // canonical skeleton.
-            var carried = _root.InverseTransformPoint(_bone[0].position) - _restHip;
+            var offset = _root.InverseTransformPoint(_bone[0].position) - _restHip;
             // This scales the hip rise into the canonical skeleton. For example, if this body's
             // legs are half ClipRig.LegHeight, a 0.1 rise is recorded as 0.2. Pose multiplies it
             // back down.
-            var height = carried.y * (ClipRig.LegHeight / _legHeight);
+            var height = offset.y * (ClipRig.LegHeight / _legHeight);
             hips[t] = new System.Numerics.Vector3(0f, height, 0f);
         }
         for (var j = 0; j < ClipRig.Count; j++)
@@ -823,10 +823,10 @@ public sealed class JointPlayer
             bone.rotation = weight >= 1f ? rotation : Quaternion.Slerp(bone.rotation, rotation, weight);
             if (j == 0)
             {
-                var legHeight = _legHeight / ClipRig.LegHeight;
+                var legScale = _legHeight / ClipRig.LegHeight;
                 // This is the hip's rest plus the clip's hip offset, scaled from the canonical leg
                 // height to this body's, then placed in the root's space.
-                var hip = _root.TransformPoint(_restHip + new Vector3(hips.X, hips.Y, hips.Z) * legHeight);
+                var hip = _root.TransformPoint(_restHip + new Vector3(hips.X, hips.Y, hips.Z) * legScale);
                 bone.position = weight >= 1f ? hip : Vector3.Lerp(bone.position, hip, weight);
             }
         }

@@ -625,11 +625,11 @@ internal static partial class OutlineDraw
                 || !body.Objects[i].activeInHierarchy)
                 continue;
 
-            int mine = body.Cut[i] ? body.CutCount : 0;
-            if (mine != cutSetting)
+            int cuts = body.Cut[i] ? body.CutCount : 0;
+            if (cuts != cutSetting)
             {
-                cutSetting = mine;
-                buffer.SetGlobalFloat(CutCountId, mine);
+                cutSetting = cuts;
+                buffer.SetGlobalFloat(CutCountId, cuts);
             }
             for (int sub = 0; sub < body.Submeshes[i]; sub++)
             {
