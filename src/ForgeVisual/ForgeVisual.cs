@@ -546,17 +546,17 @@ public sealed class ProceduralCatalog
                 || colourList.GetArrayLength() == 0 || colourList.GetArrayLength() > MaxColours)
                 throw new FormatException(where + " has " + (colourList.ValueKind == System.Text.Json.JsonValueKind.Array ? colourList.GetArrayLength() : 0) + " colours; 1 to " + MaxColours + " are allowed");
 
-            var state = new List<ProceduralColour>();
+            var colours = new List<ProceduralColour>();
             foreach (System.Text.Json.JsonElement c in colourList.EnumerateArray())
             {
-                string cname = Text(c, "name", where + " colour " + state.Count);
-                state.Add(new ProceduralColour(
-                    state.Count, cname, Label(c, where + " colour " + cname),
-                    Colour(Text(c, "default", where + " colour " + cname), where + " colour " + cname)));
+                string colourName = Text(c, "name", where + " colour " + colours.Count);
+                colours.Add(new ProceduralColour(
+                    colours.Count, colourName, Label(c, where + " colour " + colourName),
+                    Colour(Text(c, "default", where + " colour " + colourName), where + " colour " + colourName)));
             }
 
             // Index is the program's position in the file, so reordering the file changes indexes.
-            list.Add(new ProceduralProgram(list.Count, name, Label(item, where), ownParams, state.ToArray()));
+            list.Add(new ProceduralProgram(list.Count, name, Label(item, where), ownParams, colours.ToArray()));
         }
 
         return new ProceduralCatalog(list.ToArray(), transform);
@@ -569,34 +569,34 @@ public sealed class ProceduralCatalog
         if (list.ValueKind != System.Text.Json.JsonValueKind.Array || list.GetArrayLength() > max)
             throw new FormatException(where + " has " + (list.ValueKind == System.Text.Json.JsonValueKind.Array ? list.GetArrayLength() : 0) + " numbers; at most " + max + " are allowed");
 
-        var state = new List<ProceduralParam>();
+        var parameters = new List<ProceduralParam>();
         var names = new HashSet<string>(StringComparer.Ordinal);
         foreach (System.Text.Json.JsonElement item in list.EnumerateArray())
         {
-            string name = Text(item, "name", where + " number " + state.Count);
+            string name = Text(item, "name", where + " number " + parameters.Count);
             string pwhere = where + " number " + name;
             if (!Identifier(name) || !names.Add(name))
                 throw new FormatException(pwhere + " is not a unique name of letters and digits");
 
             float min = Number(item, "min", pwhere);
-            float max2 = Number(item, "max", pwhere);
+            float maxValue = Number(item, "max", pwhere);
             float step = Number(item, "step", pwhere);
             float def = Number(item, "default", pwhere);
             // Written as a negation so a min equal to max is refused as well. A step of 0 is
             // allowed.
-            if (!(min < max2))
+            if (!(min < maxValue))
                 throw new FormatException(pwhere + ": min is not below max");
-            if (step < 0 || step > max2 - min)
+            if (step < 0 || step > maxValue - min)
                 throw new FormatException(pwhere + ": the step is outside 0 to the range");
-            if (def < min || def > max2)
+            if (def < min || def > maxValue)
                 throw new FormatException(pwhere + ": the default is outside the range");
 
-            state.Add(new ProceduralParam(
-                state.Count, name, Label(item, pwhere), Text(item, "unit", pwhere),
-                min, max2, step, def));
+            parameters.Add(new ProceduralParam(
+                parameters.Count, name, Label(item, pwhere), Text(item, "unit", pwhere),
+                min, maxValue, step, def));
         }
 
-        return state.ToArray();
+        return parameters.ToArray();
     }
 
     static bool Identifier(string name)

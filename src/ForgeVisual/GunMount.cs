@@ -228,7 +228,7 @@ namespace ForgeVisual
                 if (receiverMesh != null) worldLayer = receiverMesh.gameObject.layer;
             }
 
-            Transform proxy = null, leftProxy = null;
+            Transform rightProxy = null, leftProxy = null;
             GunMount mount = null;
             var donorHidden = false;
             if (options.Adopt)
@@ -303,12 +303,12 @@ namespace ForgeVisual
 
                 // The hand proxies, right then left, under the holder: the arm targets for this gun
                 // while the model is up.
-                proxy = CreateProxy(holder.transform, options.Name + ".RightHandIK");
+                rightProxy = CreateProxy(holder.transform, options.Name + ".RightHandIK");
                 leftProxy = CreateProxy(holder.transform, options.Name + ".LeftHandIK");
 
                 // All the rest frames are taken here, after Seat has placed the model. Follow
                 // reproduces exactly this pose while the donor's grip stays where it is now.
-                mount = new GunMount(holder, options, instance, proxy, leftProxy, sockets.Muzzle,
+                mount = new GunMount(holder, options, instance, rightProxy, leftProxy, sockets.Muzzle,
                     sockets.Sight, worldLayer, right, left)
                 { _owner = native.Weapon, _native = native, _shell = sockets.ShellEject,
                     _flashlight = sockets.Flashlight, _donorMagazine = nodes.Magazine, _hold = hold,
@@ -366,7 +366,7 @@ namespace ForgeVisual
                     if (mount._magazineObject != null)
                         Attempt(() => UnityEngine.Object.Destroy(mount._magazineObject), failures);
                 }
-                DestroyProxy(proxy, failures);
+                DestroyProxy(rightProxy, failures);
                 DestroyProxy(leftProxy, failures);
                 Attempt(() => instance.SetActive(false), failures);
                 // An adopted prefab belongs to its package: it is hidden but never unparented or
@@ -849,7 +849,7 @@ namespace ForgeVisual
         }
 
         // Scales and places the model under the holder so its grips meet the donor's hands.
-        private static GunHoldResult Seat(UnityEngine.Transform look, UnityEngine.Transform native, GunNodes nodes,
+        private static GunHoldResult Seat(UnityEngine.Transform pivot, UnityEngine.Transform native, GunNodes nodes,
             GunSockets sockets, GunGripEntry grip, GunMountOptions options, GunHoldRules rules)
         {
             var nativeScale = native.lossyScale;
@@ -857,12 +857,12 @@ namespace ForgeVisual
             // A holder at 0.5 scale gives a pivot scale of 2. SafeInverse handles any zero
             // component.
             var unscaled = new Vector3(Models.SafeInverse(nativeScale.x), Models.SafeInverse(nativeScale.y), Models.SafeInverse(nativeScale.z));
-            look.localScale = unscaled;
+            pivot.localScale = unscaled;
             // The pivot sits at the holder's origin while it is measured, so the bounds do not
             // depend on where the prefab was left.
-            look.localPosition = Vector3.zero;
-            var nativeRotation = Quaternion.Inverse(native.rotation);
-            var measured = Models.NativeBounds(look, null, out var bounds);
+            pivot.localPosition = Vector3.zero;
+            var toNative = Quaternion.Inverse(native.rotation);
+            var measured = Models.NativeBounds(pivot, null, out var bounds);
             if (options.DrawnBounds.HasValue)
             {
                 var drawn = options.DrawnBounds.GetValueOrDefault();
@@ -907,8 +907,8 @@ namespace ForgeVisual
             var hold = GunHold.Solve(input, rules);
             // The solved scale is applied on top of the cancelling scale, so it acts in world
             // units.
-            look.localScale = unscaled * hold.Scale;
-            look.localPosition = new Vector3(hold.Origin.X, hold.Origin.Y, hold.Origin.Z);
+            pivot.localScale = unscaled * hold.Scale;
+            pivot.localPosition = new Vector3(hold.Origin.X, hold.Origin.Y, hold.Origin.Z);
             // Only a warning: a length outside the range is still shown. The size to build at
             // divides by ShownScale, so a 0.5 m minimum at a ShownScale of 0.8 asks for 62.5 cm.
             if (!GunHold.LengthInRange(hold.ShownLength, rules))
@@ -930,7 +930,7 @@ namespace ForgeVisual
 
             System.Numerics.Quaternion RotationOf(UnityEngine.Transform node)
             {
-                var rotation = nativeRotation * node.rotation;
+                var rotation = toNative * node.rotation;
                 return new System.Numerics.Quaternion(rotation.x, rotation.y, rotation.z, rotation.w);
             }
 
@@ -938,9 +938,9 @@ namespace ForgeVisual
             {
                 // A missing socket is a grip at the model's origin with no rotation of its own.
                 if (socket == null) return new GunGrip(System.Numerics.Vector3.Zero, default(System.Numerics.Quaternion?));
-                var turn = Quaternion.Inverse(look.rotation) * socket.rotation;
+                var turn = Quaternion.Inverse(pivot.rotation) * socket.rotation;
                 var point = PointOf(socket);
-                // A socket turned less than 0.5° from the model's look counts as unturned and
+                // A socket turned less than 0.5° from the model's pivot counts as unturned and
                 // brings no rotation.
                 return new GunGrip(point, Quaternion.Angle(turn, Quaternion.identity) > 0.5f
                     ? RotationOf(socket)

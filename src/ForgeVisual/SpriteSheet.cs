@@ -776,11 +776,11 @@ public static class SpritePool
         // zero.
         float past = f < p.Hold ? 0f : (f - p.Hold) / Math.Max(0.0001f, 1f - p.Hold);
         // With FadeIn 0.06 and age 0.03, the sprite is at half its alpha.
-        float takeIn = p.FadeIn > 0f && !p.Attached ? Math.Min(1f, age / p.FadeIn) : 1f;
+        float fadeIn = p.FadeIn > 0f && !p.Attached ? Math.Min(1f, age / p.FadeIn) : 1f;
         Color k = new(p.C0.r + (p.C1.r - p.C0.r) * f,
             p.C0.g + (p.C1.g - p.C0.g) * f,
             p.C0.b + (p.C1.b - p.C0.b) * f,
-            (p.C0.a + (p.C1.a - p.C0.a) * past) * takeIn);
+            (p.C0.a + (p.C1.a - p.C0.a) * past) * fadeIn);
 
         Vector3 eye = Scene.Eye;
         // Coverage is counted before the shed fade below, so shedding does not lower the coverage
