@@ -494,11 +494,10 @@ public sealed class ChainState
         // at and the face it lies against, which the box is shrunk by so the
         // chain rests against it rather than going through it. A box too thin
         // for that is left out.
-        var at2 = face;
-        var side = -(_box[at] * _box[at + 3 + at2 * 3]
-                     + _box[at + 1] * _box[at + 4 + at2 * 3]
-                     + _box[at + 2] * _box[at + 5 + at2 * 3]);
-        var thick = _box[at + 12 + at2];
+        var side = -(_box[at] * _box[at + 3 + face * 3]
+                     + _box[at + 1] * _box[at + 4 + face * 3]
+                     + _box[at + 2] * _box[at + 5 + face * 3]);
+        var thick = _box[at + 12 + face];
         // The box is cut down along that axis to end _margin short of the anchor, on the side away
         // from it. Example: half size 1, anchor at 0.4, margin 0.1 gives a span of -1 to 0.3, so
         // the centre moves by -0.35 and the half size becomes 0.65.
@@ -511,10 +510,10 @@ public sealed class ChainState
         }
 
         var middle = (lower + upper) / 2.0;
-        _box[at] += _box[at + 3 + at2 * 3] * middle;
-        _box[at + 1] += _box[at + 4 + at2 * 3] * middle;
-        _box[at + 2] += _box[at + 5 + at2 * 3] * middle;
-        _box[at + 12 + at2] = (upper - lower) / 2.0;
+        _box[at] += _box[at + 3 + face * 3] * middle;
+        _box[at + 1] += _box[at + 4 + face * 3] * middle;
+        _box[at + 2] += _box[at + 5 + face * 3] * middle;
+        _box[at + 12 + face] = (upper - lower) / 2.0;
         _boxes++;
     }
 
@@ -617,7 +616,7 @@ public sealed class ChainState
         RestTurn(_cur);
         // Allocates each call. Roots never count towards the result.
         var rest = new double[_n * 3];
-        var turned = 0.0;
+        var farthest = 0.0;
         for (var i = 0; i < _n; i++)
         {
             var o = i * 3;
@@ -639,10 +638,10 @@ public sealed class ChainState
             var dx = _shown[o] - rest[o];
             var dy = _shown[o + 1] - rest[o + 1];
             var dz = _shown[o + 2] - rest[o + 2];
-            turned = Math.Max(turned, Math.Sqrt(dx * dx + dy * dy + dz * dz));
+            farthest = Math.Max(farthest, Math.Sqrt(dx * dx + dy * dy + dz * dz));
         }
 
-        return turned;
+        return farthest;
     }
 
     public (double, double) CapsuleState(int c) => (_cap[c * 7 + 6], _fit[c]);
@@ -650,29 +649,29 @@ public sealed class ChainState
     /// <summary>Moves the chain towards where the pose and body have come to rest.</summary>
     public void Update(double time, double[] anchor, double[] body)
     {
-        var i = _body;
+        var bodies = _body;
         Pose(anchor, _cur);
         var t = time - _time;
-        var py = _cur[0] - _from[0];
-        var pz = _cur[1] - _from[1];
-        var qx = _cur[2] - _from[2];
-        var rx = body[0] - i[0];
-        var rz = body[1] - i[1];
-        var sx = body[2] - i[2];
-        var x = Math.Abs(_cur[3] * _from[3] + _cur[4] * _from[4] + _cur[5] * _from[5] + _cur[6] * _from[6]);
+        var mx = _cur[0] - _from[0];
+        var my = _cur[1] - _from[1];
+        var mz = _cur[2] - _from[2];
+        var bx = body[0] - bodies[0];
+        var by = body[1] - bodies[1];
+        var bz = body[2] - bodies[2];
+        var dot = Math.Abs(_cur[3] * _from[3] + _cur[4] * _from[4] + _cur[5] * _from[5] + _cur[6] * _from[6]);
         // The chain is put back at rest instead of simulated in any of these cases: it was never
         // started, more than Gap (0.25 s) has passed, time ran backwards, the anchor or the body
         // jumped further than Jump * scale, or the turn changed by more than 90 degrees. A |dot|
         // of 0.7071 is a turn of 2 * acos(0.7071) = 90 degrees. The tests are written as !(a <= b)
         // so a NaN also forces the reset.
-        if (!_started || t > Gap || t < 0 || !(py * py + pz * pz + qx * qx <= _jump * _jump)
-                      || !(rx * rx + rz * rz + sx * sx <= _jump * _jump) || x < TurnJump)
+        if (!_started || t > Gap || t < 0 || !(mx * mx + my * my + mz * mz <= _jump * _jump)
+                      || !(bx * bx + by * by + bz * bz <= _jump * _jump) || dot < TurnJump)
         {
             _time = time;
             Rest(anchor);
             for (var b = 0; b < 12; b++)
             {
-                i[b] = body[b % 3];
+                bodies[b] = body[b % 3];
             }
 
             return;
@@ -680,9 +679,9 @@ public sealed class ChainState
 
         // _body holds the body position at the last Update (0-2), at this one (3-5), interpolated
         // to this step (6-8), and at the previous step (9-11).
-        i[3] = body[0];
-        i[4] = body[1];
-        i[5] = body[2];
+        bodies[3] = body[0];
+        bodies[4] = body[1];
+        bodies[5] = body[2];
         _time = time;
         _acc += t;
         // Whole fixed steps only. The remainder is kept for the next call. Example: step 1/60 and
@@ -708,7 +707,7 @@ public sealed class ChainState
             Slerp(_from, _cur, f, _sub);
             for (var a = 0; a < 3; a++)
             {
-                i[6 + a] = i[a] + (i[3 + a] - i[a]) * f;
+                bodies[6 + a] = bodies[a] + (bodies[3 + a] - bodies[a]) * f;
             }
 
             if (s == skip)
@@ -738,16 +737,16 @@ public sealed class ChainState
             // _last is always the pose at the end of the previous step. Follow, Substep,
             // TurnAbout, Carried and Show turn points about it.
             Array.Copy(_sub, _last, 7);
-            i[9] = i[6];
-            i[10] = i[7];
-            i[11] = i[8];
+            bodies[9] = bodies[6];
+            bodies[10] = bodies[7];
+            bodies[11] = bodies[8];
         }
 
         Array.Copy(_cur, _from, 7);
         Array.Copy(_cap, _capFrom, _capsules * 7);
-        i[0] = i[3];
-        i[1] = i[4];
-        i[2] = i[5];
+        bodies[0] = bodies[3];
+        bodies[1] = bodies[4];
+        bodies[2] = bodies[5];
         // Simulation stops at the last whole step, at pose _last rather than _cur. The shown
         // points are carried rigidly from one to the other, and _p keeps the simulated positions.
         Show();
@@ -790,14 +789,14 @@ public sealed class ChainState
         {
             // A capsule the chain lay close to wakes it on a move of SleepBand * scale, any other
             // on SleepMove * scale.
-            var grip = _capNear[c / 7] ? _sleepBand : _sleepMove;
+            var threshold = _capNear[c / 7] ? _sleepBand : _sleepMove;
             for (var a = 0; !moved && a < 6; a += 3)
             {
                 InChain(_cap, c + a);
                 var ux = _t[0] - _capSleep[c + a];
                 var uy = _t[1] - _capSleep[c + a + 1];
                 var uz = _t[2] - _capSleep[c + a + 2];
-                moved = ux * ux + uy * uy + uz * uz > grip * grip;
+                moved = ux * ux + uy * uy + uz * uz > threshold * threshold;
             }
         }
 
@@ -888,14 +887,14 @@ public sealed class ChainState
 
     private void Track()
     {
-        var o = _body;
+        var bodies = _body;
         var b = _vel;
         var px = _sub[0] - _last[0];
         var py = _sub[1] - _last[1];
         var pz = _sub[2] - _last[2];
-        var rx = o[6] - o[9];
-        var ry = o[7] - o[10];
-        var rz = o[8] - o[11];
+        var rx = bodies[6] - bodies[9];
+        var ry = bodies[7] - bodies[10];
+        var rz = bodies[8] - bodies[11];
         // The first step after a rest takes the raw values and reports no acceleration.
         var w = _seeded ? _follow : 1.0;
         _velLast[0] = b[0];
@@ -1013,29 +1012,29 @@ public sealed class ChainState
         _m[2] = rz;
         // Per-step speed cap. Example: MaxSpeed 5, scale 1, step 1/60 gives 0.0833 per step.
         var cap = _maxSpeed * _step;
-        var o = _last[3];
-        var ia = _last[4];
-        var ib = _last[5];
-        var ic = _last[6];
-        var rw = _sub[3];
-        var rxx = _sub[4];
-        var ryy = _sub[5];
-        var rzz = _sub[6];
-        // The relative turn from _last to _sub. Its scalar part is gz, flipped to be non-negative
+        var x = _last[3];
+        var y = _last[4];
+        var z = _last[5];
+        var w = _last[6];
+        var cx = _sub[3];
+        var cy = _sub[4];
+        var cz = _sub[5];
+        var cw = _sub[6];
+        // The relative turn from _last to _sub. Its scalar part is hw, flipped to be non-negative
         // so angle is the short way round.
-        var gw = rzz * -o + rw * ic + rxx * -ib - ryy * -ia;
-        var gx = rzz * -ia - rw * -ib + rxx * ic + ryy * -o;
-        var gy = rzz * -ib + rw * -ia - rxx * -o + ryy * ic;
-        var gz = rzz * ic - rw * -o - rxx * -ia - ryy * -ib;
-        if (gz < 0)
+        var hx = cw * -x + cx * w + cy * -z - cz * -y;
+        var hy = cw * -y - cx * -z + cy * w + cz * -x;
+        var hz = cw * -z + cx * -y - cy * -x + cz * w;
+        var hw = cw * w - cx * -x - cy * -y - cz * -z;
+        if (hw < 0)
         {
-            gw = -gw;
-            gx = -gx;
-            gy = -gy;
-            gz = -gz;
+            hx = -hx;
+            hy = -hy;
+            hz = -hz;
+            hw = -hw;
         }
 
-        var angle = 2.0 * Math.Acos(Math.Min(gz, 1.0));
+        var angle = 2.0 * Math.Acos(Math.Min(hw, 1.0));
         // When the pose turns faster than _turnLimit per second, slow is the share of this step's
         // turn the chain follows outright. Example: a limit of pi (180 degrees a second), step
         // 1/60 and a turn of 0.2 rad gives 1 - 0.05236 / 0.2 = 0.738. It is 0 when there is no
@@ -1072,12 +1071,12 @@ public sealed class ChainState
             var fix = slow + (1.0 - slow) * _rootShare[k];
             if (fix > 0 && angle > 1e-12)
             {
-                var ax = gw * fix;
-                var ay = gx * fix;
-                var az = gy * fix;
+                var ax = hx * fix;
+                var ay = hy * fix;
+                var az = hz * fix;
                 // A blend between no turn and the full relative turn by fix, renormalised. fix 1
                 // gives the whole turn, 0 gives none.
-                var aw = 1.0 - fix + gz * fix;
+                var aw = 1.0 - fix + hw * fix;
                 var len = Math.Sqrt(ax * ax + ay * ay + az * az + aw * aw);
                 ax /= len;
                 ay /= len;
@@ -1365,7 +1364,7 @@ public sealed class ChainState
             }
 
             // Inside with a negative depth widens the test by the band. A capsule already close to
-            // the chain is then watched with the tighter grip in Woken.
+            // the chain is then watched with the tighter threshold in Woken.
             _capNear[c / 7] = _collide && Inside(c, -_sleepBand);
         }
     }
@@ -1686,13 +1685,13 @@ public sealed class ChainState
             return false;
         }
 
-        var cw = ry * tz - rz * ty;
-        var cx = rz * tx - rx * tz;
-        var cy = rx * ty - ry * tx;
-        var h = (cw * vx + cx * vy + cy * vz) / (1.0 + cos);
-        var nx = vx * cos + (cx * vz - cy * vy) + cw * h;
-        var ny = vy * cos + (cy * vx - cw * vz) + cx * h;
-        var nz = vz * cos + (cw * vy - cx * vx) + cy * h;
+        var cx = ry * tz - rz * ty;
+        var cy = rz * tx - rx * tz;
+        var cz = rx * ty - ry * tx;
+        var h = (cx * vx + cy * vy + cz * vz) / (1.0 + cos);
+        var nx = vx * cos + (cy * vz - cz * vy) + cx * h;
+        var ny = vy * cos + (cz * vx - cx * vz) + cy * h;
+        var nz = vz * cos + (cx * vy - cy * vx) + cz * h;
         vx = nx;
         vy = ny;
         vz = nz;
@@ -1727,9 +1726,9 @@ public sealed class ChainState
         var cen1 = _t[9];
         var cen2 = _t[10];
         var cen3 = _t[11];
-        var axw = _t[12];
-        var axx = _t[13];
-        var axy = _t[14];
+        var axis1 = _t[12];
+        var axis2 = _t[13];
+        var axis3 = _t[14];
         if (g >= 0)
         {
             // NOTE: the limit's frame follows the parent as it is actually
@@ -1744,18 +1743,18 @@ public sealed class ChainState
                 Rotate(turn[0], turn[1], turn[2], turn[3], _dir[a], _dir[a + 1], _dir[a + 2], _t, 3);
                 if (Arc(_t[3], _t[4], _t[5], fx / fmag, fy / fmag, fz / fmag, ref cen1, ref cen2, ref cen3))
                 {
-                    Arc(_t[3], _t[4], _t[5], fx / fmag, fy / fmag, fz / fmag, ref axw, ref axx, ref axy);
+                    Arc(_t[3], _t[4], _t[5], fx / fmag, fy / fmag, fz / fmag, ref axis1, ref axis2, ref axis3);
                 }
             }
         }
 
         // The third frame direction, axis cross centre.
-        var sign1 = axx * cen3 - axy * cen2;
-        var sign2 = axy * cen1 - axw * cen3;
-        var sign3 = axw * cen2 - axx * cen1;
-        var dot = ux * axw + uy * axx + uz * axy;
+        var side1 = axis2 * cen3 - axis3 * cen2;
+        var side2 = axis3 * cen1 - axis1 * cen3;
+        var side3 = axis1 * cen2 - axis2 * cen1;
+        var dot = ux * axis1 + uy * axis2 + uz * axis3;
         var along1 = ux * cen1 + uy * cen2 + uz * cen3;
-        var along2 = ux * sign1 + uy * sign2 + uz * sign3;
+        var along2 = ux * side1 + uy * side2 + uz * side3;
         var cos = _cosLimit[i];
         var sin = _sinLimit[i];
         switch ((ChainLimitKind)_limitKind[i])
@@ -1821,9 +1820,9 @@ public sealed class ChainState
                 break;
         }
 
-        Pull(a, o, len, ux, uy, uz, axw * dot + cen1 * along1 + sign1 * along2,
-            axx * dot + cen2 * along1 + sign2 * along2,
-            axy * dot + cen3 * along1 + sign3 * along2);
+        Pull(a, o, len, ux, uy, uz, axis1 * dot + cen1 * along1 + side1 * along2,
+            axis2 * dot + cen2 * along1 + side2 * along2,
+            axis3 * dot + cen3 * along1 + side3 * along2);
     }
 
     /// <summary>
@@ -1912,16 +1911,16 @@ public sealed class ChainState
         var dy = _p[b + 1] - _p[a + 1];
         var dz = _p[b + 2] - _p[a + 2];
         var mag = Math.Sqrt(dx * dx + dy * dy + dz * dz);
-        var mask = wa + wb;
+        var total = wa + wb;
         // Two weightless ends, or ends at the same point, are left.
-        if (mag < 1e-9 || mask <= 0)
+        if (mag < 1e-9 || total <= 0)
         {
             return;
         }
 
         // Example: rest 1, stretched to 1.2, both weights 1 gives corr = 0.2 / 2.4 = 0.0833. Each
         // end moves 0.1, back to a length of 1. With wa 0 only b moves, by the whole 0.2.
-        var corr = (mag - rest) / (mag * mask);
+        var corr = (mag - rest) / (mag * total);
         if (stiffness != 1.0)
         {
             corr *= stiffness;
@@ -2104,9 +2103,9 @@ public sealed class ChainState
                 continue;
             }
 
-            var index = Math.Sqrt(reach);
+            var distance = Math.Sqrt(reach);
             // Scales the offset from the axis so the node ends gap from it.
-            var clear = (gap - index) / index;
+            var clear = (gap - distance) / distance;
             _touch[i] = true;
             Move(p, ex * clear, ey * clear, ez * clear, CalmCollide);
         }
@@ -2181,11 +2180,11 @@ public sealed class ChainState
         }
 
         // Renormalised so rounding leaves a unit turn.
-        var inv = Math.Sqrt(qx * qx + qy * qy + qz * qz + qw * qw);
-        pose[3] = qx / inv;
-        pose[4] = qy / inv;
-        pose[5] = qz / inv;
-        pose[6] = qw / inv;
+        var len = Math.Sqrt(qx * qx + qy * qy + qz * qz + qw * qw);
+        pose[3] = qx / len;
+        pose[4] = qy / len;
+        pose[5] = qz / len;
+        pose[6] = qw / len;
     }
 
     /// <summary>
