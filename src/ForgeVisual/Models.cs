@@ -269,7 +269,7 @@ namespace ForgeVisual
             var player = JointPlayer.Bind(
                 body,
                 _ => IkPause.None,
-                "enemy " + ((Enemies.EnemyAgent)enemy).GlobalID,
+                "enemy " + enemy.GlobalID,
                 out refusal);
             if (player != null)
                 player.Reports = true;

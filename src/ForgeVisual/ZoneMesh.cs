@@ -159,7 +159,7 @@ internal sealed class ZoneMesh : IDisposable
         {
             Vector3 p = _unit[i];
             // A disc is always flat, whatever sizeY is.
-            _vertices[i] = new Vector3(p.x * x, _disc ? 0f : (float)(p.y * y + _spine[i] * reach), p.z * z);
+            _vertices[i] = new Vector3(p.x * x, _disc ? 0f : p.y * y + _spine[i] * reach, p.z * z);
         }
         // The mesh keeps its own copy of the vertices, so the rewritten array has to be assigned
         // again.
