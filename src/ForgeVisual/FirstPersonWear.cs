@@ -107,10 +107,8 @@ public sealed class FirstPersonWear
 					return new FingerSkin.Hand(bones, gap, span);
 				}
 
-				var left = Hand(0, Body, f);
-				var right = Hand(15, Body, f);
-				fitLeft = left;
-				fitRight = right;
+				fitLeft = Hand(0, Body, f);
+				fitRight = Hand(15, Body, f);
 			}
 		}
 

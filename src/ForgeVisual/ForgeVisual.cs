@@ -251,8 +251,7 @@ public sealed class EnemyOutlineTracker
                 continue;
             // When the list is full, the farthest entry is overwritten and the new one shifts into
             // place. The strict comparison keeps equal distances in slot order.
-            int at = count < max ? count++ : count - 1;
-            int k = at;
+            int k = count < max ? count++ : count - 1;
             while (k > 0 && _newDist[k - 1] > dist)
             {
                 _newDist[k] = _newDist[k - 1];

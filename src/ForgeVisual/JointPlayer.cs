@@ -359,10 +359,9 @@ public sealed class JointPlayer
         if (anchor.Kind == ForgeCore.AnchorKind.World)
             return;
         track.Reported = true;
-        var start = new ShownPose(ShownPoseKind.Start, anchor, slot,
+        ForgeCore.Recording.Pose(new ShownPose(ShownPoseKind.Start, anchor, slot,
             RecordingNames.Of(track.Clip.Name), Time.time - track.Start, track.Loop, track.Weight,
-            track.FadeIn, track.FadeOut, track.Mask);
-        ForgeCore.Recording.Pose(in start);
+            track.FadeIn, track.FadeOut, track.Mask));
     }
 
     void ReportStop(int slot, float fade)
@@ -370,9 +369,8 @@ public sealed class JointPlayer
         var track = _tracks[slot];
         if (!track.Reported || !ForgeCore.Recording.Watched)
             return;
-        var stop = new ShownPose(ShownPoseKind.Stop,
-            ForgeCore.Recording.Anchor(_root), slot, 0, 0f, false, 0f, 0f, fade, null);
-        ForgeCore.Recording.Pose(in stop);
+        ForgeCore.Recording.Pose(new ShownPose(ShownPoseKind.Stop,
+            ForgeCore.Recording.Anchor(_root), slot, 0, 0f, false, 0f, 0f, fade, null));
         // A full stop ends the notion of this slot; a fading one keeps the
         // flag so a later stop is still reported.
         if (fade <= 0f)

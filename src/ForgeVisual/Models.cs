@@ -504,8 +504,7 @@ namespace ForgeVisual
 
             if (count > 0 && Recording.Watched)
             {
-                var shown = new ShownModel(ShownModelKind.Hidden, 0, null, root, hidden);
-                Recording.Model(in shown);
+                Recording.Model(new ShownModel(ShownModelKind.Hidden, 0, null, root, hidden));
             }
             return count;
         }
@@ -547,8 +546,7 @@ namespace ForgeVisual
             // empty.
             if (hidden.Count > 0 && Recording.Watched)
             {
-                var shown = new ShownModel(ShownModelKind.Shown, 0, null, null, hidden);
-                Recording.Model(in shown);
+                Recording.Model(new ShownModel(ShownModelKind.Shown, 0, null, null, hidden));
             }
             // Destroyed renderers are skipped. Clearing the list makes a second call do nothing.
             for (int i = 0; i < hidden.Count; i++)
@@ -743,9 +741,8 @@ namespace ForgeVisual
             if (instance != null && Recording.Watched
                 && !Models.OnGameItem(parent))
             {
-                var shown = new ShownModel(
-                    ShownModelKind.Spawned, Seen, instance, parent, null);
-                Recording.Model(in shown);
+                Recording.Model(new ShownModel(
+                    ShownModelKind.Spawned, Seen, instance, parent, null));
             }
             return instance;
         }

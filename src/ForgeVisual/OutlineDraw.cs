@@ -483,13 +483,11 @@ internal static partial class OutlineDraw
                 Plugin.Logger.ErrorOnce("visual-renderer-bounds-call-missing-so-outline",
                     "The renderer bounds call is missing, so an outline follows the enemy's agent instead of its drawn body during wake-up and climb-out animations.");
 
-            Material material = new(Shaders.Outline
+            _material = new(Shaders.Outline
                 ?? throw new InvalidOperationException("the outline shader is not loaded"))
             {
                 hideFlags = HideFlags.HideAndDontSave,
             };
-
-            _material = material;
             _buffer = new CommandBuffer { name = "ForgeVisual outline" };
             // Combined with any existing onPreRender callback rather than replacing it, so other
             // subscribers keep theirs.

@@ -37,8 +37,7 @@ namespace ForgeVisual
             if (shed <= 0f) return 1f;
             // With shed 0.5, a cut of 0.575 gives 0.5.
             float t = (cut - shed) / FadeBand;
-            float gone = t <= 0f ? 0f : t >= 1f ? 1f : t;
-            return gone;
+            return t <= 0f ? 0f : t >= 1f ? 1f : t;
         }
     }
 }

@@ -952,10 +952,9 @@ public sealed class DecalRing
         // 0.8 is 2 seconds.
         if (ForgeCore.Recording.Watched)
         {
-            ForgeCore.ShownEffect shown = new(ForgeCore.ShownKind.Decal, s.Sheet.Seen, 0,
+            ForgeCore.Recording.Effect(new ForgeCore.ShownEffect(ForgeCore.ShownKind.Decal, s.Sheet.Seen, 0,
                 s.Position, s.Normal, s.Size0, s.Colour0, true,
-                s.Life, s.Life * (1f - s.Hold), null);
-            ForgeCore.Recording.Effect(in shown);
+                s.Life, s.Life * (1f - s.Hold), null));
         }
 
         int slot = _slots.Take();

@@ -30,8 +30,7 @@ public static class Toon
             return null;
         }
 
-        var material = new Material(shader) { name = name };
-        return material;
+        return new Material(shader) { name = name };
     }
 
     /// <summary>The toon copy, read off the game's own material.</summary>

@@ -110,9 +110,8 @@ public sealed class Trail
 
         if (Recording.Watched)
         {
-            var show = new ShownEffect(ShownKind.Trail, 0, _key, position, default, progress, Color.white,
-                true, 0f, 0f, _style);
-            Recording.Effect(show);
+            Recording.Effect(new ShownEffect(ShownKind.Trail, 0, _key, position, default, progress, Color.white,
+                true, 0f, 0f, _style));
         }
 
         var now = Scene.Now;
@@ -269,9 +268,8 @@ public sealed class Trail
     {
         if (Recording.Watched)
         {
-            var show = new ShownEffect(ShownKind.TrailStop, 0, _key, default, default, float.NaN, Color.white,
-                true, 0f, 0f, null);
-            Recording.Effect(show);
+            Recording.Effect(new ShownEffect(ShownKind.TrailStop, 0, _key, default, default, float.NaN, Color.white,
+                true, 0f, 0f, null));
         }
 
         Live = false;

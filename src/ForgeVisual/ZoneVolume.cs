@@ -75,12 +75,11 @@ public sealed class ZoneVolume : IDisposable
             if (look is { } appearance)
             {
                 // A material of its own per zone, so each zone keeps its own tint.
-                var material = new Material(LoadShader())
+                _material = new Material(LoadShader())
                 {
                     name = "ForgeVisual zone appearance",
                     color = new Color(appearance.Red, appearance.Green, appearance.Blue, 1f),
                 };
-                _material = material;
                 // Opacity is clamped to 0..1 and glow to 0..GlowCeiling, so values outside those
                 // ranges are pinned rather than rejected.
                 var opacity = Math.Clamp(appearance.Opacity, 0f, 1f);
