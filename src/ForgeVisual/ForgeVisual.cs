@@ -243,7 +243,7 @@ public sealed class EnemyOutlineTracker
                 continue;
             // An enemy within three units always qualifies; one further out that is
             // already behind the view does not, or turning would chase it.
-            if (dist > near && dx * fx + dy * fy + dz * fz < -0.1f * MathF.Sqrt(dist))
+            if (dist > near && dx * fx + dy * fy + dz * fz < OutlineRules.ViewCosine * MathF.Sqrt(dist))
                 continue;
             // _newDist stays sorted nearest first. When the list is full, a candidate no nearer
             // than the farthest kept one is skipped, so a tie keeps the lower slot.

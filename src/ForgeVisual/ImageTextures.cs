@@ -40,7 +40,7 @@ public sealed class ImageTextures : IDisposable
         {
             var dds = Packed(png, width, height, linear, normalMap, out decoderFailure);
             texture = dds == null ? null
-                : Images.UploadRaw(png, 148, width, height, Format(dds), true, !dds.Srgb, out decoderFailure);
+                : Images.UploadRaw(png, Dds.HeaderSize, width, height, Format(dds), true, !dds.Srgb, out decoderFailure);
         }
         else
         {
@@ -77,7 +77,7 @@ public sealed class ImageTextures : IDisposable
             // The DDS header is read here, at once, so a bad or wrongly sized file fails the slot
             // without queueing anything.
             if (dds == null) { Adopt(slot, null, packFailure, width, height, out _, out _); return true; }
-            _queued[slot] = Images.QueueRaw(png, 148, width, height, Format(dds), true, !dds.Srgb,
+            _queued[slot] = Images.QueueRaw(png, Dds.HeaderSize, width, height, Format(dds), true, !dds.Srgb,
                 (texture, failure) =>
                 {
                     _queued.Remove(slot);

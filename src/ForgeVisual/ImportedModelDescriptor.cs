@@ -405,7 +405,7 @@ public sealed class ImportedModelDescriptor
 
     /// <summary>Whether the head starts with the mesh file's four magic bytes, FMSH.</summary>
     public static bool IsMeshFile(byte[] head)
-        => head.Length >= 4 && BitConverter.ToUInt32(head, 0) == 1213418822u;
+        => head.Length >= 4 && BitConverter.ToUInt32(head, 0) == ImportedMesh.Magic;
 
     private sealed class Document
     {

@@ -136,14 +136,14 @@ public static class InstancedMeshBatches
                 if (first != group.OnFirstPersonItem)
                 {
                     group.OnFirstPersonItem = first;
-                    ReportView(group, first && group.Layer == null ? 0xC : layer);
+                    ReportView(group, first && group.Layer == null ? GunMount.FirstPersonLayer : layer);
                 }
             }
             // An item held in first person goes to the first-person layer,
             // unless Register fixed the layer.
-            if (group.OnFirstPersonItem && group.Layer == null) layer = 0xC;
+            if (group.OnFirstPersonItem && group.Layer == null) layer = GunMount.FirstPersonLayer;
             // An anchor already on layer 12 also counts as first person, even without an item.
-            var firstPerson = group.OnFirstPersonItem || layer == 0xC;
+            var firstPerson = group.OnFirstPersonItem || layer == GunMount.FirstPersonLayer;
             // First-person materials are converted once and kept for the group's lifetime.
             var materials = !firstPerson ? group.Materials : group.FirstPerson ??= Array.ConvertAll(group.Materials, LitMaterial.FirstPerson);
 

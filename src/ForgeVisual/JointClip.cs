@@ -86,7 +86,7 @@ public sealed class JointClip
             }
             // The inverse of Evaluate's last step: X negated and 1.04 added, so hips (0.1, 0, 0.2)
             // are stored as (-0.1, 1.04, 0.2).
-            hip[s] = new Vector3(-hips[s].X, hips[s].Y + 1.04f, hips[s].Z);
+            hip[s] = new Vector3(-hips[s].X, hips[s].Y + ClipRig.HipHeight, hips[s].Z);
         }
         return new JointClip(rate, joints, local, hip);
     }
@@ -122,7 +122,7 @@ public sealed class JointClip
         var world = new Quaternion[20];
         var place = new Vector3[20];
         // The floor in the clip's stored height, which carries the 1.04 offset.
-        float floor = 1.04f - ClipRig.LegHeight;
+        float floor = ClipRig.HipHeight - ClipRig.LegHeight;
         float[] lows = new float[Frames];
         float low = float.MaxValue;
         for (int f = 0; f < Frames; f++)
@@ -202,7 +202,7 @@ public sealed class JointClip
 
         var place = Vector3.Lerp(_hip[a], _hip[a + 1], f);
         // Undoes the hip conversion in FromTurns.
-        hip = new Vector3(-place.X, place.Y - 1.04f, place.Z);
+        hip = new Vector3(-place.X, place.Y - ClipRig.HipHeight, place.Z);
     }
 
     /// <summary>Reads a glTF 2.0 binary clip: this library's skeleton of twenty nodes (or fifty:

@@ -140,7 +140,7 @@ internal static partial class OutlineDraw
         _claimed[slot] = new Body
         {
             Pointer = pointer, Root = target, Agent = agent, Transform = target.transform,
-            WakeUntil = now + 6.0f, NextScan = now + 0.25f,
+            WakeUntil = now + OutlineRules.WakeSeconds, NextScan = now + OutlineRules.WakeScanSeconds,
         };
         Collect(ref _claimed[slot]);
         _looks[slot] = new ClaimLook { Color = color, XRay = xRay };
@@ -313,7 +313,7 @@ internal static partial class OutlineDraw
                 continue;
             looked++;
             ref Body body = ref _claimed[slot];
-            body.NextScan = now + 0.25f;
+            body.NextScan = now + OutlineRules.WakeScanSeconds;
             if (Rescan(ref body))
                 _dirty = true;
         }
@@ -526,7 +526,7 @@ internal static partial class OutlineDraw
         buffer.ClearRenderTarget(false, true, Color.clear);
 
         // Without a style the width defaults to 1.6.
-        float pixels = OutlineRules.PixelWidth(style?.Width ?? 1.6f,
+        float pixels = OutlineRules.PixelWidth(style?.Width ?? OutlineRules.DefaultWidth,
             _pictureHeight);
         _lineWidth = pixels;
 
@@ -534,7 +534,7 @@ internal static partial class OutlineDraw
         {
             // Claims put 1e6 and 0.001 in the slots where a style passes its range and fade
             // distance.
-            buffer.SetGlobalVector(ParamsId, new Vector4(pixels, 1e6f, 0.001f, 0));
+            buffer.SetGlobalVector(ParamsId, new Vector4(pixels, OutlineRules.Unlimited, 0.001f, 0));
             for (int slot = 0; slot < Claims.Capacity; slot++)
             {
                 // Only the winning claim for each enemy is drawn.

@@ -723,7 +723,7 @@ public static class SpritePool
         for (int i = 0; i < _ringCount; i++) _rings[i].Tick(now);
 
         // Worked out from this tick's coverage, and applied on the next tick.
-        _shed = Overdraw.Shed(_covTotal, _covShed, 5f);
+        _shed = Overdraw.Shed(_covTotal, _covShed, Overdraw.ScreenBudget);
     }
 
     /// <summary>

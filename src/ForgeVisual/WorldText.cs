@@ -184,7 +184,7 @@ public sealed class WorldText
         material.SetFloat(ZTestMode, 4f);
         material.SetFloat(GuiZTestMode, 4f);
         // Queue 3002 also marks a material as already set up when SubMeshesOverBackdrop scans.
-        material.renderQueue = 3002;
+        material.renderQueue = WorldBackdrop.TextQueue;
     }
 
     /// <summary>TMPro adds a sub-mesh per fallback font material; those not yet set up get the same depth settings.</summary>
@@ -208,7 +208,7 @@ public sealed class WorldText
                 break;
             }
             UnityEngine.Material material = sub.sharedMaterial;
-            if (material != null && material.renderQueue != 3002)
+            if (material != null && material.renderQueue != WorldBackdrop.TextQueue)
             {
                 OverBackdrop(material);
             }
