@@ -126,7 +126,7 @@ public sealed class BodyClip
     }
 
     // A full-weight hold, released by Stop.
-    private static readonly float[] Whole = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(1f, 50));
+    private static readonly float[] Whole = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(1f, ClipRig.Count));
 
     // Sample the clip at an arbitrary time and put the body there. The first pose holds the inverse
     // kinematics until Stop.

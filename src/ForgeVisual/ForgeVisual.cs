@@ -671,7 +671,7 @@ public sealed class RigMap
     /// <summary>
     /// One path per joint index, filled by Bone through the index of the name in ClipRig.Names.
     /// </summary>
-    readonly string[] _paths = new string[50];
+    readonly string[] _paths = new string[ClipRig.Count];
     // How far a bone may lean from the rig's rest direction before the map is reported.
     const float StandingLimitDegrees = 60f;
 
@@ -690,7 +690,7 @@ public sealed class RigMap
     public static string Check(bool[] present, System.Numerics.Vector3[] rest, RigShape shape)
     {
         string problems = "";
-        for (int joint = 0; joint < 50; joint++)
+        for (int joint = 0; joint < ClipRig.Count; joint++)
         {
             // Only the first neighbour present alongside this joint is measured; the break ends
             // the search after that one test.

@@ -27,7 +27,7 @@ internal sealed class IkPause
     /// Joint rows here are indexed by GripJoint and hold 50 entries, so every covered array passed
     /// in needs at least 50.
     /// </summary>
-    private readonly bool[] _holdJoints = new bool[50];
+    private readonly bool[] _holdJoints = new bool[ClipRig.Count];
 
     private IkPause(Behaviour[] solvers, bool[][] moves, PlayerSyncIK sync)
     {
@@ -45,14 +45,14 @@ internal sealed class IkPause
         var moves = new bool[solvers.Length][];
         for (var s = 0; s < solvers.Length; s++)
         {
-            var m = moves[s] = new bool[50];
+            var m = moves[s] = new bool[ClipRig.Count];
             if (bones == null) { Array.Fill(m, true); continue; }
             var limb = solvers[s].TryCast<LimbIK>();
             if (limb != null && limb.solver != null)
             {
                 var lb = limb.solver;
                 foreach (var bone in new[] { lb.bone1, lb.bone2, lb.bone3 })
-                    for (var i = 0; i < 50; i++)
+                    for (var i = 0; i < ClipRig.Count; i++)
                         if (bone?.transform != null && bones[i] != null && bone.transform.Pointer == bones[i].Pointer)
                             m[i] = true;
                 // A limb solver that moves the arm also carries the clavicle above it.

@@ -25,7 +25,7 @@ public sealed class JointClip
     /// Scratch for Evaluate's chain of world turns, shared by every Evaluate call on this clip, so
     /// one clip is evaluated by one caller at a time.
     /// </summary>
-    private readonly Quaternion[] _world = new Quaternion[50];
+    private readonly Quaternion[] _world = new Quaternion[ClipRig.Count];
 
     private JointClip(float rate, int joints, Quaternion[] local, Vector3[] hip)
     {
@@ -119,8 +119,8 @@ public sealed class JointClip
     {
         // Only the first twenty joints, the body, are walked, so hand joints never decide where
         // the floor is.
-        var world = new Quaternion[20];
-        var place = new Vector3[20];
+        var world = new Quaternion[ClipRig.BodyCount];
+        var place = new Vector3[ClipRig.BodyCount];
         // The floor in the clip's stored height, which carries the 1.04 offset.
         float floor = ClipRig.HipHeight - ClipRig.LegHeight;
         float[] lows = new float[Frames];
@@ -128,7 +128,7 @@ public sealed class JointClip
         for (int f = 0; f < Frames; f++)
         {
             lows[f] = float.MaxValue;
-            for (int j = 0; j < 20; j++)
+            for (int j = 0; j < ClipRig.BodyCount; j++)
             {
                 int p = ClipRig.Parent[j];
                 Quaternion turn = _local[f * Joints + j];
@@ -172,7 +172,7 @@ public sealed class JointClip
     {
         // Fifty slots are required even for a twenty-joint clip. Only the first Joints entries are
         // written; the rest keep what they held.
-        if (turns.Length < 50)
+        if (turns.Length < ClipRig.Count)
             throw new ArgumentException("turns holds fewer than 50 joints", nameof(turns));
 
         if (loop && Duration > 0f)
@@ -307,7 +307,7 @@ public sealed class JointClip
         // Twenty body nodes, or fifty: the body plus its two hands.
         var nodes = Items(Field(root, "nodes"), "nodes");
         int n = nodes.GetArrayLength();
-        if (n != 20 && n != 50)
+        if (n != ClipRig.BodyCount && n != ClipRig.Count)
             throw Fault($"the file holds {n} nodes, not the 20 body joints or all 50 joints");
 
         // Every node is the rig's own: its name, its parent and its rest.

@@ -88,7 +88,7 @@ public sealed class JointMask
     public void Resolve(float[] into, Func<int, string, bool, bool> underPath)
     {
         // Fixed at 50 because the indices Joints hands out run from 0 to 49.
-        if (into.Length != 50)
+        if (into.Length != ClipRig.Count)
         {
             throw new ArgumentException("One weight per clip joint.", nameof(into));
         }
@@ -113,7 +113,7 @@ public sealed class JointMask
 
             // A path member asks the callback about every clip joint, because only the caller
             // knows the rig's bone names.
-            for (int j = 0; j < 50; j++)
+            for (int j = 0; j < ClipRig.Count; j++)
             {
                 if (underPath(j, path!, subtree))
                 {

@@ -108,7 +108,7 @@ public sealed class JointPlayer
             // The first 20 joints take their fallback name from the humanoid bone, and the rest
             // from the clip joint name with its first letter upper-cased. Humanoid is indexed for
             // every joint, so it must hold at least JointCount entries.
-            var name = i < 20
+            var name = i < ClipRig.BodyCount
                 ? Humanoid[i].ToString()
                 : char.ToUpperInvariant(ClipRig.Names[i][0]) + ClipRig.Names[i].Substring(1);
             bone[i] = animator.GetBoneTransform(Humanoid[i]) ?? Models.Find(root, name);
@@ -453,7 +453,7 @@ public sealed class JointPlayer
         // clip.length. A zero-length clip still yields 2 frames.
         var frames = Math.Max(2, Mathf.CeilToInt(clip.length / rate) + 1);
         // Only the first 20 joints, the body joints without the fingers, are captured.
-        var joints = 20;
+        var joints = ClipRig.BodyCount;
         var heldRotation = new Quaternion[ClipRig.Count];
         var heldPosition = new Vector3[ClipRig.Count];
         for (var j = 0; j < ClipRig.Count; j++)

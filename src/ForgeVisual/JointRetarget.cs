@@ -15,12 +15,12 @@ internal static class JointRetarget
     internal static Quaternion[] Aligned(bool[] present, Vector3[] restPosition, Quaternion[] restRotation)
     {
         // Returned: each joint's alignment composed with its rest rotation.
-        var swing = new Quaternion[50];
+        var swing = new Quaternion[ClipRig.Count];
         // Alignment alone. Leaves and bare hands read their parent's entry, so a parent must come
         // before its child in index order.
-        var into = new Quaternion[50];
+        var into = new Quaternion[ClipRig.Count];
 
-        for (int i = 0; i < 50; i++)
+        for (int i = 0; i < ClipRig.Count; i++)
         {
             // An absent joint stays at identity in both arrays.
             into[i] = Quaternion.Identity;

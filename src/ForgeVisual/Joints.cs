@@ -105,7 +105,7 @@ public readonly struct JointTrack
     public bool WeighJoints(System.ReadOnlySpan<float> weights)
     {
         // Exactly 50 weights, one per canonical joint; 49 or 51 throw.
-        if (weights.Length != 50) throw new ArgumentException(
+        if (weights.Length != ClipRig.Count) throw new ArgumentException(
             "A joint weight is required for each canonical joint.", nameof(weights));
         // Each weight is checked before any is applied. NaN throws, as in JointPlayback.
         foreach (var weight in weights) if (!(weight >= 0f && weight <= 1f)) throw new ArgumentOutOfRangeException(

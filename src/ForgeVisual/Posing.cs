@@ -93,14 +93,14 @@ namespace ForgeVisual
         /// positions share indices.
         /// </summary>
         public static PoseLink[] Links(IReadOnlyList<string> bones, IReadOnlyList<Vector3> rest) {
-            if (bones.Count != 50)
+            if (bones.Count != ClipRig.Count)
                 throw new ArgumentException("one bone per ClipRig joint, 50 in all", nameof(bones));
-            if (rest != null && rest.Count != 50)
+            if (rest != null && rest.Count != ClipRig.Count)
                 throw new ArgumentException("one rest position per ClipRig joint, 50 in all", nameof(rest));
             if (bones[0] == null)
                 throw new ArgumentException("the joint hip has no bone: the model's root follows the body's hips, so one bone must stand for them", nameof(bones));
 
-            var has = new bool[50];
+            var has = new bool[ClipRig.Count];
 
             // An absent joint still gets a name that is non-empty and unique, as Validate needs.
             // The leading '\0' is how Unposed and ArmWear recognise it.
@@ -120,16 +120,16 @@ namespace ForgeVisual
                 return true;
             }
 
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < ClipRig.BodyCount; i++)
                 has[i] = bones[i] != null;
             // A finger joint counts only if its parent does, so a finger cut off at one joint
             // drops every joint past it. This reads has[parent] as already set, so each parent
             // must come before its child.
-            for (int i = 20; i < 50; i++)
+            for (int i = ClipRig.BodyCount; i < ClipRig.Count; i++)
                 has[i] = bones[i] != null && has[ClipRig.Parent[i]];
 
-            var links = new PoseLink[50];
-            for (int i = 0; i < 20; i++) {
+            var links = new PoseLink[ClipRig.Count];
+            for (int i = 0; i < ClipRig.BodyCount; i++) {
                 // Absent body joints become optional so that Skipped can drop them.
                 bool optional = Optional[i] || !has[i];
                 int toward = -1;
@@ -152,7 +152,7 @@ namespace ForgeVisual
                 links[i] = new PoseLink(Name(i), Body[i], toward, from, towardBody: towardBody, optional: optional);
             }
 
-            for (int i = 20; i < 50; i++) {
+            for (int i = ClipRig.BodyCount; i < ClipRig.Count; i++) {
                 int from = -1;
                 int parent = ClipRig.Parent[i];
                 // Climb the parents until one can be pointed away from. The climb stops after a
@@ -160,12 +160,12 @@ namespace ForgeVisual
                 while (from < 0) {
                     if (Points(i, parent))
                         from = parent;
-                    if (parent < 20)
+                    if (parent < ClipRig.BodyCount)
                         break;
                     parent = ClipRig.Parent[parent];
                 }
                 // Joints 20..49 map onto the finger body bones in the same order.
-                links[i] = new PoseLink(Name(i), BodyBone.LeftThumbProximal + (i - 20), from: from, optional: true);
+                links[i] = new PoseLink(Name(i), BodyBone.LeftThumbProximal + (i - ClipRig.BodyCount), from: from, optional: true);
             }
             return links;
         }
@@ -173,12 +173,12 @@ namespace ForgeVisual
         /// <summary>The ClipRig joints that have no model bone.</summary>
         public static string[] Unposed(IReadOnlyList<PoseLink> links, bool optional = true) {
             var names = new List<string>();
-            for (int i = 0; i < links.Count && i < 50; i++) {
+            for (int i = 0; i < links.Count && i < ClipRig.Count; i++) {
                 // Only names that Links marked with '\0' are reported.
                 if (links[i].Model[0] == '\0') {
                     // With optional false, the body joints flagged in Optional are not reported;
                     // fingers always are.
-                    if (optional || i >= 20 || !Optional[i])
+                    if (optional || i >= ClipRig.BodyCount || !Optional[i])
                         names.Add(ClipRig.Names[i]);
                 }
             }
@@ -205,7 +205,7 @@ namespace ForgeVisual
             }
             // The first 15 fingers belong to the left hand.
             for (int finger = 0; finger < 30; finger++) {
-                int joint = 20 + finger;
+                int joint = ClipRig.BodyCount + finger;
                 if (links[joint].Model[0] != '\0')
                     wear.Add(new WearBone(links[joint].Model, links[joint].Body, true, finger < 15 ? BodyMeasure.LeftArm : BodyMeasure.RightArm));
             }
