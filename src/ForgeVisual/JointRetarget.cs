@@ -18,12 +18,12 @@ internal static class JointRetarget
         var swing = new Quaternion[ClipRig.Count];
         // Alignment alone. Leaves and bare hands read their parent's entry, so a parent must come
         // before its child in index order.
-        var into = new Quaternion[ClipRig.Count];
+        var align = new Quaternion[ClipRig.Count];
 
         for (int i = 0; i < ClipRig.Count; i++)
         {
             // An absent joint stays at identity in both arrays.
-            into[i] = Quaternion.Identity;
+            align[i] = Quaternion.Identity;
             swing[i] = Quaternion.Identity;
             if (!present[i])
             {
@@ -39,13 +39,13 @@ internal static class JointRetarget
                 {
                     // Turns the rest body's palm frame onto the clip rig's, normalized to shed
                     // rounding drift.
-                    into[i] = Quaternion.Normalize(
+                    align[i] = Quaternion.Normalize(
                         PalmFrame(ClipRig.RestPoint(tip) - ClipRig.RestPoint(i), ClipRig.RestPoint(root) - ClipRig.RestPoint(knuckles))
                         * Quaternion.Inverse(PalmFrame(restPosition[tip] - restPosition[i], restPosition[root] - restPosition[knuckles])));
                 }
                 else
                 {
-                    into[i] = BareHand(i, into[ClipRig.Parent[i]], restPosition, restRotation);
+                    align[i] = BareHand(i, align[ClipRig.Parent[i]], restPosition, restRotation);
                 }
             }
             else if (Toward[i].Length == 0)
@@ -53,7 +53,7 @@ internal static class JointRetarget
                 // A leaf without a parent keeps identity.
                 if (ClipRig.Parent[i] >= 0)
                 {
-                    into[i] = into[ClipRig.Parent[i]];
+                    align[i] = align[ClipRig.Parent[i]];
                 }
             }
             else
@@ -64,14 +64,14 @@ internal static class JointRetarget
                 {
                     if (present[child])
                     {
-                        into[i] = BodyMath.FromTo(restPosition[child] - restPosition[i], ClipRig.RestDirection(i, child));
+                        align[i] = BodyMath.FromTo(restPosition[child] - restPosition[i], ClipRig.RestDirection(i, child));
                         break;
                     }
                 }
             }
 
             // The alignment is applied after the rest rotation.
-            swing[i] = into[i] * restRotation[i];
+            swing[i] = align[i] * restRotation[i];
         }
 
         return swing;

@@ -40,22 +40,22 @@ namespace ForgeVisual
             // Negative or out-of-range bone indices count as zero weight, the same as dropped
             // bones.
             float Kept(int index, float weight) => index >= 0 && index < kept.Length && kept[index] ? weight : 0f;
-            bool[] readable = new bool[weights.Length];
+            bool[] keepVertex = new bool[weights.Length];
             for (int v = 0; v < weights.Length; v++)
             {
                 Weights4 w = weights[v];
                 float a = Kept(w.I0, w.W0), b = Kept(w.I1, w.W1), c = Kept(w.I2, w.W2), d = Kept(w.I3, w.W3);
                 float sum = a + b + c + d;
-                // A vertex left with under half its weight is marked unreadable and keeps its old
+                // A vertex left with under half its weight is not kept and keeps its old
                 // weights.
                 if (sum < 0.5f) continue;
-                readable[v] = true;
+                keepVertex[v] = true;
                 // Renormalised over the kept bones: 0.4, 0.3 and 0.3 with the last bone dropped
                 // give 0.571, 0.429 and 0. The sum is at least 0.5 here, so it is never zero.
                 w.W0 = a / sum; w.W1 = b / sum; w.W2 = c / sum; w.W3 = d / sum;
                 weights[v] = w;
             }
-            return readable;
+            return keepVertex;
         }
 
         internal static int[] KeepTriangles(int[] triangles, bool[] keep)
@@ -103,7 +103,7 @@ namespace ForgeVisual
             for (int t = 0; t < count; t++)
             {
                 int a = triangles[t * 3], b = triangles[t * 3 + 1], c = triangles[t * 3 + 2];
-                keys[t] = Qt(Point(a), Point(b), Point(c));
+                keys[t] = WindingKey(Point(a), Point(b), Point(c));
                 starts[t] = Math.Min(a, Math.Min(b, c));
                 // For each winding key, the triangle with the lowest smallest index claims it, and
                 // a tie keeps the earlier one.
@@ -115,7 +115,7 @@ namespace ForgeVisual
                 var (a, b, c) = keys[t];
                 // A triangle is dropped only when the reverse-wound claimant at the same points
                 // has a strictly lower start and faces away. Same-wound duplicates are all kept.
-                if (!claimed.TryGetValue(Qt(a, c, b), out int back) || starts[back] >= starts[t] || !(Facing(t, back) < 0))
+                if (!claimed.TryGetValue(WindingKey(a, c, b), out int back) || starts[back] >= starts[t] || !(Facing(t, back) < 0))
                 {
                     built.Add(triangles[t * 3]); built.Add(triangles[t * 3 + 1]); built.Add(triangles[t * 3 + 2]);
                 }
@@ -127,7 +127,7 @@ namespace ForgeVisual
         /// The triple is rotated so its smallest value leads while its winding is kept: (5, 2, 7)
         /// becomes (2, 7, 5).
         /// </summary>
-        internal static (int, int, int) Qt(int a, int b, int c)
+        internal static (int, int, int) WindingKey(int a, int b, int c)
             => a > b || a > c ? (b > c ? (c, a, b) : (b, c, a)) : (a, b, c);
     }
 }

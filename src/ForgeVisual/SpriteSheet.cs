@@ -777,7 +777,7 @@ public static class SpritePool
         float past = f < p.Hold ? 0f : (f - p.Hold) / Math.Max(0.0001f, 1f - p.Hold);
         // With FadeIn 0.06 and age 0.03, the sprite is at half its alpha.
         float fadeIn = p.FadeIn > 0f && !p.Attached ? Math.Min(1f, age / p.FadeIn) : 1f;
-        Color k = new(p.C0.r + (p.C1.r - p.C0.r) * f,
+        Color tint = new(p.C0.r + (p.C1.r - p.C0.r) * f,
             p.C0.g + (p.C1.g - p.C0.g) * f,
             p.C0.b + (p.C1.b - p.C0.b) * f,
             (p.C0.a + (p.C1.a - p.C0.a) * past) * fadeIn);
@@ -785,18 +785,18 @@ public static class SpritePool
         Vector3 eye = Scene.Eye;
         // Coverage is counted before the shed fade below, so shedding does not lower the coverage
         // that decided it. Only visible camera-facing sprites count.
-        if (k.a > InvisibleAlpha && p.Face == SpriteFace.Camera)
+        if (tint.a > InvisibleAlpha && p.Face == SpriteFace.Camera)
         {
             float cov = Overdraw.Coverage(size, (p.Pos - eye).magnitude, Scene.TanHalfFov);
             _covTotal += cov;
             if (p.Sheet.Sheddable) _covShed += cov;
         }
         // _shed is the value worked out at the end of the last tick.
-        if (p.Sheet.Sheddable) k.a *= Overdraw.Fade(p.Cut, _shed);
+        if (p.Sheet.Sheddable) tint.a *= Overdraw.Fade(p.Cut, _shed);
 
         // A sprite too faint to see is not drawn but stays live and keeps moving, so it can come
         // back as its alpha rises.
-        if (k.a <= InvisibleAlpha)
+        if (tint.a <= InvisibleAlpha)
         {
             if (p.Drawn) { p.Drawn = false; p.R.enabled = false; }
             return true;
@@ -873,10 +873,10 @@ public static class SpritePool
         }
         // Start sets Tint.a to NaN, so the first drawn step always sets the colour. After that,
         // the property block is set only when the colour changes.
-        if (k.r != p.Tint.r || k.g != p.Tint.g || k.b != p.Tint.b || k.a != p.Tint.a)
+        if (tint.r != p.Tint.r || tint.g != p.Tint.g || tint.b != p.Tint.b || tint.a != p.Tint.a)
         {
-            p.Tint = k;
-            _block!.SetColor(_colorId, k);
+            p.Tint = tint;
+            _block!.SetColor(_colorId, tint);
             p.R.SetPropertyBlock(_block);
         }
         if (!p.Drawn) { p.Drawn = true; p.R.enabled = true; }
