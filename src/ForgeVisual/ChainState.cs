@@ -1124,9 +1124,9 @@ public sealed class ChainState
 
         // Cleared every step. Collisions set it, and Tether leaves touching nodes alone.
         Array.Clear(_touch, 0, _n);
-        for (var b2 = 0; b2 < _boxes; b2++)
+        for (var box = 0; box < _boxes; box++)
         {
-            var at = b2 * 15;
+            var at = box * 15;
             Rotate(_sub[3], _sub[4], _sub[5], _sub[6], _box[at], _box[at + 1], _box[at + 2], _world, at);
             _world[at] += _sub[0];
             _world[at + 1] += _sub[1];

@@ -73,10 +73,10 @@ public sealed partial class PersonHide : IDisposable
         // A bare body with no PlayerSyncModelData above it leaves _model null; Ghost checks for
         // that before use.
         _model = agent != null ? agent.PlayerSyncModel : body != null ? body.GetComponentInParent<PlayerSyncModelData>() : null!;
-        var drawn = _model == null ? null : _model.m_ghostRenderers;
-        if (drawn is null || drawn.Length == 0) return;
-        _ghosts = new Renderer[drawn.Length];
-        for (int i = 0; i < _ghosts.Length; i++) _ghosts[i] = drawn[i];
+        var ghosts = _model == null ? null : _model.m_ghostRenderers;
+        if (ghosts is null || ghosts.Length == 0) return;
+        _ghosts = new Renderer[ghosts.Length];
+        for (int i = 0; i < _ghosts.Length; i++) _ghosts[i] = ghosts[i];
         // The copies take the first ghost renderer's layer so they draw with the game's ghost; -1
         // means there is none, and each copy keeps its source's layer instead.
         if (options.Look) LookGhosts(agent != null ? agent.transform : body!, _ghosts[0] == null ? -1 : _ghosts[0]!.gameObject.layer);
