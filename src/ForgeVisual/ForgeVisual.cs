@@ -243,7 +243,7 @@ public sealed class EnemyOutlineTracker
                 continue;
             // An enemy within three units always qualifies; one further out that is
             // already behind the view does not, or turning would chase it.
-            if (dist > near && dx * fx + dy * fy + dz * fz < -0.1f * MathF.Sqrt(dist))
+            if (dist > near && dx * fx + dy * fy + dz * fz < OutlineRules.ViewCosine * MathF.Sqrt(dist))
                 continue;
             // _newDist stays sorted nearest first. When the list is full, a candidate no nearer
             // than the farthest kept one is skipped, so a tie keeps the lower slot.
@@ -251,8 +251,7 @@ public sealed class EnemyOutlineTracker
                 continue;
             // When the list is full, the farthest entry is overwritten and the new one shifts into
             // place. The strict comparison keeps equal distances in slot order.
-            int at = count < max ? count++ : count - 1;
-            int k = at;
+            int k = count < max ? count++ : count - 1;
             while (k > 0 && _newDist[k - 1] > dist)
             {
                 _newDist[k] = _newDist[k - 1];
@@ -546,17 +545,17 @@ public sealed class ProceduralCatalog
                 || colourList.GetArrayLength() == 0 || colourList.GetArrayLength() > MaxColours)
                 throw new FormatException(where + " has " + (colourList.ValueKind == System.Text.Json.JsonValueKind.Array ? colourList.GetArrayLength() : 0) + " colours; 1 to " + MaxColours + " are allowed");
 
-            var state = new List<ProceduralColour>();
+            var colours = new List<ProceduralColour>();
             foreach (System.Text.Json.JsonElement c in colourList.EnumerateArray())
             {
-                string cname = Text(c, "name", where + " colour " + state.Count);
-                state.Add(new ProceduralColour(
-                    state.Count, cname, Label(c, where + " colour " + cname),
-                    Colour(Text(c, "default", where + " colour " + cname), where + " colour " + cname)));
+                string colourName = Text(c, "name", where + " colour " + colours.Count);
+                colours.Add(new ProceduralColour(
+                    colours.Count, colourName, Label(c, where + " colour " + colourName),
+                    Colour(Text(c, "default", where + " colour " + colourName), where + " colour " + colourName)));
             }
 
             // Index is the program's position in the file, so reordering the file changes indexes.
-            list.Add(new ProceduralProgram(list.Count, name, Label(item, where), ownParams, state.ToArray()));
+            list.Add(new ProceduralProgram(list.Count, name, Label(item, where), ownParams, colours.ToArray()));
         }
 
         return new ProceduralCatalog(list.ToArray(), transform);
@@ -569,34 +568,34 @@ public sealed class ProceduralCatalog
         if (list.ValueKind != System.Text.Json.JsonValueKind.Array || list.GetArrayLength() > max)
             throw new FormatException(where + " has " + (list.ValueKind == System.Text.Json.JsonValueKind.Array ? list.GetArrayLength() : 0) + " numbers; at most " + max + " are allowed");
 
-        var state = new List<ProceduralParam>();
+        var parameters = new List<ProceduralParam>();
         var names = new HashSet<string>(StringComparer.Ordinal);
         foreach (System.Text.Json.JsonElement item in list.EnumerateArray())
         {
-            string name = Text(item, "name", where + " number " + state.Count);
+            string name = Text(item, "name", where + " number " + parameters.Count);
             string pwhere = where + " number " + name;
             if (!Identifier(name) || !names.Add(name))
                 throw new FormatException(pwhere + " is not a unique name of letters and digits");
 
             float min = Number(item, "min", pwhere);
-            float max2 = Number(item, "max", pwhere);
+            float maxValue = Number(item, "max", pwhere);
             float step = Number(item, "step", pwhere);
             float def = Number(item, "default", pwhere);
             // Written as a negation so a min equal to max is refused as well. A step of 0 is
             // allowed.
-            if (!(min < max2))
+            if (!(min < maxValue))
                 throw new FormatException(pwhere + ": min is not below max");
-            if (step < 0 || step > max2 - min)
+            if (step < 0 || step > maxValue - min)
                 throw new FormatException(pwhere + ": the step is outside 0 to the range");
-            if (def < min || def > max2)
+            if (def < min || def > maxValue)
                 throw new FormatException(pwhere + ": the default is outside the range");
 
-            state.Add(new ProceduralParam(
-                state.Count, name, Label(item, pwhere), Text(item, "unit", pwhere),
-                min, max2, step, def));
+            parameters.Add(new ProceduralParam(
+                parameters.Count, name, Label(item, pwhere), Text(item, "unit", pwhere),
+                min, maxValue, step, def));
         }
 
-        return state.ToArray();
+        return parameters.ToArray();
     }
 
     static bool Identifier(string name)
@@ -672,7 +671,7 @@ public sealed class RigMap
     /// <summary>
     /// One path per joint index, filled by Bone through the index of the name in ClipRig.Names.
     /// </summary>
-    readonly string[] _paths = new string[50];
+    readonly string[] _paths = new string[ClipRig.Count];
     // How far a bone may lean from the rig's rest direction before the map is reported.
     const float StandingLimitDegrees = 60f;
 
@@ -691,7 +690,7 @@ public sealed class RigMap
     public static string Check(bool[] present, System.Numerics.Vector3[] rest, RigShape shape)
     {
         string problems = "";
-        for (int joint = 0; joint < 50; joint++)
+        for (int joint = 0; joint < ClipRig.Count; joint++)
         {
             // Only the first neighbour present alongside this joint is measured; the break ends
             // the search after that one test.

@@ -15,15 +15,15 @@ internal static class JointRetarget
     internal static Quaternion[] Aligned(bool[] present, Vector3[] restPosition, Quaternion[] restRotation)
     {
         // Returned: each joint's alignment composed with its rest rotation.
-        var swing = new Quaternion[50];
+        var swing = new Quaternion[ClipRig.Count];
         // Alignment alone. Leaves and bare hands read their parent's entry, so a parent must come
         // before its child in index order.
-        var into = new Quaternion[50];
+        var align = new Quaternion[ClipRig.Count];
 
-        for (int i = 0; i < 50; i++)
+        for (int i = 0; i < ClipRig.Count; i++)
         {
             // An absent joint stays at identity in both arrays.
-            into[i] = Quaternion.Identity;
+            align[i] = Quaternion.Identity;
             swing[i] = Quaternion.Identity;
             if (!present[i])
             {
@@ -39,13 +39,13 @@ internal static class JointRetarget
                 {
                     // Turns the rest body's palm frame onto the clip rig's, normalized to shed
                     // rounding drift.
-                    into[i] = Quaternion.Normalize(
+                    align[i] = Quaternion.Normalize(
                         PalmFrame(ClipRig.RestPoint(tip) - ClipRig.RestPoint(i), ClipRig.RestPoint(root) - ClipRig.RestPoint(knuckles))
                         * Quaternion.Inverse(PalmFrame(restPosition[tip] - restPosition[i], restPosition[root] - restPosition[knuckles])));
                 }
                 else
                 {
-                    into[i] = BareHand(i, into[ClipRig.Parent[i]], restPosition, restRotation);
+                    align[i] = BareHand(i, align[ClipRig.Parent[i]], restPosition, restRotation);
                 }
             }
             else if (Toward[i].Length == 0)
@@ -53,7 +53,7 @@ internal static class JointRetarget
                 // A leaf without a parent keeps identity.
                 if (ClipRig.Parent[i] >= 0)
                 {
-                    into[i] = into[ClipRig.Parent[i]];
+                    align[i] = align[ClipRig.Parent[i]];
                 }
             }
             else
@@ -64,14 +64,14 @@ internal static class JointRetarget
                 {
                     if (present[child])
                     {
-                        into[i] = BodyMath.FromTo(restPosition[child] - restPosition[i], ClipRig.RestDirection(i, child));
+                        align[i] = BodyMath.FromTo(restPosition[child] - restPosition[i], ClipRig.RestDirection(i, child));
                         break;
                     }
                 }
             }
 
             // The alignment is applied after the rest rotation.
-            swing[i] = into[i] * restRotation[i];
+            swing[i] = align[i] * restRotation[i];
         }
 
         return swing;
@@ -105,10 +105,10 @@ internal static class JointRetarget
     {
         int first = hand == 13 ? 20 : 35;
         int root = first + 3;
-        int knuckles1 = first + 6;
-        int tip = first + 12;
+        int tip = first + 6;
+        int knuckles = first + 12;
 
-        return present[root] && present[knuckles1] && present[tip] ? (knuckles1, root, tip) : (-1, -1, -1);
+        return present[root] && present[tip] && present[knuckles] ? (tip, root, knuckles) : (-1, -1, -1);
     }
 
     /// <summary>The rotation of a right-handed frame whose y is the aim, x the knuckle line made square to it, and z their cross product.</summary>

@@ -96,8 +96,8 @@ namespace ForgeVisual
         /// Looks at the nearest ItemEquippable ancestor only, including inactive ones.
         /// </summary>
         public static bool OnFirstPersonItem(Transform t) =>
-            t != null && t.GetComponentsInParent<ItemEquippable>(true) is var none
-            && none.Length > 0 && none[0].IsFirstPerson;
+            t != null && t.GetComponentsInParent<ItemEquippable>(true) is var items
+            && items.Length > 0 && items[0].IsFirstPerson;
 
         public static bool OnGameItem(Transform t) =>
             t != null && t.GetComponentsInParent<Item>(true).Length > 0;
@@ -269,7 +269,7 @@ namespace ForgeVisual
             var player = JointPlayer.Bind(
                 body,
                 _ => IkPause.None,
-                "enemy " + ((Enemies.EnemyAgent)enemy).GlobalID,
+                "enemy " + enemy.GlobalID,
                 out refusal);
             if (player != null)
                 player.Reports = true;
@@ -504,8 +504,7 @@ namespace ForgeVisual
 
             if (count > 0 && Recording.Watched)
             {
-                var shown = new ShownModel(ShownModelKind.Hidden, 0, null, root, hidden);
-                Recording.Model(in shown);
+                Recording.Model(new ShownModel(ShownModelKind.Hidden, 0, null, root, hidden));
             }
             return count;
         }
@@ -547,8 +546,7 @@ namespace ForgeVisual
             // empty.
             if (hidden.Count > 0 && Recording.Watched)
             {
-                var shown = new ShownModel(ShownModelKind.Shown, 0, null, null, hidden);
-                Recording.Model(in shown);
+                Recording.Model(new ShownModel(ShownModelKind.Shown, 0, null, null, hidden));
             }
             // Destroyed renderers are skipped. Clearing the list makes a second call do nothing.
             for (int i = 0; i < hidden.Count; i++)
@@ -595,7 +593,7 @@ namespace ForgeVisual
 
             // This is the model's bounds center expressed in the native item's local space, after
             // the new scale is applied.
-            Vector3 bottom = native.InverseTransformPoint(
+            Vector3 center = native.InverseTransformPoint(
                 seen.TransformPoint(seenBounds.center));
             // Model length in native-local units. With 0.4, inverse.z 0.5 and factor 2.5 it is
             // 0.5, which matches a native local length of 0.5.
@@ -603,9 +601,9 @@ namespace ForgeVisual
             // Centers x and y on the native bounds and moves the model's near z end onto the
             // native min z, so both start at the same end.
             Vector3 offset = new Vector3(
-                nativeBounds.center.x - bottom.x,
-                nativeBounds.center.y - bottom.y,
-                nativeBounds.min.z - (bottom.z - scaledLength * 0.5f));
+                nativeBounds.center.x - center.x,
+                nativeBounds.center.y - center.y,
+                nativeBounds.min.z - (center.z - scaledLength * 0.5f));
             seen.localPosition += offset;
             return factor;
         }
@@ -743,9 +741,8 @@ namespace ForgeVisual
             if (instance != null && Recording.Watched
                 && !Models.OnGameItem(parent))
             {
-                var shown = new ShownModel(
-                    ShownModelKind.Spawned, Seen, instance, parent, null);
-                Recording.Model(in shown);
+                Recording.Model(new ShownModel(
+                    ShownModelKind.Spawned, Seen, instance, parent, null));
             }
             return instance;
         }

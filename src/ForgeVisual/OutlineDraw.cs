@@ -140,7 +140,7 @@ internal static partial class OutlineDraw
         _claimed[slot] = new Body
         {
             Pointer = pointer, Root = target, Agent = agent, Transform = target.transform,
-            WakeUntil = now + 6.0f, NextScan = now + 0.25f,
+            WakeUntil = now + OutlineRules.WakeSeconds, NextScan = now + OutlineRules.WakeScanSeconds,
         };
         Collect(ref _claimed[slot]);
         _looks[slot] = new ClaimLook { Color = color, XRay = xRay };
@@ -313,7 +313,7 @@ internal static partial class OutlineDraw
                 continue;
             looked++;
             ref Body body = ref _claimed[slot];
-            body.NextScan = now + 0.25f;
+            body.NextScan = now + OutlineRules.WakeScanSeconds;
             if (Rescan(ref body))
                 _dirty = true;
         }
@@ -483,13 +483,11 @@ internal static partial class OutlineDraw
                 Plugin.Logger.ErrorOnce("visual-renderer-bounds-call-missing-so-outline",
                     "The renderer bounds call is missing, so an outline follows the enemy's agent instead of its drawn body during wake-up and climb-out animations.");
 
-            Material material = new(Shaders.Outline
+            _material = new(Shaders.Outline
                 ?? throw new InvalidOperationException("the outline shader is not loaded"))
             {
                 hideFlags = HideFlags.HideAndDontSave,
             };
-
-            _material = material;
             _buffer = new CommandBuffer { name = "ForgeVisual outline" };
             // Combined with any existing onPreRender callback rather than replacing it, so other
             // subscribers keep theirs.
@@ -528,7 +526,7 @@ internal static partial class OutlineDraw
         buffer.ClearRenderTarget(false, true, Color.clear);
 
         // Without a style the width defaults to 1.6.
-        float pixels = OutlineRules.PixelWidth(style?.Width ?? 1.6f,
+        float pixels = OutlineRules.PixelWidth(style?.Width ?? OutlineRules.DefaultWidth,
             _pictureHeight);
         _lineWidth = pixels;
 
@@ -536,7 +534,7 @@ internal static partial class OutlineDraw
         {
             // Claims put 1e6 and 0.001 in the slots where a style passes its range and fade
             // distance.
-            buffer.SetGlobalVector(ParamsId, new Vector4(pixels, 1e6f, 0.001f, 0));
+            buffer.SetGlobalVector(ParamsId, new Vector4(pixels, OutlineRules.Unlimited, 0.001f, 0));
             for (int slot = 0; slot < Claims.Capacity; slot++)
             {
                 // Only the winning claim for each enemy is drawn.
@@ -625,11 +623,11 @@ internal static partial class OutlineDraw
                 || !body.Objects[i].activeInHierarchy)
                 continue;
 
-            int mine = body.Cut[i] ? body.CutCount : 0;
-            if (mine != cutSetting)
+            int cuts = body.Cut[i] ? body.CutCount : 0;
+            if (cuts != cutSetting)
             {
-                cutSetting = mine;
-                buffer.SetGlobalFloat(CutCountId, mine);
+                cutSetting = cuts;
+                buffer.SetGlobalFloat(CutCountId, cuts);
             }
             for (int sub = 0; sub < body.Submeshes[i]; sub++)
             {

@@ -110,8 +110,8 @@ internal sealed class ZoneMesh : IDisposable
                 // Rings above 8 reuse the previous latitude, so rings 8 and 9 both lie on the
                 // equator. Ring 8 moves up and ring 9 moves down. The band between them stretches
                 // into the capsule's straight wall.
-                int dome = shape == ZoneShape.Capsule && ring > Latitudes / 2 ? ring - 1 : ring;
-                float theta = dome * MathF.PI / Latitudes;
+                int latitude = shape == ZoneShape.Capsule && ring > Latitudes / 2 ? ring - 1 : ring;
+                float theta = latitude * MathF.PI / Latitudes;
                 for (int i = 0; i < Segments; i++)
                 {
                     float phi = i * MathF.PI * 2f / Segments;
@@ -159,7 +159,7 @@ internal sealed class ZoneMesh : IDisposable
         {
             Vector3 p = _unit[i];
             // A disc is always flat, whatever sizeY is.
-            _vertices[i] = new Vector3(p.x * x, _disc ? 0f : (float)(p.y * y + _spine[i] * reach), p.z * z);
+            _vertices[i] = new Vector3(p.x * x, _disc ? 0f : p.y * y + _spine[i] * reach, p.z * z);
         }
         // The mesh keeps its own copy of the vertices, so the rewritten array has to be assigned
         // again.

@@ -75,12 +75,11 @@ public sealed class ZoneVolume : IDisposable
             if (look is { } appearance)
             {
                 // A material of its own per zone, so each zone keeps its own tint.
-                var material = new Material(LoadShader())
+                _material = new Material(LoadShader())
                 {
                     name = "ForgeVisual zone appearance",
                     color = new Color(appearance.Red, appearance.Green, appearance.Blue, 1f),
                 };
-                _material = material;
                 // Opacity is clamped to 0..1 and glow to 0..GlowCeiling, so values outside those
                 // ranges are pinned rather than rejected.
                 var opacity = Math.Clamp(appearance.Opacity, 0f, 1f);
@@ -212,18 +211,18 @@ public sealed class ZoneVolume : IDisposable
         _volume?.Resize(sizeX, sizeY, sizeZ);
         _disc?.Resize(sizeX, sizeY, sizeZ);
 
-        float diameter, depth, spine;
+        float height, depth, spine;
         switch (_shape)
         {
         // A capsule's circles sit at either end of its straight middle, which
         // is the height left over once the two half-sphere caps are taken off.
         case ZoneShape.Sphere:
-            diameter = sizeX;
+            height = sizeX;
             depth = sizeX;
             spine = 0;
             break;
         case ZoneShape.Capsule:
-            diameter = sizeX;
+            height = sizeX;
             depth = sizeX;
             // For example, sizeX 1 and sizeY 3 give a spine of 1. The end circles then sit at ±1,
             // and the caps' half-metre radius reaches ±1.5, the full height. A capsule shorter
@@ -231,7 +230,7 @@ public sealed class ZoneVolume : IDisposable
             spine = Math.Max((sizeY - sizeX) / 2f, 0f);
             break;
         default:
-            diameter = sizeY;
+            height = sizeY;
             // A cylinder's round section uses sizeX for both horizontal axes, so its circles stay
             // round and sizeZ has no effect on its lines.
             depth = _shape == ZoneShape.Cube ? sizeZ : sizeX;
@@ -248,7 +247,7 @@ public sealed class ZoneVolume : IDisposable
                 // metres from the centre.
                 line.SetPosition(index, new Vector3(
                     point.X * sizeX,
-                    (point.Y * diameter) + (point.Spine * spine),
+                    (point.Y * height) + (point.Spine * spine),
                     point.Z * depth));
             }
         }
