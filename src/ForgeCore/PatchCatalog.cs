@@ -47,7 +47,7 @@ public static class Patches
     private static readonly Dictionary<string, PatchKinds> On = new(StringComparer.Ordinal);
 
     /// <summary>What was read of a patch class: its hooks, the kinds they hold, and whether a non-prefix hook reads __state.</summary>
-    private static readonly Dictionary<Type, (Fix[] Fixes, PatchKinds Kinds, bool Wide)> Classes = new();
+    private static readonly Dictionary<Type, (Fix[] Fixes, PatchKinds Kinds, bool HasState)> Classes = new();
 
     /// <remarks>
     /// One hook of a patch class, with the methods it patches.
@@ -155,11 +155,11 @@ public static class Patches
     internal static PatchKinds Set(string module, Type patches, PatchKinds wanted)
     {
         // The kinds the class holds, and whether a non-prefix hook reads __state.
-        var (fixes, classKinds, wide) = Class(patches);
+        var (fixes, classKinds, hasState) = Class(patches);
         // Kinds the class has no hook of are dropped, so asking for them never counts as a change.
         wanted &= classKinds;
         // A hook that reads __state needs the prefix that sets it.
-        if (wide && (wanted & (PatchKinds.Postfix | PatchKinds.Finalizer)) != 0) { wanted |= PatchKinds.Prefix; }
+        if (hasState && (wanted & (PatchKinds.Postfix | PatchKinds.Finalizer)) != 0) { wanted |= PatchKinds.Prefix; }
         On.TryGetValue(module, out var on);
         // Nothing changes: no patching, no unpatching, and On stays as it is.
         if (wanted == on) { return on; }
@@ -219,13 +219,13 @@ public static class Patches
     }
 
     /// <summary>A patch class's hooks, read once so repeated requests test kinds without reflecting.</summary>
-    internal static (Fix[] Fixes, PatchKinds Kinds, bool Wide) Class(Type patches)
+    internal static (Fix[] Fixes, PatchKinds Kinds, bool HasState) Class(Type patches)
     {
         // Only a fully read class is cached; one whose target cannot be resolved throws below and
         // is read again next time.
         if (Classes.TryGetValue(patches, out var cached)) { return cached; }
         var found = new List<Fix>();
-        var wide = false;
+        var hasState = false;
         // The class's own [HarmonyPatch] annotations, merged with each hook's own; a hook that names no
         // target of its own takes the class's.
         var classInfo = HarmonyMethodExtensions.GetFromType(patches);
@@ -238,13 +238,13 @@ public static class Patches
                 : PatchKinds.None;
             if (kind == PatchKinds.None) { continue; }
             // A non-prefix hook that reads __state needs the class's prefixes on with it.
-            if (kind != PatchKinds.Prefix && Array.Exists(method.GetParameters(), (parameter) => parameter.Name == "__state")) { wide = true; }
+            if (kind != PatchKinds.Prefix && Array.Exists(method.GetParameters(), (parameter) => parameter.Name == "__state")) { hasState = true; }
             found.Add(new Fix(kind, method, Targets(patches, HarmonyMethod.Merge(classInfo.Concat(HarmonyMethodExtensions.GetFromMethod(method)).ToList()))));
         }
         var all = PatchKinds.None;
         // A class with prefix and postfix hooks gives Prefix|Postfix, which is 3.
         foreach (var fix in found) { all |= fix.Kind; }
-        return Classes[patches] = (found.ToArray(), all, wide);
+        return Classes[patches] = (found.ToArray(), all, hasState);
     }
 
     /// <summary>The methods a patch names: its own, or the ones its <c>TargetMethods()</c> yields.</summary>
