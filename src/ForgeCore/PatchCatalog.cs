@@ -166,7 +166,7 @@ public static class Patches
         // Only added kinds are refused for a missing target; taking kinds off still goes ahead.
         if ((wanted & ~on) is not PatchKinds.None and var taking && Missing.TryGetValue(module, out var reason)) { throw new InvalidOperationException($"ForgeCore module {module} is unavailable: {reason} cannot be patched."); }
         // What this call put on, so a failure can take it back off.
-        var taken = new List<(MethodBase Target, MethodInfo Method)>();
+        var added = new List<(MethodBase Target, MethodInfo Method)>();
         try
         {
             // Each target is visited once even when several hooks share it, so all its new hooks
@@ -181,17 +181,17 @@ public static class Patches
                 foreach (var fix in fixes)
                 {
                     if ((wanted & ~on & fix.Kind) == 0 || Array.IndexOf(fix.Targets, target) < 0) { continue; }
-                    var specific = new HarmonyMethod(fix.Method);
+                    var patch = new HarmonyMethod(fix.Method);
                     switch (fix.Kind)
                     {
-                        case PatchKinds.Prefix: processor.AddPrefix(specific); break;
-                        case PatchKinds.Postfix: processor.AddPostfix(specific); break;
+                        case PatchKinds.Prefix: processor.AddPrefix(patch); break;
+                        case PatchKinds.Postfix: processor.AddPostfix(patch); break;
                         // A Fix never has kind None, so only Finalizer reaches here.
-                        default: processor.AddFinalizer(specific); break;
+                        default: processor.AddFinalizer(patch); break;
                     }
                     // Recorded as soon as it is added, before the processor patches, so a failing
                     // Patch is also taken back.
-                    taken.Add((target, fix.Method));
+                    added.Add((target, fix.Method));
                 }
                 processor.Patch();
             }
@@ -199,10 +199,10 @@ public static class Patches
         catch
         {
             // Whatever this call put on goes back off, or it keeps running after the module was refused.
-            foreach (var (taken_target, taken_method) in taken)
+            foreach (var (target, method) in added)
             {
-                try { Harmony.Unpatch(taken_target, taken_method); }
-                catch (Exception unpatchFault) { Plugin.Logger.ErrorOnce("core-module-could-not-take-failed-patch", $"ForgeCore module {module} could not take a failed patch off {taken_target.Name}: {unpatchFault}"); }
+                try { Harmony.Unpatch(target, method); }
+                catch (Exception unpatchFault) { Plugin.Logger.ErrorOnce("core-module-could-not-take-failed-patch", $"ForgeCore module {module} could not take a failed patch off {target.Name}: {unpatchFault}"); }
             }
             throw;
         }
