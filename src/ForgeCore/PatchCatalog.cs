@@ -164,7 +164,7 @@ public static class Patches
         // Nothing changes: no patching, no unpatching, and On stays as it is.
         if (wanted == on) { return on; }
         // Only added kinds are refused for a missing target; taking kinds off still goes ahead.
-        if ((wanted & ~on) is not PatchKinds.None and var taking && Missing.TryGetValue(module, out var reason)) { throw new InvalidOperationException($"ForgeCore module {module} is unavailable: {reason} cannot be patched."); }
+        if ((wanted & ~on) is not PatchKinds.None && Missing.TryGetValue(module, out var reason)) { throw new InvalidOperationException($"ForgeCore module {module} is unavailable: {reason} cannot be patched."); }
         // What this call put on, so a failure can take it back off.
         var added = new List<(MethodBase Target, MethodInfo Method)>();
         try
