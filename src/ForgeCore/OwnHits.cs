@@ -62,11 +62,11 @@ internal static partial class OwnHits
         if (slot < 0 || slot >= CountedSlots) return 0;
         Counts.TryGetValue(receiver, out var word);
         var at = slot * 8;
-        var byte8 = (byte)(word >> at);
-        if (!add) return byte8;
-        byte8 = (byte)(byte8 + 1);
-        Counts[receiver] = (word & ~(0xFFu << at)) | ((uint)byte8 << at);
-        return byte8;
+        var count = (byte)(word >> at);
+        if (!add) return count;
+        count = (byte)(count + 1);
+        Counts[receiver] = (word & ~(0xFFu << at)) | ((uint)count << at);
+        return count;
     }
 
     private static readonly List<Pending> Waiting = new(8);
@@ -335,9 +335,9 @@ internal static partial class OwnHits
         // A default result has health 0, which After treats as nothing to do; so does an enemy
         // already at 0 health.
         if (!NativeObjects.Is<Dam_EnemyDamageBase>(call.Receiver)) return default;
-        var healthed = Hearer(call.Source, out var to, out var slot);
-        if (!healthed && !Reporting) return default;
-        return (Health(call.Receiver), to, healthed, slot);
+        var heard = Hearer(call.Source, out var to, out var slot);
+        if (!heard && !Reporting) return default;
+        return (Health(call.Receiver), to, heard, slot);
     }
 
     private static bool Hearer(Agents.Agent source, out ulong to, out int slot)
