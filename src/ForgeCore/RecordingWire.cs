@@ -273,7 +273,7 @@ namespace ForgeCore {
             var slots = SNetwork.SNet_Replication.s_replicatorSlots;
             if (slots == null) return;
             // FNV-1a over each occupied slot's index, type and name.
-            uint hash = 2166136261;
+            uint hash = Fnv.Offset32;
             int placed = 0;
             for (var index = 0; index < slots.Length; index++) {
                 var replicator = slots[index];
