@@ -222,8 +222,8 @@ namespace ForgeCore {
                 "multiplayer investigation; leave off otherwise.").Value) return;
             _write = write;
             Patches.Ensure("Net.ReplicationMisses", typeof(ReplicationMissHook));
-            LevelAPI.OnBuildDone += (Action)WriteFingerprint;
-            LevelAPI.OnLevelCleanup += (Action)Flush;
+            LevelAPI.OnBuildDone += WriteFingerprint;
+            LevelAPI.OnLevelCleanup += Flush;
         }
 
         /// <summary>
