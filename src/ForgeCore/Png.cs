@@ -108,13 +108,11 @@ public static partial class Png
             var kind = Encoding.ASCII.GetString(bytes, position + 4, 4);
             if (kind == "PLTE")
             {
-                var entries = bytes.AsSpan(position + 8, length);
-                palette = entries.ToArray();
+                palette = bytes.AsSpan(position + 8, length).ToArray();
             }
             else if (kind == "tRNS")
             {
-                var entries = bytes.AsSpan(position + 8, length);
-                alpha = entries.ToArray();
+                alpha = bytes.AsSpan(position + 8, length).ToArray();
             }
             else if (kind == "IDAT")
                 compressed.Write(bytes, position + 8, length);
