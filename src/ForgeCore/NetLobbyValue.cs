@@ -111,7 +111,7 @@ public sealed class NetLobbyValue : NetChannel.IPart
         // sizes.
         BitConverter.TryWriteBytes(data.AsSpan(), now.Number);
         BitConverter.TryWriteBytes(data.AsSpan(4), now.Checkpoint);
-        data[6] = (byte)(value != null ? Some : Nothing);
+        data[6] = value != null ? Some : Nothing;
         value?.CopyTo(data, HeadBytes);
         // Sending an absence leaves _shown as it was, so later syncs keep sending that absence.
         if (value != null) _shown = true;
