@@ -105,12 +105,12 @@ public sealed class NetLobbyValue : NetChannel.IPart
 
     private void Send(ulong to, byte[]? value)
     {
-        var now = _channel.Node.World;
+        var world = _channel.Node.World;
         var data = new byte[HeadBytes + (value?.Length ?? 0)];
         // Current reads these back as a uint and a ushort, so the head layout must match those
         // sizes.
-        BitConverter.TryWriteBytes(data.AsSpan(), now.Number);
-        BitConverter.TryWriteBytes(data.AsSpan(4), now.Checkpoint);
+        BitConverter.TryWriteBytes(data.AsSpan(), world.Number);
+        BitConverter.TryWriteBytes(data.AsSpan(4), world.Checkpoint);
         data[6] = value != null ? Some : Nothing;
         value?.CopyTo(data, HeadBytes);
         // Sending an absence leaves _shown as it was, so later syncs keep sending that absence.
