@@ -259,7 +259,7 @@ public static partial class Players
     public static WarpResult Warp(PlayerAgent agent, eDimensionIndex dimension, Vector3 position, Vector3 forward, WarpMode mode)
     {
         bool live = agent != null && !agent.WasCollected;
-        bool alive = false, warpable = false, mine = false, accepted = false, here = false;
+        bool alive = false, warpable = false, mine = false, sameDimension = false, here = false;
         WarpRefusal refused;
 
         // The properties behind every gate below are engine reads that can throw
@@ -271,7 +271,7 @@ public static partial class Players
                 alive = agent!.Alive;
                 mine = agent.IsLocallyOwned;
                 here = mine || SimulatedHere(agent.Owner);
-                accepted = agent.DimensionIndex == dimension;
+                sameDimension = agent.DimensionIndex == dimension;
                 PlayerLocomotion? locomotion = agent.Locomotion;
                 Il2CppSystem.Collections.Generic.HashSet<PlayerLocomotion.PLOC_State>? states = agent.m_warpableStates;
                 // Warpable only while the current locomotion state is in the agent's own warpable
@@ -285,7 +285,7 @@ public static partial class Players
             }
         }
 
-        refused = WarpGate.Check(mode, live, Session.IsHost, mine, here, alive, warpable, accepted);
+        refused = WarpGate.Check(mode, live, Session.IsHost, mine, here, alive, warpable, sameDimension);
         // A refused warp reports NaN error.
         if (refused != WarpRefusal.None) return new WarpResult(false, false, float.NaN, refused);
 
