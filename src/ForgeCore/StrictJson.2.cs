@@ -336,10 +336,10 @@ public static class StrictJson
 
             case JsonValueKind.Array:
                 text.Append('[');
-                var first = 0;
+                var count = 0;
                 foreach (var element in value.EnumerateArray())
                 {
-                    if (first++ > 0)
+                    if (count++ > 0)
                     {
                         text.Append(',');
                     }
