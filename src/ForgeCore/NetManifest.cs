@@ -98,23 +98,23 @@ public sealed class NetManifest
         if (!_theirs.TryGetValue(player, out var theirs))
             return null;
 
-        var our_only = new List<uint>();
-        var their_only = new List<uint>();
+        var onlyHere = new List<uint>();
+        var onlyThere = new List<uint>();
         var different = new List<uint>();
         foreach (var pair in _own)
         {
             if (!theirs.TryGetValue(pair.Key, out var their))
-                our_only.Add(pair.Key);
+                onlyHere.Add(pair.Key);
             else if (their != pair.Value)
                 different.Add(pair.Key);
         }
         foreach (var id in theirs.Keys)
-            if (!_own.ContainsKey(id)) their_only.Add(id);
+            if (!_own.ContainsKey(id)) onlyThere.Add(id);
 
-        our_only.Sort();
-        their_only.Sort();
+        onlyHere.Sort();
+        onlyThere.Sort();
         different.Sort();
-        return new ContentDifferences(our_only, their_only, different);
+        return new ContentDifferences(onlyHere, onlyThere, different);
     }
 
     // Broken or wrong-size bytes count as a player who shares nothing.
