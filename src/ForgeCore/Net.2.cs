@@ -163,12 +163,12 @@ public static class Net
     // Applies the held departures, then the held arrivals, to the roster the game just listed. A departure not in the roster and an arrival already in it are dropped; the rest stay held. Returns the new count.
     static int Apply(int count)
     {
-        int count_ = count;
+        int rosterCount = count;
         // The index advances only when an entry is kept, since a swap-removal brings an unchecked
         // entry into place.
         for (var i = 0; i < _removedCount;)
         {
-            var at = Array.IndexOf(Roster, Removed[i], 0, count_);
+            var at = Array.IndexOf(Roster, Removed[i], 0, rosterCount);
             if (at < 0)
             {
                 Removed[i] = Removed[--_removedCount];
@@ -176,13 +176,13 @@ public static class Net
             }
 
             // Roster order is not kept; the last entry fills the gap.
-            Roster[at] = Roster[--count_];
+            Roster[at] = Roster[--rosterCount];
             i++;
         }
 
         for (var i = 0; i < _addedCount;)
         {
-            if (Array.IndexOf(Roster, Added[i], 0, count_) >= 0)
+            if (Array.IndexOf(Roster, Added[i], 0, rosterCount) >= 0)
             {
                 Added[i] = Added[--_addedCount];
                 continue;
@@ -190,12 +190,12 @@ public static class Net
 
             // A held arrival that does not fit in the eight slots stays held and is tried at the
             // next refresh.
-            if (count_ < Roster.Length)
-                Roster[count_++] = Added[i];
+            if (rosterCount < Roster.Length)
+                Roster[rosterCount++] = Added[i];
             i++;
         }
 
-        return count_;
+        return rosterCount;
     }
 
     internal static void Tick(double now)
