@@ -133,13 +133,13 @@ public static class WorldStates
     /// there is no environment state yet.</summary>
     public static bool ZoneLights(byte[][][] modes, bool instant)
     {
-        var carrier = EnvironmentStateManager.Current;
-        if (carrier == null)
+        var manager = EnvironmentStateManager.Current;
+        if (manager == null)
             return false;
         // The replicator may not exist yet early in level setup.
-        if (carrier.m_stateReplicator == null)
+        if (manager.m_stateReplicator == null)
             return false;
-        var state = carrier.m_stateReplicator.State;
+        var state = manager.m_stateReplicator.State;
         var dimensions = state.DimensionLightState;
         if (dimensions == null)
             return false;
@@ -278,8 +278,8 @@ public static class WorldStates
     {
         // As with generators, the made-up previous state always differs from the target: Open is
         // applied from ClosingForever, any other from Open.
-        var currentState = new pResourceContainerItemState { status = status == eResourceContainerStatus.Open ? eResourceContainerStatus.ClosingForever : eResourceContainerStatus.Open };
-        container.OnStateChange(currentState, new pResourceContainerItemState { status = status }, instant);
+        var phantom = new pResourceContainerItemState { status = status == eResourceContainerStatus.Open ? eResourceContainerStatus.ClosingForever : eResourceContainerStatus.Open };
+        container.OnStateChange(phantom, new pResourceContainerItemState { status = status }, instant);
         Settle(container.gameObject, instant);
     }
 
@@ -346,8 +346,8 @@ public static class WorldStates
         command.ClearOutputQueueAndScreenBuffer();
         var buffer = command.m_screenBuffer;
         foreach (var line in lines)
-            foreach (var share in command.GetLinebreakedLines(line, 0, false))
-                buffer.Add(share.Text);
+            foreach (var part in command.GetLinebreakedLines(line, 0, false))
+                buffer.Add(part.Text);
         var maxLines = command.m_maxLines;
         // The oldest lines go first; e.g. 120 lines with a maximum of 100 drop the first 20. A
         // maximum of zero or less keeps all.
