@@ -568,13 +568,12 @@ public static class WorldStates
     {
         // A destroyed or fatally opened door counts as having been opened.
         bool hasBeenOpenedDuringGame = status is eDoorStatus.Open or eDoorStatus.Destroyed or eDoorStatus.FatalOpen;
-        var state = new pDoorState
+        return new pDoorState
         {
             status = status,
             animProgress = hasBeenOpenedDuringGame && (instant || status == eDoorStatus.Destroyed) ? 1f : 0f,
             hasBeenOpenedDuringGame = hasBeenOpenedDuringGame,
         };
-        return state;
     }
 
     /// <summary>
