@@ -440,10 +440,10 @@ public static class SoloDrop
 	/// whether every bot has joined with an agent and a backpack.</returns>
 	static bool ArrangeSlots(bool botsJoined)
 	{
-		int bots = 0;
+		int others = 0;
 		bool localSeen = false, agents = true;
 		int joined = 0;
-		bool human = false;
+		bool strayInClosed = false;
 		for (int i = 0; i < SNet.Slots.PlayerSlots.Length; i++)
 		{
 			SNet_Player occupant = SNet.Slots.GetPlayerInSlot(i);
@@ -460,8 +460,8 @@ public static class SoloDrop
 
 			// The first _bots non-local slots, in slot order, become bot slots whether or not they
 			// are occupied; the count rises only for non-local slots.
-			bool isBot = bots++ < _bots;
-			var permission = isBot ? SNet_PlayerSlotManager.SlotPermission.Mimic : SNet_PlayerSlotManager.SlotPermission.Client;
+			bool forBot = others++ < _bots;
+			var permission = forBot ? SNet_PlayerSlotManager.SlotPermission.Mimic : SNet_PlayerSlotManager.SlotPermission.Client;
 			if (SNet.Slots.GetSlotPermission(i) != permission)
 			{
 				SNet.Slots.SetSlotPermission(i, permission);
@@ -477,9 +477,9 @@ public static class SoloDrop
 				continue;
 			}
 
-			if (!isBot)
+			if (!forBot)
 			{
-				human = true;
+				strayInClosed = true;
 				continue;
 			}
 
@@ -491,7 +491,7 @@ public static class SoloDrop
 		var players = SNet.LobbyPlayers;
 
 		// The lobby list must hold only the local player; bots sit in slots but not in that list.
-		return !human && players is not null && players.Count == 1 && players[0]?.IsLocal == true &&
+		return !strayInClosed && players is not null && players.Count == 1 && players[0]?.IsLocal == true &&
 			localSeen && (!botsJoined || (joined == _bots && agents));
 	}
 
