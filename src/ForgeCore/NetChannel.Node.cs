@@ -127,7 +127,7 @@ public sealed class NetChannel
     /// formats, null if there was none.  Valid only while State(player) is Refused.
     /// </summary>
     public byte[] ContentDetailOf(ulong player) =>
-        _peers.TryGetValue(player, out var there) ? there.ThereDetail : null;
+        _peers.TryGetValue(player, out var peer) ? peer.ThereDetail : null;
 
     // What the node's hello says of this channel.
     internal ulong ContentHash => Fnv.Hash64(_content);
