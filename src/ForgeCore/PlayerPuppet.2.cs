@@ -87,7 +87,7 @@ public sealed class PlayerPuppet : IDisposable
         _bot?.SetEnabled(false);
 
         // Puts the wielded slot back in hand, at most twice a second, while no other item is held.
-        if (_hasWielded && _heldItem == null && _special == PlayerLocomotion.PLOC_State.Standard
+        if (_hasWielded && _heldItem == null && _wantedState == PlayerLocomotion.PLOC_State.Standard
             && Frame.UnscaledTime >= _nextWield && Agent.Inventory != null)
         {
             // The next try is set before the check, so a failing wield is retried no more than
@@ -97,7 +97,7 @@ public sealed class PlayerPuppet : IDisposable
         }
 
         // The puppet moves the root itself, not the animator's root motion.
-        if (_body != null && _special == PlayerLocomotion.PLOC_State.Standard)
+        if (_body != null && _wantedState == PlayerLocomotion.PLOC_State.Standard)
         {
             // Only in Standard; climbing and lying poses are left to the animator as vanilla sets
             // it up.
@@ -112,7 +112,7 @@ public sealed class PlayerPuppet : IDisposable
         {
             // Only the flattened direction turns the body, so looking up or down never tilts it.
             _locomotion.SyncedSetRotation(Quaternion.LookRotation(new Vector3(lookDirection.x, 0f, lookDirection.z)));
-            if (_special == PlayerLocomotion.PLOC_State.Standard)
+            if (_wantedState == PlayerLocomotion.PLOC_State.Standard)
             {
                 // The locomotion data is read, changed and written back whole, because it is a
                 // copied value.
@@ -130,7 +130,7 @@ public sealed class PlayerPuppet : IDisposable
         Keep();
 
         // The lying pose is played again whenever layer 1 has left it.
-        if (_special == PlayerLocomotion.PLOC_State.Lying && _body != null
+        if (_wantedState == PlayerLocomotion.PLOC_State.Lying && _body != null
             && _body.GetCurrentAnimatorStateInfo(1).shortNameHash != LyingState)
             LieDown();
     }
@@ -141,7 +141,7 @@ public sealed class PlayerPuppet : IDisposable
     /// <summary>Plays the lying pose on the player's body animator while the puppet is held lying.</summary>
     public void LieDown()
     {
-        if (!Held || _special != PlayerLocomotion.PLOC_State.Lying || _body == null) return;
+        if (!Held || _wantedState != PlayerLocomotion.PLOC_State.Lying || _body == null) return;
         // Starts at normalized time 1, the end of the clip, so the body is at once fully lying.
         _body.Play(LyingState, BodyMoveLayer, 1f);
         SettleWhilePaused();
@@ -153,7 +153,7 @@ public sealed class PlayerPuppet : IDisposable
     private void Keep()
     {
         // Only a held Lying state is kept, and only when vanilla has left it.
-        if (_special != PlayerLocomotion.PLOC_State.Lying || _locomotion.m_currentStateEnum == _special
+        if (_wantedState != PlayerLocomotion.PLOC_State.Lying || _locomotion.m_currentStateEnum == _wantedState
             || Frame.UnscaledTime < _keepAt) return;
         // Throttled to twice a second so a state that keeps failing does not spam ChangeState.
         _keepAt = Frame.UnscaledTime + 0.5f;
@@ -161,14 +161,14 @@ public sealed class PlayerPuppet : IDisposable
 
         try
         {
-            _locomotion.ChangeState(_special, false);
+            _locomotion.ChangeState(_wantedState, false);
             LieDown();
             _bot?.SetEnabled(false);
         }
         catch (Exception ex)
         {
             // ErrorOnce keeps a failure that recurs every half second from flooding the log.
-            Log.For(_owner).ErrorOnce("core-puppet-player-could-not-enter-again", "A puppet player could not enter " + _special + " again: " + ex);
+            Log.For(_owner).ErrorOnce("core-puppet-player-could-not-enter-again", "A puppet player could not enter " + _wantedState + " again: " + ex);
         }
     }
 
@@ -398,7 +398,7 @@ public sealed class PlayerPuppet : IDisposable
     private float _keepAt;
 
     /// <summary>The state the puppet was put into through <see cref="State"/>.</summary>
-    private PlayerLocomotion.PLOC_State _special;
+    private PlayerLocomotion.PLOC_State _wantedState;
 
     /// <summary>How far, across the floor, a ladder may be from the player to be climbed.</summary>
     private const float LadderReach = 6f;
@@ -446,12 +446,12 @@ public sealed class PlayerPuppet : IDisposable
     /// <summary>Puts the player into a locomotion state; climbing takes the nearest ladder within reach.</summary>
     public void State(PlayerLocomotion.PLOC_State state)
     {
-        if (!Held || state == _special) return;
-        // Read before _special changes, so leaving Lying can re-wield the slot put away on lying
+        if (!Held || state == _wantedState) return;
+        // Read before _wantedState changes, so leaving Lying can re-wield the slot put away on lying
         // down.
-        var wasLying = _special == PlayerLocomotion.PLOC_State.Lying;
+        var wasLying = _wantedState == PlayerLocomotion.PLOC_State.Lying;
         // Set before the change so Keep and Drive already see the new state if ChangeState throws.
-        _special = state;
+        _wantedState = state;
 
         try
         {
@@ -469,7 +469,7 @@ public sealed class PlayerPuppet : IDisposable
                         + LadderReach + " m of it.");
                     // With no ladder, the held state falls back to Standard, and Keep does not try
                     // to climb.
-                    _special = PlayerLocomotion.PLOC_State.Standard;
+                    _wantedState = PlayerLocomotion.PLOC_State.Standard;
                     return;
                 }
             }

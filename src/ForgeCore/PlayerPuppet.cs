@@ -125,12 +125,12 @@ public sealed class PlayerPuppet : IDisposable
     public const int LyingState = 83611764;
 
     /// <summary>
-    /// _special is the state the show wants, which can differ from the locomotion's current state.
+    /// _wantedState is the state the show wants, which can differ from the locomotion's current state.
     /// _heldItem, while set, takes priority over the wielded slot.
     /// </summary>
     private float _keepAt;
     private ItemEquippable _heldItem;
-    private PlayerLocomotion.PLOC_State _special;
+    private PlayerLocomotion.PLOC_State _wantedState;
 
     /// <summary>Drives the player where the show wants it.</summary>
     /// <param name="position">The feet, in world space.</param>
@@ -151,7 +151,7 @@ public sealed class PlayerPuppet : IDisposable
         // Holding what was chosen is watched, not done once: equipping puts the
         // item away on its own, and a player that puts its torch down while the
         // show still wants it lit looks wrong for the rest of the scene.
-        if (_hasWielded && _heldItem == null && _special == PlayerLocomotion.PLOC_State.Stand
+        if (_hasWielded && _heldItem == null && _wantedState == PlayerLocomotion.PLOC_State.Stand
             && Frame.UnscaledTime >= _nextWield && Agent.Inventory != null)
         {
             // Checked at most every 0.5 s of unscaled time, so a paused or slowed game still
@@ -165,7 +165,7 @@ public sealed class PlayerPuppet : IDisposable
 
         // While standing, the animator's own root motion is turned off and the
         // animator kept on, so only the driven position moves the body.
-        if (_body != null && _special == PlayerLocomotion.PLOC_State.Stand)
+        if (_body != null && _wantedState == PlayerLocomotion.PLOC_State.Stand)
         {
             _body.applyRootMotion = false;
             _body.enabled = true;
@@ -179,7 +179,7 @@ public sealed class PlayerPuppet : IDisposable
             // Only yaw goes to the body. The full direction, pitch included, goes to the aim
             // below.
             _locomotion.SyncedSetRotation(Quaternion.LookRotation(new Vector3(lookDirection.x, 0f, lookDirection.z)));
-            if (_special == PlayerLocomotion.PLOC_State.Stand)
+            if (_wantedState == PlayerLocomotion.PLOC_State.Stand)
             {
                 // The data is read, changed and assigned back whole, so the change holds even if
                 // the getter hands out a copy.
@@ -196,7 +196,7 @@ public sealed class PlayerPuppet : IDisposable
         // frame's position.
         Keep();
 
-        if (_special == PlayerLocomotion.PLOC_State.Sleeping && _body != null)
+        if (_wantedState == PlayerLocomotion.PLOC_State.Sleeping && _body != null)
         {
             // The lying loop is a clip, but the state the game brings the player up
             // in would otherwise end it a frame later and stand the body up again.
@@ -234,7 +234,7 @@ public sealed class PlayerPuppet : IDisposable
     /// <summary>Puts the body into the lying clip while the player is held lying.</summary>
     public void LieDown()
     {
-        if (!Held || _special != PlayerLocomotion.PLOC_State.Sleeping || _body == null)
+        if (!Held || _wantedState != PlayerLocomotion.PLOC_State.Sleeping || _body == null)
         {
             return;
         }
@@ -253,7 +253,7 @@ public sealed class PlayerPuppet : IDisposable
     {
         // Returns when the show is not holding it lying, when the locomotion is already lying, or
         // within 0.5 s of the last re-entry.
-        if (_special != PlayerLocomotion.PLOC_State.Sleeping || _locomotion.m_currentStateEnum == _special
+        if (_wantedState != PlayerLocomotion.PLOC_State.Sleeping || _locomotion.m_currentStateEnum == _wantedState
             || Frame.UnscaledTime < _keepAt)
         {
             return;
@@ -265,7 +265,7 @@ public sealed class PlayerPuppet : IDisposable
         Reentered++;
         try
         {
-            _locomotion.ChangeState(_special, false);
+            _locomotion.ChangeState(_wantedState, false);
             LieDown();
             _bot?.SetEnabled(false);
         }
@@ -273,7 +273,7 @@ public sealed class PlayerPuppet : IDisposable
         {
             Log.For(_owner).ErrorOnce(
                 "core-puppet-player-could-not-enter-again",
-                "A puppet player could not enter " + _special + " again: " + error);
+                "A puppet player could not enter " + _wantedState + " again: " + error);
         }
     }
 
@@ -542,15 +542,15 @@ public sealed class PlayerPuppet : IDisposable
     public void State(PlayerLocomotion.PLOC_State state)
     {
         // Re-entering the state already held does nothing; State with the same value is a no-op.
-        if (!Held || state == _special)
+        if (!Held || state == _wantedState)
         {
             return;
         }
 
-        // Read before _special is overwritten on the next line.
-        var wasLying = _special == PlayerLocomotion.PLOC_State.Sleeping;
+        // Read before _wantedState is overwritten on the next line.
+        var wasLying = _wantedState == PlayerLocomotion.PLOC_State.Sleeping;
         // Set before the try, so a state that fails to enter is still recorded as the held one.
-        _special = state;
+        _wantedState = state;
         try
         {
             if (state == PlayerLocomotion.PLOC_State.CourierClimbLadderFly)
@@ -569,7 +569,7 @@ public sealed class PlayerPuppet : IDisposable
                         + LadderReach + " m of it.");
                     // Reset so that a later request for the climb is not skipped as the state
                     // already held.
-                    _special = PlayerLocomotion.PLOC_State.Stand;
+                    _wantedState = PlayerLocomotion.PLOC_State.Stand;
                     return;
                 }
             }
