@@ -118,12 +118,12 @@ public static partial class NativeDataBlockTables
         var byID = Get(table, "s_blockByID")!;
         var byName = Get(table, "s_blockIDByName")!;
         var loaded = Has(byID, id) ? (string?)Get(Call(byID, "get_Item", id)!, "name") ?? "" : null;
-        var ledger = DataBlockLedger.Shared.Decide(table.Name, id, owner, name, loaded);
-        if (ledger != DataBlockResult.Free)
+        var verdict = DataBlockLedger.Shared.Decide(table.Name, id, owner, name, loaded);
+        if (verdict != DataBlockResult.Free)
         {
             var by = DataBlockLedger.Shared.OwnerOf(table.Name, id);
             reason = $"Native ID collision: {name} and loaded:{Label(table)}/{loaded} / {id}" + (by == null ? "" : $" (added by {by})");
-            return ledger;
+            return verdict;
         }
         // A name that an earlier step in the same commit released is treated as free.
         if (Has(byName, name) && !(released?.Invoke(name) ?? false))
@@ -306,7 +306,7 @@ public static partial class NativeDataBlockTables
             if (element != null)
             {
                 if (value.ValueKind != JsonValueKind.Array) throw new InvalidOperationException($"Expected native list: {path}");
-                var item = type.IsArray ? null : type.GetProperty("Item", BindingFlags.Public | BindingFlags.Instance, null, element, [typeof(int)], null)!;
+                var indexer = type.IsArray ? null : type.GetProperty("Item", BindingFlags.Public | BindingFlags.Instance, null, element, [typeof(int)], null)!;
                 if (compare)
                 {
                     if (actual == null) Mismatch();
@@ -314,10 +314,10 @@ public static partial class NativeDataBlockTables
                     if ((type.IsArray ? ((Array)actual!).Length : (int)Get(actual!, (type.GetProperty("Count", BindingFlags.Public | BindingFlags.Instance) != null) ? "Count" : "Length")!) != value.GetArrayLength()) Mismatch();
                 }
                 var index = 0;
-                foreach (var item_ in value.EnumerateArray())
+                foreach (var item in value.EnumerateArray())
                 {
-                    var child = !compare ? null : type.IsArray ? ((Array)actual!).GetValue(index) : item!.GetValue(actual, [index]);
-                    Validate(item_, element, $"{path}[{index++}]", child, compare);
+                    var child = !compare ? null : type.IsArray ? ((Array)actual!).GetValue(index) : indexer!.GetValue(actual, [index]);
+                    Validate(item, element, $"{path}[{index++}]", child, compare);
                 }
                 return;
             }
@@ -430,10 +430,10 @@ public static partial class NativeDataBlockTables
 
     private static object Deserialize(Type type, string json)
     {
-        var json_type = NativeType("CellJSON");
+        var cellJson = NativeType("CellJSON");
         if (!Deserializers.TryGetValue(type, out var method))
-            Deserializers.Add(type, method = json_type.GetMethods(Members).Single(candidate => candidate.Name == "Deserialize" && candidate.IsGenericMethodDefinition).MakeGenericMethod(type));
-        return method.Invoke(null, [json, Get(json_type, "JSONSettings_GameData")]) ?? throw new InvalidOperationException("Native block deserialization returned null.");
+            Deserializers.Add(type, method = cellJson.GetMethods(Members).Single(candidate => candidate.Name == "Deserialize" && candidate.IsGenericMethodDefinition).MakeGenericMethod(type));
+        return method.Invoke(null, [json, Get(cellJson, "JSONSettings_GameData")]) ?? throw new InvalidOperationException("Native block deserialization returned null.");
     }
 
     /// <summary>Audits every table the ledger holds rows in.</summary>
@@ -734,11 +734,11 @@ public static partial class NativeDataBlockTables
             switch (step.Kind)
             {
             case Kind.Add:
-                var blocks = Find(step.Blocks, step.Value);
-                if (blocks >= 0)
+                var position = Find(step.Blocks, step.Value);
+                if (position >= 0)
                 {
-                    Call(step.Blocks, "RemoveAt", blocks);
-                    Renumber(step.Blocks, blocks);
+                    Call(step.Blocks, "RemoveAt", position);
+                    Renumber(step.Blocks, position);
                 }
                 if (Has(step.ById, step.Id) && SameObject(Call(step.ById, "get_Item", step.Id)!, step.Value)) Call(step.ById, "Remove", step.Id);
                 // The name is removed only once the ID is gone and the name still maps to this ID.
@@ -797,8 +797,8 @@ public static partial class NativeDataBlockTables
             }
             var byId = Has(step.ById, step.Id) ? Call(step.ById, "get_Item", step.Id) : null;
             var position = Find(step.Blocks, value);
-            var binary = Call(step.Table, "GetBlock", step.Id);
-            if (!SameObject(byId, value) || position < 0 || !SameObject(binary, value) || !Has(step.ByName, name) || (uint)Call(step.ByName, "get_Item", name)! != step.Id || (uint)Get(value, "persistentID")! != step.Id || (string)Get(value, "name")! != name)
+            var fetched = Call(step.Table, "GetBlock", step.Id);
+            if (!SameObject(byId, value) || position < 0 || !SameObject(fetched, value) || !Has(step.ByName, name) || (uint)Call(step.ByName, "get_Item", name)! != step.Id || (uint)Get(value, "persistentID")! != step.Id || (string)Get(value, "name")! != name)
                 throw new InvalidOperationException($"Native table readback failed: {Label(step.Table)}/{name}");
             if (step.Kind == Kind.Replace && step.OldName != step.Name)
             {
@@ -811,7 +811,7 @@ public static partial class NativeDataBlockTables
             {
                 Validate(expected, step.Table, name + ".byID", byId, true);
                 Validate(expected, step.Table, name + ".Wrapper", Call(step.Blocks, "get_Item", position), true);
-                Validate(expected, step.Table, name + ".GetBlock", binary, true);
+                Validate(expected, step.Table, name + ".GetBlock", fetched, true);
             }
         }
 
