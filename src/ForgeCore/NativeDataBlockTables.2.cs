@@ -541,7 +541,7 @@ public static partial class NativeDataBlockTables {
             if (value.ValueKind != JsonValueKind.Array) {
                 throw new InvalidOperationException("Expected native list: " + path);
             }
-            PropertyInfo? item = type.IsArray ? null : type.GetProperty("Item",
+            PropertyInfo? indexer = type.IsArray ? null : type.GetProperty("Item",
                                                                         BindingFlags.Instance | BindingFlags.Public,
                                                                         null, element, [typeof(int)], null);
             // When comparing, the list length must equal the JSON array length before elements are
@@ -556,7 +556,7 @@ public static partial class NativeDataBlockTables {
             int i = 0;
             foreach (JsonElement entry in value.EnumerateArray()) {
                 object? child = compare ? type.IsArray ? ((Array)actual!).GetValue(i)
-                                                       : item!.GetValue(actual, [i]) : null;
+                                                       : indexer!.GetValue(actual, [i]) : null;
                 Validate(entry, element, path + "[" + i++ + "]", child, compare);
             }
             return;
@@ -578,13 +578,13 @@ public static partial class NativeDataBlockTables {
                 FieldInfo? f = type.GetField(property.Name, BindingFlags.Public | BindingFlags.Instance);
                 // Only writable, non-indexed properties and non-readonly fields count as known. A
                 // JSON key naming a getter-only member fails validation.
-                Type? child = p is { CanRead: true, CanWrite: true, GetIndexParameters.Length: 0 } ? p.PropertyType :
+                Type? fieldType = p is { CanRead: true, CanWrite: true, GetIndexParameters.Length: 0 } ? p.PropertyType :
                     f is { IsInitOnly: false } ? f.FieldType : null;
-                if (child == null) {
+                if (fieldType == null) {
                     throw new InvalidOperationException("Unknown or unwritable native field: " + path + "." + property.Name);
                 }
                 object? expectedChild = compare ? p is not null ? p.GetValue(actual) : f!.GetValue(actual) : null;
-                Validate(property.Value, child, path + "." + property.Name, expectedChild, compare);
+                Validate(property.Value, fieldType, path + "." + property.Name, expectedChild, compare);
             }
             return;
         }
