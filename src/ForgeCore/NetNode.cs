@@ -537,21 +537,21 @@ namespace ForgeCore
                 return;
             }
             bool answer;
-            uint theirs;
-            (string ModId, ulong Format, ulong Content, bool Held)[] theirsList;
+            uint theirHighest;
+            (string ModId, ulong Format, ulong Content, bool Held)[] theirChannels;
             using (var r = new BinaryReader(new MemoryStream(data), Encoding.UTF8))
             {
                 // The version byte was checked above.
                 r.ReadByte();
                 answer = r.ReadBoolean();
-                theirs = r.ReadUInt32();
+                theirHighest = r.ReadUInt32();
                 byte count = r.ReadByte();
-                theirsList = new (string, ulong, ulong, bool)[count];
+                theirChannels = new (string, ulong, ulong, bool)[count];
                 for (int i = 0; i < count; i++)
-                    theirsList[i] = (r.ReadString(), r.ReadUInt64(), r.ReadUInt64(), r.ReadBoolean());
+                    theirChannels[i] = (r.ReadString(), r.ReadUInt64(), r.ReadUInt64(), r.ReadBoolean());
             }
             // Raising _highest makes our next leap count past any number the peer has seen.
-            _highest = System.Math.Max(_highest, theirs);
+            _highest = System.Math.Max(_highest, theirHighest);
 
             if (!_peers.TryGetValue(sender, out var peer)) _peers[sender] = peer = new Peer();
             peer.Answered = true;
@@ -567,7 +567,7 @@ namespace ForgeCore
             }
 
             var named = new HashSet<NetChannel>();
-            foreach (var (modId, format, content, held) in theirsList)
+            foreach (var (modId, format, content, held) in theirChannels)
             {
                 if (!_byName.TryGetValue(modId, out var channel)) continue;   // no mod here uses it
                 named.Add(channel);
