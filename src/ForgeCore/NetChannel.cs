@@ -99,7 +99,7 @@ public sealed class NetChannel
     /// formats, null if there was none.  Valid only while State(player) is Refused.
     /// </summary>
     public byte[] ContentDetailOf(ulong player) =>
-        _peers.TryGetValue(player, out var there) ? there.ThereDetail : null;
+        _peers.TryGetValue(player, out var peer) ? peer.ThereDetail : null;
 
     /// <summary>
     /// Whether the session ended with this player refused because their messages are built
@@ -592,8 +592,8 @@ public sealed class NetChannel
 
         for (var i = 0; i < _memberCount; i++)
         {
-            var mine = _members[i];
-            if (!_peers.TryGetValue(mine, out var peer)) _peers[mine] = peer = new Peer();
+            var player = _members[i];
+            if (!_peers.TryGetValue(player, out var peer)) _peers[player] = peer = new Peer();
             // Each member is greeted once per round; AskAgain clears Greeted to start a new one.
             if (peer.Greeted) continue;
 
@@ -603,7 +603,7 @@ public sealed class NetChannel
             // could time out.
             _nextSilent = Math.Min(_nextSilent, now + AnswerSeconds);
             _transport.Send(HelloName(ModId), NetHello.Of(Fingerprint(), _content, answer: false, held: _held),
-                         mine, NetDelivery.Reliable);
+                         player, NetDelivery.Reliable);
         }
     }
 
