@@ -148,7 +148,7 @@ public sealed class NetChannel
     private int _memberCount;
 
     private bool _live;       // The owning mod's own flag: it is running the world.
-    private bool _ready0;     // The mod's own flag: it is ready.
+    private bool _localReady;     // The mod's own flag: it is ready.
 
     // FollowWorld: what is true now, when the mod computes it each tick.
     private Func<bool> _built;
@@ -173,11 +173,11 @@ public sealed class NetChannel
 
     public bool Ready
     {
-        get => _ready0;
+        get => _localReady;
         set
         {
-            if (_ready0 == value) return;
-            _ready0 = value;
+            if (_localReady == value) return;
+            _localReady = value;
             _announce = true;
         }
     }
