@@ -37,7 +37,7 @@ public static class Settings
 		{
 			// Adopting the same configuration twice is allowed; a different one for a mod already
 			// open would split its settings across two objects.
-			if (Files.TryGetValue(modId, out var written) && !ReferenceEquals(written, pluginConfig))
+			if (Files.TryGetValue(modId, out var existing) && !ReferenceEquals(existing, pluginConfig))
 			{
 				throw new System.InvalidOperationException("The configuration file of " + modId +
 					" is already open.");
