@@ -123,13 +123,13 @@ public static class SharedNativeBodies
     private static Dictionary<nint, List<nint>> Index()
     {
         var start = System.Diagnostics.Stopwatch.GetTimestamp();
-        var sharers = Shared(Methods());
+        var shared = Shared(Methods());
         Notice?.Invoke("core-native-body-index shared=" +
-            sharers.Count.ToString() + " ms=" +
+            shared.Count.ToString() + " ms=" +
             ((System.Diagnostics.Stopwatch.GetTimestamp() - start) * 1000.0 /
                 System.Diagnostics.Stopwatch.Frequency).ToString("0.0",
                     System.Globalization.CultureInfo.InvariantCulture));
-        return sharers;
+        return shared;
     }
 
     private static IEnumerable<(nint, nint)> Methods()
