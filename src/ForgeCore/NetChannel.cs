@@ -99,7 +99,7 @@ public sealed class NetChannel
     /// formats, null if there was none.  Valid only while State(player) is Refused.
     /// </summary>
     public byte[] ContentDetailOf(ulong player) =>
-        _peers.TryGetValue(player, out var there) ? there.ThereDetail : null;
+        _peers.TryGetValue(player, out var peer) ? peer.ThereDetail : null;
 
     /// <summary>
     /// Whether the session ended with this player refused because their messages are built
@@ -148,7 +148,7 @@ public sealed class NetChannel
     private int _memberCount;
 
     private bool _live;       // The owning mod's own flag: it is running the world.
-    private bool _ready0;     // The mod's own flag: it is ready.
+    private bool _localReady;     // The mod's own flag: it is ready.
 
     // FollowWorld: what is true now, when the mod computes it each tick.
     private Func<bool> _built;
@@ -173,11 +173,11 @@ public sealed class NetChannel
 
     public bool Ready
     {
-        get => _ready0;
+        get => _localReady;
         set
         {
-            if (_ready0 == value) return;
-            _ready0 = value;
+            if (_localReady == value) return;
+            _localReady = value;
             _announce = true;
         }
     }
@@ -592,8 +592,8 @@ public sealed class NetChannel
 
         for (var i = 0; i < _memberCount; i++)
         {
-            var mine = _members[i];
-            if (!_peers.TryGetValue(mine, out var peer)) _peers[mine] = peer = new Peer();
+            var player = _members[i];
+            if (!_peers.TryGetValue(player, out var peer)) _peers[player] = peer = new Peer();
             // Each member is greeted once per round; AskAgain clears Greeted to start a new one.
             if (peer.Greeted) continue;
 
@@ -603,7 +603,7 @@ public sealed class NetChannel
             // could time out.
             _nextSilent = Math.Min(_nextSilent, now + AnswerSeconds);
             _transport.Send(HelloName(ModId), NetHello.Of(Fingerprint(), _content, answer: false, held: _held),
-                         mine, NetDelivery.Reliable);
+                         player, NetDelivery.Reliable);
         }
     }
 

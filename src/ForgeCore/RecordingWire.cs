@@ -222,8 +222,8 @@ namespace ForgeCore {
                 "multiplayer investigation; leave off otherwise.").Value) return;
             _write = write;
             Patches.Ensure("Net.ReplicationMisses", typeof(ReplicationMissHook));
-            LevelAPI.OnBuildDone += (Action)WriteFingerprint;
-            LevelAPI.OnLevelCleanup += (Action)Flush;
+            LevelAPI.OnBuildDone += WriteFingerprint;
+            LevelAPI.OnLevelCleanup += Flush;
         }
 
         /// <summary>
@@ -273,7 +273,7 @@ namespace ForgeCore {
             var slots = SNetwork.SNet_Replication.s_replicatorSlots;
             if (slots == null) return;
             // FNV-1a over each occupied slot's index, type and name.
-            uint hash = 2166136261;
+            uint hash = Fnv.Offset32;
             int placed = 0;
             for (var index = 0; index < slots.Length; index++) {
                 var replicator = slots[index];
