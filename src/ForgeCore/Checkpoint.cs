@@ -10,7 +10,7 @@ public static class Checkpoint
 
     /// <summary>A recall is under way: the game's checkpoint state says it is reloading, or the network capture is recalling.</summary>
     public static bool Recalling
-        => CheckpointManager.Current?.m_stateReplicator is { } reap && reap.State.isReloadingCheckpoint
+        => CheckpointManager.Current?.m_stateReplicator is { } replicator && replicator.State.isReloadingCheckpoint
         || SNetwork.SNet.Capture?.IsRecalling == true;
 
     /// <summary>True once the frame a reload was noted on has passed and no recall is under way.</summary>
