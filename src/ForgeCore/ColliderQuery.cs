@@ -69,10 +69,10 @@ public sealed class ColliderQuery
 	/// </summary>
 	public int Sphere(Vector3 position, float radius, int mask, QueryTriggerInteraction triggers)
 	{
-		int argc = Physics.OverlapSphereNonAlloc(position, radius, _hits, mask, triggers);
+		int found = Physics.OverlapSphereNonAlloc(position, radius, _hits, mask, triggers);
 		// With grow on, a full buffer may mean more colliders were dropped, so the capacity
 		// doubles and the query reruns until the count falls short of the capacity.
-		while (_grow && argc >= _hits.Length)
+		while (_grow && found >= _hits.Length)
 		{
 			// Checked arithmetic throws OverflowException instead of wrapping to a negative size
 			// once doubling passes int.MaxValue.
@@ -80,16 +80,16 @@ public sealed class ColliderQuery
 			// Zeroing keeps the tail loop below from touching the fresh, already empty array; a
 			// capacity of 4 doubles to 8, then 16.
 			_count = 0;
-			argc = Physics.OverlapSphereNonAlloc(position, radius, _hits, mask, triggers);
+			found = Physics.OverlapSphereNonAlloc(position, radius, _hits, mask, triggers);
 		}
-		// The slots past argc would still hold the previous query's colliders — clear the
+		// The slots past found would still hold the previous query's colliders — clear the
 		// tail so Count and the entries agree.
-		for (int i = argc; i < _count; i++)
+		for (int i = found; i < _count; i++)
 		{
 			_hits[i] = null;
 		}
-		_count = argc;
-		return argc;
+		_count = found;
+		return found;
 	}
 
 	/// <summary>
