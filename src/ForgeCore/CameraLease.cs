@@ -41,14 +41,14 @@ public sealed partial class CameraLease : System.IDisposable
         // Subscribes to the down event once per process, on the first claim.
         WatchDown();
         var agent = Players.Local;
-        var fstPc = agent == null || agent.WasCollected ? null : agent.FPSCamera;
+        var fpsCamera = agent == null || agent.WasCollected ? null : agent.FPSCamera;
         // Only the first claim adopts the camera's target; later claims keep the lift bookkeeping
         // the first one set up.
-        if (Book.Count == 0 && fstPc != null && !fstPc.WasCollected)
+        if (Book.Count == 0 && fpsCamera != null && !fpsCamera.WasCollected)
         {
             // ApplyLift compares against this to tell the game's own new targets from the ones
             // written here.
-            _writtenTarget = fstPc.m_posOffsetTarget; // adopt the camera's current target, whatever it is
+            _writtenTarget = fpsCamera.m_posOffsetTarget; // adopt the camera's current target, whatever it is
         }
 
         return new CameraLease(Book.Take(modId));
@@ -88,31 +88,31 @@ public sealed partial class CameraLease : System.IDisposable
         }
 
         var agent = Players.Local;
-        var fstPc = agent == null || agent.WasCollected ? null : agent.FPSCamera;
-        if (fstPc == null || fstPc.WasCollected)
+        var fpsCamera = agent == null || agent.WasCollected ? null : agent.FPSCamera;
+        if (fpsCamera == null || fpsCamera.WasCollected)
         {
             return false;
         }
 
-        var peerTr = fstPc.transform;
+        var cameraTr = fpsCamera.transform;
         CullFrom(agent!, position, room);
 
         var beam = agent!.Inventory != null ? agent.Inventory.m_flashlight : null;
         if (beam == null || beam.WasCollected)
         {
-            peerTr.SetPositionAndRotation(position, rotation);
-            fstPc.OverridePositionAndRotation(position, rotation);
+            cameraTr.SetPositionAndRotation(position, rotation);
+            fpsCamera.OverridePositionAndRotation(position, rotation);
             return true;
         }
 
         var beamTr = beam.transform;
         // The flashlight's offset is taken in the camera's old local frame before the camera
         // moves, then re-attached in the new frame, so it keeps its place by the eye.
-        var invRot = Quaternion.Inverse(peerTr.rotation);
-        var beamPos = invRot * (beamTr.position - peerTr.position);
+        var invRot = Quaternion.Inverse(cameraTr.rotation);
+        var beamPos = invRot * (beamTr.position - cameraTr.position);
         var beamRot = invRot * beamTr.rotation;
-        peerTr.SetPositionAndRotation(position, rotation);
-        fstPc.OverridePositionAndRotation(position, rotation);
+        cameraTr.SetPositionAndRotation(position, rotation);
+        fpsCamera.OverridePositionAndRotation(position, rotation);
         // Carried along only when the flashlight sits within 1 m of the eye; one farther off is
         // treated as detached and left where it is.
         if (Vec.SqrLength(beamPos) <= CullMoveSquared)
@@ -128,8 +128,8 @@ public sealed partial class CameraLease : System.IDisposable
     public float Orbit(Vector3 focus, float yaw, float pitch, float distance, float shoulder, float blendSeconds, bool leaving = false)
     {
         var agent = Players.Local;
-        var fstPc = agent == null || agent.WasCollected ? null : agent.FPSCamera;
-        if (fstPc == null || fstPc.WasCollected)
+        var fpsCamera = agent == null || agent.WasCollected ? null : agent.FPSCamera;
+        if (fpsCamera == null || fpsCamera.WasCollected)
         {
             return 0f;
         }
@@ -140,7 +140,7 @@ public sealed partial class CameraLease : System.IDisposable
         {
             _orbiting = true;
             _orbitOut = 0f;
-            _orbitFromRotation = fstPc.transform.rotation;
+            _orbitFromRotation = fpsCamera.transform.rotation;
         }
 
         _orbitOut = OrbitMath.Blend(_orbitOut, !leaving, Time.deltaTime, blendSeconds);
@@ -188,11 +188,11 @@ public sealed partial class CameraLease : System.IDisposable
         }
 
         var agent = Players.Local;
-        var fstPc = agent == null || agent.WasCollected ? null : agent.FPSCamera;
-        if (fstPc != null && !fstPc.WasCollected)
+        var fpsCamera = agent == null || agent.WasCollected ? null : agent.FPSCamera;
+        if (fpsCamera != null && !fpsCamera.WasCollected)
         {
-            fstPc.m_hasPositionOverride = false;
-            fstPc.m_hasRotationOverride = false;
+            fpsCamera.m_hasPositionOverride = false;
+            fpsCamera.m_hasRotationOverride = false;
         }
 
         CullFromPlayer();
@@ -230,10 +230,10 @@ public sealed partial class CameraLease : System.IDisposable
     private static void Apply()
     {
         var agent = Players.Local;
-        var fstPc = agent == null || agent.WasCollected ? null : agent.FPSCamera;
+        var fpsCamera = agent == null || agent.WasCollected ? null : agent.FPSCamera;
         // With no camera, the applied lift and near clip are forgotten: a new camera starts from
         // its own values and has none of ours on it.
-        if (fstPc == null || fstPc.WasCollected)
+        if (fpsCamera == null || fpsCamera.WasCollected)
         {
             _appliedLift = 0f;
             _nearApplied = false;
@@ -242,12 +242,12 @@ public sealed partial class CameraLease : System.IDisposable
 
         if (Book.Count == 0)
         {
-            fstPc.m_hasPositionOverride = false;
-            fstPc.m_hasRotationOverride = false;
+            fpsCamera.m_hasPositionOverride = false;
+            fpsCamera.m_hasRotationOverride = false;
         }
 
-        ApplyLift(fstPc, Book.Lift);
-        ApplyNear(fstPc, Book.NearClip);
+        ApplyLift(fpsCamera, Book.Lift);
+        ApplyNear(fpsCamera, Book.NearClip);
     }
 
     private static void ApplyLift(FPSCamera camera, float lift)
