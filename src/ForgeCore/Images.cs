@@ -228,15 +228,15 @@ public static class Images
         if (!normalMap) return texture;
 
         // Normal-map repack: X moves to alpha, Y stays in green, red and blue go to full.
-        var xa = texture.GetPixels32();
-        for (var i = 0; i < xa.Length; i++)
+        var pixels = texture.GetPixels32();
+        for (var i = 0; i < pixels.Length; i++)
         {
-            var c = xa[i];
+            var c = pixels[i];
             // For example, (200, 100, 30, 255) becomes (255, 100, 255, 200).
-            xa[i] = new Color32(255, c.g, 255, c.r);
+            pixels[i] = new Color32(255, c.g, 255, c.r);
         }
         var normal = new Texture2D(texture.width, texture.height, TextureFormat.RGBA32, mipChain, true);
-        normal.SetPixels32(xa);
+        normal.SetPixels32(pixels);
         // The texture stays readable here. Finish drops the CPU copy afterwards unless the caller
         // asked for a readable texture.
         normal.Apply(mipChain, false);
