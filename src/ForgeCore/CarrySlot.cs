@@ -130,8 +130,8 @@ public static class CarrySlot
             return false;
         }
 
-        var pouncer = agent.Alive && Players.Motion(agent) == PlayerMotion.GrabbedByPouncer;
-        if (!(!agent.Alive || pouncer) || !Player.PlayerBackpackManager.LocalBackpack.TryGetBackpackItem(SlotBack, out var held) || held?.Instance == null)
+        var grabbed = agent.Alive && Players.Motion(agent) == PlayerMotion.GrabbedByPouncer;
+        if (!(!agent.Alive || grabbed) || !Player.PlayerBackpackManager.LocalBackpack.TryGetBackpackItem(SlotBack, out var held) || held?.Instance == null)
         {
             return false;
         }
@@ -146,9 +146,9 @@ public static class CarrySlot
     /// <summary>The id of the item the agent's owner carries, or zero when nothing loaded is carried or the owner has no backpack.</summary>
     public static uint ItemId(Player.PlayerAgent agent)
     {
-        if (agent.Owner != null && Player.PlayerBackpackManager.TryGetBackpack(agent.Owner, out var owner))
+        if (agent.Owner != null && Player.PlayerBackpackManager.TryGetBackpack(agent.Owner, out var backpack))
         {
-            return owner is { } pb && pb.TryGetBackpackItem(SlotBack, out var item) && item is { IsLoaded: true } ? item.ItemID : 0u;
+            return backpack is { } pb && pb.TryGetBackpackItem(SlotBack, out var item) && item is { IsLoaded: true } ? item.ItemID : 0u;
         }
 
         return 0u;
