@@ -203,7 +203,7 @@ public static class CarrySlot
     private static void Wield(Player.PlayerAgent agent, Player.InventorySlot slot, float now)
     {
         // Every wield request starts the 0.5 s wait before the next toggle or give-back attempt.
-        _askAgainAt = now + 0.5f;
+        _askAgainAt = now + AskEvery;
         agent.Sync.WantsToWieldSlot(slot, false);
     }
 
