@@ -107,12 +107,12 @@ public static class GameEvents
     {
         // Decided before Master is overwritten. With Master at 5, NoteMaster(5, true) raises,
         // while NoteMaster(0, true) with Master at 0 does not.
-        var current = master != Master || (localChanged && master != 0);
+        var changed = master != Master || (localChanged && master != 0);
         Master = master;
         // Runs after Master holds the new value and before handlers, so handlers see whatever it
         // settled.
         settled?.Invoke();
-        if (current)
+        if (changed)
         {
             Raise(_master, "master-changed");
         }
