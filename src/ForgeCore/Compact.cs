@@ -190,10 +190,10 @@ public static class Compact
             }
 
             // Normalised, and flipped so the dropped component is positive.
-            var shifted = comp[a] * sign / length;
+            var normalised = comp[a] * sign / length;
             // The step is 2 * 0.70710677 / 32767, about 0.0000432; three 15-bit fields after 2
             // index bits fill 47 of the 48 bits written.
-            packed |= (ulong)Quantize(shifted, -QuatRange, 2 * QuatRange / QuatMax, QuatMax) << shift;
+            packed |= (ulong)Quantize(normalised, -QuatRange, 2 * QuatRange / QuatMax, QuatMax) << shift;
             shift += QuatBits;
         }
 
