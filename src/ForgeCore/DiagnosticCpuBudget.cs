@@ -172,8 +172,8 @@ public sealed class DiagnosticCpuBudget
 			// time from an enclosing reservation.
 			Account(Math.Max(0, now - checkpoint), currentOwner);
 			checkpoint = now;
-			long action = Math.Max(0, now - started);
-			if (action > maximumStep) { maximumStep = action; stepOwner = currentOwner; }
+			long step = Math.Max(0, now - started);
+			if (step > maximumStep) { maximumStep = step; stepOwner = currentOwner; }
 			// Releasing makes the parent current again and restores its owner label.
 			if (release) { current = parent; if (ownerStack.Count != 0) ownerStack.Pop(); currentOwner = ownerStack.Count == 0 ? "" : ownerStack.Peek(); }
 		}
