@@ -383,17 +383,17 @@ public sealed class EnemyPuppet : IDisposable
             if (Agent.Locomotion.Hitreact?.TryCast<ES_Hitreact>() is not { } hitreact) return;
             // The enemy's forward is used as the rotation direction, and the damage point is one
             // unit in front of it.
-            var right = Agent.transform.forward;
+            var forward = Agent.transform.forward;
             hitreact.RecieveStateData(new pES_HitreactData
             {
                 StartPosition = Agent.Position,
-                RotationDir = right,
+                RotationDir = forward,
                 ReactionType = type,
                 ReactionDirection = direction,
                 AnimationIndex = (byte)animIndex,
                 DeathDelay = 0,
                 Propagated = false,
-                DamagePos = Agent.Position + right,
+                DamagePos = Agent.Position + forward,
             });
         }
         catch (Exception e)
