@@ -131,7 +131,7 @@ public sealed class EnemyPuppet : IDisposable
         if (_acting && agent.Locomotion.CurrentStateEnum == _walkState)
         {
             _acting = false;
-            Rehold(rehold: false);
+            Rehold(keepRootMotion: false);
         }
         // Waking and acting run locomotion states that can switch the AI mode back on, so it is
         // forced off each frame before the retake check, which would otherwise count it.
@@ -225,7 +225,7 @@ public sealed class EnemyPuppet : IDisposable
                     };
                     if (hash != 0) anim.CrossFadeInFixedTime(hash, 0.2f);
                 }
-                Rehold(rehold: false);
+                Rehold(keepRootMotion: false);
             }
             // A stopped animator gets one update, so the new pose shows.
             if (anim.speed == 0f)
@@ -249,7 +249,7 @@ public sealed class EnemyPuppet : IDisposable
         // A fresh sleep shows no detection, so the next Detecting(true) is not skipped as
         // unchanged.
         _detecting = false;
-        Rehold(rehold: false);
+        Rehold(keepRootMotion: false);
     }
 
     /// <summary>Beat the heart of an enemy that is lying asleep.</summary>
@@ -322,7 +322,7 @@ public sealed class EnemyPuppet : IDisposable
                 _ => null,
             };
             // An attack state with no matching component still returns with the enemy held.
-            if (attack == null) { Rehold(rehold: true); return; }
+            if (attack == null) { Rehold(keepRootMotion: true); return; }
             var data = new pES_EnemyAttackData
             {
                 Position = Agent.Position,
@@ -342,7 +342,7 @@ public sealed class EnemyPuppet : IDisposable
         }
         // Rehold keeps the root motion the attack clip set, so the attack moves the enemy by its
         // own travel.
-        Rehold(rehold: true);
+        Rehold(keepRootMotion: true);
     }
 
     /// <summary>Whether the enemy is carrying the ability its attack uses. A missing one is looked up among
@@ -401,7 +401,7 @@ public sealed class EnemyPuppet : IDisposable
             Log.For(_owner).ErrorOnce("core-puppet-enemy-could-not-play-hit",
                 $"A puppet enemy could not play a hit reaction: {e}");
         }
-        Rehold(rehold: true);
+        Rehold(keepRootMotion: true);
     }
 
     /// <summary>Play a scream. No attack follows it.</summary>
@@ -416,7 +416,7 @@ public sealed class EnemyPuppet : IDisposable
         catch (Exception e)
         { Log.For(_owner).ErrorOnce("core-puppet-enemy-could-not-scream",
             $"A puppet enemy could not scream: {e}"); }
-        Rehold(rehold: true);
+        Rehold(keepRootMotion: true);
     }
 
     /// <summary>Spread, collapse, or wipe away the feelers a scout shows.</summary>
@@ -482,15 +482,15 @@ public sealed class EnemyPuppet : IDisposable
     }
 
     /// <summary>Hold the enemy again.</summary>
-    /// <remarks><c>Hold()</c> also switches off root motion; with <paramref name="rehold"/> the root motion
+    /// <remarks><c>Hold()</c> also switches off root motion; with <paramref name="keepRootMotion"/> the root motion
     /// it had is kept.</remarks>
-    private void Rehold(bool rehold)
+    private void Rehold(bool keepRootMotion)
     {
         if (!Held) return;
         // Hold clears root motion, so the value is read first for the keep-root-motion case.
         bool rootMotion = Agent.Anim.applyRootMotion;
         Hold();
-        if (rehold) Agent.Anim.applyRootMotion = rootMotion;
+        if (keepRootMotion) Agent.Anim.applyRootMotion = rootMotion;
     }
 
     /// <summary>Back to walking, after an action has played out.</summary>
@@ -502,7 +502,7 @@ public sealed class EnemyPuppet : IDisposable
         catch (Exception e)
         { Log.For(_owner).ErrorOnce("core-puppet-enemy-could-not-go-back",
             $"A puppet enemy could not go back to walking: {e}"); }
-        Rehold(rehold: false);
+        Rehold(keepRootMotion: false);
     }
 
     /// <summary>Kill it. Returns true when it is dead.</summary>
