@@ -628,11 +628,11 @@ public static class Combat
             if (Vec.SqrLength(offset) < 0.000001f) return RayTarget(start, point, target, out hit);
             hit = default;
             if (!Cast(start, offset.normalized, Vec.Length(offset) + 0.025f, owner, out var first)) return false;
-            var carcass = first.collider.GetComponentInParent<IDamageable>();
+            var firstReceiver = first.collider.GetComponentInParent<IDamageable>();
             var receiver = target.GetComponentInParent<IDamageable>();
             // Any limb of the same receiver counts as the target, because identities compare the
             // base damage instance.
-            if (carcass is null || receiver is null || ReceiverIdentity(carcass) != ReceiverIdentity(receiver)) return false;
+            if (firstReceiver is null || receiver is null || ReceiverIdentity(firstReceiver) != ReceiverIdentity(receiver)) return false;
             hit = first;
             return true;
         }
@@ -681,11 +681,11 @@ public static class Combat
             // From inside the receiver, the ray is drawn back past its whole bounds so that it
             // enters the receiver from outside.
             var drawback = inside ? Vec.Length(bounds.size) + 0.05f : 0f;
-            var receiver = ReceiverRay(footprint - direction * drawback, direction,
+            var found = ReceiverRay(footprint - direction * drawback, direction,
                 MathF.Max(0f, aligned) + drawback + 0.025f, collider, out hit);
             // Keeps the contact's own distance rather than the length of the rebuilt ray.
-            if (receiver) hit.distance = contact.distance;
-            return receiver;
+            if (found) hit.distance = contact.distance;
+            return found;
         }
 
         /// <summary>The bounds of the collider and its enemy's enabled limbs, and whether the point lies inside any of them.</summary>
