@@ -157,10 +157,10 @@ public static class Combat
     /// <summary>True for any collider of the agent's own body, however deeply nested, without choosing one limb.</summary>
     public static bool IsPartOf(Collider collider, Agent agent)
     {
-        var hit = collider.GetComponentInParent<IDamageable>();
+        var damageable = collider.GetComponentInParent<IDamageable>();
         // The shooter is matched either through a damage receiver's base agent or through any
         // Agent component above the collider.
-        return hit?.GetBaseAgent()?.Pointer == agent.Pointer || collider.GetComponentInParent<Agent>()?.Pointer == agent.Pointer;
+        return damageable?.GetBaseAgent()?.Pointer == agent.Pointer || collider.GetComponentInParent<Agent>()?.Pointer == agent.Pointer;
     }
 
     /// <summary>False for a collider of the context's own body, one without a damage receiver, or one of a dead
@@ -170,13 +170,13 @@ public static class Combat
         // Identity stays 0 on every false return.
         identity = 0;
         if (IsPartOf(collider, context)) return false;
-        var hit = collider.GetComponentInParent<IDamageable>();
-        if (hit is null) return false;
-        var agent = hit.GetBaseAgent();
+        var receiver = collider.GetComponentInParent<IDamageable>();
+        if (receiver is null) return false;
+        var agent = receiver.GetBaseAgent();
         // Dead agents and agents in another dimension are refused. A receiver with no agent is
         // accepted.
         if (agent != null && (!agent.Alive || agent.DimensionIndex != context.DimensionIndex)) return false;
-        identity = ReceiverIdentity(hit);
+        identity = ReceiverIdentity(receiver);
         return true;
     }
 
