@@ -439,7 +439,7 @@ public static class Combat
             return;
         }
         // The enemy type is reported only when the prediction kills.
-        RaisePrediction(new OwnPrediction(receiver, key, at, amount, before, kill, kill ? (uint)OwnHits.TypeOf(receiver) : 0u, true));
+        RaisePrediction(new OwnPrediction(receiver, key, at, amount, before, kill, kill ? OwnHits.TypeOf(receiver) : 0u, true));
     }
 
     private static void RaisePrediction(in OwnPrediction hit)
