@@ -466,14 +466,14 @@ namespace ForgeCore
         public static EnemyAlert Alert(Agents.AgentMode mode, int locomotionState)
         {
             // Any mode other than these three reads as Awake.
-            var live = mode switch
+            var alert = mode switch
             {
                 Agents.AgentMode.Off => EnemyAlert.Off,
                 Agents.AgentMode.Hibernate => EnemyAlert.Sleeping,
                 Agents.AgentMode.Agressive => EnemyAlert.Hunting,
                 _ => EnemyAlert.Awake,
             };
-            return EnemyAlerts.Settle(live, locomotionState);
+            return EnemyAlerts.Settle(alert, locomotionState);
         }
 
         internal static void Register(EnemyAgent enemy)
@@ -529,8 +529,8 @@ namespace ForgeCore
                 // With the animator gone, 0 stands in for its speed and nothing is written back.
                 var anim = enemy.WasCollected ? null : enemy.Anim;
                 var live = anim != null && !anim.WasCollected;
-                if (Slows.RemoveAll(enemy.Pointer, live ? anim.speed : 0, out var base0) && live)
-                    anim.speed = base0;
+                if (Slows.RemoveAll(enemy.Pointer, live ? anim.speed : 0, out var baseSpeed) && live)
+                    anim.speed = baseSpeed;
             }
             // An agent whose colliders were never resolved has no entry, so there is nothing to
             // drop.
