@@ -185,10 +185,10 @@ namespace ForgeCore
         private static string Read(MethodBase target)
         {
             string rejection;
-            var static_ = Il2CppInterop.Common.Il2CppInteropUtils
+            var pointerField = Il2CppInterop.Common.Il2CppInteropUtils
                 .GetIl2CppMethodInfoPointerFieldForGeneratedMethod(target);
             // A zero holder or a zero body pointer both give "native-body-unavailable".
-            var holder = (IntPtr)static_.GetValue(null);
+            var holder = (IntPtr)pointerField.GetValue(null);
             var body = holder == IntPtr.Zero ? IntPtr.Zero : System.Runtime.InteropServices.Marshal.ReadIntPtr(holder);
             if (body == IntPtr.Zero)
             {
@@ -276,10 +276,10 @@ namespace ForgeCore
             }
             catch
             {
-                foreach (var part in taken) part.Dispose();
+                foreach (var observation in taken) observation.Dispose();
                 throw;
             }
-            return new Removal(() => { foreach (var part in taken) part.Dispose(); });
+            return new Removal(() => { foreach (var observation in taken) observation.Dispose(); });
         }
 
         public static IDisposable Wrap(string owner, MethodInfo target, HookPart part)
@@ -380,7 +380,7 @@ namespace ForgeCore
             // Priority and ordering shape how every patch is applied, so two packages that disagree on any of
             // them must not be accepted as equal writings of one method.
             var text = new System.Text.StringBuilder();
-            static void Between(string phase, HarmonyMethod method, System.Text.StringBuilder text)
+            static void AppendPhase(string phase, HarmonyMethod method, System.Text.StringBuilder text)
             {
                 if (method == null) return;
                 text.Append(phase).Append(':').Append(method.method.DeclaringType?.FullName).Append('.')
@@ -390,9 +390,9 @@ namespace ForgeCore
             }
             foreach (var part in parts)
             {
-                Between("pre", part.Prefix, text);
-                Between("post", part.Postfix, text);
-                Between("fin", part.Finalizer, text);
+                AppendPhase("pre", part.Prefix, text);
+                AppendPhase("post", part.Postfix, text);
+                AppendPhase("fin", part.Finalizer, text);
                 // The separator keeps the same methods grouped into different parts from giving
                 // equal text.
                 text.Append('|');
