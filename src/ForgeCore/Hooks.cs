@@ -198,7 +198,7 @@ namespace ForgeCore
             {
                 // Only the first 32 bytes of the body are inspected. The prologue check runs
                 // before the shared-body check.
-                var bytes = new byte[32];
+                var bytes = new byte[HookPrologue.SnapshotLength];
                 System.Runtime.InteropServices.Marshal.Copy(body, bytes, 0, bytes.Length);
                 rejection = HookPrologue.Rejection(bytes) ?? SharedNativeBodies.Refusal(target, body);
                 if (rejection == "shared-native-method-body")
