@@ -340,7 +340,7 @@ public static partial class Level
                 continue;
             }
 
-            if (Physics.Linecast(origin + Vec.Up * 1f, point + Vec.Up * 1f, walkingLayers,
+            if (Physics.Linecast(origin + Vec.Up * SightHeight, point + Vec.Up * SightHeight, walkingLayers,
                     QueryTriggerInteraction.Ignore))
             {
                 continue;
