@@ -24,8 +24,8 @@ public sealed class InputLease : IDisposable
     /// Indexed like Read: 0 camera ray, 1 sphere check, 2 ladder. Off is the state last applied;
     /// Intent is the value the game last wanted.
     /// </summary>
-    private static readonly bool[] Off = new bool[3];
-    private static readonly bool[] Intent = new bool[3];
+    private static readonly bool[] Off = new bool[InputLeaseBook.Interactions];
+    private static readonly bool[] Intent = new bool[InputLeaseBook.Interactions];
     private readonly InputLeaseBook.Entry _entry;
 
     private InputLease(InputLeaseBook.Entry entry) { _entry = entry; }
@@ -222,7 +222,7 @@ public sealed class InputLease : IDisposable
         if (_entry.AxisAction >= 0) Book.SetAxis(_entry, _entry.AxisAction, 0f);
         // Actions 1 to 127 are covered. Every press is let go before any throw because the results
         // are or-ed together.
-        for (var action = 1; action < 128; action++)
+        for (var action = 1; action < InputLeaseBook.Actions; action++)
             if (_entry.Pressed[action])
                 leaked |= Book.ReleaseButton(_entry, action, UnityEngine.Time.frameCount);
         if (leaked && requireConsumed) throw new InvalidOperationException("input.press-was-not-consumed-by-game");
