@@ -21,7 +21,7 @@ public sealed class NetByteTable<TKey> : NetChannel.IPart where TKey : unmanaged
     private readonly NetChannel.Route _route;
     private readonly int _rowBytes;
     private uint _revision;
-    private bool _have;
+    private bool _inStep;
     private double _askedAt;
     private readonly System.Collections.Generic.Dictionary<TKey, byte[]> _rows = new();
     private readonly System.Collections.Generic.HashSet<TKey> _dirty = new();
@@ -279,7 +279,7 @@ public sealed class NetByteTable<TKey> : NetChannel.IPart where TKey : unmanaged
 
             _keys.Clear();
 
-            _have = true;
+            _inStep = true;
             _revision = revision;
             // Only a row whose bytes changed, or which is new, is raised; a row that is already
             // held with the same bytes is left alone.
@@ -296,25 +296,25 @@ public sealed class NetByteTable<TKey> : NetChannel.IPart where TKey : unmanaged
 
         // An edit which does not follow the revision held here cannot be applied, and the whole
         // table is asked for again.
-        if (!_have || revision != _revision + 1)
+        if (!_inStep || revision != _revision + 1)
         {
             if (Net.FirstDrop(_channel.ModId, "net-table-gap"))
                 Net.NoteDrop(_channel.ModId, "net-table-gap",
                     $"table '{_route.Name}' change {revision} does not follow the {_revision} this player holds; the whole table is asked for again");
-            _have = false;
+            _inStep = false;
             _askedAt = double.NegativeInfinity;
             return;
         }
 
         // The revision advances before the rows are read. A bad row later on leaves earlier rows
-        // applied, and clearing _have makes the snapshot asked for next set the whole table right.
+        // applied, and clearing _inStep makes the snapshot asked for next set the whole table right.
         _revision = revision;
         for (int i = 0; i < rows; i++)
         {
             if (!Read(ref body, true, out TKey key, out byte[] row))
             {
                 _channel.Malformed(_route, sender, data.Length);
-                _have = false;
+                _inStep = false;
                 _askedAt = double.NegativeInfinity;
                 return;
             }
@@ -346,7 +346,7 @@ public sealed class NetByteTable<TKey> : NetChannel.IPart where TKey : unmanaged
     void NetChannel.IPart.EndSession()
     {
         _owed.Clear();
-        _have = false;
+        _inStep = false;
         Empty();
     }
 
@@ -358,7 +358,7 @@ public sealed class NetByteTable<TKey> : NetChannel.IPart where TKey : unmanaged
         // them anyway.
         if (next.Number != old.Number && next.Reason != NetWorldReason.Host) Empty();
         NetNode node = _channel.Node;
-        _have = false;
+        _inStep = false;
         // Starting the clock now delays a player's first request by AskSeconds, while the host,
         // which owes every member a snapshot, sends it unasked.
         _askedAt = node.Now;
@@ -379,7 +379,7 @@ public sealed class NetByteTable<TKey> : NetChannel.IPart where TKey : unmanaged
         {
             // A player asks at most once per AskSeconds (2 s), only inside a world (number not 0)
             // and only once a host peer is known.
-            if (!_have && node.World.Number != 0 && node.Now - _askedAt >= AskSeconds && _channel.HostPeer != 0)
+            if (!_inStep && node.World.Number != 0 && node.Now - _askedAt >= AskSeconds && _channel.HostPeer != 0)
             {
                 _askedAt = node.Now;
                 _channel.Send(_route, new byte[] { Resync }, node.Host);
