@@ -7,7 +7,7 @@ public static class DataBlockHashes
 {
     public static SortedDictionary<string, string> ByType(out List<string> unreadable)
     {
-        var names = new SortedDictionary<string, string>(StringComparer.Ordinal);
+        var hashes = new SortedDictionary<string, string>(StringComparer.Ordinal);
         unreadable = new List<string>();
         foreach (var type in BlockTypes())
         {
@@ -36,11 +36,11 @@ public static class DataBlockHashes
                     hash.Add(id.ToString(System.Globalization.CultureInfo.InvariantCulture), h);
                 // Folding in the count keeps tables whose row hashes join up the same but have
                 // different sizes apart.
-                names[type.Name] = hash.Add("count", hashed.Count).Hex();
+                hashes[type.Name] = hash.Add("count", hashed.Count).Hex();
             }
             catch (Exception e) { unreadable.Add(type.Name + " (" + e.GetType().Name + ")"); }
         }
-        return names;
+        return hashes;
     }
 
     static IEnumerable<Type> BlockTypes()
