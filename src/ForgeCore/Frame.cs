@@ -285,8 +285,8 @@ public static class Frame
             // shift the list under the loop.
             _running = true;
             // Entries added by a callback during this pass first run for the next camera.
-            var ran = Entries.Count;
-            for (var i = 0; i < ran; i++) {
+            var count = Entries.Count;
+            for (var i = 0; i < count; i++) {
                 var entry = Entries[i];
                 // Disposed entries stay in the list until the sweep below, so they must be skipped
                 // here.
