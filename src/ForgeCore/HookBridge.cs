@@ -250,8 +250,8 @@ internal static class HookBridge {
         var instructions = bridge.Definition.Body.Instructions;
         var read = Read(instructions, argument);
         string type = TypeName(bridge, element);
-        var construct = read.Next;
-        if (construct is not { OpCode.Code: Code.Stloc or Code.Stloc_S, Operand: VariableDefinition local } || local.VariableType.FullName != type || !Address(construct.Next, local))
+        var store = read.Next;
+        if (store is not { OpCode.Code: Code.Stloc or Code.Stloc_S, Operand: VariableDefinition local } || local.VariableType.FullName != type || !Address(store.Next, local))
             throw Shape(argument, $"the local that receives the read is not the expected {type}");
         // Only stind.r4, stind.r8 or stind.i copy-backs qualify.
         var copybacks = instructions.Where(copy => Argument(copy) == argument && Load(copy.Next, local) && copy.Next!.Next?.OpCode.Code is Code.Stind_R4 or Code.Stind_R8 or Code.Stind_I).ToArray();
@@ -259,7 +259,7 @@ internal static class HookBridge {
         // Removing the read, the stloc and the ldloca leaves the pointer from the preceding ldarg
         // where the local's address was. The callee therefore receives the caller's pointer
         // directly, and the copy-back is no longer needed.
-        foreach (var instruction in new[] { read, construct, construct.Next, copybacks[0], copybacks[0].Next, copybacks[0].Next.Next }) {
+        foreach (var instruction in new[] { read, store, store.Next, copybacks[0], copybacks[0].Next, copybacks[0].Next.Next }) {
             instruction.OpCode = OpCodes.Nop;
             instruction.Operand = null;
         }
