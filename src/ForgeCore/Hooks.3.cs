@@ -142,9 +142,9 @@ public static class Hooks
 
     private static string Entry(MethodBase target)
     {
-        if (Entries.TryGetValue(target, out var accepted))
+        if (Entries.TryGetValue(target, out var rejection))
         {
-            return accepted;
+            return rejection;
         }
         // The native entry is read only while the target has no Harmony patches, because once
         // patched its entry no longer holds the game's own prologue.
@@ -198,8 +198,8 @@ public static class Hooks
     private static string Read(MethodBase target)
     {
         string rejection;
-        var pointers = Il2CppInteropUtils.GetIl2CppMethodInfoPointerFieldForGeneratedMethod(target);
-        var container = (IntPtr)pointers.GetValue(null)!;
+        var pointerField = Il2CppInteropUtils.GetIl2CppMethodInfoPointerFieldForGeneratedMethod(target);
+        var container = (IntPtr)pointerField.GetValue(null)!;
         // A zero container or a zero method pointer both mean no native body is available yet.
         var method = container == IntPtr.Zero ? IntPtr.Zero : Marshal.ReadIntPtr(container);
         if (method == IntPtr.Zero)
@@ -364,19 +364,19 @@ public static class Hooks
     /// </summary>
     internal static void CheckAll()
     {
-        foreach (var target in HookOwners.Shared(Patches))
+        foreach (var reported in HookOwners.Shared(Patches))
         {
-            Plugin.Logger.Error("native-hook-method-shared", target + " (one game method belongs to one package; the others must subscribe to its owner).");
+            Plugin.Logger.Error("native-hook-method-shared", reported + " (one game method belongs to one package; the others must subscribe to its owner).");
         }
     }
 
     private static void Check(MethodBase target)
     {
-        var owners = HookOwners.Packages(Patches(target));
+        var packages = HookOwners.Packages(Patches(target));
         // Each shared target is reported once per run, however often it is claimed again.
-        if (owners.Count > 1 && Reported.Add(target))
+        if (packages.Count > 1 && Reported.Add(target))
         {
-            Plugin.Logger.Error("native-hook-method-shared", Name(target) + ": " + string.Join(", ", owners) + " (one game method belongs to one package; the others must subscribe to its owner).");
+            Plugin.Logger.Error("native-hook-method-shared", Name(target) + ": " + string.Join(", ", packages) + " (one game method belongs to one package; the others must subscribe to its owner).");
         }
     }
 
