@@ -294,7 +294,7 @@ public sealed class InputLease : IDisposable
                 : !Blocks(a) && up.Invoke(a, f)));
         _ownAxis = DelegateSupport.ConvertDelegate<InputMapper.DelGetAxis>(
             new Func<InputAction, eFocusState, float>((a, f) =>
-                Drives(a, out var steered) ? steered : Blocks(a) ? Steered(a) : axis.Invoke(a, f)));
+                Drives(a, out var driven) ? driven : Blocks(a) ? Steered(a) : axis.Invoke(a, f)));
 
         // Installed only after all four conversions succeed, so a failed conversion leaves the
         // game's delegates untouched.
