@@ -383,7 +383,7 @@ internal sealed class InputLeaseBook
         Array.Clear(_pressed);
         Array.Clear(_axes);
         Array.Clear(_interactionsOff);
-        bool steering = false;
+        bool engaged = false;
         foreach (Entry entry in _held)
         {
             for (int i = 0; i < Interactions; i++)
@@ -395,11 +395,11 @@ internal sealed class InputLeaseBook
             }
 
             // Steers counts toward Engaged even when its values are 0.
-            steering |= entry.Steers;
+            engaged |= entry.Steers;
             if (entry.AxisAction >= 0)
             {
                 _axes[entry.AxisAction] = true;
-                steering = true; // an analogue aggregate engages like any other
+                engaged = true; // an analogue aggregate engages like any other
             }
 
             for (int action = 0; action < Actions; action++)
@@ -407,7 +407,7 @@ internal sealed class InputLeaseBook
                 if (entry.Pressed[action])
                 {
                     _pressed[action] = true;
-                    steering = true; // an aggregate that differs from the hardware engages like one
+                    engaged = true; // an aggregate that differs from the hardware engages like one
                 }
             }
 
@@ -416,14 +416,14 @@ internal sealed class InputLeaseBook
                 if (entry.Blocked[action])
                 {
                     _blocked[action] = true;
-                    steering = true;
+                    engaged = true;
                 }
             }
         }
 
         // Engaged is true when any lease steers, drives an axis, presses or blocks. Interaction
         // switches alone never engage it.
-        Engaged = steering;
+        Engaged = engaged;
     }
 
     internal bool Engaged { get; private set; }
