@@ -321,7 +321,7 @@ public static class Enemies
     public static EnemyAlert Alert(bool alive, EnemyAI? ai, EnemyLocomotion? locomotion)
     {
         if (!alive || ai == null) return EnemyAlert.Off;
-        var mode = ai.Mode switch
+        var alert = ai.Mode switch
         {
             AgentMode.Off => EnemyAlert.Off,
             AgentMode.Hibernate => EnemyAlert.Sleeping,
@@ -329,7 +329,7 @@ public static class Enemies
             _ => EnemyAlert.Awake
         };
         // Enemies without locomotion settle against state 0.
-        return EnemyAlerts.Settle(mode, locomotion != null ? (int)locomotion.CurrentStateEnum : 0);
+        return EnemyAlerts.Settle(alert, locomotion != null ? (int)locomotion.CurrentStateEnum : 0);
     }
 
     /// Tracks the spawn path. Enemies found when the set is first read were already live when this began.
@@ -395,8 +395,8 @@ public static class Enemies
         if (Slows.Count > 0)
         {
             var anim = enemy.WasCollected ? null : enemy.Anim;
-            var animator = anim != null && !anim.WasCollected;
-            if (Slows.RemoveAll(enemy.Pointer, animator ? anim!.speed : 0, out var to) && animator) anim!.speed = to;
+            var hasAnimator = anim != null && !anim.WasCollected;
+            if (Slows.RemoveAll(enemy.Pointer, hasAnimator ? anim!.speed : 0, out var to) && hasAnimator) anim!.speed = to;
         }
         // Cached owners that are gone or belong to this enemy leave the cache.
         InvalidOwners.Clear();
