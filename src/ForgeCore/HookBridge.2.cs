@@ -95,11 +95,11 @@ internal static class HookBridge
             // definition. Match the parameter rather than the reference.
             var reads = body.Instructions.Where(read =>
                 ArgumentOf(read, copy.Definition.HasThis) == argument &&
-                read.Next is { OpCode.Code: Code.Ldind_Ref } conversion &&
-                conversion.Next is { OpCode.Code: Code.Call, Operand: MethodReference pointer } call &&
+                read.Next is { OpCode.Code: Code.Ldind_Ref } dereference &&
+                dereference.Next is { OpCode.Code: Code.Call, Operand: MethodReference toPointer } call &&
                 call.Next is { OpCode.Code: Code.Stind_I } &&
-                pointer.Name == "Il2CppObjectBaseToPtrNotNull" &&
-                pointer.ReturnType.FullName == "System.IntPtr")
+                toPointer.Name == "Il2CppObjectBaseToPtrNotNull" &&
+                toPointer.ReturnType.FullName == "System.IntPtr")
                 .ToArray();
             if (reads.Length != 1)
             {
@@ -301,12 +301,12 @@ internal static class HookBridge
         }
         // copybacks[0] is the ldarg and Next is the ldloc, so this is the conversion call for
         // reference elements or the store for scalars.
-        var parameter = copybacks[0].Next!.Next;
+        var consumer = copybacks[0].Next!.Next;
         if (!element.IsValueType)
         {
             var conversion = element == typeof(string) ? "ManagedStringToIl2Cpp"
                 : "Il2CppObjectBaseToPtr";
-            if (parameter is not { OpCode.Code: Code.Call,
+            if (consumer is not { OpCode.Code: Code.Call,
                 Operand: MethodReference copyback_conversion } ||
                 copyback_conversion.Name != conversion ||
                 copyback_conversion.ReturnType.FullName != "System.IntPtr" ||
@@ -314,19 +314,19 @@ internal static class HookBridge
             {
                 throw Shape(argument, "the output copy-back conversion changed");
             }
-            parameter = parameter.Next;
+            consumer = consumer.Next;
         }
         // A copy-back whose shape does not match is rejected rather than guessed at.
         var copyback = GeneratedCopyback(element);
         // Copy-backs are matched at the generator's width, not the exact one that RepairOutputs
         // later writes.
-        if (parameter?.OpCode.Code != copyback)
+        if (consumer?.OpCode.Code != copyback)
         {
             throw Shape(argument, "the output copy-back width changed; expected " +
-                copyback + ", found " + parameter?.OpCode.Code);
+                copyback + ", found " + consumer?.OpCode.Code);
         }
 
-        return (input, cursor!, local, parameter, element);
+        return (input, cursor!, local, consumer, element);
     }
 
     // The IL2CPP generator's own copy-back for a scalar output parameter.
@@ -367,10 +367,10 @@ internal static class HookBridge
         var body = bridge.Definition.Body.Instructions;
         var input = Read(body, argument);
         var typeName = TypeName(bridge, element);
-        var conversion = input.Next;
-        if (conversion is not { OpCode.Code: Code.Stloc or Code.Stloc_S } ||
-            conversion.Operand is not VariableDefinition { VariableType.FullName: var localType } local ||
-            localType != typeName || !Address(conversion.Next, local))
+        var store = input.Next;
+        if (store is not { OpCode.Code: Code.Stloc or Code.Stloc_S } ||
+            store.Operand is not VariableDefinition { VariableType.FullName: var localType } local ||
+            localType != typeName || !Address(store.Next, local))
         {
             throw Shape(argument, "the local that receives the read is not the expected " + typeName);
         }
@@ -383,8 +383,8 @@ internal static class HookBridge
             throw Shape(argument, "expected one copy-back, found " + copybacks.Length);
         }
 
-        // The read, the input conversion and the copy-back are removed together.
-        foreach (var instruction in new[] { input, conversion, conversion.Next,
+        // The read, the store and the copy-back are removed together.
+        foreach (var instruction in new[] { input, store, store.Next,
             copybacks[0], copybacks[0].Next, copybacks[0].Next!.Next })
         {
             instruction!.OpCode = OpCodes.Nop;
