@@ -235,8 +235,8 @@ public static class Combat
 
                 if (exitsContainingColliders)
                 {
-                    var start = origin + direction * distance;
-                    if (Vec.SqrLength(collider.ClosestPoint(start) - start) >= 1e-8f)
+                    var farEnd = origin + direction * distance;
+                    if (Vec.SqrLength(collider.ClosestPoint(farEnd) - farEnd) >= 1e-8f)
                         continue;
 
                     // For back-cast rays, the distance is flipped so it is measured from the far
