@@ -193,16 +193,16 @@ public static class Level
             int areaCount = zone.m_areas?.Count ?? 0;
             zoneLines.Add(string.Join("|", zone.ID, (int)zone.DimensionIndex, (int)zone.LocalIndex,
                 zone.AliasName, areaCount, Cm(zone.CenterPosition)));
-            for (int area = 0; area < areaCount; area++)
+            for (int index = 0; index < areaCount; index++)
             {
-                var spawned = zone.m_areas![area];
-                if (spawned == null)
+                var area = zone.m_areas![index];
+                if (area == null)
                 {
                     continue;
                 }
-                areaLines.Add(string.Join("|", zone.ID, area, spawned.m_geoArea,
-                    spawned.m_geomorph != null ? spawned.m_geomorph.name : "", (int)spawned.m_size,
-                    spawned.m_gates?.Count ?? 0, spawned.m_enemySpawnPoints?.Count ?? 0, Cm(spawned.Position)));
+                areaLines.Add(string.Join("|", zone.ID, index, area.m_geoArea,
+                    area.m_geomorph != null ? area.m_geomorph.name : "", (int)area.m_size,
+                    area.m_gates?.Count ?? 0, area.m_enemySpawnPoints?.Count ?? 0, Cm(area.Position)));
             }
         }
         lines["zones"] = Sorted(zoneLines);
@@ -230,10 +230,10 @@ public static class Level
         // A missing combined checksum counts as zero, as does an expedition checksum that could
         // not be read, so the native section still hashes.
         ulong native = combined != null ? combined.Checksum : 0UL;
-        uint expeditionSeed = 0;
+        uint expeditionChecksum = 0;
         try
         {
-            expeditionSeed = LevelGeneration.Builder.LevelGenExpedition?.GetChecksum() ?? 0;
+            expeditionChecksum = LevelGeneration.Builder.LevelGenExpedition?.GetChecksum() ?? 0;
         }
         catch (Exception error)
         {
@@ -245,7 +245,7 @@ public static class Level
         var sections = new Dictionary<string, string>
         {
             ["native"] = new Fingerprint().Add("combined", native)
-                .Add("expedition", (long)expeditionSeed).Hex(),
+                .Add("expedition", (long)expeditionChecksum).Hex(),
         };
         foreach ((string kind, var selected) in lines)
         {
@@ -269,7 +269,7 @@ public static class Level
             Sections = sections,
             Lines = lines,
             NativeChecksum = native,
-            ExpeditionChecksum = expeditionSeed,
+            ExpeditionChecksum = expeditionChecksum,
         });
     }
 
