@@ -157,10 +157,10 @@ public static class Combat
     /// <summary>True for any collider of the agent's own body, however deeply nested, without choosing one limb.</summary>
     public static bool IsPartOf(Collider collider, Agent agent)
     {
-        var hit = collider.GetComponentInParent<IDamageable>();
+        var damageable = collider.GetComponentInParent<IDamageable>();
         // The shooter is matched either through a damage receiver's base agent or through any
         // Agent component above the collider.
-        return hit?.GetBaseAgent()?.Pointer == agent.Pointer || collider.GetComponentInParent<Agent>()?.Pointer == agent.Pointer;
+        return damageable?.GetBaseAgent()?.Pointer == agent.Pointer || collider.GetComponentInParent<Agent>()?.Pointer == agent.Pointer;
     }
 
     /// <summary>False for a collider of the context's own body, one without a damage receiver, or one of a dead
@@ -170,13 +170,13 @@ public static class Combat
         // Identity stays 0 on every false return.
         identity = 0;
         if (IsPartOf(collider, context)) return false;
-        var hit = collider.GetComponentInParent<IDamageable>();
-        if (hit is null) return false;
-        var agent = hit.GetBaseAgent();
+        var receiver = collider.GetComponentInParent<IDamageable>();
+        if (receiver is null) return false;
+        var agent = receiver.GetBaseAgent();
         // Dead agents and agents in another dimension are refused. A receiver with no agent is
         // accepted.
         if (agent != null && (!agent.Alive || agent.DimensionIndex != context.DimensionIndex)) return false;
-        identity = ReceiverIdentity(hit);
+        identity = ReceiverIdentity(receiver);
         return true;
     }
 
@@ -439,7 +439,7 @@ public static class Combat
             return;
         }
         // The enemy type is reported only when the prediction kills.
-        RaisePrediction(new OwnPrediction(receiver, key, at, amount, before, kill, kill ? (uint)OwnHits.TypeOf(receiver) : 0u, true));
+        RaisePrediction(new OwnPrediction(receiver, key, at, amount, before, kill, kill ? OwnHits.TypeOf(receiver) : 0u, true));
     }
 
     private static void RaisePrediction(in OwnPrediction hit)
@@ -628,11 +628,11 @@ public static class Combat
             if (Vec.SqrLength(offset) < 0.000001f) return RayTarget(start, point, target, out hit);
             hit = default;
             if (!Cast(start, offset.normalized, Vec.Length(offset) + 0.025f, owner, out var first)) return false;
-            var carcass = first.collider.GetComponentInParent<IDamageable>();
+            var firstReceiver = first.collider.GetComponentInParent<IDamageable>();
             var receiver = target.GetComponentInParent<IDamageable>();
             // Any limb of the same receiver counts as the target, because identities compare the
             // base damage instance.
-            if (carcass is null || receiver is null || ReceiverIdentity(carcass) != ReceiverIdentity(receiver)) return false;
+            if (firstReceiver is null || receiver is null || ReceiverIdentity(firstReceiver) != ReceiverIdentity(receiver)) return false;
             hit = first;
             return true;
         }
@@ -681,11 +681,11 @@ public static class Combat
             // From inside the receiver, the ray is drawn back past its whole bounds so that it
             // enters the receiver from outside.
             var drawback = inside ? Vec.Length(bounds.size) + 0.05f : 0f;
-            var receiver = ReceiverRay(footprint - direction * drawback, direction,
+            var found = ReceiverRay(footprint - direction * drawback, direction,
                 MathF.Max(0f, aligned) + drawback + 0.025f, collider, out hit);
             // Keeps the contact's own distance rather than the length of the rebuilt ray.
-            if (receiver) hit.distance = contact.distance;
-            return receiver;
+            if (found) hit.distance = contact.distance;
+            return found;
         }
 
         /// <summary>The bounds of the collider and its enemy's enabled limbs, and whether the point lies inside any of them.</summary>
