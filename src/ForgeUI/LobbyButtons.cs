@@ -291,8 +291,8 @@ namespace ForgeUI
             if (!Rooms.TryGetValue(bar.Pointer, out var room))
                 Rooms[bar.Pointer] = room = new Room();
 
-            var shows = clothes.transform;
-            var origin = shows.localPosition;
+            var apparel = clothes.transform;
+            var origin = apparel.localPosition;
             // The room is measured only while APPAREL is showing.
             var assigned = clothes.gameObject.activeInHierarchy;
 
@@ -300,7 +300,7 @@ namespace ForgeUI
             // half second while it holds still in the page's moving holder,
             // and every few seconds while the page keeps moving it.
             var holder = page.m_movingContentHolder;
-            var now = shows.position;
+            var now = apparel.position;
             // The position is read in the moving holder's space, so the holder carrying the button
             // along is not counted as the button moving.
             var moved = holder != null ? holder.InverseTransformPoint(now) : now;
@@ -426,7 +426,7 @@ namespace ForgeUI
             room.BelowSpots = Spots[(int)LobbyArea.Below];
 
             // The scale is read once for the whole bar.
-            var scale = shows.localScale;
+            var scale = apparel.localScale;
 
             for (var i = 0; i < shown; i++)
             {
@@ -472,14 +472,14 @@ namespace ForgeUI
                     origin.x + across + Plugin.OffsetX,
                     origin.y + up + Plugin.OffsetY,
                     origin.z);
-                var goingTo = copy.Root.transform;
+                var root = copy.Root.transform;
                 // Position and scale are written only when they differ, so a still layout sets
                 // nothing each frame.
-                if (goingTo.localPosition != target) goingTo.localPosition = target;
+                if (root.localPosition != target) root.localPosition = target;
 
                 // The area's scale is applied on top of APPAREL's own local scale.
                 var size = scale * spots.Scale;
-                if (goingTo.localScale != size) goingTo.localScale = size;
+                if (root.localScale != size) root.localScale = size;
 
                 // The button gets its share of the APPAREL button's width.
                 if (inBar) Shape(copy, _widths[i] / buttonBox.Width, spots.Squash);
@@ -512,9 +512,9 @@ namespace ForgeUI
 
         private static string RoomOf(LobbyButton button)
         {
-            var big = Spots[(int)button.Area];
-            var told = Spots[(int)LobbyArea.Below];
-            return $" (its {button.Area} area has {big.Rows} row(s), each {Log.Num(big.Length)} long; under APPAREL {Log.Num(_room)} down to the screen's bottom, {told.Rows} row(s) for buttons and {_strips} for lobby strips, {Log.Num(-told.StepY)} apart, rows {Log.Num(told.Squash)} of their height)";
+            var spots = Spots[(int)button.Area];
+            var below = Spots[(int)LobbyArea.Below];
+            return $" (its {button.Area} area has {spots.Rows} row(s), each {Log.Num(spots.Length)} long; under APPAREL {Log.Num(_room)} down to the screen's bottom, {below.Rows} row(s) for buttons and {_strips} for lobby strips, {Log.Num(-below.StepY)} apart, rows {Log.Num(below.Squash)} of their height)";
         }
 
         // Puts a copy at its final width and squash.  The collider takes the
@@ -709,18 +709,18 @@ namespace ForgeUI
             root.name = "ForgeUI.LobbyButton." + button.Id;
             NativeUi.StripLocalization(root);
 
-            var killed = root.GetComponent<CM_LobbyScrollItem>()
+            var item = root.GetComponent<CM_LobbyScrollItem>()
                 ?? throw new InvalidOperationException("the APPAREL button copy has no CM_LobbyScrollItem");
 
             // The copy gets its own, empty press event; its clicks go through
             // its own route only.
-            killed.m_onBtnPress = new UnityEvent();
-            killed.m_parentBar = clothes.m_parentBar;
+            item.m_onBtnPress = new UnityEvent();
+            item.m_parentBar = clothes.m_parentBar;
 
             var copy = new Copy
             {
                 Root = root,
-                Collider = killed.m_collider ?? killed.GetComponent<BoxCollider2D>(),
+                Collider = item.m_collider ?? item.GetComponent<BoxCollider2D>(),
             };
             if (copy.Collider != null)
             {
@@ -729,11 +729,11 @@ namespace ForgeUI
                 copy.FullSize = copy.Collider.size;
                 copy.FullOffset = copy.Collider.offset;
             }
-            copy.Skin = LobbyButtonSkin.On(killed);
+            copy.Skin = LobbyButtonSkin.On(item);
 
             // The click calls the button instance held when the copy was made. Remove destroys the
             // copy, so a button registered again gets a new one.
-            copy.Route = Input.Route(killed, () =>
+            copy.Route = Input.Route(item, () =>
             {
                 try { button.OnClick(bar); }
                 catch (Exception e)
