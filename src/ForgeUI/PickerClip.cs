@@ -88,24 +88,24 @@ namespace ForgeUI
             if (_box == null) return false;
             var t = _box.transform;
             // a and b are the world y of the collider's two horizontal edges; taking the min and
-            // max keeps the band right even when the card is flipped, so centre holds the lower
-            // edge and edge the upper.
+            // max keeps the band right even when the card is flipped, so lower holds the lower
+            // edge and upper the upper.
             float a = t.TransformPoint(new Vector3(0, _box.offset.y - _box.size.y / 2f, 0)).y;
             float b = t.TransformPoint(new Vector3(0, _box.offset.y + _box.size.y / 2f, 0)).y;
-            float centre = System.Math.Min(a, b);
-            float edge = System.Math.Max(a, b);
+            float lower = System.Math.Min(a, b);
+            float upper = System.Math.Max(a, b);
             // The margin is 2% of the row's height: a row 100 units tall is reported as below only
             // once its lower edge is more than 2 under the bottom.
-            float give = (edge - centre) * 0.02f;
+            float give = (upper - lower) * 0.02f;
             // Only a row wholly outside the band is hidden, and merely touching the bottom or top
             // already counts as outside.
-            bool gone = edge <= bottom || centre >= top;
+            bool gone = upper <= bottom || lower >= top;
             shown = !gone;
             _canvas.Show(!gone);
             // This is worked out apart from shown, so a row still partly visible can return true:
             // with bottom 0 and the row spanning -5 to 95, it stays shown and reports that it has
             // dropped below.
-            return centre < bottom - give;
+            return lower < bottom - give;
         }
 
         /// <summary>One row, drawn as a control for hosts that lay out their own.</summary>
