@@ -199,27 +199,27 @@ namespace ForgeUI
             c.Alpha = alpha * Ease.Clamp01((now - _shownAt) / InSeconds);
 
             // The speaker is tinted by the player slot the name belongs to, else the look's accent.
-            bool mark = look.Panel == HudPanelStyle.Bare;
+            bool bare = look.Panel == HudPanelStyle.Bare;
             Color tag = _speakerSlot >= 0 ? UIKit.PlayerColour(_speakerSlot) : look.Accent;
 
             float line = em * c.Unit * 1.3f;
             float bottom = HudLookDraw.Screen(hud).Item4 + look.SubtitlesBottom * unit;
-            float speakerSize = mark ? small : em;
+            float speakerSize = bare ? small : em;
 
             // The name is measured in the face it is drawn in.
-            HudLookDraw.Font(c, look, mark ? look.Label : look.Face);
+            HudLookDraw.Font(c, look, bare ? look.Label : look.Face);
             // Only the first line carries the name and its 8-unit gap, so only its width grows by
             // it.
-            float nameWidth = _speaker.Length > 0 ? c.TextWidth(_speaker, speakerSize, !mark) + 8f * unit : 0;
+            float nameWidth = _speaker.Length > 0 ? c.TextWidth(_speaker, speakerSize, !bare) + 8f * unit : 0;
             HudLookDraw.Font(c, look, look.Face);
 
             float wide = 0;
             for (int i = 0; i < _lines.Count; i++) wide = Math.Max(wide, c.TextWidth(_lines[i], em) + (i == 0 ? nameWidth : 0));
             // Bare lines get no padding, above and below or at the sides.
-            float height = _lines.Count * line + (mark ? 0f : 12f * unit);
-            float inset = (mark ? 0f : look.Stripe > 0 ? 18f : 10f) * unit;
-            float plateWidth = wide + inset + (mark ? 0f : 20f * unit);
-            if (!mark)
+            float height = _lines.Count * line + (bare ? 0f : 12f * unit);
+            float inset = (bare ? 0f : look.Stripe > 0 ? 18f : 10f) * unit;
+            float plateWidth = wide + inset + (bare ? 0f : 20f * unit);
+            if (!bare)
             {
                 c.Plate(0, bottom + height / 2, plateWidth, height, 0,
                         look.Stripe > 0 ? look.Plate : look.PlateLight);
@@ -227,15 +227,15 @@ namespace ForgeUI
                     c.Rect(-plateWidth / 2 + look.Stripe * unit / 2, bottom + height / 2, look.Stripe * unit, height, tag);
             }
 
-            float y = bottom + height - (mark ? 0f : 6f * unit) - line / 2;
+            float y = bottom + height - (bare ? 0f : 6f * unit) - line / 2;
             for (int i = 0; i < _lines.Count; i++)
             {
                 float rowWidth = c.TextWidth(_lines[i], em) + (i == 0 ? nameWidth : 0);
                 float x = -plateWidth / 2 + inset + (wide - rowWidth) / 2;   // the block centred, each line ragged
                 if (i == 0 && _speaker.Length > 0)
                 {
-                    HudLookDraw.Font(c, look, mark ? look.Label : look.Face);
-                    c.Text(_speaker, x, y, speakerSize, UIKitColors.Readable(tag, 0.35f), HudAlign.Left, !mark);
+                    HudLookDraw.Font(c, look, bare ? look.Label : look.Face);
+                    c.Text(_speaker, x, y, speakerSize, UIKitColors.Readable(tag, 0.35f), HudAlign.Left, !bare);
                     HudLookDraw.Font(c, look, look.Face);
                     x += nameWidth;
                 }
