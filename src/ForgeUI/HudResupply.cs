@@ -129,11 +129,11 @@ public sealed class HudResupply : HudWidget
                 + amountWidth + (giverWidth > 0f ? 8f * unit + giverWidth : 0f) + 10f * unit;
             // Rows are right-aligned 80 px in from the screen's right; while easing in they start
             // 20 px further right.
-            var right2 = inner - width + slide;
+            var rowLeft = inner - width + slide;
             if (look.Panel == HudPanelStyle.Classic)
-                c.Plate(right2 + width / 2f, baseline, width, rowHeight, 0f, look.PlateLight);
+                c.Plate(rowLeft + width / 2f, baseline, width, rowHeight, 0f, look.PlateLight);
 
-            var x = right2 + 3f * unit;
+            var x = rowLeft + 3f * unit;
             HudLookDraw.PackIcon(c, look, x + chip / 2f, baseline, chip, resupply.Kind switch
             {
                 ResupplyKind.Ammo => ResourcePackKind.Ammo,
