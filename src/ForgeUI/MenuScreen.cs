@@ -214,12 +214,12 @@ public sealed class MenuScreen
     public float RoomAcross(float nextWidth, float minimum)
     {
         Vector2 screen = Page.m_screenResVec2;
-        float shown = Holder.localScale.x != 0f ? Holder.localScale.x : 1f;
+        float scale = Holder.localScale.x != 0f ? Holder.localScale.x : 1f;
         float gap = nextWidth > 0f ? nextWidth + _gap : 0f;
         // Example: a 1920 screen at scale 1, `_nextX` -830 and a next width of 400 leaves 960 - 30
         // + 830 - 460 = 1300.
         return screen.x > 0f
-            ? Math.Max(minimum, screen.x / 2f / shown - EdgeGap - _nextX - gap)
+            ? Math.Max(minimum, screen.x / 2f / scale - EdgeGap - _nextX - gap)
             : minimum;
     }
 
