@@ -400,10 +400,10 @@ internal sealed class MenuCanvas
         const float letterTightening = 0.6f;
         // The shrink floor: 0.6 lets a long line shrink to 60%, while 1 never shrinks it and
         // leaves only the ellipsis.
-        var height = shrink ? letterTightening : 1f;
+        var floor = shrink ? letterTightening : 1f;
         if (last.Text == text && !last.Wrap && last.X == x && last.Y == y && last.Size == size &&
             last.Colour == colour && last.Align == align && last.Fit == fit && last.Rich == rich && last.Order == order &&
-            last.Height == height)
+            last.Height == floor)
         {
             return last.Shown;
         }
@@ -429,7 +429,7 @@ internal sealed class MenuCanvas
         if (fit > 0f && wanted > fit)
         {
             // Shrunk towards the fit, but not below the floor; the box is the fit either way.
-            var scale = Math.Max(height, fit / wanted);
+            var scale = Math.Max(floor, fit / wanted);
             label.fontSize = size * scale / Math.Max(1e-5f, copied.y);
             shown = Math.Min(fit, wanted * scale);
             needed = fit;
@@ -464,7 +464,7 @@ internal sealed class MenuCanvas
             Rich = rich,
             Order = order,
             Shown = shown,
-            Height = height,
+            Height = floor,
             Wide = !ReferenceEquals(drawn, text),
         };
         return shown;
