@@ -80,7 +80,7 @@ public sealed class HudInteraction : HudWidget
         var c = _canvas;
         HudLookDraw.Begin(c, look, look.Prose);
         var s = HudLookDraw.Stage(c, look);
-        var on_body = look.Panel == HudPanelStyle.Bare;
+        var bare = look.Panel == HudPanelStyle.Bare;
         // A Mono wears no box behind its line, and a Hatched bar is an outline of glowing strokes rather than a plate,
         // so a box painted through the far rows draws a dark rectangle that reads as a rendering error, not as the look.
         var hatched = look.Bar == HudBarStyle.Hatched;
@@ -88,7 +88,7 @@ public sealed class HudInteraction : HudWidget
         float body = look.Body * look.Scale;
         // The prompt rows wear the look's own rounded face, and the pickup column below them keeps the body one, the
         // headline reading as the panel's display line and a kill's caption as the quieter aside below it.
-        float display = (on_body || hatched) ? body : em;
+        float display = (bare || hatched) ? body : em;
         float y = -50f * s;
         var game = UIKit.Interaction;
         // The game text is stripped and cached once per game version, not every frame. A key such
@@ -112,15 +112,15 @@ public sealed class HudInteraction : HudWidget
         if (message)
         {
             var accent = game.MessageStyle == InteractionStyle.ScanAlarm ? look.Danger : look.Scan;
-            Line(c, look, "", _lookMessage, accent, y, display, s, on_body);
-            Hold(c, look, y - ((on_body ? 18f : 22f) * s), game.MessageProgress, accent, look.ScanTrack, s, on_body, hatched);
+            Line(c, look, "", _lookMessage, accent, y, display, s, bare);
+            Hold(c, look, y - ((bare ? 18f : 22f) * s), game.MessageProgress, accent, look.ScanTrack, s, bare, hatched);
             y -= 44f * s;
         }
         else if (game.Visible && (_text.Length > 0 || _key.Length > 0))
         {
-            Line(c, look, _key, _text, game.Usable ? look.Text : look.Warn, y, display, s, on_body);
+            Line(c, look, _key, _text, game.Usable ? look.Text : look.Warn, y, display, s, bare);
             if (game.Progress >= 0f)
-                Hold(c, look, y - ((on_body ? 18f : 22f) * s), game.Progress, (on_body || hatched) ? look.Text : look.Accent, look.Line, s, on_body, hatched);
+                Hold(c, look, y - ((bare ? 18f : 22f) * s), game.Progress, (bare || hatched) ? look.Text : look.Accent, look.Line, s, bare, hatched);
 
             y -= 40f * s;
             if (_extra.Length > 0)
@@ -135,7 +135,7 @@ public sealed class HudInteraction : HudWidget
         // y.
         if (game.MessageVisible && !message && _lookMessage.Length > 0)
         {
-            if (warning) Warning(c, look, _lookMessage, 236f * s, s, on_body, hatched);
+            if (warning) Warning(c, look, _lookMessage, 236f * s, s, bare, hatched);
             else c.Text(_lookMessage, 0f, y, body, look.Text, HudAlign.Centre, false);
         }
 
@@ -189,14 +189,14 @@ public sealed class HudInteraction : HudWidget
         c.Tracking = 0f;
     }
 
-    private static void Hold(HudCanvas c, HudLook look, float y, float value, Color colour, Color track, float s, bool bare, bool hd)
+    private static void Hold(HudCanvas c, HudLook look, float y, float value, Color colour, Color track, float s, bool bare, bool hatched)
     {
         // A negative value means no hold is in progress, so nothing is drawn, not even the track.
         if (value < 0f) return;
 
         // The hold bar leans only for the default bar style.
-        float wide = (bare ? 150f : hd ? 180f : 200f) * s;
-        float dash = (bare ? 1f : hd ? 3f : 4f) * s;
+        float wide = (bare ? 150f : hatched ? 180f : 200f) * s;
+        float dash = (bare ? 1f : hatched ? 3f : 4f) * s;
         value = Ease.Clamp01(value);
         float lean = look.Bar == default(HudBarStyle) ? dash * 0.36f : 0f;
         c.Skew(0f, y, wide, dash, -lean, track);
@@ -209,16 +209,16 @@ public sealed class HudInteraction : HudWidget
     /// <summary>
     /// Draws a warning banner centred at y; it changes font and tracking and restores both.
     /// </summary>
-    private static void Warning(HudCanvas c, HudLook look, string text, float y, float s, bool bare, bool hd)
+    private static void Warning(HudCanvas c, HudLook look, string text, float y, float s, bool bare, bool hatched)
     {
         float em = look.Em * look.Scale;
         // The hatched banner takes the warning yellow, the others the danger red.
-        var ink = hd ? look.Warn : look.Danger;
+        var ink = hatched ? look.Warn : look.Danger;
 
         if (bare) c.Font = look.Label;
         c.Tracking = look.AlarmTracking;
         float line = c.TextWidth(text, em, true);
-        float edge = (hd ? 52f : bare ? 18f : 24f) * s;
+        float edge = (hatched ? 52f : bare ? 18f : 24f) * s;
         float strip = (em * c.Unit * 1.3f) + (8f * s);
         float w = line + (2f * edge);
 
@@ -231,8 +231,8 @@ public sealed class HudInteraction : HudWidget
         }
         else
         {
-            c.Plate(0f, y, w, strip, 0f, hd ? new Color(0.07843137f, 0.08627451f, 0.09411765f, 1f) : look.Plate);
-            if (hd)
+            c.Plate(0f, y, w, strip, 0f, hatched ? new Color(0.07843137f, 0.08627451f, 0.09411765f, 1f) : look.Plate);
+            if (hatched)
             {
                 // Flank it with striped tabs, one at each end, their spacing set by the text between them.
                 float flank = 34f * s;

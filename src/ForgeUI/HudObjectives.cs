@@ -122,20 +122,20 @@ public sealed class HudObjectives : HudWidget
 	/// in the look's prose; sub-objectives with a marker on the first one.
 	/// </summary>
 	private void List(HudCanvas c, HudLook look, GameObjectives objectives,
-		float left, float top, float s, bool bare, bool hd)
+		float left, float top, float s, bool bare, bool hatched)
 	{
 		if (_text.Count == 0) return;
 
 		// The panel height sums the same Height values the drawing loop steps by, so the panel
 		// fits the rows.
 		float w = ListWidth * s;
-		float metaPx = look.Meta * look.Scale, emPx = (hd ? look.Body : look.Em) * look.Scale;
+		float metaPx = look.Meta * look.Scale, emPx = (hatched ? look.Body : look.Em) * look.Scale;
 		float subPx = look.Body * look.Scale;
 		float panelPadY = (bare ? 0f : 13f) * 2 * s;
 		float h = panelPadY;
 		for (int i = 0; i < _text.Count; i++)
 			h += Height(_kind[i], look, s, i);
-		if (hd)
+		if (hatched)
 			c.Plate(left + w / 2, top - h / 2, w, h, 0f, look.Plate);
 		else
 			HudLookDraw.Panel(c, look, left, top, w, h, s, bordered: true, titled: false, fill: -6f);
@@ -158,10 +158,10 @@ public sealed class HudObjectives : HudWidget
 				c.Tracking = look.TitleTracking;
 				if (_text[i].Length > 0 && kind != 0)
 				{
-					c.Font = hd ? look.Name : look.Label;
-					float tagPx = hd ? look.Body * look.Scale : metaPx;
+					c.Font = hatched ? look.Name : look.Label;
+					float tagPx = hatched ? look.Body * look.Scale : metaPx;
 					float tw = c.TextWidth(_text[i], tagPx, true);
-					if (!bare && !hd)
+					if (!bare && !hatched)
 					{
 						// The chip runs from tagX to 24 units past the tag's width, with the text
 						// 12 units in; the suffix starts 10 units after the chip.
@@ -188,7 +188,7 @@ public sealed class HudObjectives : HudWidget
 				// Only the first sub-objective line of the whole list gets the marker.
 				if (first)
 				{
-					if (hd)
+					if (hatched)
 					{
 						HudLookDraw.Box(c, lx + 6 * s, cy, BarCap * s, BarCap * s, 1.5f * s, look.Objective);
 						c.Rect(lx + 6 * s, cy, 6 * s, 6 * s, look.Objective);
@@ -197,7 +197,7 @@ public sealed class HudObjectives : HudWidget
 						c.Rect(lx + 3 * s + BarCap * s / 2 + 1 * s, cy, 14 * s, bare ? c.Unit : 4 * s, look.Accent);
 				}
 				c.Font = look.Face;
-				c.Text(_text[i], lx + 26 * s, cy, subPx, hd && first ? look.Objective : look.Text, HudAlign.Left, false);
+				c.Text(_text[i], lx + 26 * s, cy, subPx, hatched && first ? look.Objective : look.Text, HudAlign.Left, false);
 				c.Font = look.Prose;
 				first = false;
 			}
@@ -232,7 +232,7 @@ public sealed class HudObjectives : HudWidget
 	/// warning colour.
 	/// </summary>
 	private void Timer(HudCanvas c, HudLook look, GameObjectives objectives,
-		float cy, float s, bool bare, bool hd)
+		float cy, float s, bool bare, bool hatched)
 	{
 		float metaPx = look.Meta * look.Scale, bigPx = look.Big * look.Scale;
 		string title = objectives.TimerTitle, text = objectives.TimerText;
@@ -240,7 +240,7 @@ public sealed class HudObjectives : HudWidget
 		c.Font = look.Label;
 		c.Tracking = look.TitleTracking;
 		float tw = title.Length > 0 ? c.TextWidth(title, metaPx, bold: false) : 0f;
-		c.Font = hd ? look.Name : look.Face;
+		c.Font = hatched ? look.Name : look.Face;
 		c.Tracking = look.NameTracking;
 		float cw = text.Length > 0 ? c.TextWidth(text, bigPx, look.BoldFigures) : 0f;
 
@@ -260,18 +260,18 @@ public sealed class HudObjectives : HudWidget
 
 		// The box: title then clock, centred on the display's centre line.
 		float h = (bigPx / look.Scale * 1.1f + 6) * s;
-		float pw = tw + cw + (tw > 0f && cw > 0f ? 14 * s : 0f) + (hd ? 28f : 44f) * s;
+		float pw = tw + cw + (tw > 0f && cw > 0f ? 14 * s : 0f) + (hatched ? 28f : 44f) * s;
 		HudLookDraw.Panel(c, look, -pw / 2f, cy + h / 2f, pw, h, s, bordered: true, titled: false, fill: -6f);
 
-		float tx = -pw / 2f + (hd ? 14f : 22f) * s;
+		float tx = -pw / 2f + (hatched ? 14f : 22f) * s;
 		c.Font = look.Label;
 		c.Tracking = look.TitleTracking;
 		if (tw > 0f)
 			tx += c.Text(title, tx, cy, metaPx, look.Objective, HudAlign.Left, false) + 14 * s;
-		c.Font = hd ? look.Name : look.Face;
+		c.Font = hatched ? look.Name : look.Face;
 		c.Tracking = look.NameTracking;
 		if (cw > 0f)
-			c.Text(text, tx, cy, bigPx, hd ? look.Warn : look.Text, HudAlign.Left, look.BoldFigures);
+			c.Text(text, tx, cy, bigPx, hatched ? look.Warn : look.Text, HudAlign.Left, look.BoldFigures);
 		c.Tracking = 0f;
 		c.Font = look.Prose;
 	}
@@ -283,7 +283,7 @@ public sealed class HudObjectives : HudWidget
 	/// The lines are wrapped here whenever the message or the unit changes.
 	/// </summary>
 	private void Intel(HudCanvas c, HudLook look, float now,
-		float left, float top, float s, bool bare, bool hd)
+		float left, float top, float s, bool bare, bool hatched)
 	{
 		var intel = UIKit.Intel;
 		float em = look.Em * look.Scale, metaPx = look.Meta * look.Scale;
@@ -323,15 +323,15 @@ public sealed class HudObjectives : HudWidget
 		else
 		{
 			c.Plate(left + lw / 2, top - pad / 2, lw, pad, 0f, look.Plate);
-			if (hd)
+			if (hatched)
 				c.Rect(left + 2 * s, top - pad / 2, 4 * s, pad, look.Text);
 			else if (look.Brackets)
 				HudLookDraw.Brackets(c, look.Text, left, top, lw, pad, s, 0f);
 		}
 
-		float lx = left + (bare ? 0f : hd ? ListPadL : ListPadL) * s;
+		float lx = left + (bare ? 0f : hatched ? ListPadL : ListPadL) * s;
 		float ty = top - (bare ? 6f : 9f) * s - (look.Meta + 6) * s / 2;
-		c.Font = hd ? look.Name : look.Label;
+		c.Font = hatched ? look.Name : look.Label;
 		c.Tracking = look.TitleTracking;
 		string from = UIKit.Kit.Text("objectives.warden");
 		float tx = lx;
@@ -341,7 +341,7 @@ public sealed class HudObjectives : HudWidget
 			c.Icon(icon, tx + 9 * s, ty, ListPadR * s, ListPadR * s, bare ? look.Dim : look.Objective);
 			tx += 24 * s;
 		}
-		c.Text(from, tx, ty, metaPx, bare || hd ? look.Dim : look.Objective, HudAlign.Left, false);
+		c.Text(from, tx, ty, metaPx, bare || hatched ? look.Dim : look.Objective, HudAlign.Left, false);
 		c.Tracking = 0f;
 		c.Font = look.Prose;
 		ty -= (look.Meta + 6) * s / 2;
