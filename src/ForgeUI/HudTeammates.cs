@@ -121,18 +121,18 @@ public sealed class HudTeammates : HudWidget
             TickLook(hud, look, now);
             return;
         }
-        var l = _canvas.Unit;
+        var u = _canvas.Unit;
         var team = UIKit.Teammates;
         var count = Math.Min(team.Count, MaxRows);
-        var w = Width * l;
-        var step = RowStep * l;
-        var h = RowHeight * l;
+        var w = Width * u;
+        var step = RowStep * u;
+        var h = RowHeight * u;
         var label = Show(Header);
         // The header shows only when there is at least one row and it has a label or an icon.
         var headed = count > 0 && (label.Length > 0 || HeaderIcon != null);
-        var headerSpace = headed ? HeaderHeight * l : 0f;
+        var headerSpace = headed ? HeaderHeight * u : 0f;
         // The block's height is the header plus the rows without the gap after the last. Example,
-        // l = 1 with 3 rows: 22 + 2 × 46 + 38 = 152.
+        // u = 1 with 3 rows: 22 + 2 × 46 + 38 = 152.
         var block = headerSpace + (count > 0 ? (count - 1) * step + h : 0f);
 
         var (colUnit, bottom) = HudFlow.Of(hud);
@@ -143,35 +143,35 @@ public sealed class HudTeammates : HudWidget
 
         if (headed)
         {
-            var cy = top - headerSpace / 2f + 2f * l;
+            var cy = top - headerSpace / 2f + 2f * u;
             var x = left;
             if (HeaderIcon != null)
             {
-                _canvas.Icon(HeaderIcon, x + 7f * l, cy, 12f * l, 12f * l,
+                _canvas.Icon(HeaderIcon, x + 7f * u, cy, 12f * u, 12f * u,
                     UIKitColors.Faded(UIKitColors.Cockpit, 0.60f));
-                x += 18f * l;
+                x += 18f * u;
             }
             if (label.Length > 0)
                 x += _canvas.Text(label, x, cy, 12f,
-                    UIKitColors.Faded(UIKitColors.Cockpit, 0.72f), HudAlign.Left, true) + 8f * l;
+                    UIKitColors.Faded(UIKitColors.Cockpit, 0.72f), HudAlign.Left, true) + 8f * u;
             // The header rule runs from the text's end to 6 px short of the right edge and is
             // skipped when the text reaches past that point; the end tick is drawn either way.
-            var rule = left + w - 6f * l;
+            var rule = left + w - 6f * u;
             if (rule > x)
-                _canvas.Rect((x + rule) / 2f, cy, rule - x, l,
+                _canvas.Rect((x + rule) / 2f, cy, rule - x, u,
                     UIKitColors.Faded(UIKitColors.Cockpit, 0.2f));
-            _canvas.Rect(rule + 0.5f * l, cy - 0.5f * l, l, 7f * l,
+            _canvas.Rect(rule + 0.5f * u, cy - 0.5f * u, u, 7f * u,
                 UIKitColors.Faded(UIKitColors.Cockpit, 0.45f));
             top -= headerSpace;
         }
 
-        var skew = Chamfer * l;
+        var skew = Chamfer * u;
 
         for (var i = 0; i < count; i++)
         {
             var r = team.Get(i);
             var cy = top - h / 2f;
-            var nameY = cy + 7f * l;
+            var nameY = cy + 7f * u;
 
             Sprite icon = null;
             // A throwing picture callback is cleared, so every later row and frame draws the dash
@@ -202,28 +202,28 @@ public sealed class HudTeammates : HudWidget
             else if (RowFrame.a > 0f) _canvas.Frame(left + w / 2f, cy, w, h, skew, RowFrame);
 
             // A spine at the panel's edge, red while they are down.
-            _canvas.Rect(left + 4f * l, cy, 2f * l, Math.Max(l, h - 16f * l),
+            _canvas.Rect(left + 4f * u, cy, 2f * u, Math.Max(u, h - 16f * u),
                 trouble ? text
                 : UIKitColors.Faded(UIKitColors.Cockpit, 0.55f));
 
-            var x = left + 12f * l;
+            var x = left + 12f * u;
             if (icon != null)
-                _canvas.Icon(icon, x + 8f * l, nameY, 14f * l, 14f * l,
+                _canvas.Icon(icon, x + 8f * u, nameY, 14f * u, 14f * u,
                     trouble ? text : IconColour);
             else
                 // no picture: a short dash where it was.
-                _canvas.Rect(x + 7.5f * l, nameY, 9f * l, 1.5f * l,
+                _canvas.Rect(x + 7.5f * u, nameY, 9f * u, 1.5f * u,
                     UIKitColors.Faded(UIKitColors.Cockpit, 0.42f));
-            x += 22f * l;
+            x += 22f * u;
 
-            var nameWidth = _canvas.Text(r.Name, x, nameY, 14f, text) + 6f * l;
+            var nameWidth = _canvas.Text(r.Name, x, nameY, 14f, text) + 6f * u;
             // nameEnd is the left limit for everything placed from the right edge; tags stop short
             // of it.
             var nameEnd = x + nameWidth;
             if (r.Speaking)
             {
-                _canvas.Rect(nameEnd + 1.5f * l, nameY, 2.5f * l, 9f * l, UIKitColors.Orange);
-                nameEnd += 9f * l;
+                _canvas.Rect(nameEnd + 1.5f * u, nameY, 2.5f * u, 9f * u, UIKitColors.Orange);
+                nameEnd += 9f * u;
             }
             if (trouble)
             {
@@ -234,14 +234,14 @@ public sealed class HudTeammates : HudWidget
 
             // The right edge in: the ammo gauge, the health number, then the
             // host's tags.
-            var x2 = left + w - 9f * l;
+            var x2 = left + w - 9f * u;
             // A negative ammo value means it is not known and the gauge is left out; when drawn it
             // takes 12 px from the right.
             if (ShowAmmo && r.Ammo >= 0f)
             {
-                _canvas.CellGauge(x2 - 2.5f * l, cy, 5f * l, Math.Max(l, h - 14f * l), AmmoCells,
+                _canvas.CellGauge(x2 - 2.5f * u, cy, 5f * u, Math.Max(u, h - 14f * u), AmmoCells,
                     r.Ammo, AmmoWarnBelow, UIKitColors.Faded(UIKitColors.Cockpit, 0.85f), AmmoWarnColour);
-                x2 -= 12f * l;
+                x2 -= 12f * u;
             }
             if (ShowNumber)
             {
@@ -254,7 +254,7 @@ public sealed class HudTeammates : HudWidget
                     _healthShown[i] = whole;
                     _healthText[i] = NumberText.Count(whole);
                 }
-                x2 -= _canvas.Text(_healthText[i], x2, nameY, 13f, text, HudAlign.Right, true) + 6f * l;
+                x2 -= _canvas.Text(_healthText[i], x2, nameY, 13f, text, HudAlign.Right, true) + 6f * u;
             }
             var tags = TeammateTags.All;
             // Buffers are regrown to twice the tag count so a few added tags do not reallocate
@@ -278,44 +278,44 @@ public sealed class HudTeammates : HudWidget
                 var colour = trouble ? text : tag.Colour ?? tags[t].Colour;
                 // A tag's text needs more than 24 px clear of the name and its icon more than 16
                 // px; tags that do not fit are dropped rather than overlapping the name.
-                if (!string.IsNullOrEmpty(tag.Text) && x2 - nameEnd > 24f * l)
-                    x2 -= _canvas.Text(tag.Text, x2, nameY, 12f, colour, HudAlign.Right, true) + 5f * l;
-                if (tag.Icon != null && x2 - nameEnd > 16f * l)
+                if (!string.IsNullOrEmpty(tag.Text) && x2 - nameEnd > 24f * u)
+                    x2 -= _canvas.Text(tag.Text, x2, nameY, 12f, colour, HudAlign.Right, true) + 5f * u;
+                if (tag.Icon != null && x2 - nameEnd > 16f * u)
                 {
-                    _canvas.Icon(tag.Icon, x2 - 6f * l, nameY, 12f * l, 12f * l, colour);
-                    x2 -= 17f * l;
+                    _canvas.Icon(tag.Icon, x2 - 6f * u, nameY, 12f * u, 12f * u, colour);
+                    x2 -= 17f * u;
                 }
             }
             // The bars under the name: the health on top, the infection and
             // the tags' bars below it. Each fills from its left edge.
             var barLeft = x;
             // The bars run from the name's start to 23 px (room for the ammo gauge) or 10 px short
-            // of the right edge, and are at least 10 px wide. Example, l = 1, left 0, w 300, ammo
+            // of the right edge, and are at least 10 px wide. Example, u = 1, left 0, w 300, ammo
             // shown: 300 − 23 − 34 = 243.
-            var barWidth = Math.Max(10f * l, left + w - (ShowAmmo ? 23f : 10f) * l - barLeft);
-            var barY = cy - 6f * l;
+            var barWidth = Math.Max(10f * u, left + w - (ShowAmmo ? 23f : 10f) * u - barLeft);
+            var barY = cy - 6f * u;
             var barColour = UIKitColors.Faded(
                 UIKitColors.Tone(MeterMath.Tone(r.Health, 0.4f, 0.25f, false), UIKitColors.Cockpit),
                 0.92f * (trouble ? pulse : 1f));
-            if (Segments > 0) Cells(barLeft, barY, barWidth, r.Health, barColour, l);
-            else Bar(barLeft, barY, barWidth, 3f * l, r.Health, barColour);
+            if (Segments > 0) Cells(barLeft, barY, barWidth, r.Health, barColour, u);
+            else Bar(barLeft, barY, barWidth, 3f * u, r.Health, barColour);
             // Cells are 5 px tall and the plain bar is 3 px, so the next bar steps down 5.5 or 4
             // px.
-            var row2 = barY - (Segments > 0 ? 5.5f : 4f) * l;
+            var row2 = barY - (Segments > 0 ? 5.5f : 4f) * u;
             // The infection bar appears only above zero, so a healthy player's row has no empty
             // infection track.
             if (ShowInfection && r.Infection > 0f)
             {
-                Bar(barLeft, row2, barWidth, 1.5f * l, r.Infection, InfectionColour);
-                row2 -= 3f * l;
+                Bar(barLeft, row2, barWidth, 1.5f * u, r.Infection, InfectionColour);
+                row2 -= 3f * u;
             }
             // Each tag bar stacks 3 px below the one before it, in tag order.
             for (var t = 0; t < tags.Count; t++)
                 if (_tagShown[t] && _tags[t].Bar is float fill)
                 {
-                    Bar(barLeft, row2, barWidth, 1.5f * l, fill,
+                    Bar(barLeft, row2, barWidth, 1.5f * u, fill,
                         _tags[t].Colour ?? tags[t].Colour);
-                    row2 -= 3f * l;
+                    row2 -= 3f * u;
                 }
 
             top -= step;
