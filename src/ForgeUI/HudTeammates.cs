@@ -495,21 +495,21 @@ public sealed class HudTeammates : HudWidget
             // The gear: three weapon cells, the pack with its uses, then the
             // consumable.
             var consumableY = infectionY - 3.5f * unit - bar / 2f;
-            var gear2 = hudLeft;
-            Item(c, look, gear.Primary, gear2, consumableY, cellWidth, bar, unit); gear2 += cellWidth + gap;
-            Item(c, look, gear.Special, gear2, consumableY, cellWidth, bar, unit); gear2 += cellWidth + gap;
-            Item(c, look, gear.Tool, gear2, consumableY, cellWidth, bar, unit); gear2 += cellWidth + gap;
+            var gearLeft = hudLeft;
+            Item(c, look, gear.Primary, gearLeft, consumableY, cellWidth, bar, unit); gearLeft += cellWidth + gap;
+            Item(c, look, gear.Special, gearLeft, consumableY, cellWidth, bar, unit); gearLeft += cellWidth + gap;
+            Item(c, look, gear.Tool, gearLeft, consumableY, cellWidth, bar, unit); gearLeft += cellWidth + gap;
             if (gear.Pack != ResourcePackKind.None)
             {
-                HudLookDraw.PackIcon(c, look, gear2 + chipSize / 2f, consumableY, chipSize, gear.Pack);
-                c.Text(look.Times(gear.PackUses), gear2 + chipSize + 3f * unit, consumableY,
+                HudLookDraw.PackIcon(c, look, gearLeft + chipSize / 2f, consumableY, chipSize, gear.Pack);
+                c.Text(look.Times(gear.PackUses), gearLeft + chipSize + 3f * unit, consumableY,
                     meta, look.Text, HudAlign.Left, look.BoldFigures);
             }
             // The pack slot's room is always taken, so the consumable keeps its place when there
             // is no pack.
-            gear2 += chipSize + 3f * unit + CountW * unit + gap;
+            gearLeft += chipSize + 3f * unit + CountW * unit + gap;
             if (gear.Consumable != null || gear.Consumables > 0)
-                HudLookDraw.Cell(c, look, gear2, consumableY, consumableWidth, bar,
+                HudLookDraw.Cell(c, look, gearLeft, consumableY, consumableWidth, bar,
                     gear.Consumable, -1f, false, unit);
 
         }
