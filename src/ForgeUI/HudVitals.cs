@@ -79,7 +79,7 @@ public sealed class HudVitals : HudWidget
 		float textSize = look.Body * look.Scale;
 		float figureSize = (look.Bar == HudBarStyle.Hatched ? look.Em : look.Big) * look.Scale;
 		// Only the figure is clamped to 0-100; the stripe is handed the raw Infection.
-		int cure = (int)MathF.Round(Ease.Clamp01(vitals.Infection) * 100f);
+		int infection = (int)MathF.Round(Ease.Clamp01(vitals.Infection) * 100f);
 		int bpm = vitals.HeartRate;
 		// Above half heart level, the rate's alpha dips to 0.45 at a full pulse; below it, the
 		// rate stays fully opaque.
@@ -104,7 +104,7 @@ public sealed class HudVitals : HudWidget
 			HudLookDraw.Font(cv, look, look.Face);
 			x += cv.Text(look.Figure(pct), x, rowY, figureSize, healthColour, HudAlign.Left, look.BoldFigures) + 10f * s;
 			Rate(cv, look, x, rowY, textSize, s, pulse, bpm, beat, false);
-			Cure(cv, look, left + w, rowY, textSize, s, cureIcon, cure);
+			Cure(cv, look, left + w, rowY, textSize, s, cureIcon, infection);
 
 			// The health bar under the row, and the infection stripe under it.
 			float barY = bottomY + 6.5f * s;
@@ -187,7 +187,7 @@ public sealed class HudVitals : HudWidget
 			barWidth, infectionHeight, vitals.Infection, s);
 
 		// The infection figure and its icon at the right edge.
-		Cure(cv, look, trail, figureY, textSize, s, cureIcon, cure);
+		Cure(cv, look, trail, figureY, textSize, s, cureIcon, infection);
 		cv.End();
 	}
 
