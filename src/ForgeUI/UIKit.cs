@@ -700,9 +700,9 @@ namespace ForgeUI
                 Beacon(_terminal, CompassPointKind.TerminalPing);
                 for (int i = 0; i < _mateCount; i++)
                 {
-                    var wearer = _mates[i];
-                    if (wearer == null || wearer.WasCollected) continue;
-                    var at = wearer.Position;
+                    var mate = _mates[i];
+                    if (mate == null || mate.WasCollected) continue;
+                    var at = mate.Position;
                     var c = _mateColour[i];
                     _reading.Add(at.x, at.y, at.z, CompassPointKind.Teammate, _mateSlot[i],
                         automatic: true, c.r, c.g, c.b, mapVisible: false);
