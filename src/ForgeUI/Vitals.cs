@@ -298,8 +298,8 @@ public sealed class GameTeammates
 
     // A teammate's standard and special ammo together as a fraction; -1 when there is no backpack or no standard ammo to read.
     private static float AmmoOf(SNetwork.SNet_Player owner) =>
-        owner != null && PlayerBackpackManager.TryGetBackpack(owner, out var backpack) && backpack != null && backpack.AmmoStorage is { } ammo && ammo.StandardAmmo is { } medium
-            ? TeammateAmmo.Rel(medium.AmmoInPack, medium.AmmoMaxCap,
-                ammo.SpecialAmmo is { } charge ? charge.AmmoInPack : 0f, ammo.SpecialAmmo is { } c ? c.AmmoMaxCap : 0f)
+        owner != null && PlayerBackpackManager.TryGetBackpack(owner, out var backpack) && backpack != null && backpack.AmmoStorage is { } ammo && ammo.StandardAmmo is { } standard
+            ? TeammateAmmo.Rel(standard.AmmoInPack, standard.AmmoMaxCap,
+                ammo.SpecialAmmo is { } special ? special.AmmoInPack : 0f, ammo.SpecialAmmo is { } c ? c.AmmoMaxCap : 0f)
             : -1f;
 }
