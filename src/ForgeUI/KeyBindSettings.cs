@@ -201,8 +201,8 @@ internal static class KeyBindSettings
                               Active = input.m_bgActive, Idle = input.m_bgNotActive };
             // The colliders and then the field are destroyed at once, not at the end of the frame,
             // so the game's key field never acts on the copy.
-            foreach (Collider2D movedOn in input.GetComponents<Collider2D>())
-                UnityEngine.Object.DestroyImmediate(movedOn);
+            foreach (Collider2D collider in input.GetComponents<Collider2D>())
+                UnityEngine.Object.DestroyImmediate(collider);
             UnityEngine.Object.DestroyImmediate(input);
         }
 
