@@ -291,7 +291,7 @@ internal static class MenuScreens
     {
         RectTransform holder = page.m_movingContentHolder ?? throw new InvalidOperationException("the settings page has no content holder");
         GameObject frame = null;
-        GameObject tall = null;
+        GameObject redButton = null;
         for (int i = 0; i < holder.childCount; i++)
         {
             GameObject o = holder.GetChild(i).gameObject;
@@ -301,9 +301,9 @@ internal static class MenuScreens
                 continue;
             }
 
-            if (tall == null && o.name.StartsWith("CM_RedButtonFramed", StringComparison.Ordinal))
+            if (redButton == null && o.name.StartsWith("CM_RedButtonFramed", StringComparison.Ordinal))
             {
-                tall = o;
+                redButton = o;
             }
             else if (frame == null && o.name.StartsWith("CM_ButtonFramed", StringComparison.Ordinal))
             {
@@ -339,7 +339,7 @@ internal static class MenuScreens
             throw new InvalidOperationException("the settings window has no rows to copy");
         }
 
-        return new MenuScreen(page, holder, texts, frame, tall, window, row);
+        return new MenuScreen(page, holder, texts, frame, redButton, window, row);
     }
 
     internal static void Update()
