@@ -220,9 +220,9 @@ internal static class ChatDock
         var align = _log.m_itemAlign;
         // The item-align point overrides the scaled row, but only when it lies more than a point
         // above the low corner.
-        if (align != null && !((Object)align).WasCollected && ToHud(align.position, out _, out var dots) && dots - low > 1f)
+        if (align != null && !((Object)align).WasCollected && ToHud(align.position, out _, out var alignY) && alignY - low > 1f)
         {
-            row = dots - low;
+            row = alignY - low;
         }
         // Pitches outside these bounds are treated as a bad projection. The previous value is kept
         // rather than overwritten.
