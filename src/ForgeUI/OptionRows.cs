@@ -122,7 +122,7 @@ internal sealed class OptionRows : PageRows
         if (_window == null || _window.WasCollected)
             return Owner + ": the game has not built the window yet";
         // Example: an offset of -120 with a height of 400 reads as showing 120..520.
-        var top = (float)Math.Abs(_window.m_posOffset);
+        var top = Math.Abs(_window.m_posOffset);
         var height = _window.m_windowHeight;
         var text = new StringBuilder(Owner + ": window active=" + _window.gameObject.activeInHierarchy +
             " shows " + top + ".." + (top + height) + " of content " + _window.m_contentContainerHeight +
