@@ -304,30 +304,30 @@ internal static class ChatDock
                 if (item == null || ((Object)item).WasCollected || !((Component)item).gameObject.activeInHierarchy) continue;
 
                 // The top of the line: one game line above its origin.
-                if (!ToHud(item.transform.TransformPoint(new Vector3(0f, _gameLine, 0f)), out _, out var low)) continue;
+                if (!ToHud(item.transform.TransformPoint(new Vector3(0f, _gameLine, 0f)), out _, out var lineTop)) continue;
 
-                var overflows = ChatDockMath.Overflows(ceiling, low);
+                var overflows = ChatDockMath.Overflows(ceiling, lineTop);
                 var text = item.m_text;
-                var texts = text != null && !((Object)text).WasCollected ? text.renderer : null;
-                if (texts != null)
+                var renderer = text != null && !((Object)text).WasCollected ? text.renderer : null;
+                if (renderer != null)
                 {
-                    var key = ((Object)texts).Pointer;
+                    var key = ((Object)renderer).Pointer;
                     if (overflows)
                     {
                         // The renderer is recorded every time it overflows, so ShowOverflow can
                         // re-enable it when the box is released.
-                        if (texts.enabled) texts.enabled = false;
-                        Overflow[key] = texts;
+                        if (renderer.enabled) renderer.enabled = false;
+                        Overflow[key] = renderer;
                     }
-                    else if (Overflow.Remove(key)) texts.enabled = true;
+                    else if (Overflow.Remove(key)) renderer.enabled = true;
                 }
 
                 // The highest line still inside the ceiling becomes the top. Overflowing lines
                 // never count.
-                if (!overflows && low > top) top = low;
-                if (!overflows && Stripe > 0f && texts != null && ToHud(item.transform.position, out _, out var left))
+                if (!overflows && lineTop > top) top = lineTop;
+                if (!overflows && Stripe > 0f && renderer != null && ToHud(item.transform.position, out _, out var lineBottom))
                 {
-                    Bars.Add(new LineBar { Bottom = left, Top = low, Text = text, Colour = ChatSkin.SenderOf(item) });
+                    Bars.Add(new LineBar { Bottom = lineBottom, Top = lineTop, Text = text, Colour = ChatSkin.SenderOf(item) });
                 }
             }
         }
