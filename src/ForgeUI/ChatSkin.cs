@@ -251,7 +251,7 @@ static class ChatSkin
     // highest alpha still showing on an enabled renderer of an active object.
     internal static float Fade(float factor)
     {
-        float floor = 0f;
+        float highest = 0f;
         // The loop runs backwards so that RemoveAt does not skip entries.
         for (int i = Alphas.Count - 1; i >= 0; i--)
         {
@@ -279,10 +279,10 @@ static class ChatSkin
 
             // Only texts on an enabled renderer of an active object count toward the returned
             // alpha.
-            if (alpha > floor && was.Renderer != null && !was.Renderer.WasCollected
-                && was.Renderer.enabled && was.Object.activeInHierarchy) floor = alpha;
+            if (alpha > highest && was.Renderer != null && !was.Renderer.WasCollected
+                && was.Renderer.enabled && was.Object.activeInHierarchy) highest = alpha;
         }
-        return floor;
+        return highest;
     }
 
     // Gives a log item the theme's colours, once, keeping the originals
