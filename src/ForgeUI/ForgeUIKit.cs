@@ -656,9 +656,9 @@ internal static class WeaponListHidden
         if (Ids.Count == 0)
             return false;
 
-        var layer = GuiManager.PlayerLayer?.Inventory;
+        var local = GuiManager.PlayerLayer?.Inventory;
         // Compared by native pointer, not by wrapper.
-        return layer != null && layer.Pointer == inventory.Pointer;
+        return local != null && local.Pointer == inventory.Pointer;
     }
 
     private static bool Hidden(BackpackItem? item)
