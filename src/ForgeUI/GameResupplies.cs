@@ -123,8 +123,8 @@ public sealed partial class GameResupplies
             _ammoGiverAt = -10f;
             // Standard and special ammunition become one Ammo entry with the larger fraction. For
             // example, 0.2 and 0.35 give 0.35.
-            var charges = Math.Max(data.ammoStandardRel, data.ammoSpecialRel);
-            if (charges > 0) Add(ResupplyKind.Ammo, charges, giver);
+            var share = Math.Max(data.ammoStandardRel, data.ammoSpecialRel);
+            if (share > 0) Add(ResupplyKind.Ammo, share, giver);
             // A gift that also carries class ammunition adds a second entry with the same giver.
             if (data.ammoClassRel > 0) Add(ResupplyKind.Tool, data.ammoClassRel, giver);
         }
