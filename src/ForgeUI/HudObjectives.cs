@@ -721,7 +721,7 @@ public sealed class HudObjectives : HudWidget
 		}
 		colour = UIKitColors.Faded(colour, alpha);
 		var mark = kind == 0 ? HeaderIcon : (uint)(kind - 1) <= 2 ? TagIcon : null;
-		float gap = text.Length > 0 && suffix.Length > 0 ? 8f * u : 0f;
+		float gap = text.Length > 0 && suffix.Length > 0 ? TagGap * u : 0f;
 		float first = x;
 		if (suffix.Length > 0 && _align == HudAlign.Right)
 			first = x - _canvas.Text(suffix, x, y, HeaderPx,
