@@ -66,8 +66,8 @@ public sealed class HudLabel : HudWidget
         var u = _canvas.Unit;
         var step = LineStep * u;
         var span = hud.Slot.Width;
-        var (colUnit, bottom) = HudFlow.Of(hud);
-        var left = ScreenMath.Span(colUnit, span);
+        var (flowX, flowY) = HudFlow.Of(hud);
+        var left = ScreenMath.Span(flowX, span);
         Read();
 
         if (Inline)
@@ -81,7 +81,7 @@ public sealed class HudLabel : HudWidget
             for (var i = 0; i < _read.Length; i++)
                 if (_read[i].Length > 0)
                     total += (shownLines++ > 0 ? gap : 0f) + _canvas.TextWidth(_read[i], Px);
-            var cy = ScreenMath.Span(bottom, step) + step / 2f;
+            var cy = ScreenMath.Span(flowY, step) + step / 2f;
             var x = Align == HudAlign.Right ? left + span - total
                   : Align == HudAlign.Centre ? left + (span - total) / 2f : left;
             var first = true;
@@ -104,7 +104,7 @@ public sealed class HudLabel : HudWidget
         var block = _lines.Length * step;
         var x2 = Align == HudAlign.Right ? left + span : Align == HudAlign.Centre ? left + span / 2f : left;
         // The first line's centre sits half a step below the block's top.
-        var cy2 = ScreenMath.Span(bottom, block) + block - step / 2f;
+        var cy2 = ScreenMath.Span(flowY, block) + block - step / 2f;
         for (var i = 0; i < _read.Length; i++)
         {
             if (_read[i].Length > 0) _canvas.Text(_read[i], x2, cy2, Px, Colour, Align);

@@ -135,11 +135,11 @@ public sealed class HudTeammates : HudWidget
         // u = 1 with 3 rows: 22 + 2 × 46 + 38 = 152.
         var block = headerSpace + (count > 0 ? (count - 1) * step + h : 0f);
 
-        var (colUnit, bottom) = HudFlow.Of(hud);
-        var left = ScreenMath.Span(colUnit, w);
+        var (flowX, flowY) = HudFlow.Of(hud);
+        var left = ScreenMath.Span(flowX, w);
         // Span gives the block's lower edge; adding its height gives the top, and rows are then
         // laid downward from it.
-        var top = ScreenMath.Span(bottom, block) + block;
+        var top = ScreenMath.Span(flowY, block) + block;
 
         if (headed)
         {
