@@ -349,10 +349,10 @@ public sealed class HudLoadout : HudWidget
     void Card(int i, in InventoryRow r, float right, float cy, float h, float open, float now, float u)
     {
         var width = CardWidth * u;
-        var left = right - width / 2f;
+        var centre = right - width / 2f;
         var splash = open; // already eased by the row spring
-        _canvas.Plate(left, cy, width, h, 14f * u, UIKitColors.Faded(UIKitColors.Plate, CardPlate * splash));
-        _canvas.Frame(left, cy, width, h, 14f * u, UIKitColors.Faded(UIKitColors.Cockpit, CardFrame * splash));
+        _canvas.Plate(centre, cy, width, h, 14f * u, UIKitColors.Faded(UIKitColors.Plate, CardPlate * splash));
+        _canvas.Frame(centre, cy, width, h, 14f * u, UIKitColors.Faded(UIKitColors.Cockpit, CardFrame * splash));
         _canvas.Rect(right - 1.5f * u, cy, 3f * u, h - 16f * u, UIKitColors.Faded(Accent, splash));
 
         var top  = cy + h / 2f;
