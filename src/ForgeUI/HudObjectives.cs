@@ -313,20 +313,20 @@ public sealed class HudObjectives : HudWidget
 		c.Alpha = Ease.Clamp01(appear / 0.3f) * Ease.Clamp01(ago / StrikeSeconds);
 		float lineH = (look.Em * 1.25f) * s;
 		// Plate height: the heading row, one row per line, and BarCap or IconColumn of room.
-		float pad = (bare ? BarCap : IconColumn) * s + (look.Meta + 6) * s + _intelLines.Count * lineH;
+		float height = (bare ? BarCap : IconColumn) * s + (look.Meta + 6) * s + _intelLines.Count * lineH;
 		if (bare)
 		{
 			var mark = HudLookDraw.Faded(look.Text, 0.5f);
 			c.Rect(left + lw / 2, top, lw, c.Unit, mark);
-			c.Rect(left + lw / 2, top - pad, lw, c.Unit, mark);
+			c.Rect(left + lw / 2, top - height, lw, c.Unit, mark);
 		}
 		else
 		{
-			c.Plate(left + lw / 2, top - pad / 2, lw, pad, 0f, look.Plate);
+			c.Plate(left + lw / 2, top - height / 2, lw, height, 0f, look.Plate);
 			if (hatched)
-				c.Rect(left + 2 * s, top - pad / 2, 4 * s, pad, look.Text);
+				c.Rect(left + 2 * s, top - height / 2, 4 * s, height, look.Text);
 			else if (look.Brackets)
-				HudLookDraw.Brackets(c, look.Text, left, top, lw, pad, s, 0f);
+				HudLookDraw.Brackets(c, look.Text, left, top, lw, height, s, 0f);
 		}
 
 		float lx = left + (bare ? 0f : hatched ? ListPadL : ListPadL) * s;
@@ -509,7 +509,7 @@ public sealed class HudObjectives : HudWidget
 			Lay(objectives, now, u);
 		}
 
-		float pad = Width * u;
+		float textWidth = Width * u;
 		bool timer = ShowTimer && objectives.TimerActive
 			&& (objectives.TimerText.Length > 0 || objectives.TimerTitle.Length > 0);
 		bool atlas = objectives.MapViewers > 0;
@@ -550,14 +550,14 @@ public sealed class HudObjectives : HudWidget
 		// The icon column sits left of the text, so it is left out when the column is
 		// right-aligned.
 		float iconSpace = boxed && TagIcon != null && _align != HudAlign.Right ? IconColumn * u : 0f;
-		float width = pad + iconSpace + inset * 2f;
+		float width = textWidth + iconSpace + inset * 2f;
 		float boxHeight = height * u + 2f * padY;
 		float left = ScreenMath.Span(dirH, width);
 		float top = ScreenMath.Span(dirV, boxHeight) + boxHeight;
 		float textX = _align == HudAlign.Right ? left + inset : left + inset + iconSpace;
 		// x is the anchor the text aligns on: its right edge, its centre or its left edge.
-		float x = _align == HudAlign.Right ? textX + pad
-			: _align == HudAlign.Centre ? textX + pad / 2 : textX;
+		float x = _align == HudAlign.Right ? textX + textWidth
+			: _align == HudAlign.Centre ? textX + textWidth / 2 : textX;
 		float y = top - padY;
 		if (height > 0f)
 			Box(left, top, width, boxHeight, u);
@@ -576,7 +576,7 @@ public sealed class HudObjectives : HudWidget
 			if (i == 0 && Ruler)
 			{
 				y -= lineHeight / 2 + 3f * u;
-				_canvas.Rect(textX + pad / 2, y, pad, u,
+				_canvas.Rect(textX + textWidth / 2, y, textWidth, u,
 					UIKitColors.Faded(UIKitColors.Cockpit, 0.15f));
 				y -= 3f * u;
 			}
