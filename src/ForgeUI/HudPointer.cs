@@ -298,11 +298,11 @@ namespace ForgeUI
 
             // Rounding keeps sub-unit jitter in a rectangle from replaying the cue, and rectangles
             // with an equal key share one arrival.
-            int now = System.HashCode.Combine(hud, (int)MathF.Round(x), (int)MathF.Round(y), (int)MathF.Round(width));
-            _hoverNow = now;
+            int key = System.HashCode.Combine(hud, (int)MathF.Round(x), (int)MathF.Round(y), (int)MathF.Round(width));
+            _hoverNow = key;
             // Compared with last frame's key, so staying over one rectangle keeps the key equal
             // and the cue silent.
-            if (_hoverBefore != now)
+            if (_hoverBefore != key)
             {
                 ButtonSound?.Invoke(ButtonSoundKind.Hover);
             }
