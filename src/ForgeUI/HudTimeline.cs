@@ -148,7 +148,7 @@ public sealed class HudTimeline : HudWidget
 			tagWidth = Math.Max(tagWidth, _canvas.TextWidth(Lanes[i], LanePx, false) + LanePx);
 
 		float marginY = bottom + UIKit.SafeMargin;
-		float marginX = (left + right) / 2f;
+		float centreX = (left + right) / 2f;
 		float cy = marginY + barHeight / 2f;
 		float width = right - left - UIKit.SafeMargin * 2f;
 
@@ -163,12 +163,12 @@ public sealed class HudTimeline : HudWidget
 
 		// Counting a drag keeps the timeline busy after the pointer leaves the band, until the
 		// drag is released.
-		Busy = HudPointer.Over(hud, marginX, cy, width, barHeight) || _dragging;
+		Busy = HudPointer.Over(hud, centreX, cy, width, barHeight) || _dragging;
 
 		if (!Bare)
 		{
-			_canvas.Plate(marginX, cy, width, barHeight, 12f, Backing ?? UIKitColors.Shade);
-			_canvas.Frame(marginX, cy, width, barHeight, 12f,
+			_canvas.Plate(centreX, cy, width, barHeight, 12f, Backing ?? UIKitColors.Shade);
+			_canvas.Frame(centreX, cy, width, barHeight, 12f,
 				UIKitColors.Faded(UIKitColors.Line, 0.5f));
 		}
 
@@ -399,9 +399,9 @@ public sealed class HudTimeline : HudWidget
 	private bool TextButton(ref float left, float y, string text)
 	{
 		float width = _canvas.ButtonWidth(text);
-		float centreX = left + width;
-		left = centreX + 10f;
-		return _canvas.Button(ref centreX, y, text, false, UIKitColors.Accent, true);
+		float right = left + width;
+		left = right + 10f;
+		return _canvas.Button(ref right, y, text, false, UIKitColors.Accent, true);
 	}
 
 	/// <summary>
