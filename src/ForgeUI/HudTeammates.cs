@@ -380,7 +380,7 @@ public sealed class HudTeammates : HudWidget
         if (count == 0) { c.End(); return; }
 
         var bare = look.Panel == HudPanelStyle.Bare;
-        var medium = look.Bar == HudBarStyle.Hatched;
+        var hatched = look.Bar == HudBarStyle.Hatched;
         var cellWidth = (bare ? 40f : CellW) * unit;
         var bar = (bare ? 18f : CellH) * unit;
         var consumableWidth = (bare ? 30f : ConsumableW) * unit;
@@ -400,7 +400,7 @@ public sealed class HudTeammates : HudWidget
         var body = (bare ? 0f : 8f) * unit + textLine + 2f * unit + rowText * unit + 3f * unit
             + bar + 4f * unit + 2f * unit;
         // The pitch adds 6 px of gap when bare, none when hatched and 3 px otherwise.
-        var rowHeight = body + (bare ? 6f : medium ? 0f : 3f) * unit;
+        var rowHeight = body + (bare ? 6f : hatched ? 0f : 3f) * unit;
 
         var (left, _, _, midY) = HudLookDraw.Screen(hud);
         var boardLeft = left + 80f * unit;
@@ -410,7 +410,7 @@ public sealed class HudTeammates : HudWidget
         var stack = count * rowHeight - (rowHeight - body);
         // Hatched draws one plate behind the whole column instead of a plate per row, and divider
         // lines between rows.
-        if (medium)
+        if (hatched)
         {
             // The board's ink behind the whole column.
             c.Plate(boardLeft + boardWidth / 2f, top + stack / 2f + 4.5f * unit,
@@ -427,26 +427,26 @@ public sealed class HudTeammates : HudWidget
         {
             var r = team.Get(i);
             var gear = r.Gear;
-            // Row 0 is the highest; cy is each row's top edge.
-            var cy = top + stack - i * rowHeight;
+            // Row 0 is the highest; rowTop is each row's top edge.
+            var rowTop = top + stack - i * rowHeight;
             var downed = r.Downed || !r.Alive;
             var grabbed = r.Held == PlayerHold.Grabbed;
             // Low health (under 35%) is judged only for players who are not down.
             var low = !downed && r.Health < 0.35f;
             var playerColour = UIKit.PlayerColour(r.Slot);
-            if (!bare && !medium)
-                c.Plate(boardLeft + boardWidth / 2f, cy - body / 2f,
+            if (!bare && !hatched)
+                c.Plate(boardLeft + boardWidth / 2f, rowTop - body / 2f,
                     boardWidth, body, 0f, look.Plate);
             if (!bare && look.Stripe > 0f)
-                c.Rect(boardLeft + look.Stripe * unit / 2f, cy - body / 2f,
+                c.Rect(boardLeft + look.Stripe * unit / 2f, rowTop - body / 2f,
                     look.Stripe * unit, body, playerColour);
-            if (medium && i > 0)
-                c.Rect(boardLeft + boardWidth / 2f, cy + (rowHeight - body) / 2f,
+            if (hatched && i > 0)
+                c.Rect(boardLeft + boardWidth / 2f, rowTop + (rowHeight - body) / 2f,
                     boardWidth - CellH * unit, c.Unit,
                     HudLookDraw.Faded(look.Text, 0.12f));
 
             var x = boardLeft + stripeRoom;
-            var nameCenter = cy - (bare ? 0f : 3f * unit) - textLine / 2f;
+            var nameCenter = rowTop - (bare ? 0f : 3f * unit) - textLine / 2f;
             if (look.NameDot)
             {
                 // A coloured dot where the stripe was.
