@@ -110,8 +110,7 @@ internal static class Input
         // route has one entry in it.
         if (!Routes.Remove(key, out var removed)) return;
 
-        var keys = Keys;
-        nint last = keys[^1];
+        nint last = Keys[^1];
         Keys.RemoveAt(Keys.Count - 1);
         // Nothing moves when the removed entry was last.
         if (removed.Handle < Keys.Count)
