@@ -376,8 +376,7 @@ static class ChatSkin
             }
             if (was.Coloured)
             {
-                var c = text.color;
-                text.color = new Color(was.Colour.r, was.Colour.g, was.Colour.b, c.a);
+                text.color = new Color(was.Colour.r, was.Colour.g, was.Colour.b, text.color.a);
             }
         }
         Texts.Clear();

@@ -298,12 +298,11 @@ public sealed class HudObjectives : HudWidget
 			}
 			_intelVersion = intel.Version;
 			_intelUnit = c.Unit;
-			var canvas = c;
 			float u = c.Unit;
 			// Wrapped to 366 points at the look's scale, measured in units because widths are
 			// divided by the canvas unit, and to at most three lines.
 			TextWrap.Lines(RichText.Plain(RichText.StripTags(intel.Text)).Trim(),
-				t => canvas.TextWidth(t, em, true) / u, 366f * look.Scale, 3, _intelLines);
+				t => c.TextWidth(t, em, true) / u, 366f * look.Scale, 3, _intelLines);
 		}
 		if (now >= _intelUntil || _intelLines.Count == 0) return;
 

@@ -270,8 +270,7 @@ public sealed class MenuScreen
     // the toast's pieces on the widest window
     internal void ShowToast(string text, NoticeTone tone, string action, Action onAction)
     {
-        MenuScreenWindow host = ToastHost;
-        ToastPiece = host?.Strip(
+        ToastPiece = ToastHost?.Strip(
             MenuText.Tint(text, tone == NoticeTone.Warn ? MenuTone.Warn : tone == NoticeTone.Alert ? MenuTone.Alert : MenuTone.Bright),
             action, onAction, _toastRoutes);
     }

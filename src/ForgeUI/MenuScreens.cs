@@ -244,13 +244,12 @@ internal static class MenuScreens
 
     private static void Build()
     {
-        CM_PageSettings page = _page;
         MenuScreen screen;
         try
         {
             // This throws when the page has not built its sections yet, before any of the screen
             // exists.
-            screen = Templates(page, _button.Mod.Texts);
+            screen = Templates(_page, _button.Mod.Texts);
         }
         catch (Exception e)
         {
