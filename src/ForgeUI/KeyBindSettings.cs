@@ -416,7 +416,7 @@ internal static class KeyBindSettings
             ?? row.Item.GetComponentInChildren<BoxCollider2D>(true), Rect.MinMaxRect(0, 0, 0, 0));
         Rect chip = Chip(row);
         // Sizes follow the line's height: at 50 high, the text size is 17 and the insets are 20.
-        float height = box.Height(), mid = box.CenterY(), pad = height * 0.34f;
+        float height = box.Height(), mid = box.CenterY(), size = height * 0.34f;
         // A line with no height gets no editor content.
         if (height <= 0) return;
         float left = box.XMin() + height * 0.4f;
@@ -430,7 +430,7 @@ internal static class KeyBindSettings
         // The name takes 30% of the space between the insets.
         float nameWidth = (right - left) * 0.30f;
         canvas.Text(RichText.Plain(UIKit.Mod(row.Mod).Texts.Text(entry.NameKey)),
-            left, mid, pad, MenuLook.Line, HudAlign.Left, nameWidth, false, true);
+            left, mid, size, MenuLook.Line, HudAlign.Left, nameWidth, false, true);
 
         /// Written into boxes side by side, each its even share of what the chip leaves.
         List<KeyMode> modes = [];
@@ -455,7 +455,7 @@ internal static class KeyBindSettings
             UIChoice choice = new("", labels, () => modes.IndexOf(KeyBinds.Book[action].Mode),
                 i => KeyBinds.SetMode(action, modes[i]));
             Rect whole = new(start, boxY, boxW * modes.Count, boxH);
-            MenuControlLook.Plates(canvas, whole, choice, true, pad * 0.9f);
+            MenuControlLook.Plates(canvas, whole, choice, true, size * 0.9f);
             /// The plates stand a sixth of their height apart.
             float slot = whole.Width(), cell = (slot - boxH / 6f * (modes.Count - 1)) / modes.Count;
             for (int i = 0; i < modes.Count; i++)
@@ -474,7 +474,7 @@ internal static class KeyBindSettings
             float held = entry.Mode == KeyMode.Double ? KeyBinds.Book.WindowOf(action) : KeyBinds.Book.HoldOf(action);
             Rect amountBox = new(start, boxY, boxW, boxH);
             // Invariant format with up to two decimals: 0.25 shows "0.25", 1.5 shows "1.5".
-            Plate(canvas, amountBox, ui.Text("keys.seconds", held.ToString("0.##", CultureInfo.InvariantCulture)), false, pad * 0.9f);
+            Plate(canvas, amountBox, ui.Text("keys.seconds", held.ToString("0.##", CultureInfo.InvariantCulture)), false, size * 0.9f);
             EditHits.Add((amountBox, () => {
                 // The mode is read again at press time, not taken from when the editor was drawn.
                 if (KeyBinds.Book[action].Mode == KeyMode.Double) KeyBinds.CycleWindow(action);
@@ -485,7 +485,7 @@ internal static class KeyBindSettings
         if (shared)
         {
             Rect sharedBox = new(start, boxY, boxW * 2, boxH);
-            Plate(canvas, sharedBox, ui.Text("keys.game.chip"), entry.WithGame, pad * 0.9f);
+            Plate(canvas, sharedBox, ui.Text("keys.game.chip"), entry.WithGame, size * 0.9f);
             EditHits.Add((sharedBox, () => KeyBinds.ToggleWithGame(action)));
         }
         canvas.End();
