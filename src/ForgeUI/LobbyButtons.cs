@@ -597,13 +597,13 @@ namespace ForgeUI
             var screen = page.m_screenResVec2;
             // The screen's size is divided by the holder's x scale to get holder units. For 1920
             // by 1080 at scale 2: hx = 1920 / 2 / 2 - 30 = 450 and hy = 1080 / 2 / 2 - 30 = 240.
-            var inset = holder != null && holder.localScale.x != 0f ? holder.localScale.x : 1f;
+            var scale = holder != null && holder.localScale.x != 0f ? holder.localScale.x : 1f;
             if (holder != null && screen.x > 0 && screen.y > 0)
             {
                 // The screen's corners in the holder's space, 30 in from each
                 // edge, brought into the button's own space.
-                var hx = screen.x / 2f / inset - 30f;
-                var hy = screen.y / 2f / inset - 30f;
+                var hx = screen.x / 2f / scale - 30f;
+                var hy = screen.y / 2f / scale - 30f;
                 var a = parent.InverseTransformPoint(holder.TransformPoint(new Vector3(-hx, -hy, 0))) - origin;
                 var b = parent.InverseTransformPoint(holder.TransformPoint(new Vector3(hx, hy, 0))) - origin;
                 // Min and Max keep the edges right even if the transforms flip an axis.
@@ -638,10 +638,10 @@ namespace ForgeUI
                     next.transform.position.x - bar.transform.position.x, 0f, 0f)).x;
                 room.RightEdge = Math.Min(right, panel.Box.Left + across - 18f);
                 room.TopRightEdge = room.RightEdge;
-                if (TextBox(next.m_nickText, parent, origin, out var cs))
-                    room.TopRightEdge = Math.Min(room.TopRightEdge, cs.Left - 18f);
-                if (TextBox(next.m_statusText, parent, origin, out cs))
-                    room.TopRightEdge = Math.Min(room.TopRightEdge, cs.Left - 18f);
+                if (TextBox(next.m_nickText, parent, origin, out var nextText))
+                    room.TopRightEdge = Math.Min(room.TopRightEdge, nextText.Left - 18f);
+                if (TextBox(next.m_statusText, parent, origin, out nextText))
+                    room.TopRightEdge = Math.Min(room.TopRightEdge, nextText.Left - 18f);
             }
         }
 
