@@ -121,9 +121,9 @@ internal static class MenuControlLook
         var pillLeft = right - pad - pill;
         // The width of the word on show is measured so the label can be limited to stop short of
         // it.
-        var on = c.TextWidth(lit ? toggle.On : toggle.Off, size);
+        var wordWidth = c.TextWidth(lit ? toggle.On : toggle.Off, size);
         c.Text(toggle.Label, left + pad, middle, size, focus ? MenuLook.Line : MenuLook.Text,
-            HudAlign.Left, pillLeft - left - 3f * pad - on);
+            HudAlign.Left, pillLeft - left - 3f * pad - wordWidth);
         c.Text(lit ? toggle.On : toggle.Off, pillLeft - pad * 0.6f, middle, size,
             lit ? MenuLook.Amber : MenuLook.Dim, HudAlign.Right);
 
