@@ -211,11 +211,11 @@ internal sealed class MenuCanvas
 
         var t = collider.transform;
         var off = collider.offset;
-        var half = collider.size;
+        var size = collider.size;
         // Both corners go through the collider's transform into space's coordinates. Rotation or a
         // negative scale can swap them, hence the min/max below.
-        var a = space.InverseTransformPoint(t.TransformPoint(new Vector3(off.x - half.x / 2f, off.y - half.y / 2f, 0f)));
-        var b = space.InverseTransformPoint(t.TransformPoint(new Vector3(off.x + half.x / 2f, off.y + half.y / 2f, 0f)));
+        var a = space.InverseTransformPoint(t.TransformPoint(new Vector3(off.x - size.x / 2f, off.y - size.y / 2f, 0f)));
+        var b = space.InverseTransformPoint(t.TransformPoint(new Vector3(off.x + size.x / 2f, off.y + size.y / 2f, 0f)));
         return UnityEngine.Rect.MinMaxRect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Max(a.x, b.x), Math.Max(a.y, b.y));
     }
 
