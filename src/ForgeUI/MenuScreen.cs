@@ -407,11 +407,11 @@ public sealed class MenuScreen
             _fitFor = size;
             Fit(size);
         }
-        Vector3 page = PagePan.Offset(Page, _rest[0].T);
+        Vector3 pan = PagePan.Offset(Page, _rest[0].T);
         foreach ((Transform t, Vector3 pos, Vector3 sc) in _rest)
         {
             if (t == null || t.WasCollected) continue;
-            Vector3 want = new(pos.x * _scale + _shift.x - page.x, pos.y * _scale + _shift.y - page.y, pos.z);
+            Vector3 want = new(pos.x * _scale + _shift.x - pan.x, pos.y * _scale + _shift.y - pan.y, pos.z);
             // Skips writing when nothing moved.
             if (t.localPosition != want) t.localPosition = want;
         }
