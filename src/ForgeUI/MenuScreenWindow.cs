@@ -428,21 +428,21 @@ public sealed class MenuScreenWindow
         }
 
         TextMeshPro title = cells[0];
-        TextMeshPro value1 = cells[1];
+        TextMeshPro valueCell = cells[1];
 
         // How far the label's text overruns its cell. At zero or less, the label already fits.
-        float word = title.GetPreferredValues(title.text).x
+        float overrun = title.GetPreferredValues(title.text).x
                    - title.rectTransform.sizeDelta.x;
-        if (word <= 0)
+        if (overrun <= 0)
         {
             return;
         }
 
         // The label gets one letter's width more as a gap, and the value
         // gives up what the label takes.
-        word += title.GetPreferredValues("m").x;
-        Grow(title, word);
-        Grow(value1, -word);
+        overrun += title.GetPreferredValues("m").x;
+        Grow(title, overrun);
+        Grow(valueCell, -overrun);
     }
 
     private static void Grow(TextMeshPro cell, float by)
