@@ -841,14 +841,14 @@ public sealed class MenuScreenWindow
         var title = _items[row].m_title;
         // On release, the strong cells return to the title's own boldness rather than plain
         // weight.
-        var strengthen = null == title ? 0 : (int)title.fontStyle & (int)FontStyles.Bold;
+        var titleBold = null == title ? 0 : (int)title.fontStyle & (int)FontStyles.Bold;
         foreach (var text in _strong[row])
         {
             if (null != text && !text.WasCollected)
             {
                 text.fontStyle = on
                     ? text.fontStyle | FontStyles.Bold
-                    : (text.fontStyle & ~FontStyles.Bold) | (FontStyles)strengthen;
+                    : (text.fontStyle & ~FontStyles.Bold) | (FontStyles)titleBold;
             }
         }
     }
@@ -1027,8 +1027,8 @@ public sealed class MenuScreenWindow
             return made;
         }
 
-        (float left, float width) cursor = Span(row);
-        float left = cursor.left, width = cursor.width;
+        (float left, float width) span = Span(row);
+        float left = span.left, width = span.width;
         var band = Band(row);
 
         for (int i = 0; i < cells.Count; i++)
