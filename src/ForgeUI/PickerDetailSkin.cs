@@ -201,12 +201,12 @@ internal sealed class PickerDetailSkin
 
 	// The panel view: the hero, the title and type, a page of colour schemes, a page of controls, then the body text.
 	private void DrawPanel(PickerInfo info, string warning, PickerPanel panel,
-		PickerPanelView view, List<PickerHit> hits, float x, float inner, float p)
+		PickerPanelView view, List<PickerHit> hits, float x, float inner, float pad)
 	{
 		var canvas = _canvas;
 		var area = _box;
 		var H = area.height;
-		var y = area.yMax - p;
+		var y = area.yMax - pad;
 		// Without an icon or a swatch there is no hero, and the title starts at the top.
 		if (info.Icon != null || info.Swatch != null)
 		{
@@ -229,7 +229,7 @@ internal sealed class PickerDetailSkin
 		var rowSize = H * 0.024f;
 		var rowH = H * 0.075f * panel.RowScale;
 		var schemes = panel.Schemes.Count;
-		var floor = area.yMin + p;
+		var floor = area.yMin + pad;
 
 		// Colour schemes, one page of tiles at a time, as many across as fit.
 		_rowsX = x;
@@ -248,17 +248,17 @@ internal sealed class PickerDetailSkin
 			var page = Math.Clamp(view.SchemePage, 0, pages - 1);
 			Heading(panel.SchemesTitle, x, inner, y, rowSize, page, pages, PickerHitKind.SchemePage, hits);
 			y -= rowSize * 1.6f;
-			var athRow = H * 0.130f;
+			var cardHeight = H * 0.130f;
 			var cardWidth = (inner - between * (columns - 1)) / columns;
 			for (var i = 0; i < columns; i++)
 			{
 				var index = page * columns + i;
 				if (index >= schemes) break;
-				var box = new Rect(x + i * (cardWidth + between), y - athRow, cardWidth, athRow);
+				var box = new Rect(x + i * (cardWidth + between), y - cardHeight, cardWidth, cardHeight);
 				Scheme(panel.Schemes[index], box);
 				hits.Add(new PickerHit(box, box, PickerHitKind.Scheme, index));
 			}
-			y -= athRow + H * 0.015f;
+			y -= cardHeight + H * 0.015f;
 			// Space for the scheme control rows is reserved here. DrawControls draws them from
 			// this top.
 			_schemeRowsTop = y;
