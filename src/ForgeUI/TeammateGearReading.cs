@@ -35,14 +35,14 @@ internal static class TeammateGearReading
                 return default;
             }
             var storage = pack.AmmoStorage;
-            var pack0 = PackOf(pack, storage, out var packUses);
+            var packKind = PackOf(pack, storage, out var packUses);
             var consumable = Loaded(pack, Player.InventorySlot.Consumable)?.Instance;
             // Zero uses when no consumable is loaded or the storage has no consumable pool; a
             // negative count is clamped to zero below.
             var consumableUses = consumable == null || storage?.ConsumableAmmo == null ? 0 : storage.ConsumableAmmo.BulletsInPack;
             return new(Gun(pack, storage, Player.InventorySlot.GearStandard),
                 Gun(pack, storage, Player.InventorySlot.GearSpecial),
-                Gun(pack, storage, Player.InventorySlot.GearClass), pack0, packUses,
+                Gun(pack, storage, Player.InventorySlot.GearClass), packKind, packUses,
                 consumable == null ? null : ItemModelIcons.Of(consumable), Math.Max(0, consumableUses));
         }
         catch (Exception ex)
