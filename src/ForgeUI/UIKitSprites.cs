@@ -225,9 +225,9 @@ public static class UIKitSprites
                     // Shaft from u 4.4 to 7.6, centred on 6. The head narrows from a half-width of
                     // 5.2 at v = 5.6 to a point at v = 11.2; its base overlaps the shaft top
                     // (6.5), so there is no gap.
-                    bool vertical = u >= 4.4f && u <= 7.6f && v >= 0.8f && v <= 6.5f;
+                    bool shaft = u >= 4.4f && u <= 7.6f && v >= 0.8f && v <= 6.5f;
                     bool head = v >= 5.6f && v <= 11.2f && Math.Abs(u - 6f) <= (11.2f - v) / 5.6f * 5.2f;
-                    if (vertical || head)
+                    if (shaft || head)
                         covered++;
                 }
             return covered / 16f;
