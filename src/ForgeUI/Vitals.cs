@@ -266,7 +266,7 @@ public sealed class GameTeammates
         int c = CacheOf(agent.Pointer);
         bool firstViewing = _cache[c].Name == null;
         _cache[c].Frame = _frame;
-        if (firstViewing || _namesDue) { ref var cache = ref _cache[c]; cache.Name = agent.PlayerName ?? ""; }
+        if (firstViewing || _namesDue) _cache[c].Name = agent.PlayerName ?? "";
         SNetwork.SNet_Player owner = agent.Owner;
 
         // The loadout and the speaker ride the slow tick rather than every frame.
@@ -274,9 +274,8 @@ public sealed class GameTeammates
         {
             _cache[c].Ammo = AmmoOf(owner);
             _cache[c].Gear = TeammateGearReading.Of(owner);
-            ref var cache = ref _cache[c];
             // A lookup of 0 means nobody is speaking, so it never matches a teammate.
-            cache.Speaking = _speaker != 0 && owner != null && owner.Lookup == _speaker;
+            _cache[c].Speaking = _speaker != 0 && owner != null && owner.Lookup == _speaker;
         }
 
         string name = _cache[c].Name ?? "";
