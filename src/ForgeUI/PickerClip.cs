@@ -320,7 +320,7 @@ namespace ForgeUI
                 _canvas.Picture(UIKitSprites.Tick, MenuCanvas.Inset(tick, 4f), MenuLook.Ink);
             }
             // A choice with no art has its name dimmed whatever its state.
-            Color local = noArt ? MenuLook.Dim : (chosen ? MenuLook.Line : MenuLook.Text);
+            Color titleColour = noArt ? MenuLook.Dim : (chosen ? MenuLook.Line : MenuLook.Text);
             Rect artBox;
             // Cards 100 or more tall stack the name over the object; shorter ones lay them side by
             // side.
@@ -328,13 +328,13 @@ namespace ForgeUI
             {
                 // Big enough for the object with its name above it.
                 artBox = Rect.MinMaxRect(box.xMin + 24f, box.yMin + 12f + 34f, box.xMax - 40f, box.yMax - 10f);
-                _canvas.Text(data.Title, box.xMin + 18f, box.yMin + 12f + 13f, 22f, local, HudAlign.Left, w - 36f, false, true);
+                _canvas.Text(data.Title, box.xMin + 18f, box.yMin + 12f + 13f, 22f, titleColour, HudAlign.Left, w - 36f, false, true);
             }
             else
             {
                 // A short card keeps them side by side: the object, then the name.
                 artBox = Rect.MinMaxRect(box.xMin + 16f, box.yMin + 6f, box.xMin + 16f + h * 1.3f, box.yMax - 6f);
-                _canvas.Text(data.Title, artBox.xMax + 14f, box.center.y, 22f, local, HudAlign.Left, box.xMax - 40f - artBox.xMax - 14f, false, true);
+                _canvas.Text(data.Title, artBox.xMax + 14f, box.center.y, 22f, titleColour, HudAlign.Left, box.xMax - 40f - artBox.xMax - 14f, false, true);
             }
             if (icon != null) _canvas.Icon(icon, artBox, Color.white);
             else
