@@ -441,8 +441,8 @@ namespace ForgeUI
                     gearBox = new Rect(bar.xMax - h - 6f, bar.yMin + 4f, h, h - 8f);
                     _canvas.Plate(gearBox, pad * 0.6f, gearOn ? MenuLook.Faded(MenuLook.Amber, 0.25f) : MenuLook.Bay);
                     _canvas.Frame(gearBox, pad * 0.6f, gearOn ? MenuLook.Amber : MenuLook.LineDim);
-                    float inset = gearBox.height * 0.62f;
-                    _canvas.Picture(UIKitSprites.Gear, new Rect(gearBox.center.x - inset / 2f, gearBox.center.y - inset / 2f, inset, inset),
+                    float side = gearBox.height * 0.62f;
+                    _canvas.Picture(UIKitSprites.Gear, new Rect(gearBox.center.x - side / 2f, gearBox.center.y - side / 2f, side, side),
                         gearOn ? MenuLook.Amber : MenuLook.Line);
                     // The heading stops 16 short of the gear.
                     textEnd = gearBox.xMin - 16f;
