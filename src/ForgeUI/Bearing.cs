@@ -13,8 +13,7 @@ internal static class Bearing
     {
         if ((fx == 0f && fz == 0f) || (vx == 0f && vz == 0f)) return float.NaN;
         // The cross product's sign is negated, since x runs right of z in a left-handed world.
-        var degrees = MathF.Atan2(fz * vx - fx * vz, fx * vx + fz * vz) * (180f / MathF.PI);
-        return degrees;
+        return MathF.Atan2(fz * vx - fx * vz, fx * vx + fz * vz) * (180f / MathF.PI);
     }
 
     /// <summary>
