@@ -122,20 +122,20 @@ public sealed class HudObjectives : HudWidget
 	/// in the look's prose; sub-objectives with a marker on the first one.
 	/// </summary>
 	private void List(HudCanvas c, HudLook look, GameObjectives objectives,
-		float left, float top, float s, bool bare, bool hd)
+		float left, float top, float s, bool bare, bool hatched)
 	{
 		if (_text.Count == 0) return;
 
 		// The panel height sums the same Height values the drawing loop steps by, so the panel
 		// fits the rows.
 		float w = ListWidth * s;
-		float metaPx = look.Meta * look.Scale, emPx = (hd ? look.Body : look.Em) * look.Scale;
+		float metaPx = look.Meta * look.Scale, emPx = (hatched ? look.Body : look.Em) * look.Scale;
 		float subPx = look.Body * look.Scale;
 		float panelPadY = (bare ? 0f : 13f) * 2 * s;
 		float h = panelPadY;
 		for (int i = 0; i < _text.Count; i++)
 			h += Height(_kind[i], look, s, i);
-		if (hd)
+		if (hatched)
 			c.Plate(left + w / 2, top - h / 2, w, h, 0f, look.Plate);
 		else
 			HudLookDraw.Panel(c, look, left, top, w, h, s, bordered: true, titled: false, fill: -6f);
@@ -158,10 +158,10 @@ public sealed class HudObjectives : HudWidget
 				c.Tracking = look.TitleTracking;
 				if (_text[i].Length > 0 && kind != 0)
 				{
-					c.Font = hd ? look.Name : look.Label;
-					float tagPx = hd ? look.Body * look.Scale : metaPx;
+					c.Font = hatched ? look.Name : look.Label;
+					float tagPx = hatched ? look.Body * look.Scale : metaPx;
 					float tw = c.TextWidth(_text[i], tagPx, true);
-					if (!bare && !hd)
+					if (!bare && !hatched)
 					{
 						// The chip runs from tagX to 24 units past the tag's width, with the text
 						// 12 units in; the suffix starts 10 units after the chip.
@@ -188,7 +188,7 @@ public sealed class HudObjectives : HudWidget
 				// Only the first sub-objective line of the whole list gets the marker.
 				if (first)
 				{
-					if (hd)
+					if (hatched)
 					{
 						HudLookDraw.Box(c, lx + 6 * s, cy, BarCap * s, BarCap * s, 1.5f * s, look.Objective);
 						c.Rect(lx + 6 * s, cy, 6 * s, 6 * s, look.Objective);
@@ -197,7 +197,7 @@ public sealed class HudObjectives : HudWidget
 						c.Rect(lx + 3 * s + BarCap * s / 2 + 1 * s, cy, 14 * s, bare ? c.Unit : 4 * s, look.Accent);
 				}
 				c.Font = look.Face;
-				c.Text(_text[i], lx + 26 * s, cy, subPx, hd && first ? look.Objective : look.Text, HudAlign.Left, false);
+				c.Text(_text[i], lx + 26 * s, cy, subPx, hatched && first ? look.Objective : look.Text, HudAlign.Left, false);
 				c.Font = look.Prose;
 				first = false;
 			}
@@ -232,7 +232,7 @@ public sealed class HudObjectives : HudWidget
 	/// warning colour.
 	/// </summary>
 	private void Timer(HudCanvas c, HudLook look, GameObjectives objectives,
-		float cy, float s, bool bare, bool hd)
+		float cy, float s, bool bare, bool hatched)
 	{
 		float metaPx = look.Meta * look.Scale, bigPx = look.Big * look.Scale;
 		string title = objectives.TimerTitle, text = objectives.TimerText;
@@ -240,7 +240,7 @@ public sealed class HudObjectives : HudWidget
 		c.Font = look.Label;
 		c.Tracking = look.TitleTracking;
 		float tw = title.Length > 0 ? c.TextWidth(title, metaPx, bold: false) : 0f;
-		c.Font = hd ? look.Name : look.Face;
+		c.Font = hatched ? look.Name : look.Face;
 		c.Tracking = look.NameTracking;
 		float cw = text.Length > 0 ? c.TextWidth(text, bigPx, look.BoldFigures) : 0f;
 
@@ -260,18 +260,18 @@ public sealed class HudObjectives : HudWidget
 
 		// The box: title then clock, centred on the display's centre line.
 		float h = (bigPx / look.Scale * 1.1f + 6) * s;
-		float pw = tw + cw + (tw > 0f && cw > 0f ? 14 * s : 0f) + (hd ? 28f : 44f) * s;
+		float pw = tw + cw + (tw > 0f && cw > 0f ? 14 * s : 0f) + (hatched ? 28f : 44f) * s;
 		HudLookDraw.Panel(c, look, -pw / 2f, cy + h / 2f, pw, h, s, bordered: true, titled: false, fill: -6f);
 
-		float tx = -pw / 2f + (hd ? 14f : 22f) * s;
+		float tx = -pw / 2f + (hatched ? 14f : 22f) * s;
 		c.Font = look.Label;
 		c.Tracking = look.TitleTracking;
 		if (tw > 0f)
 			tx += c.Text(title, tx, cy, metaPx, look.Objective, HudAlign.Left, false) + 14 * s;
-		c.Font = hd ? look.Name : look.Face;
+		c.Font = hatched ? look.Name : look.Face;
 		c.Tracking = look.NameTracking;
 		if (cw > 0f)
-			c.Text(text, tx, cy, bigPx, hd ? look.Warn : look.Text, HudAlign.Left, look.BoldFigures);
+			c.Text(text, tx, cy, bigPx, hatched ? look.Warn : look.Text, HudAlign.Left, look.BoldFigures);
 		c.Tracking = 0f;
 		c.Font = look.Prose;
 	}
@@ -283,7 +283,7 @@ public sealed class HudObjectives : HudWidget
 	/// The lines are wrapped here whenever the message or the unit changes.
 	/// </summary>
 	private void Intel(HudCanvas c, HudLook look, float now,
-		float left, float top, float s, bool bare, bool hd)
+		float left, float top, float s, bool bare, bool hatched)
 	{
 		var intel = UIKit.Intel;
 		float em = look.Em * look.Scale, metaPx = look.Meta * look.Scale;
@@ -298,12 +298,11 @@ public sealed class HudObjectives : HudWidget
 			}
 			_intelVersion = intel.Version;
 			_intelUnit = c.Unit;
-			var canvas = c;
 			float u = c.Unit;
 			// Wrapped to 366 points at the look's scale, measured in units because widths are
 			// divided by the canvas unit, and to at most three lines.
 			TextWrap.Lines(RichText.Plain(RichText.StripTags(intel.Text)).Trim(),
-				t => canvas.TextWidth(t, em, true) / u, 366f * look.Scale, 3, _intelLines);
+				t => c.TextWidth(t, em, true) / u, 366f * look.Scale, 3, _intelLines);
 		}
 		if (now >= _intelUntil || _intelLines.Count == 0) return;
 
@@ -313,25 +312,25 @@ public sealed class HudObjectives : HudWidget
 		c.Alpha = Ease.Clamp01(appear / 0.3f) * Ease.Clamp01(ago / StrikeSeconds);
 		float lineH = (look.Em * 1.25f) * s;
 		// Plate height: the heading row, one row per line, and BarCap or IconColumn of room.
-		float pad = (bare ? BarCap : IconColumn) * s + (look.Meta + 6) * s + _intelLines.Count * lineH;
+		float height = (bare ? BarCap : IconColumn) * s + (look.Meta + 6) * s + _intelLines.Count * lineH;
 		if (bare)
 		{
 			var mark = HudLookDraw.Faded(look.Text, 0.5f);
 			c.Rect(left + lw / 2, top, lw, c.Unit, mark);
-			c.Rect(left + lw / 2, top - pad, lw, c.Unit, mark);
+			c.Rect(left + lw / 2, top - height, lw, c.Unit, mark);
 		}
 		else
 		{
-			c.Plate(left + lw / 2, top - pad / 2, lw, pad, 0f, look.Plate);
-			if (hd)
-				c.Rect(left + 2 * s, top - pad / 2, 4 * s, pad, look.Text);
+			c.Plate(left + lw / 2, top - height / 2, lw, height, 0f, look.Plate);
+			if (hatched)
+				c.Rect(left + 2 * s, top - height / 2, 4 * s, height, look.Text);
 			else if (look.Brackets)
-				HudLookDraw.Brackets(c, look.Text, left, top, lw, pad, s, 0f);
+				HudLookDraw.Brackets(c, look.Text, left, top, lw, height, s, 0f);
 		}
 
-		float lx = left + (bare ? 0f : hd ? ListPadL : ListPadL) * s;
+		float lx = left + (bare ? 0f : hatched ? ListPadL : ListPadL) * s;
 		float ty = top - (bare ? 6f : 9f) * s - (look.Meta + 6) * s / 2;
-		c.Font = hd ? look.Name : look.Label;
+		c.Font = hatched ? look.Name : look.Label;
 		c.Tracking = look.TitleTracking;
 		string from = UIKit.Kit.Text("objectives.warden");
 		float tx = lx;
@@ -341,7 +340,7 @@ public sealed class HudObjectives : HudWidget
 			c.Icon(icon, tx + 9 * s, ty, ListPadR * s, ListPadR * s, bare ? look.Dim : look.Objective);
 			tx += 24 * s;
 		}
-		c.Text(from, tx, ty, metaPx, bare || hd ? look.Dim : look.Objective, HudAlign.Left, false);
+		c.Text(from, tx, ty, metaPx, bare || hatched ? look.Dim : look.Objective, HudAlign.Left, false);
 		c.Tracking = 0f;
 		c.Font = look.Prose;
 		ty -= (look.Meta + 6) * s / 2;
@@ -509,7 +508,7 @@ public sealed class HudObjectives : HudWidget
 			Lay(objectives, now, u);
 		}
 
-		float pad = Width * u;
+		float textWidth = Width * u;
 		bool timer = ShowTimer && objectives.TimerActive
 			&& (objectives.TimerText.Length > 0 || objectives.TimerTitle.Length > 0);
 		bool atlas = objectives.MapViewers > 0;
@@ -550,14 +549,14 @@ public sealed class HudObjectives : HudWidget
 		// The icon column sits left of the text, so it is left out when the column is
 		// right-aligned.
 		float iconSpace = boxed && TagIcon != null && _align != HudAlign.Right ? IconColumn * u : 0f;
-		float width = pad + iconSpace + inset * 2f;
+		float width = textWidth + iconSpace + inset * 2f;
 		float boxHeight = height * u + 2f * padY;
 		float left = ScreenMath.Span(dirH, width);
 		float top = ScreenMath.Span(dirV, boxHeight) + boxHeight;
 		float textX = _align == HudAlign.Right ? left + inset : left + inset + iconSpace;
 		// x is the anchor the text aligns on: its right edge, its centre or its left edge.
-		float x = _align == HudAlign.Right ? textX + pad
-			: _align == HudAlign.Centre ? textX + pad / 2 : textX;
+		float x = _align == HudAlign.Right ? textX + textWidth
+			: _align == HudAlign.Centre ? textX + textWidth / 2 : textX;
 		float y = top - padY;
 		if (height > 0f)
 			Box(left, top, width, boxHeight, u);
@@ -576,7 +575,7 @@ public sealed class HudObjectives : HudWidget
 			if (i == 0 && Ruler)
 			{
 				y -= lineHeight / 2 + 3f * u;
-				_canvas.Rect(textX + pad / 2, y, pad, u,
+				_canvas.Rect(textX + textWidth / 2, y, textWidth, u,
 					UIKitColors.Faded(UIKitColors.Cockpit, 0.15f));
 				y -= 3f * u;
 			}
@@ -721,7 +720,7 @@ public sealed class HudObjectives : HudWidget
 		}
 		colour = UIKitColors.Faded(colour, alpha);
 		var mark = kind == 0 ? HeaderIcon : (uint)(kind - 1) <= 2 ? TagIcon : null;
-		float gap = text.Length > 0 && suffix.Length > 0 ? 8f * u : 0f;
+		float gap = text.Length > 0 && suffix.Length > 0 ? TagGap * u : 0f;
 		float first = x;
 		if (suffix.Length > 0 && _align == HudAlign.Right)
 			first = x - _canvas.Text(suffix, x, y, HeaderPx,

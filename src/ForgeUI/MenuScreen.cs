@@ -214,12 +214,12 @@ public sealed class MenuScreen
     public float RoomAcross(float nextWidth, float minimum)
     {
         Vector2 screen = Page.m_screenResVec2;
-        float shown = Holder.localScale.x != 0f ? Holder.localScale.x : 1f;
+        float scale = Holder.localScale.x != 0f ? Holder.localScale.x : 1f;
         float gap = nextWidth > 0f ? nextWidth + _gap : 0f;
         // Example: a 1920 screen at scale 1, `_nextX` -830 and a next width of 400 leaves 960 - 30
         // + 830 - 460 = 1300.
         return screen.x > 0f
-            ? Math.Max(minimum, screen.x / 2f / shown - EdgeGap - _nextX - gap)
+            ? Math.Max(minimum, screen.x / 2f / scale - EdgeGap - _nextX - gap)
             : minimum;
     }
 
@@ -270,8 +270,7 @@ public sealed class MenuScreen
     // the toast's pieces on the widest window
     internal void ShowToast(string text, NoticeTone tone, string action, Action onAction)
     {
-        MenuScreenWindow host = ToastHost;
-        ToastPiece = host?.Strip(
+        ToastPiece = ToastHost?.Strip(
             MenuText.Tint(text, tone == NoticeTone.Warn ? MenuTone.Warn : tone == NoticeTone.Alert ? MenuTone.Alert : MenuTone.Bright),
             action, onAction, _toastRoutes);
     }
@@ -408,11 +407,11 @@ public sealed class MenuScreen
             _fitFor = size;
             Fit(size);
         }
-        Vector3 page = PagePan.Offset(Page, _rest[0].T);
+        Vector3 pan = PagePan.Offset(Page, _rest[0].T);
         foreach ((Transform t, Vector3 pos, Vector3 sc) in _rest)
         {
             if (t == null || t.WasCollected) continue;
-            Vector3 want = new(pos.x * _scale + _shift.x - page.x, pos.y * _scale + _shift.y - page.y, pos.z);
+            Vector3 want = new(pos.x * _scale + _shift.x - pan.x, pos.y * _scale + _shift.y - pan.y, pos.z);
             // Skips writing when nothing moved.
             if (t.localPosition != want) t.localPosition = want;
         }

@@ -244,13 +244,12 @@ internal static class MenuScreens
 
     private static void Build()
     {
-        CM_PageSettings page = _page;
         MenuScreen screen;
         try
         {
             // This throws when the page has not built its sections yet, before any of the screen
             // exists.
-            screen = Templates(page, _button.Mod.Texts);
+            screen = Templates(_page, _button.Mod.Texts);
         }
         catch (Exception e)
         {
@@ -291,7 +290,7 @@ internal static class MenuScreens
     {
         RectTransform holder = page.m_movingContentHolder ?? throw new InvalidOperationException("the settings page has no content holder");
         GameObject frame = null;
-        GameObject tall = null;
+        GameObject redButton = null;
         for (int i = 0; i < holder.childCount; i++)
         {
             GameObject o = holder.GetChild(i).gameObject;
@@ -301,9 +300,9 @@ internal static class MenuScreens
                 continue;
             }
 
-            if (tall == null && o.name.StartsWith("CM_RedButtonFramed", StringComparison.Ordinal))
+            if (redButton == null && o.name.StartsWith("CM_RedButtonFramed", StringComparison.Ordinal))
             {
-                tall = o;
+                redButton = o;
             }
             else if (frame == null && o.name.StartsWith("CM_ButtonFramed", StringComparison.Ordinal))
             {
@@ -339,7 +338,7 @@ internal static class MenuScreens
             throw new InvalidOperationException("the settings window has no rows to copy");
         }
 
-        return new MenuScreen(page, holder, texts, frame, tall, window, row);
+        return new MenuScreen(page, holder, texts, frame, redButton, window, row);
     }
 
     internal static void Update()

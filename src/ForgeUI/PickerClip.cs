@@ -88,24 +88,24 @@ namespace ForgeUI
             if (_box == null) return false;
             var t = _box.transform;
             // a and b are the world y of the collider's two horizontal edges; taking the min and
-            // max keeps the band right even when the card is flipped, so centre holds the lower
-            // edge and edge the upper.
+            // max keeps the band right even when the card is flipped, so lower holds the lower
+            // edge and upper the upper.
             float a = t.TransformPoint(new Vector3(0, _box.offset.y - _box.size.y / 2f, 0)).y;
             float b = t.TransformPoint(new Vector3(0, _box.offset.y + _box.size.y / 2f, 0)).y;
-            float centre = System.Math.Min(a, b);
-            float edge = System.Math.Max(a, b);
+            float lower = System.Math.Min(a, b);
+            float upper = System.Math.Max(a, b);
             // The margin is 2% of the row's height: a row 100 units tall is reported as below only
             // once its lower edge is more than 2 under the bottom.
-            float give = (edge - centre) * 0.02f;
+            float give = (upper - lower) * 0.02f;
             // Only a row wholly outside the band is hidden, and merely touching the bottom or top
             // already counts as outside.
-            bool gone = edge <= bottom || centre >= top;
+            bool gone = upper <= bottom || lower >= top;
             shown = !gone;
             _canvas.Show(!gone);
             // This is worked out apart from shown, so a row still partly visible can return true:
             // with bottom 0 and the row spanning -5 to 95, it stays shown and reports that it has
             // dropped below.
-            return centre < bottom - give;
+            return lower < bottom - give;
         }
 
         /// <summary>One row, drawn as a control for hosts that lay out their own.</summary>
@@ -320,7 +320,7 @@ namespace ForgeUI
                 _canvas.Picture(UIKitSprites.Tick, MenuCanvas.Inset(tick, 4f), MenuLook.Ink);
             }
             // A choice with no art has its name dimmed whatever its state.
-            Color local = noArt ? MenuLook.Dim : (chosen ? MenuLook.Line : MenuLook.Text);
+            Color titleColour = noArt ? MenuLook.Dim : (chosen ? MenuLook.Line : MenuLook.Text);
             Rect artBox;
             // Cards 100 or more tall stack the name over the object; shorter ones lay them side by
             // side.
@@ -328,13 +328,13 @@ namespace ForgeUI
             {
                 // Big enough for the object with its name above it.
                 artBox = Rect.MinMaxRect(box.xMin + 24f, box.yMin + 12f + 34f, box.xMax - 40f, box.yMax - 10f);
-                _canvas.Text(data.Title, box.xMin + 18f, box.yMin + 12f + 13f, 22f, local, HudAlign.Left, w - 36f, false, true);
+                _canvas.Text(data.Title, box.xMin + 18f, box.yMin + 12f + 13f, 22f, titleColour, HudAlign.Left, w - 36f, false, true);
             }
             else
             {
                 // A short card keeps them side by side: the object, then the name.
                 artBox = Rect.MinMaxRect(box.xMin + 16f, box.yMin + 6f, box.xMin + 16f + h * 1.3f, box.yMax - 6f);
-                _canvas.Text(data.Title, artBox.xMax + 14f, box.center.y, 22f, local, HudAlign.Left, box.xMax - 40f - artBox.xMax - 14f, false, true);
+                _canvas.Text(data.Title, artBox.xMax + 14f, box.center.y, 22f, titleColour, HudAlign.Left, box.xMax - 40f - artBox.xMax - 14f, false, true);
             }
             if (icon != null) _canvas.Icon(icon, artBox, Color.white);
             else
@@ -441,8 +441,8 @@ namespace ForgeUI
                     gearBox = new Rect(bar.xMax - h - 6f, bar.yMin + 4f, h, h - 8f);
                     _canvas.Plate(gearBox, pad * 0.6f, gearOn ? MenuLook.Faded(MenuLook.Amber, 0.25f) : MenuLook.Bay);
                     _canvas.Frame(gearBox, pad * 0.6f, gearOn ? MenuLook.Amber : MenuLook.LineDim);
-                    float inset = gearBox.height * 0.62f;
-                    _canvas.Picture(UIKitSprites.Gear, new Rect(gearBox.center.x - inset / 2f, gearBox.center.y - inset / 2f, inset, inset),
+                    float side = gearBox.height * 0.62f;
+                    _canvas.Picture(UIKitSprites.Gear, new Rect(gearBox.center.x - side / 2f, gearBox.center.y - side / 2f, side, side),
                         gearOn ? MenuLook.Amber : MenuLook.Line);
                     // The heading stops 16 short of the gear.
                     textEnd = gearBox.xMin - 16f;

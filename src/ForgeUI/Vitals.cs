@@ -266,7 +266,7 @@ public sealed class GameTeammates
         int c = CacheOf(agent.Pointer);
         bool firstViewing = _cache[c].Name == null;
         _cache[c].Frame = _frame;
-        if (firstViewing || _namesDue) { ref var cache = ref _cache[c]; cache.Name = agent.PlayerName ?? ""; }
+        if (firstViewing || _namesDue) _cache[c].Name = agent.PlayerName ?? "";
         SNetwork.SNet_Player owner = agent.Owner;
 
         // The loadout and the speaker ride the slow tick rather than every frame.
@@ -274,9 +274,8 @@ public sealed class GameTeammates
         {
             _cache[c].Ammo = AmmoOf(owner);
             _cache[c].Gear = TeammateGearReading.Of(owner);
-            ref var cache = ref _cache[c];
             // A lookup of 0 means nobody is speaking, so it never matches a teammate.
-            cache.Speaking = _speaker != 0 && owner != null && owner.Lookup == _speaker;
+            _cache[c].Speaking = _speaker != 0 && owner != null && owner.Lookup == _speaker;
         }
 
         string name = _cache[c].Name ?? "";
@@ -298,8 +297,8 @@ public sealed class GameTeammates
 
     // A teammate's standard and special ammo together as a fraction; -1 when there is no backpack or no standard ammo to read.
     private static float AmmoOf(SNetwork.SNet_Player owner) =>
-        owner != null && PlayerBackpackManager.TryGetBackpack(owner, out var backpack) && backpack != null && backpack.AmmoStorage is { } ammo && ammo.StandardAmmo is { } medium
-            ? TeammateAmmo.Rel(medium.AmmoInPack, medium.AmmoMaxCap,
-                ammo.SpecialAmmo is { } charge ? charge.AmmoInPack : 0f, ammo.SpecialAmmo is { } c ? c.AmmoMaxCap : 0f)
+        owner != null && PlayerBackpackManager.TryGetBackpack(owner, out var backpack) && backpack != null && backpack.AmmoStorage is { } ammo && ammo.StandardAmmo is { } standard
+            ? TeammateAmmo.Rel(standard.AmmoInPack, standard.AmmoMaxCap,
+                ammo.SpecialAmmo is { } special ? special.AmmoInPack : 0f, ammo.SpecialAmmo is { } c ? c.AmmoMaxCap : 0f)
             : -1f;
 }
