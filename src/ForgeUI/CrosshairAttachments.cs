@@ -104,8 +104,8 @@ internal static class CrosshairAttachments
         _ringSprite ??= NativeUi.Build("ForgeUI.CrosshairRing", 128, 128, 100f,
             (x, y) => RingAlpha(x, y, 128, 0.94f, 0.03f));
         // Width 1 at radius 0.5 fills a solid disc: 8 of the 16 pixels across, with a soft edge.
-        _dotSprite ??= NativeUi.Build("ForgeUI.CrosshairDot", 16, 16, 100f,
-            (x, y) => RingAlpha(x, y, 16, 0.5f, 1f));
+        _dotSprite ??= NativeUi.Build("ForgeUI.CrosshairDot", MaxTicks, MaxTicks, 100f,
+            (x, y) => RingAlpha(x, y, MaxTicks, 0.5f, 1f));
         _markRingSprite ??= NativeUi.Build("ForgeUI.CrosshairMark", 64, 64, 100f,
             MarkAlpha);
         var root = new GameObject("ForgeUI.Crosshair." + attachment.Id)
