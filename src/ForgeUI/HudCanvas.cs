@@ -196,12 +196,12 @@ public sealed class HudCanvas
         var tilt = TiltAt(x);
         y *= tilt;
         height *= tilt;
-        Put(_cells, UIKitSprites.Slant, Fit.Plain, x, y, width / 32f, height / 16f, 0f, 0f, colour);
+        Put(_cells, UIKitSprites.Slant, Fit.Plain, x, y, width / 32f, height / OutlinePx, 0f, 0f, colour);
         if (!Lit(colour)) return;
         if (_fringe > 0f)
         {
-            Put(_fringes, UIKitSprites.Slant, Fit.Plain, x - _fringeShift, y, width / 32f, height / 16f, 0f, 0f, Tint(FringeRed, colour, _fringe));
-            Put(_fringes, UIKitSprites.Slant, Fit.Plain, x + _fringeShift, y, width / 32f, height / 16f, 0f, 0f, Tint(FringeBlue, colour, _fringe));
+            Put(_fringes, UIKitSprites.Slant, Fit.Plain, x - _fringeShift, y, width / 32f, height / OutlinePx, 0f, 0f, Tint(FringeRed, colour, _fringe));
+            Put(_fringes, UIKitSprites.Slant, Fit.Plain, x + _fringeShift, y, width / 32f, height / OutlinePx, 0f, 0f, Tint(FringeBlue, colour, _fringe));
         }
         if (_glow > 0f) Glow(UIKitSprites.SoftBox, x, y, width, height, 0f, colour);
     }
