@@ -121,8 +121,8 @@ internal sealed class PickerDetailSkin
 			for (var i = 0; i < badges; i++)
 			{
 				var cell = new Rect(x + i * (side + gap), y - side / 2f, side, side);
-				canvas.Plate(cell, side * 0.22f, MenuLook.Raised);
-				canvas.Frame(cell, side * 0.22f, MenuLook.Line);
+				canvas.Plate(cell, side * SchemeWidth, MenuLook.Raised);
+				canvas.Frame(cell, side * SchemeWidth, MenuLook.Line);
 				var symbol = info.Badges[i];
 				if (symbol != null) canvas.Picture(symbol, MenuCanvas.Inset(cell, side * 0.24f), MenuLook.Line);
 			}
