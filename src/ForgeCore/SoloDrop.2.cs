@@ -443,7 +443,7 @@ public static class SoloDrop
 		int others = 0;
 		bool localSeen = false, agents = true;
 		int joined = 0;
-		bool strayInClosed = false;
+		bool strayBot = false;
 		for (int i = 0; i < SNet.Slots.PlayerSlots.Length; i++)
 		{
 			SNet_Player occupant = SNet.Slots.GetPlayerInSlot(i);
@@ -479,7 +479,7 @@ public static class SoloDrop
 
 			if (!forBot)
 			{
-				strayInClosed = true;
+				strayBot = true;
 				continue;
 			}
 
@@ -491,7 +491,7 @@ public static class SoloDrop
 		var players = SNet.LobbyPlayers;
 
 		// The lobby list must hold only the local player; bots sit in slots but not in that list.
-		return !strayInClosed && players is not null && players.Count == 1 && players[0]?.IsLocal == true &&
+		return !strayBot && players is not null && players.Count == 1 && players[0]?.IsLocal == true &&
 			localSeen && (!botsJoined || (joined == _bots && agents));
 	}
 
