@@ -11,7 +11,7 @@ namespace ForgeCore;
 [HarmonyPatch(typeof(Shotgun), nameof(Shotgun.Fire))]
 internal static class ShotgunFireHook
 {
-    [HarmonyPrefix, HarmonyPriority(Priority.First)] private static void Before(Shotgun __instance) => GameHooks.Fire.Shotgun.RunBefore(__instance);
+    [HarmonyPrefix, HarmonyPriority(Priority.First)] private static bool Before(Shotgun __instance) { var skip = GameHooks.Fire.Shotgun.Skipped(__instance); GameHooks.Fire.Shotgun.RunBefore(__instance); return !skip; }
     [HarmonyPostfix, HarmonyPriority(Priority.Last)] private static void After(Shotgun __instance, bool __runOriginal) => GameHooks.Fire.Shotgun.RunAfter(__instance, __runOriginal);
     [HarmonyFinalizer, HarmonyPriority(Priority.Last)] private static Exception Faulted(Exception __exception, Shotgun __instance) { if (__exception != null) GameHooks.Fire.Shotgun.RunFaulted(__instance, __exception); return __exception; }
 }

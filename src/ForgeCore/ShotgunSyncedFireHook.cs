@@ -11,7 +11,7 @@ namespace ForgeCore;
 [HarmonyPatch(typeof(ShotgunSynced), nameof(ShotgunSynced.Fire))]
 internal static class ShotgunSyncedFireHook
 {
-    [HarmonyPrefix, HarmonyPriority(Priority.First)] private static void Before(ShotgunSynced __instance) => GameHooks.Fire.ShotgunSynced.RunBefore(__instance);
+    [HarmonyPrefix, HarmonyPriority(Priority.First)] private static bool Before(ShotgunSynced __instance) { var skip = GameHooks.Fire.ShotgunSynced.Skipped(__instance); GameHooks.Fire.ShotgunSynced.RunBefore(__instance); return !skip; }
     [HarmonyPostfix, HarmonyPriority(Priority.Last)] private static void After(ShotgunSynced __instance, bool __runOriginal) => GameHooks.Fire.ShotgunSynced.RunAfter(__instance, __runOriginal);
     [HarmonyFinalizer, HarmonyPriority(Priority.Last)] private static Exception Faulted(Exception __exception, ShotgunSynced __instance) { if (__exception != null) GameHooks.Fire.ShotgunSynced.RunFaulted(__instance, __exception); return __exception; }
 }

@@ -76,6 +76,17 @@ public class GameHookTests
     }
 
     [Fact]
+    public void BulletWeaponFireSkipKeepsTheRound()
+    {
+        var gun = new global::Gear.BulletWeapon { CurrentClip = 3 };
+        using (GameHooks.Fire.BulletWeapon.Skip(_ => true))
+            gun.Fire();
+        Assert.Equal(3, gun.CurrentClip);
+        gun.Fire();
+        Assert.Equal(2, gun.CurrentClip);
+    }
+
+    [Fact]
     public void BackpackDeployedSkipSkipsTheDeploy()
     {
         var backpack = new PlayerBackpack();
