@@ -512,13 +512,13 @@ internal sealed class MenuCanvas
         if (label == null)
         {
             label = TakeText(out _);
-            // The slot TakeText counted is handed back, so the pass's next Text still draws into
-            // slot 0.
-            _usedTexts--;
             if (label == null)
             {
                 return 0f;
             }
+            // The slot TakeText counted is handed back, so the pass's next Text still draws into
+            // slot 0.
+            _usedTexts--;
 
             _textLast[0] = default; // the first pass begins here, and pooled settings are not the page's
         }

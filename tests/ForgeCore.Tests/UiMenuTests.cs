@@ -243,6 +243,13 @@ public class UiMenuTests
 
             copy.GetComponent<CM_LobbyScrollItem>().OnBtnPress();
             Assert.Same(bar, pressedOn);
+
+            // A page whose root is gone measures nothing and still ends its pass.
+            var gone = new MenuCanvas(bar.transform, "gone", copy.AddComponent<SpriteRenderer>(), Label(bar.transform, "source"), 0);
+            UnityEngine.Object.Destroy(gone.Root);
+            gone.Begin();
+            Assert.Equal(0f, gone.TextWidth("GEAR", 10f));
+            gone.End();
         }
         finally
         {
