@@ -80,7 +80,7 @@ public static class ClipFingers
     /// Reads the 15 finger turns back into each joint's bend, the fingers' splay and the thumb's
     /// spread and opposition; returns the greatest angle, in degrees, that the reading could not hold.
     /// </summary>
-    public static float Read(bool right, ReadOnlySpan<Quaternion> turns, Span<float> joints, Span<float> splay,
+    public static float Read(bool right, Quaternion hand, ReadOnlySpan<Quaternion> turns, Span<float> joints, Span<float> splay,
         out float spread, out float oppose)
     {
         if (turns.Length < 15 || joints.Length < 15 || splay.Length < 4)
@@ -96,8 +96,8 @@ public static class ClipFingers
 
         for (int finger = 0; finger < 5; finger++)
         {
-            // Each finger is read against the hand at its rest turn.
-            var walk = ClipRig.RestWorld[handJoint];
+            // Each finger is read against the hand's world turn, as Turns wrote it.
+            var walk = Quaternion.Normalize(ClipRig.Mirror(hand) * ClipRig.RestWorld[handJoint]);
             for (int joint = 0; joint < 3; joint++)
             {
                 int j = bone + finger * 3 + joint;

@@ -235,10 +235,15 @@ public class VisualBodiesTests
         ClipFingers.Turns(false, NQuaternion.Identity, bend, fingerTurns);
         var joints = new float[15];
         var splay = new float[4];
-        ClipFingers.Read(false, fingerTurns, joints, splay, out _, out _);
+        ClipFingers.Read(false, NQuaternion.Identity, fingerTurns, joints, splay, out _, out _);
         for (var finger = 0; finger < 5; finger++)
             for (var joint = 0; joint < 3; joint++)
                 Assert.Equal(bend.Joint(finger, joint), joints[finger * 3 + joint], 0.01f);
+        // So do those of a hand turned from its rest.
+        var turned = NQuaternion.CreateFromAxisAngle(System.Numerics.Vector3.UnitY, 0.5f);
+        ClipFingers.Turns(false, turned, bend, fingerTurns);
+        Assert.True(ClipFingers.Read(false, turned, fingerTurns, joints, splay, out _, out _) < 0.01f);
+        Assert.Equal(bend.Joint(1, 0), joints[3], 0.01f);
         // A finger thinner than the reference glove's is leaned in by a gap, a thicker one out.
         Assert.True(FingerFit.Gap(1, 0.01f, FingerFit.GloveRatio(1, 0.01f)) > 0f);
         Assert.True(FingerFit.Gap(1, 0.03f, FingerFit.GloveRatio(1, 0.03f)) < 0f);
