@@ -36,9 +36,9 @@ public static class DataBlocks
     {
         try
         {
-            // A count of zero means nothing new was added, which is reported as AlreadyPresent.
+            // A count of zero means nothing new was added, which is reported as AlreadyLoaded.
             return NativeDataBlockTables.Add(modId, blocks)
-                == 0 ? DataBlockResult.AlreadyPresent : DataBlockResult.Added;
+                == 0 ? DataBlockResult.AlreadyLoaded : DataBlockResult.Added;
         }
         catch (NativeDataBlockConflictException e)
         {
